@@ -1,0 +1,9 @@
+namespace LicenseStorage
+{
+    internal static class StorageConstants
+    {
+        public const string Code = "in";
+
+        public const string DataFolder = "ELROTIA";
+    }
+}

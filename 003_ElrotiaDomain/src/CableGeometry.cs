@@ -1,0 +1,9 @@
+using Elrotia.Domain.Models;using Elrotia.Domain.Reference;namespace Elrotia.Domain.Trays;public static class CableGeometry
+{
+    public static double InsulationMm(double sectionMm2,double voltageKv=.66) => GostCable.InsulationMm(CableInsulation.Pvc,sectionMm2,voltageKv);
+    public static double ConductorMm(double sectionMm2) => GostCable.ConductorMm(ConductorMaterial.Copper,sectionMm2) ?? (2*Math.Sqrt(Math.Max(0,sectionMm2)/Math.PI)*(sectionMm2>=15.999999999?1.13:1));
+    public static double BundleFactor(int cores) => cores <= 1 ? 1 : cores switch {2=>2,3=>1+2/Math.Sqrt(3),4=>1+Math.Sqrt(2),5=>1+1/Math.Sin(Math.PI/5),_=>1+1/Math.Sin(Math.PI/cores)};
+    private static readonly CableDesign Plain = new(ConductorMaterial.Copper, CableInsulation.Pvc,CableArmor.None,false,false,false);
+    private static double EffectiveVoltageKv(double sectionMm2,double voltageKv) => sectionMm2>50.000000001 ? 1 : voltageKv;
+    public static double OuterDiameterMm(int cores,double sectionMm2,double voltageKv=.66){if(cores<1||sectionMm2<=0)return 0;double v=EffectiveVoltageKv(sectionMm2,voltageKv);if(GostCable.Compute(Plain,cores,sectionMm2,v) is {} g)return g.DiameterMm;double d=(ConductorMm(sectionMm2)+2*InsulationMm(sectionMm2,v))*BundleFactor(cores);if(cores>1)d+=2*GostCable.InnerSheathMm(d);return Math.Round(d+2*GostCable.SheathMm(d,cores),1);}
+    public static double MassKgPerM(int cores,double sectionMm2,ConductorMaterial material=ConductorMaterial.Copper,double voltageKv=.66){if(cores<1||sectionMm2<=0)return 0;if(GostCable.Compute(Plain with {Material=material},cores,sectionMm2,EffectiveVoltageKv(sectionMm2,voltageKv)) is {} g)return Math.Round(g.MassKgPerKm/1000,3);double d=OuterDiameterMm(cores,sectionMm2,voltageKv),cond=cores*sectionMm2,O=Math.Max(0,Math.PI*d*d/4-cond);return Math.Round((cond*(material==ConductorMaterial.Copper?8.89:2.7)+O*1.5)/1000,3);} }

@@ -1,0 +1,36 @@
+using Elrotia.Domain.Trays;
+using Resources;
+
+namespace App.Transactions;
+
+/// <summary>
+/// Параметры лотка на трассе: типоразмер, отметка, крышка, предел заполнения,
+/// шаг опор, способ монтажа и спуски/подъёмы на концах.
+/// </summary>
+internal sealed record TrayPlacement(string Code, double ElevationM, bool Cover = false,
+    double? LimitPercent = null, double SupportStepM = 1.5,
+    TrayMounting Mounting = TrayMounting.Normal,
+    TrayDrop2? DropStart = null, TrayDrop2? DropEnd = null)
+{
+  public TraySize Size => TrayCatalog.ByCode(Code);
+}
+
+/// <summary>
+/// Спуск/подъём на конце трассы: отметка в метрах и способ монтажа.
+/// </summary>
+internal sealed record TrayDrop2(double ToM,
+    TrayDropMounting Mounting = TrayDropMounting.Depends)
+{
+  private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+
+  /// <summary>Строка-ключ: префикс, направление, отметка и способ монтажа.</summary>
+  public string BuildLabel(bool down) => $"{StringTable.aqh()}{(down ? StringTable.nA() : StringTable.aqI())}{StringTable.GetString865()}{ToM.ToString(StringTable.CachedString509(), Inv)}{StringTable.GetString865()}{TrayDrop.Key(Mounting)}";
+
+  public static (bool Down, TrayDrop2 Meta)? TryParseDrop(string? s)
+  {
+    string[] p = (s ?? StringTable.StringAt23()).Split(':');
+    if (p.Length < 3 || p[0] != StringTable.aqi()
+        || !double.TryParse(p[2], System.Globalization.NumberStyles.Float, Inv, out double to)) return null;
+    return (p[1] == StringTable.nA(), new TrayDrop2(to, TrayDrop.Parse(p.Length > 3 ? p[3] : null)));
+  }
+}
