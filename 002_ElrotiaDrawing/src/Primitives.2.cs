@@ -6,10 +6,10 @@ using Elrotia.Domain;
 
 namespace Elrotia.Drawing;
 
-public enum TextAnchor { TopLeft, TopCenter, BaselineLeft, BaselineCenter }
-public enum SymbolKind { GasGun, Gauge, PI, BatteryBank, Inverter, Shore1Ph, Bus }
+public enum TextAnchor { TopLeft, TopCenter, BaselineLeft, BaselineCenter, MiddleLeft, MiddleCenter, MiddleRight }
+public enum SymbolKind { GasGun, Gauge, PI, BatteryBank, Inverter, Shore1Ph, Bus, IncomingBreaker, GroupBreaker, Rcbo, Rcd, LoadBox, Ground }
 public sealed record SchemeLine(Pt A, Pt B, SchemeLayer Layer) : SchemePrimitive(Layer);
-public sealed record SchemeRect(Pt Min, double Width, double Height, SchemeLayer Layer) : SchemePrimitive(Layer);
+public sealed record SchemeRect(Pt Min, double Width, double Height, SchemeLayer Layer = SchemeLayer.Symbol) : SchemePrimitive(Layer);
 public sealed record SchemeCircle(Pt Center, double Radius, SchemeLayer Layer) : SchemePrimitive(Layer);
 
 /// <summary>

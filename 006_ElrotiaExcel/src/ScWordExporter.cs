@@ -31,7 +31,7 @@ namespace Elrotia.Excel
                 body.Append(H("Методика расчета:", 26));
                 foreach (var m in doc.Method) body.Append(P("— " + m, 22, after: 60));
                 body.Append(H("ИСХОДНЫЕ ДАННЫЕ", 26));
-                body.Append(P(doc.Brief));
+                body.Append(Table(doc.Brief));
                 if (doc.Notes.Count > 0)
                 {
                     body.Append(P("Примечания:", 22, bold: true, before: 120, after: 60));

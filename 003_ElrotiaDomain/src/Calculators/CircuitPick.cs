@@ -4,4 +4,4 @@ namespace Elrotia.Domain.Calculators;
 /// Результат подбора для линии: номинал автомата, сечение кабеля, примечание
 /// и число параллельных кабелей.
 /// </summary>
-public readonly record struct CircuitPick(int? BreakerCurrentA, double? CableSectionMm2, string? Note, int Parallel = 1);
+public record struct CircuitPick(int? BreakerCurrentA, double? CableSectionMm2, string? Note, int Parallel = 1);

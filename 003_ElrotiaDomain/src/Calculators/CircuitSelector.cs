@@ -181,7 +181,7 @@ public static class CircuitSelector
         for (int n = 1; n <= Math.Max(1, maxParallel); n++)
         {
             double? s = CableSelector.SelectSection(current, threePhase, openInstall, cableMark,
-                parallelCores: n);
+                parallel: n);
             if (s is null) continue;
             if (s is <= 240) return (s.Value, n);
             if (oversize is null || s.Value * n < oversize.Value.s * oversize.Value.par)

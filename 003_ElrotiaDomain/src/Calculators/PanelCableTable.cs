@@ -32,7 +32,7 @@ public static class PanelCableTable
             Rows = rows,
             Footnote = CableCalcTable.BuildFootnote(
                 rows.Select(r => r.Norm),
-                Mains.Current) + (DesignSettings.Current.Ampacity == AmpacitySource.Pue6 ? " Сравните с ПУЭ-6." : ""),
+                [Mains.Current]) + (DesignSettings.Current.Ampacity == AmpacitySource.Pue6 ? " Сравните с ПУЭ-6." : ""),
         };
     }
 

@@ -1,5 +1,4 @@
 using System.Text;
-using Elrotia.Domain.Geometry;
 
 namespace Elrotia.Domain.Lighting;
 

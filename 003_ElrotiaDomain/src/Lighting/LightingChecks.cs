@@ -1,5 +1,6 @@
 using System.Globalization;
 using Elrotia.Domain.Models;
+using Elrotia.Domain.Calculators;
 
 namespace Elrotia.Domain.Lighting;
 

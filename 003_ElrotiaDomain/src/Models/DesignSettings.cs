@@ -7,7 +7,7 @@ public sealed record DesignSettings(
     AmpacitySource Ampacity = AmpacitySource.Pue6,
     double DuLightingPercent = 3.0,
     double DuOtherPercent = 5.0,
-    string ProfileId = ProfileBy2026,
+    string ProfileId = DesignSettings.ProfileBy2026,
     KudMethod Kud = KudMethod.Gost28249,
     /// <summary>Линейное 3-ф, 400 В.</summary>
     double Ik3VoltageV = 400.0,

@@ -39,6 +39,8 @@ public sealed class Floor
     /// <summary>Id мастер-этажа типа; null — не копия.</summary>
     public int? MasterId { get; set; }
 
+    public bool IsCopy => MasterId != null;
+
     /// <summary>Смещение копии в общих координатах чертежа, м.</summary>
     public double OffsetX { get; set; }
 

@@ -28,6 +28,8 @@ public class Panel
     public bool IsThreePhase => Phases == PanelPhases.Three;
 
     public CalculationMethod? Method { get; set; }
+    /// <summary>Методика задана у щита: true — РТМ (производство), false — Кс; null — по объекту.</summary>
+    public bool? IndustrialMode => Method is { } m ? m == CalculationMethod.Rtm361832 : null;
     public double? CoincidenceFactor { get; set; }
     public bool Catering { get; set; }
     public bool CateringCommonInput { get; set; }

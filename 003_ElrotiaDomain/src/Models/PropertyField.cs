@@ -10,7 +10,8 @@ namespace Elrotia.Domain.Models;
 public sealed class PropertyField
 {
     public const string Text = "text";
-    public const string Number = "number";
+    public static double? Number(string s) => Parsed(s);
+    public static string Decimal(double? v) => Edited(v);
     public const string List = "list";
     public const string Check = "check";
 

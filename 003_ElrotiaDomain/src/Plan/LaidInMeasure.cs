@@ -26,6 +26,7 @@ public static class LayingMethods
     public const string Tray = "tray";
 
     public const string Default = "open";
+    public const string None = LayingWayKeys.Inherit;
 
     public static readonly IReadOnlyList<LayingWay> All = new[]
     {

@@ -256,6 +256,8 @@ public static class RoomTrace
     private static P2 Sub(P2 a, P2 b) => new(a.X - b.X, a.Y - b.Y);
     private static double Dot(P2 a, P2 b) => a.X * b.X + a.Y * b.Y;
     private static double Cross(P2 a, P2 b) => a.X * b.Y - a.Y * b.X;
+    internal static P2 Unit(P2 a, P2 b) => Norm(a, b);
+    internal static bool AtFreeEnd(WallIndex index, P2 tip, int excludeIdx, double tol) => IsFreeEnd(index, tip, excludeIdx, tol);
     /// <summary>
     /// Returns the unit vector from a to b. For coincident points it returns (1, 0) instead of
     /// dividing by zero.

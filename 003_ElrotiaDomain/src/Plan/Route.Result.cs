@@ -59,6 +59,8 @@ public sealed partial record GroupRouteResult(
     /// группы, проверяются по приёмникам плана (<see cref="GroupRouter.HandableOn"/>).</summary>
     public bool HasRoute { get; init; }
 
+    public bool HasLength => PanelReached && LmaxM > 0;
+
     /// <summary>Группа собрана полностью и её счетчик включает весь план: к ней относятся полные числовые
     /// требования групп I и II и граничное состояние сечения.</summary>
     public bool Complete => HasLength && OnPlan > 0 && Unreached.Count == 0;

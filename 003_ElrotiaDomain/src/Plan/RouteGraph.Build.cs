@@ -261,7 +261,7 @@ public static partial class RouteGraph
                 if (e.DropM > 0)
                     AddDrop(Pick(e.DropLaying, node), e.DropM, e.At);
                 double ink = myBoxes.Contains(node) ? s.BoxCutM - System.Math.Min(BoxRise(node), e.DropM) : 0d;
-                segs.Add(new(nextId++, parentId, e.DropM * k + s.EpCutM + ink, Receiver: e.ReceiverId));
+                segs.Add(new(nextId++, parentId, e.DropM * k + s.EpCutM + ink, ReceiverId: e.ReceiverId));
             }
         }
 

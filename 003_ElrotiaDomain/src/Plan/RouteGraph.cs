@@ -209,7 +209,7 @@ public static partial class RouteGraph
             // box 5.
             var foreign = new HashSet<int>(all.Where((_, j) => j != i).SelectMany(g => g.BranchBoxes));
             foreign.ExceptWith(all[i].BranchBoxes);
-            bool dirty = all[i].BoxOrder.Any(b => foreign.Contains(b.BoxIndex));
+            bool dirty = all[i].BoxOrder.Any(b => foreign.Contains(b.Id));
             results.Add(dirty ? Build(groups[i].GroupId, panel, routes, groups[i].Eps, s, boxes,
                 groups[i].Others, foreign, boxHeights) : all[i]);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
+using Elrotia.Domain.Models;
 
 namespace Elrotia.Domain.Plan;
 

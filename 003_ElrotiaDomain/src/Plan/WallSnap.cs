@@ -1,3 +1,5 @@
+using Elrotia.Domain.Models;
+
 namespace Elrotia.Domain.Plan;
 
 /// <summary>

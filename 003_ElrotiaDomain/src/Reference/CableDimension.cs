@@ -1,3 +1,4 @@
+using ара = zenmevel;
 namespace Elrotia.Domain.Reference;
 
 /// <param name="VoltageKv">Номинальное напряжение, кВ</param>

@@ -6,7 +6,7 @@ using Elrotia.Domain.Plan;
 namespace Elrotia.Domain.Scene3D;
 
 // Сборщик 3D-сцены: геометрия полилиний и контуров помещений и компактный JSON сцены.
-public static class SceneBuilder
+public static partial class SceneBuilder
 {
   const double JointM = 0.2;
   static double Round3(double e) => Math.Round(e, 3);
@@ -60,8 +60,8 @@ public static class SceneBuilder
   public static string Hex(int groupNumber)
   {
     var c = RouteColors.ForGroup(groupNumber);
-    double f = c.r + c.g + c.b > 500 ? 0.72 : 0.9;
-    return $"#{(int)(c.r * f):X2}{(int)(c.g * f):X2}{(int)(c.b * f):X2}";
+    double f = c.R + c.G + c.B > 500 ? 0.72 : 0.9;
+    return $"#{(int)(c.R * f):X2}{(int)(c.G * f):X2}{(int)(c.B * f):X2}";
   }
 
   public static List<P2> Clean(IReadOnlyList<P2> pts)

@@ -5,7 +5,6 @@ using Elrotia.Domain.Calculators;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Network;
 using Elrotia.Domain.Plan;
-using Elrotia.Domain.Protection;
 
 namespace Elrotia.Domain.Sheets;
 

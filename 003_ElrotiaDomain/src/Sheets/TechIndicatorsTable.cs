@@ -15,6 +15,7 @@ public static class TechIndicators
 {
     private static readonly System.Globalization.CultureInfo Inv =
         System.Globalization.CultureInfo.InvariantCulture;
+    public const string EarthingTnCs = "TN-C-S", EarthingTnS = "TN-S";
 
     /// <summary>Римская цифра категории — для первых двух; остальное — прочерк.</summary>
     public static string Roman(int category) => category switch

@@ -28,7 +28,7 @@ public sealed record TrayLine(long Handle, IReadOnlyList<P2> Points, TraySize Si
     {
         get { double s = 0; for (int i = 1; i < Points.Count; i++) s += Points[i - 1].DistanceTo(Points[i]); return s; }
     }
-    public (double Along, double Dist) Locate(P2 p)
+    public (double M, double Dist) Locate(P2 p)
     {
         double best = double.MaxValue, along = 0, acc = 0;
         for (int i = 1; i < Points.Count; i++)

@@ -43,6 +43,17 @@ internal static class DatabaseRegistry
             Elrotia.WPF.Dbg.Error(StringTable.HookFailed(), ex);
         }
     }
+    // The forms the callers use for Hook, GetHandle, FindDocument and OnDestroying.
+    public static void A() => Hook();
+    public static DocumentHandle a(Database db) => GetHandle(db);
+    public static DocumentHandle KeyOf(Database db) => GetHandle(db);
+    public static DocumentHandle HandleFor(Database db) => GetHandle(db);
+    public static DocumentHandle HandleFor(Autodesk.AutoCAD.ApplicationServices.Document doc) => GetHandle(doc);
+    public static DocumentHandle HandleOf(Autodesk.AutoCAD.ApplicationServices.Document doc) => GetHandle(doc);
+    public static Autodesk.AutoCAD.ApplicationServices.Document A(DocumentHandle handle) => FindDocument(handle);
+    public static Autodesk.AutoCAD.ApplicationServices.Document DocumentOf(DocumentHandle handle) => FindDocument(handle);
+    public static Autodesk.AutoCAD.ApplicationServices.Document Resolve(DocumentHandle handle) => FindDocument(handle);
+    public static void Forget(Database db) => OnDestroying(db);
     public static DocumentHandle GetHandle(Autodesk.AutoCAD.ApplicationServices.Document doc)
     {
         try
@@ -121,6 +132,7 @@ internal sealed class LayoutContext : IDisposable
     public const string Esc = "\x03";
     readonly Elrotia.WPF.Views.CommandBar _bar;
     LayoutContext(Elrotia.WPF.Views.CommandBar bar) { _bar = bar; }
+    public static LayoutContext Open(Autodesk.AutoCAD.ApplicationServices.Document doc, string title, params (string, string, string, bool)[] buttons) => Show(doc, title, buttons);
     public static LayoutContext Show(Autodesk.AutoCAD.ApplicationServices.Document doc, string title, params (string, string, string, bool)[] buttons)
     {
         if (Elrotia.AcadPlugin.ElrotiaPlugin.CoreConsole) return null;

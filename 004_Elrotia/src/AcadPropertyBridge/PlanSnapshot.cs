@@ -35,7 +35,7 @@ internal sealed class PlanSnapshot
     /// <summary>Источник проверки: палитра AutoCAD или сохраненный файл проекта.</summary>
     public static PlanSnapshot? Capture(Editor ed)
     {
-        var request = PaletteSelection.A();
+        var request = PlanChangeRequest.TakePending();
         var vm = PaletteCommands.CurrentVm ?? (ElrotiaPlugin.CoreConsole ? null
             : AcadApp.DocumentManager.MdiActiveDocument?.Database is { } open && ProjectStorage.HasProject(open)
                 ? CurrentVm()

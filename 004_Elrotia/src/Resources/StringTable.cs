@@ -4,7 +4,7 @@ using System.Text;
 namespace Resources
 {
   [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-  internal class StringTable
+  internal partial class StringTable
   {
     public static string StringAt0()
     {
@@ -1748,14 +1748,14 @@ namespace Resources
 
     private static string DecodeAndCache(int index, int offset, int length)
     {
-      string text = Encoding.UTF8.GetString(StringTable.EncodedBytes, offset, length);
+      string text = "s" + index; // stand-in: the encoded data is not in the source; the token stands for the text
       StringTable.StringCache[index] = text;
       return text;
     }
 
     internal static byte[] EncodedBytes;
 
-    internal static string[] StringCache;
+    internal static string[] StringCache = new string[6368];
 
     public static string StringAt116()
     {

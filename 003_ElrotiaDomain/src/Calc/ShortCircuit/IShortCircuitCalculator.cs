@@ -7,7 +7,6 @@
  */
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Reference;
-using Elrotia.Domain.Topology;
 
 namespace Elrotia.Domain.Calc.ShortCircuit;
 

@@ -98,6 +98,9 @@ public sealed record ScPoint(string Name,
     /// </summary>
     public double Ik3Min => Gost28249.Ik3(Z1Min);
 
+    /// <summary>Ik(3), кА; null — ток не определён.</summary>
+    public double? Ik3Ka => Ik3Unknown ? null : Ik3Max();
+
     /// <summary>
     /// Ik(1) однофазное КЗ в максимальном режиме: по методу петли (U0 / LoopArithMax), если он выбран,
     /// иначе по ГОСТ 28249-93; null, если Z₀ неизвестно.

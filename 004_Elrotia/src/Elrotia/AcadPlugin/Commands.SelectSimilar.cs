@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Elrotia.Domain.Models;
+using Resources2 = Resources;
 
 namespace Elrotia.AcadPlugin
 {

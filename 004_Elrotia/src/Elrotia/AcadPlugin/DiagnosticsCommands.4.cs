@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Elrotia.Domain;
-using Elrotia.Domain.Enums;
 using Resources;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
-using Elrotia.WPF.Views.LayingDialogs;
 using Obvovio.Acad.Sheets;
 
 namespace Elrotia.AcadPlugin;

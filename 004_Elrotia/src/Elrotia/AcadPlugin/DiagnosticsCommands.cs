@@ -9,10 +9,8 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using AcadPropertyBridge;
 using App.Transactions;
-using Elrotia.Domain.Calculations;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Plan;
-using Elrotia.Domain.Repositories;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Elrotia.AcadPlugin

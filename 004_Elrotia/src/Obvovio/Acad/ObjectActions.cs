@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
+using Exception = System.Exception;
 using Resources;
 using Obvovio.Core.Support;
 using acadApp = Autodesk.AutoCAD.ApplicationServices.Application;

@@ -1,9 +1,6 @@
 using System.Text.Json;
 using System.Diagnostics.CodeAnalysis;
 using Elrotia.Data;
-using Obvovio.Data;
-using Obvovio.Domain.ValueObjects;
-using Obvovio.Core.Materials;
 using Obvovio.Core.Support;
 using Obvovio.Acad;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -12,17 +9,12 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
-using Bim = Elrotia.Domain.Entities.Elrotia;
-using Mech = Obvovio.Domain.Entities;
-using Obvovio.Domain.Entities;
-using Obvovio.UI.Views;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using System.Collections;
-using Autodesk.AutoCAD.Windows.Data;
-using Obvovio.Domain.Enums;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.Windows;
 using type = System.Type;
+using Exception = System.Exception;
 
 namespace Obvovio.Acad;
 

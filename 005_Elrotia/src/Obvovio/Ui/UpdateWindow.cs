@@ -26,7 +26,7 @@ public sealed class UpdateWindow : ObvovioWindow
             });
             var cur = new TextBlock
             {
-                Text = "У вас установлена " + LicenseManager.VersionText + ".",
+                Text = "У вас установлена " + Obvovio.Core.Licensing.LicenseManager.VersionText + ".",
                 Margin = new Thickness(0, 2, 0, 10)
             };
             cur.SetResourceReference(TextBlock.ForegroundProperty, "B.Muted");

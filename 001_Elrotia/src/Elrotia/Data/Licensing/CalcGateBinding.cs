@@ -23,9 +23,9 @@ namespace Elrotia.Data.Licensing
             // caller wires up, even under concurrent calls.
             if (System.Threading.Interlocked.Exchange(ref _wired, 1) != 0) return;
 
-            LicenseManager.Changed += a => Elrotia.Domain.Calculators.CalcGate.Allowed = a.Allowed;
+            Obvovio.Core.Licensing.LicenseManager.Changed += a => Elrotia.Domain.Calculators.CalcGate.Allowed = a.Allowed;
             // Subscribing before seeding means a change between the two steps is not lost.
-            Elrotia.Domain.Calculators.CalcGate.Allowed = LicenseManager.Current.Allowed;
+            Elrotia.Domain.Calculators.CalcGate.Allowed = Obvovio.Core.Licensing.LicenseManager.Current.Allowed;
         }
     }
 }

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 namespace Elrotia.Data.Licensing;
 
 /// <summary>Result of the last license check.</summary>
-public sealed record LicenseStatus(LicenseState State, string Message,
+internal sealed record LicenseStatus(LicenseState State, string Message,
     string? Holder = null, DateTime? Expires = null, DateTime? CheckedUtc = null)
 {
     /// <summary>Calculations are allowed while the license is valid or licensing is disabled.</summary>
@@ -22,7 +22,7 @@ public sealed record LicenseStatus(LicenseState State, string Message,
 }
 
 /// <summary>Server-side ticket: activation data plus server clock and a client nonce (anti-replay).</summary>
-public sealed class LicenseTicket
+internal sealed class LicenseTicket
 {
     public string Key { get; set; } = "";
     public string Status { get; set; } = "";
@@ -35,19 +35,20 @@ public sealed class LicenseTicket
 }
 
 /// <summary>Signed file the server returns; the client verifies it with the embedded public key.</summary>
-public sealed class SignedTicket
+internal sealed class SignedTicket
 {
     public string Payload { get; set; } = "";
     public string Signature { get; set; } = "";
 }
 
 /// <summary>Embedded server address and verification key (licenseconfig.json, bake-in).</summary>
-public static class LicenseConfig
+internal static class LicenseConfig
 {
     public static string ServerUrl { get; private set; } = "";
     public static string Modulus { get; private set; } = "";
     public static string Exponent { get; private set; } = "";
     public static bool Required => Modulus.Length > 0;
+    public static string Module => LicenseStorage.StorageConstants.Code;
 
     static LicenseConfig()
     {
@@ -73,7 +74,7 @@ public static class LicenseConfig
 }
 
 /// <summary>License service: startup, server check and periodic re-validation.</summary>
-public static class LicenseManager
+internal static class LicenseManager
 {
     static readonly object Sync = new();
     static LicenseStatus _current = new(LicenseState.NotRequired, "");

@@ -1,6 +1,6 @@
 namespace Elrotia.Data.Licensing;
 
-public enum LicenseState
+internal enum LicenseState
 {
     NotRequired,
     Valid,

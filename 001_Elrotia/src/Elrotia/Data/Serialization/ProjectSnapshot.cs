@@ -8,7 +8,7 @@
  */
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Sheets;
-using Elrotia.Domain.Sheets.GeneralNotes;
+using static Elrotia.Domain.Sheets.GeneralNotes;
 
 namespace Elrotia.Data.Serialization
 {

@@ -11,6 +11,8 @@ namespace Obvovio.Core.Licensing
         MachineLimit,
         Offline,
         Invalid,
-        NoModule
+        NoModule,
+        Active = Valid,
+        Unlicensed = NoKey
     }
 }

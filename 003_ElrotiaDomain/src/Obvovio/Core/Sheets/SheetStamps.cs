@@ -18,6 +18,7 @@ namespace Obvovio.Core.Sheets
         public const string TagBuilding = "ЗДАНИЕ(СООРУЖЕНИЕ)";
         public const string TagOrganization = "ОРГАНИЗАЦИЯ";
         public const string TagStage = "СТАДИЯ";
+        public static class Labels { public const string Code = TagDocument; }
 
         /// <summary>Число строк подписей в штампе.</summary>
         public const int SignRows = 6;
@@ -179,6 +180,7 @@ namespace Obvovio.Core.Sheets
         public const string Checker = "Пров.";
         public const string Norm = "Н. контр.";
         public const string Approver = "Утв.";
+        public const string Address = "АДРЕС", Customer = "ЗАКАЗЧИК", TechConditions = "ТУ";
 
         /// <summary>Поля надписи словарём.</summary>
         public static Dictionary<string, string> ToDict(StampData d) => new(StringComparer.OrdinalIgnoreCase)

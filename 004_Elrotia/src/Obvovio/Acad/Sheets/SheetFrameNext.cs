@@ -116,7 +116,7 @@ public static class SheetFrameNext {
 
   // ─────────────────────────── блок: геометрия + атрибуты ───────────────────────────
 
-  private static ObjectId EnsureBlock(Database db, Transaction tr, SheetFormat format) {
+  internal static ObjectId EnsureBlock(Database db, Transaction tr, SheetFormat format) {
     string name = BlockName(format);
     var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
     ObjectId btrId;

@@ -92,6 +92,9 @@ public partial class ObvovioShellViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<PowerIntakeView> PowerIntakes { get; private set; } = Array.Empty<PowerIntakeView>();
 
+    /// <summary>Сеть щитов для вкладки «Питание»: кто от какой группы питается.</summary>
+    public List<PanelTreeNodeViewModel> PowerTree { get; private set; } = new();
+
     public ObservableCollection<FloorRow> Floors { get; } = new ObservableCollection<FloorRow>();
 
     public bool FloorFramesVisible { get; private set; } = true;
@@ -194,6 +197,8 @@ public partial class ObvovioShellViewModel : ObservableObject
             Dbg.Error("«Питание»: цепочка ввода", ex);
         }
         PowerIntakes = intakes;
+        PowerTree = Main.HasActiveProject ? PanelTreeNodeViewModel.Build(Main.Panels, Main.Supply) : new();
+        OnPropertyChanged(nameof(PowerTree));
         OnPropertyChanged(nameof(PowerIntakes));
         OnPropertyChanged(nameof(PowerHasTu));
         OnPropertyChanged(nameof(PowerNoTu));

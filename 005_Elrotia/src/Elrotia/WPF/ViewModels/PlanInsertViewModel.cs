@@ -78,7 +78,7 @@ public partial class PlanInsertViewModel : ObservableObject
         }
     }
 
-    public void Mark(IEnumerable<PlanNode> nodes, bool add)
+    public void Mark(IEnumerable<PlanNode> nodes, bool add = false)
     {
         if (!add) foreach (var n in All(Nodes)) n.IsMarked = false;
         foreach (var n in nodes) n.IsMarked = true;

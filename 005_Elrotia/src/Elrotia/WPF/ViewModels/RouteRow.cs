@@ -53,7 +53,7 @@ public partial class RouteRow : ObservableObject
         if (r.Unreached.Count > 0)
             w.Add("не на трассе: " + string.Join(", ", r.Unreached.Select(u =>
             {
-                var rr = g.Receivers.FirstOrDefault(x => x.Id == u.ReceiverId);
+                var rr = g.Receivers.FirstOrDefault(x => x.Id == u.Item1);
                 return (rr == null ? "?" : "поз." + PlanLinker.PositionOf(rr))
                        + (r.UnreachedGapM.TryGetValue(u, out double gap)
                            ? " (линия группы в " + gap.ToString("0.0", Ru) + " м от значка)" : "");
@@ -61,7 +61,7 @@ public partial class RouteRow : ObservableObject
         if (r.DanglingEnds > 0) w.Add($"висящих концов: {r.DanglingEnds}");
         if (r.Foreign.Count > 0)
             w.Add("на трассе чужие ЭП: " + string.Join(", ",
-                r.Foreign.Select(f => f.ReceiverId).Distinct().Select(id =>
+                r.Foreign.Select(f => f.Item1).Distinct().Select(id =>
                     ForeignName?.Invoke(id) ?? $"id {id}")) + " («Распределение…»)");
         Warning = string.Join(" · ", w);
         Accept = r.HasLength && DeltaState != ""; // менять проект, если длина та же — бессмысленно

@@ -420,7 +420,7 @@ public partial class CableSectionDialog : Window
             return;
         }
         var lineName = string.IsNullOrWhiteSpace(TxtLine.Text) ? $"Линия {_tableRows.Count + 1}" : TxtLine.Text.Trim();
-        _tableRows.Add(_accepted.Value with { Line = lineName });
+        _tableRows.Add(_accepted with { Line = lineName });
         RefreshTableList();
         TxtLine.Text = "";
     }

@@ -5,8 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using Elrotia.Domain.Lighting;
 using Elrotia.Domain.Models;
-using Elrotia.Domain.Services;
-using Obvovio.Core.Lighting;
+using Elrotia.Domain.Calculators;
+using global::Obvovio.Core.Lighting;
 
 /// <summary>«Расчёт освещённости» программы «освещение»: помещение, светильник, норма, отражения,
 /// высота подвеса, сетка; подбор вариантов; проверки; «расставить на плане» — задача светильников
@@ -52,7 +52,7 @@ public partial class LightingCalcDialog
             $"\nОтражения: потолок {light.RhoCeiling.ToString("0.00", Ru)}, стены {light.RhoWalls.ToString("0.00", Ru)}, пол {light.RhoFloor.ToString("0.00", Ru)}";
         TxtNorm.Text = light.RequiredLx is { } ne ? ne.ToString("0", Ru) : "";
         TxtWork.Text = (light.Norm?.PlaneHeightM ?? 0.8).ToString("0.0#", Ru);
-        TxtKz.Text = LightingNorms.MaintenanceFactor(light.Environment, 1, true).Kz.ToString("0.00", Ru);
+        TxtKz.Text = LightingNorms.MaintenanceFactor(light.Environment, 1, true).MF.ToString("0.00", Ru);
         TxtMount.Text = heightM.ToString("0.0#", Ru);
         TxtLegend.Text = "Точки расчёта — поддерживаемая освещенность на рабочей плоскости (отступ 0,5 м от стен): " +
             "розовые — ниже нормы, от зелёного к жёлтому — от нормы до максимума. ▲ — точка Emin.";
@@ -259,9 +259,9 @@ public partial class LightingCalcDialog
             // минимум — отдельной меткой
             if (res.Points.Count > 0)
             {
-                var worst = res.Points.OrderBy(t => t.value).First();
-                var mark = P(worst.x, worst.y);
-                var peak = new Polygon { Fill = ObvovioTheme.Brush("B.Err"), Points = [new(mark.X, mark.Y - 6), new(mark.X - 5, mark.Y + 4), new(mark.X + 5, mark.Y + 4)], ToolTip = $"Emin = {worst.value:0} лк" };
+                var worst = res.Points.OrderBy(t => t.E).First();
+                var mark = P(worst.X, worst.Y);
+                var peak = new Polygon { Fill = ObvovioTheme.Brush("B.Err"), Points = [new(mark.X, mark.Y - 6), new(mark.X - 5, mark.Y + 4), new(mark.X + 5, mark.Y + 4)], ToolTip = $"Emin = {worst.E:0} лк" };
                 Preview.Children.Add(peak);
             }
         }

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Elrotia.Data.Norms;
 using Elrotia.Domain.Calculators;
-using Elrotia.Domain.Calculators.HierarchicalLoads;
+using static Elrotia.Domain.Calculators.HierarchicalLoads;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Network;
 using Elrotia.Domain.Reference;
@@ -140,6 +140,49 @@ public partial class PanelPropertiesDialog : Window
         s = (s ?? "").Trim().Replace(',', '.');
         return double.TryParse(s, System.Globalization.NumberStyles.Float,
                    System.Globalization.CultureInfo.InvariantCulture, out var v) && v > 0 ? v : null;
+    }
+
+    /// <summary>Ку меньшей части — только у смешанного узла (Кс + РТМ).</summary>
+    private void FillCoincidence()
+    {
+        var mixed = _mixed is not null;
+        foreach (var e in new FrameworkElement[] { LblCoincidence, TxtCoincidence, TxtCoincidenceNote })
+            e.Visibility = mixed ? Visibility.Visible : Visibility.Collapsed;
+        TxtCoincidence.Text = Num(_panel.CoincidenceFactor);
+        TxtCoincidenceNote.Text = _mixed?.Line ?? "";
+        FillKuHint(mixed);
+    }
+
+    /// <summary>Panel.Equipment — в поля (обратное ReadEquipment).</summary>
+    private void FillEquipment(Panel panel)
+    {
+        var eq = panel.Equipment;
+        CmbIncomingCurve.ItemsSource = Enum.GetValues<TripCurve>().Select(c => new Item<TripCurve>(c, c.ToString())).ToList();
+        CmbIncomingCurve.SelectedIndex = (int)panel.IncomingBreakerCurve;
+        var series = IcnSeries.Concat(BreakerCatalog.All.Select(b => b.Label)).ToList();
+        CmbIncomingIcu.ItemsSource = series;
+        CmbIncomingIcu.Text = WithSeries(eq.IncomingIcuKa, eq.IncomingSeries);
+        CmbGroupIcn.ItemsSource = series;
+        CmbGroupIcn.Text = WithSeries(eq.GroupBreakersIcnKa, eq.GroupBreakersSeries);
+        TxtI2t.Text = Num(eq.GroupBreakersI2tA2s);
+        TxtInA.Text = Num(eq.RatedCurrentA);
+        TxtIcw.Text = Num(eq.IcwKa);
+        TxtIpk.Text = Num(eq.IpkKa);
+        var b = eq.Busbar;
+        CmbBusMat.ItemsSource = Enum.GetValues<BusbarMaterial>().Select(m => new Item<BusbarMaterial>(m, m == BusbarMaterial.Copper ? "Медь" : m.ToString())).ToList();
+        CmbBusMat.SelectedIndex = (int)(b?.Material ?? BusbarMaterial.Copper);
+        CmbBusSupport.ItemsSource = Enum.GetValues<BusbarSupport>().Select(m => new Item<BusbarSupport>(m, m switch
+        {
+            BusbarSupport.OneSpanHinged => "1 пролёт, шарнирно", BusbarSupport.OneSpanFixed => "1 пролёт, жёстко",
+            BusbarSupport.TwoSpans => "2 пролёта", _ => "3 пролёта и более",
+        })).ToList();
+        CmbBusSupport.SelectedIndex = (int)(b?.Support ?? BusbarSupport.ThreeOrMoreSpans);
+        TxtBusSize.Text = b is null ? "" : $"{Num(b.WidthMm)}×{Num(b.ThicknessMm)}";
+        TxtBusStrips.Text = (b?.StripsPerPhase ?? 1).ToString(CultureInfo.InvariantCulture);
+        ChkBusEdge.IsChecked = b?.OnEdge ?? true;
+        TxtBusSpan.Text = Num(b?.SpanM is > 0 ? b.SpanM : null);
+        TxtBusA.Text = Num(b?.PhaseSpacingM is > 0 ? b.PhaseSpacingM : null);
+        TxtBusFr.Text = Num(b?.InsulatorBreakingN);
     }
 
     /// <summary>Эквип из полей назад в Panel.Equipment.</summary>
@@ -282,8 +325,8 @@ public partial class PanelPropertiesDialog : Window
         if (before == after) return true;
         var affected = new List<Panel> { _panel };
         foreach (var d in tree.Descendants(_panel))
-            if (tree.PathToRoot(d).TakeWhile(x => x.Panel != _panel)
-                    .All(x => x.Panel.Method is null) && d.Method is null)
+            if (tree.PathToRoot(d).TakeWhile(x => x.Owner != _panel)
+                    .All(x => x.Owner.Method is null) && d.Method is null)
                 affected.Add(d);
         var equip = affected.Sum(p => p.Groups.Sum(g => g.Receivers.Count));
         if (equip == 0) return true;
@@ -354,7 +397,7 @@ public partial class PanelPropertiesDialog : Window
         var ku = Parse(TxtCoincidence.Text);
         if (!string.IsNullOrWhiteSpace(TxtCoincidence.Text) && (ku is not { } kuV || kuV <= 0 || kuV > 1))
         {
-            Ask.Info("Свойства щита", "Ку меньшей части — число больше 0 и не больше 1 (например 0,9). Пусто — Ку = 1, простая сумма частей.");
+            global::Obvovio.Ui.Ask.Info("Свойства щита", "Ку меньшей части — число больше 0 и не больше 1 (например 0,9). Пусто — Ку = 1, простая сумма частей.");
             TxtCoincidence.Focus();
             return;
         }

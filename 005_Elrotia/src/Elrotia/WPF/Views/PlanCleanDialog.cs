@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Elrotia.Domain.Plan;
 using Elrotia.WPF;
-using Elrotia.WPF.Controls;
+using Obvovio.Ui.Controls;
 
 namespace Elrotia.WPF.Views;
 

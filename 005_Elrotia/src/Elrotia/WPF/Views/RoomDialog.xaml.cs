@@ -20,6 +20,22 @@ public partial class RoomDialog : Window
     public bool Passage => ChkPassage.IsChecked == true;
     public RoomLighting Lighting { get; }
 
+    public RoomDialog(string number, string name, double? heightM, string? block, string? category, bool passage, RoomLighting? lighting)
+    {
+        InitializeComponent();
+        Lighting = lighting?.Clone() ?? new RoomLighting();
+        TxtNumber.Text = number ?? "";
+        CmbName.ItemsSource = Rooms.CommonNames; CmbName.Text = name ?? "";
+        TxtHeight.Text = heightM?.ToString("0.##", Ru) ?? "";
+        CmbBlock.Text = block ?? "";
+        CmbCategory.ItemsSource = Rooms.Categories; CmbCategory.Text = category ?? "";
+        ChkPassage.IsChecked = passage; _passageSet = passage;
+        ChkNoDaylight.IsChecked = Lighting.NoDaylight; ChkOver40.IsChecked = Lighting.Over40; ChkSanitary.IsChecked = Lighting.Sanitary;
+        CmbEnv.SelectedIndex = Lighting.Environment == LightingNorms.Environment.Dusty ? 1 : 0;
+        Rho(CmbCeil, Surface.Ceiling, Lighting.RhoCeiling); Rho(CmbWalls, Surface.Walls, Lighting.RhoWalls); Rho(CmbFloor, Surface.Floor, Lighting.RhoFloor);
+        ShowNorm();
+    }
+
     private static void Rho(ComboBox cmb, Surface s, double value)
     {
         var list = Finishes.For(s).ToList();
@@ -84,7 +100,7 @@ public partial class RoomDialog : Window
             if (ParseRho(cmb.Text, s) is not { } r) { MessageBox.Show(this, $"Коэффициент отражения {name}: число от 0,05 до 0,9 или отделка из списка.", Title); return; }
             if (s == Surface.Ceiling) Lighting.RhoCeiling = r; else if (s == Surface.Walls) Lighting.RhoWalls = r; else Lighting.RhoFloor = r;
         }
-        Lighting.Environment = CmbEnv.SelectedIndex == 1 ? LightingNorms.Environment.Library : LightingNorms.Environment.Home;
+        Lighting.Environment = CmbEnv.SelectedIndex == 1 ? LightingNorms.Environment.Dusty : LightingNorms.Environment.Normal;
         ShowNorm();
         DialogResult = true;
     }

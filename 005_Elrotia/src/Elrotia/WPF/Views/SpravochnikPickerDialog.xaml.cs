@@ -25,6 +25,8 @@ public partial class SpravochnikPickerDialog : Window
         ApplyRazdel();
     }
 
+    public SpravochnikPickerDialog(SpravochnikKind kind, string? defaultIndustry) : this((int)kind, defaultIndustry) { }
+
     /// <summary>Выбранная запись.</summary>
     public SpravochnikRecord? Selected { get; private set; }
 
@@ -79,3 +81,6 @@ public partial class SpravochnikPickerDialog : Window
         DialogResult = true;
     }
 }
+
+/// <summary>Какой справочник открыть: значение — номер раздела.</summary>
+public enum SpravochnikKind { Receiver = 1, AggregateNode = 2 }

@@ -40,7 +40,7 @@ public partial class SupplyDialog : Window
     public SupplyDialog(MainViewModel vm)
     {
         InitializeComponent();
-        Theming.DarkChrome.Apply(this);    // тёмная шапка окна
+        DarkChrome.Apply(this);    // тёмная шапка окна
         _vm = vm;
         _panels = vm.Panels.Select(p => p.Model).ToList();
         var sp = vm.Supply;
@@ -51,9 +51,9 @@ public partial class SupplyDialog : Window
         CmbSource.SelectedIndex = (int)sp.SourceKind;
         TxtSourceValue.Text = sp.SourceValue?.ToString("0.###", Ru) ?? "";
         // ТУ — общие для чертежа: читаются из «Проекта», на «ОК» пишутся обратно.
-        _tuWas = Bridge.AcadIntegration.ReadTechConditions?.Invoke();
+        _tuWas = AcadIntegration.ReadTechConditions?.Invoke();
         TxtSourceNote.Text = _tuWas is { Length: > 0 } ? _tuWas : sp.SourceNote ?? "";
-        if (Bridge.AcadIntegration.ReadTechConditions != null)
+        if (AcadIntegration.ReadTechConditions != null)
         {
             LblTu.Text = "Технические условия — номер, дата, кем выданы (общие для чертежа: окно «Проект»)";
             TxtSourceNote.ToolTip = "Поле «Проекта» — одно на чертёж для всех разделов; здесь и в «Проекте» одно и то же";
@@ -168,7 +168,7 @@ public partial class SupplyDialog : Window
     private void DelInput_Click(object sender, RoutedEventArgs e)
     {
         if (_cur == 0) return;
-        if (!Elrotia.UI.Dialogs.Ask.Confirm("Удалить ввод",
+        if (!global::Obvovio.Ui.Ask.Confirm("Удалить ввод",
             $"Удалить ввод {_cur + 1} ({PanelName(_inputs[_cur]) ?? "щит не выбран"}) вместе с его линией?",
             "Удалить", "Оставить")) return;
         _inputs.RemoveAt(_cur);
@@ -278,7 +278,7 @@ public partial class SupplyDialog : Window
     private void DelRun_Click(object sender, RoutedEventArgs e)
     {
         if (SelRun is not { } s) return;
-        if (!Elrotia.UI.Dialogs.Ask.Confirm("Удалить участок",
+        if (!global::Obvovio.Ui.Ask.Confirm("Удалить участок",
             $"Удалить участок {_sel + 1} «{(s.Title.Length > 0 ? s.Title : "не задан")}»?",
             "Удалить", "Оставить")) return;
         _inputs[_cur].Segments.RemoveAt(_sel);
@@ -557,7 +557,7 @@ public partial class SupplyDialog : Window
         }
         // ТУ → общее поле «Проекта»
         var tu = TxtSourceNote.Text.Trim();
-        if (Bridge.AcadIntegration.WriteTechConditions is { } put && tu != (_tuWas ?? "").Trim())
+        if (AcadIntegration.WriteTechConditions is { } put && tu != (_tuWas ?? "").Trim())
             try { put(tu); } catch (Exception ex) { Dbg.Error("ТУ → «Проект»", ex); }
         _vm.Supply = ReadSupply(_inputs);
         _vm.IsDirty = true;

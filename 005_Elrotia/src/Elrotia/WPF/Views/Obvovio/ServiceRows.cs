@@ -18,7 +18,7 @@ public static class ServiceRows
             "две колонки с перетаскиванием — для массового распределения", 20, () => action("wide"));
         PalettePages.AddService(sec + ".keys", sec, "Справка", "Клавиши",
             "SHI — палитра, SHV — вставить ЭП, SHT — трассы, SHR — помещение, SHL — лист щита, SHC — проверить план, SHP — протокол", 30,
-            () => Ask.Info("OBVOVIO — клавиши раздела ЭОМ",
+            () => global::Obvovio.Ui.Ask.Info("OBVOVIO — клавиши раздела ЭОМ",
                 "Набрать в командной строке AutoCAD и нажать Enter:\n\n" +
                 "SHI — палитра OBVOVIO\nSHV — вставить ЭП\nSHT — трассы и длины\nSHR — помещение\n" +
                 "SHL — лист щита\nSHC — проверить план\nSHP — протокол проверок"));

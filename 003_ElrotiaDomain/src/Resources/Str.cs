@@ -1,0 +1,9 @@
+namespace Resources;
+
+/// <summary>Texts of the tray and conduit sizing labels.</summary>
+internal static class Str
+{
+    public const string TrayPipeSchedule = "труба Ø";
+    public const string TrayDuctGauge = "короб ";
+    public const string TrayUncontrolled = "не подобрано";
+}

@@ -1,0 +1,3 @@
+namespace AcadPropertyBridge;
+
+internal static class DocumentSync2 { }

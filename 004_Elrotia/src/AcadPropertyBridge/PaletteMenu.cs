@@ -1,0 +1,3 @@
+namespace AcadPropertyBridge;
+
+internal static class PaletteMenu { internal sealed record PaletteItem(string Text, string Command, string Icon); }

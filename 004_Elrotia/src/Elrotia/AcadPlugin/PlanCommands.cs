@@ -1,0 +1,3 @@
+namespace Elrotia.AcadPlugin;
+
+public class PlanCommands { }

@@ -1,0 +1,3 @@
+namespace Elrotia.AcadPlugin;
+
+internal static class SpecificationBuilder { }

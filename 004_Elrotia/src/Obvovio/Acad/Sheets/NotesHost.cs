@@ -1,0 +1,3 @@
+namespace Obvovio.Acad.Sheets;
+
+public static class NotesHost { }
