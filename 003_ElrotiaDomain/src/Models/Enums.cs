@@ -11,8 +11,8 @@ public enum PhaseLeg { L1, L2, L3, All, None, A = L1, B = L2, C = L3, ABC = All,
 public enum CalculationMethod
 {
     Sp040404, Rtm361832,
-    Kc = Sp040404, DemandFactor = Sp040404, ByNodes = Sp040404,
-    Rtm = Rtm361832, RtmLine = Rtm361832,
+    Kc = Sp040404, DemandFactor = Sp040404,
+    Rtm = Rtm361832, RtmLine = Rtm361832, ByNodes = Rtm361832,
 }
 
 public enum BuildingType { Residential, Public, Industrial }

@@ -103,7 +103,7 @@ internal static class DrawingProjectSync
         return true;
     }
 
-    private static void HookSaveEvents(Document doc)
+    internal static void HookSaveEvents(Document doc)
     {
         if (doc == null || !_hooked.Add(doc.Database)) return;
         Database db = doc.Database;

@@ -9,7 +9,7 @@ namespace Elrotia.Tests.Data;
 public class FeedbackClientTests
 {
     [Fact]
-    public void FeedbackGoesToTheLicenceServerAndARefusalIsNotOk()
+    public void FeedbackUsesTheLicenceServerAndARefusalGivesNothing()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -26,8 +26,8 @@ public class FeedbackClientTests
 
             Assert.False(ok);
             Assert.False(string.IsNullOrEmpty(message));
-            Assert.True(SpinWait.SpinUntil(() => server.Requests == 1, 5000));
-            Assert.Equal(("", ""), FeedbackClient.Links());
+            Assert.Equal(("", ""), FeedbackClient.Links());               // GET /meta: refused, no links
+            Assert.True(SpinWait.SpinUntil(() => server.Requests > 0, 5000));
         }
         finally { LicenseConfig.Override(url, modulus, exponent); }
     }

@@ -172,6 +172,14 @@ public static class ObjectActions
 				.ToList();
 	}
 
+	/// <summary>Items of every owner for a kind: text, command and icon.</summary>
+	public static List<(string Text, string Command, object? Icon)> ForKind(string kind)
+	{
+		lock (Store)
+			return ((List<Dictionary<string, object>>)Store["items"]).Where(f => ((string[])f["kinds"]).Contains(kind)).OrderBy(f => (int)f["group"])
+				.Select(f => ((string)f["text"], (string)f["cmd"], f.TryGetValue("icon", out var i) ? i : null)).ToList();
+	}
+
 	/// <summary>Registers the rebuild and builds the menus once AutoCAD is idle.</summary>
 	internal static void Start()
 	{
