@@ -821,7 +821,7 @@ internal static partial class DrawingScale
 
     public readonly record struct PlacementResult(PromptStatus Status, Point3d Point, double Rotation = 0.0);
 
-    internal sealed class WallSnapResult
+    internal sealed partial class WallSnapResult
     {
         private readonly WallIndex _walls;
         private readonly double _offMm;

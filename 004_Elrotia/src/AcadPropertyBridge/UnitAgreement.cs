@@ -62,8 +62,10 @@ internal static class UnitAgreement
         using (doc.LockDocument()) db.Insunits = (UnitsValue)PlanUnits.ToInsunits(verdict.Likely);
     }
 
-    /// <summary>The scale the plug-in's symbols are inserted at: drawing units per paper mm over 100.</summary>
-    private static double SymbolScale(Database db) => DrawingScale.ModelUnitsPerPaperMm(db) / 100.0;
+    /// <summary>The scale the plug-in's own symbols are inserted at: drawing units per paper mm (library blocks, drawn at 1:100, take a hundredth of it).</summary>
+    private static double SymbolScale(Database db) => DrawingScale.ModelUnitsPerPaperMm(db);
+
+    private static bool AtScale(double s, double k) => Math.Abs(s - k) <= 1e-6 * k || Math.Abs(s - k / 100) <= 1e-6 * k;
 
     private static IEnumerable<BlockReference> Symbols(Transaction tr, Database db, OpenMode mode)
     {
@@ -80,7 +82,7 @@ internal static class UnitAgreement
         int ok = 0, off = 0;
         using var tr = db.TransactionManager.StartOpenCloseTransaction();
         foreach (var br in Symbols(tr, db, OpenMode.ForRead))
-            if (Math.Abs(Math.Abs(br.ScaleFactors.X) - k) <= 1e-6 * k) ok++; else off++;
+            if (AtScale(Math.Abs(br.ScaleFactors.X), k)) ok++; else off++;
         tr.Commit();
         return (ok, off);
     }
@@ -96,9 +98,10 @@ internal static class UnitAgreement
             foreach (var br in Symbols(tr, db, OpenMode.ForWrite).ToList())
             {
                 double s = Math.Abs(br.ScaleFactors.X);
-                if (s <= 0 || Math.Abs(s - k) <= 1e-6 * k) continue;
-                if (factor == 1) factor = k / s;
-                br.TransformBy(Matrix3d.Scaling(k / s, br.Position));
+                if (s <= 0 || AtScale(s, k)) continue;
+                double target = Math.Abs(s - k) < Math.Abs(s - k / 100) ? k : k / 100;
+                if (factor == 1) factor = target / s;
+                br.TransformBy(Matrix3d.Scaling(target / s, br.Position));
             }
             tr.Commit();
         }

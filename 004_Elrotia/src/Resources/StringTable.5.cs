@@ -1,7 +1,7 @@
 /*
  * The other accessors that the plug-in calls and no other part defines, in the one-line form of
  * StringTable.3.cs. A number that ends a CachedString, LookupString or StringAt name is the entry's id;
- * every other name (its digits, if any, are part of the word) takes the next free id from 4960 on.
+ * every other name (its digits, if any, are part of the word) takes the next free id from 4960 on (@and: 6368).
  * The encoded data is not in the source, so the start and count are 0: DecodeAndCache returns the token.
  */
 namespace Resources;
@@ -1717,4 +1717,5 @@ internal partial class StringTable
 	public static string zw() => StringCache[6365] ?? DecodeAndCache(6365, 0, 0);
 	public static string zy() => StringCache[6366] ?? DecodeAndCache(6366, 0, 0);
 	public static string zz() => StringCache[6367] ?? DecodeAndCache(6367, 0, 0);
+	public static string @and() => StringCache[6368] ?? DecodeAndCache(6368, 0, 0);
 }

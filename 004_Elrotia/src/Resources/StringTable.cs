@@ -1755,7 +1755,7 @@ namespace Resources
 
     internal static byte[] EncodedBytes;
 
-    internal static string[] StringCache = new string[6368];
+    internal static string[] StringCache = new string[6369];
 
     public static string StringAt116()
     {

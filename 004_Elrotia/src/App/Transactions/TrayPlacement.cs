@@ -13,6 +13,20 @@ internal sealed record TrayPlacement(string Code, double ElevationM, bool Cover 
     TrayDrop2? DropStart = null, TrayDrop2? DropEnd = null)
 {
   public TraySize Size => TrayCatalog.ByCode(Code);
+  public string Code { get; set; } = Code;
+  public double ElevationM { get; set; } = ElevationM;
+  public bool Cover { get; set; } = Cover;
+  public double? LimitPercent { get; set; } = LimitPercent;
+  public double SupportStepM { get; set; } = SupportStepM;
+  public TrayMounting Mounting { get; set; } = Mounting;
+  public TrayDrop2? DropStart { get; set; } = DropStart;
+  public TrayDrop2? DropEnd { get; set; } = DropEnd;
+}
+
+/// <summary>A record may not have a member named Clone; the callers' copy is this extension.</summary>
+internal static class TrayPlacementCopy
+{
+  public static TrayPlacement Clone(this TrayPlacement p) => p with { };
 }
 
 /// <summary>

@@ -24,7 +24,7 @@ public partial class DiagnosticsCommands
         string effectiveModelSpaceUnits = bt.Has(BlockTableRecord.ModelSpace)
             ? ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead)).Units.ToString()
             : UnitsValue.Undefined.ToString();
-        ed.WriteMessage($"Drawing units: Insunits={db.Insunits}, modelspace.Units={effectiveModelSpaceUnits}, DRAWINGS_PER_M={DrawingScale.A(db):0.###}");
+        ed.WriteMessage($"Drawing units: Insunits={db.Insunits}, modelspace.Units={effectiveModelSpaceUnits}, DRAWINGS_PER_M={DrawingScale.PaperScale(db):0.###}");
         int checkedCount = 0;
         int failedCount = 0;
         foreach (ObjectId id in ms)

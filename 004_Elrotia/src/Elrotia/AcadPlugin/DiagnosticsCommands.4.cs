@@ -19,7 +19,7 @@ public partial class DiagnosticsCommands
         var doc = AcadApp.DocumentManager.MdiActiveDocument;
         var db = doc.Database;
         var ed = doc.Editor;
-        double ls = DrawingScale.GetDrawingScale(db);
+        double ls = DrawingScale.PaperScale(db);
 
         if (_p243Step == 0)
         {
@@ -36,7 +36,7 @@ public partial class DiagnosticsCommands
                 tr.Commit();
             }
             var boardPos = new Point3d(maxX + 22 * ls, maxY, 0);
-            var boardId = DrawingScale.InsertBoard(db, boardPos, ls);
+            var boardId = DrawingScale.InsertPanel(db, new Elrotia.Domain.Models.Panel(), boardPos, ls, 0);
 
             using (var tr = db.TransactionManager.StartTransaction())
             {

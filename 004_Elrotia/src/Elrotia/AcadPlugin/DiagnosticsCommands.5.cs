@@ -38,7 +38,7 @@ public partial class DiagnosticsCommands
                 if (e is null) continue;
                 var ops = RoomCommands.a(poly);
                 var opsText = ops is not { } list ? StringTable.GetString1043()
-                    : $"{list.Count}" + (list.Count == 0 ? StringTable.StringAt23() : StringTable.GetString902() + string.Join(StringTable.CachedString518(), list.Select(o => o.Edge.ToString(inv))));
+                    : $"{list.Count}" + (list.Count == 0 ? StringTable.StringAt23() : StringTable.GetString902() + string.Join(StringTable.CachedString518(), list.Select(o => o.A.DistanceTo(o.B).ToString(inv))));
                 ed.WriteMessage($"{StringTable.GetString1044()}{e.Number}{StringTable.CachedString643()}{e.Name}{StringTable.GetString1045()}{e.Category ?? StringTable.GetString799()}{StringTable.GetString1046()}{(e.IsPassage ? StringTable.CachedString513() : StringTable.CachedString515())}" +
                     $"{(e.Passage is null ? StringTable.GetString1048() : StringTable.GetString1047())}" +
                     $"{StringTable.GetString1049()}{opsText}");
@@ -141,16 +141,16 @@ public partial class DiagnosticsCommands
         var gs = activePanel?.Groups.OrderBy(g => g.GroupNumber).Where(g => allGroups || g.GroupNumber == wantGroup).Take(allGroups ? int.MaxValue : 1).ToList() ?? new List<PanelGroup>();
         if (activePanel is null || gs.Count == 0) { ed.WriteMessage(StringTable.GetString1035()); return; }
 
-        var scale = DrawingScale.A(db);
-        DrawingScale.B(db);
-        DrawingScale.A(db, activePanel, ParsePoint(System.Environment.GetEnvironmentVariable(StringTable.GetString1036()) ?? StringTable.GetString1037()), scale, 0d);
+        var scale = DrawingScale.PaperScale(db);
+        DrawingScale.EnsureToolingLayers(db);
+        DrawingScale.InsertPanel(db, activePanel, ParsePoint(System.Environment.GetEnvironmentVariable(StringTable.GetString1036()) ?? StringTable.GetString1037()), scale, 0d);
 
         var names = (System.Environment.GetEnvironmentVariable(StringTable.GetString1038()) ?? StringTable.StringAt23()).Split(new char[]{'|'}, System.StringSplitOptions.RemoveEmptyEntries);
         var idx = 0;
         foreach (var giPlace in gs)
             foreach (var equip in giPlace.Receivers)
                 for (var qi = 1; qi <= System.Math.Max(1, equip.Quantity) && idx < names.Length; qi++)
-                    DrawingScale.A(db, equip, qi, ParsePoint(names[idx++]), scale, 0d);
+                    DrawingScale.InsertReceiver(db, equip, qi, ParsePoint(names[idx++]), scale, 0d);
 
         ed.WriteMessage($"{StringTable.GetString1039()}{activePanel.Name}{StringTable.GetString1040()}{gs.Count}{StringTable.GetString1041()}{idx}");
     }

@@ -48,7 +48,7 @@ public partial class DiagnosticsCommands
                 var fext = frameRef.GeometricExtents;
                 ed.WriteMessage(
                     $"\nОкно метки 5ЕР: ({fext.MinPoint.X:F1},{fext.MinPoint.Y:F1})-({fext.MaxPoint.X:F1},{fext.MaxPoint.Y:F1}), " +
-                    $"{(fext.MaxPoint.X - fext.MinPoint.X) / DrawingScale.UnitsPerMm(db):F1}x{(fext.MaxPoint.Y - fext.MinPoint.Y) / DrawingScale.UnitsPerMm(db):F1}мм");
+                    $"{(fext.MaxPoint.X - fext.MinPoint.X) / DrawingScale.ModelUnitsPerPaperMm(db):F1}x{(fext.MaxPoint.Y - fext.MinPoint.Y) / DrawingScale.ModelUnitsPerPaperMm(db):F1}мм");
                 continue;
             }
 

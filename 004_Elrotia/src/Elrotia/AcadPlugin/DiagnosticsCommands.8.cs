@@ -79,7 +79,7 @@ public partial class DiagnosticsCommands
             var fm = SheetLayouts.FromModel(db,
                 new Autodesk.AutoCAD.Geometry.Point3d(f[0], f[1], 0),
                 new Autodesk.AutoCAD.Geometry.Point3d(f[2], f[3], 0),
-                spec.Length > 1 ? spec[1] : Connectivity.TypeName.Lighting);
+                spec.Length > 1 ? spec[1] : Elrotia.Domain.Sheets.SheetNotes.KindLighting);
             ed.WriteMessage("\n[FromModel] " + (fm.Ok ? "ok - layout " + fm.Layout : "") + fm.Report);
         }
 
@@ -88,7 +88,7 @@ public partial class DiagnosticsCommands
         {
             // block insert pipeline on demand: a stand in title block with attributes
             double[] f = Floats(insSpec);
-            double scale = AcadPropertyBridge.DrawingScale.A(db);
+            double scale = AcadPropertyBridge.DrawingScale.PaperScale(db);
             ObjectId br;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {

@@ -131,8 +131,8 @@ public void PlanCopyTest()
     var inv = System.Globalization.CultureInfo.InvariantCulture;
     if (mode == "reset")
     {
-        DrawingScale.EnsureArchiveLayers(db);
-        DrawingScale.Place(db, panel, new Point3d(5000, 5000, 0), DrawingScale.PlanScale(db), 0);
+        DrawingScale.EnsureToolingLayers(db);
+        DrawingScale.InsertPanel(db, panel, new Point3d(5000, 5000, 0), DrawingScale.PaperScale(db), 0);
         ed.WriteMessage("сброс\n");
         return;
     }
@@ -145,10 +145,10 @@ public void PlanCopyTest()
         var e6 = new ElectricalReceiver { Id = 6, Name = "DFG", Position = "DFG", Quantity = 1, PowerKw = 0.04, PhaseCount = 1, PanelGroupId = 702, PanelGroup = g2 };
         g1.Receivers.Add(e5); g2.Receivers.Add(e6);
         PanelRegistry.EpSource = id => (ElectricalReceiver?)(id == 5 ? e5 : id == 6 ? e6 : null);
-        double sc = DrawingScale.PlanScale(db);
-        DrawingScale.EnsureArchiveLayers(db);
-        DrawingScale.Place(db, e5, 1, new Point3d(12000, 5000, 0), sc, 0);
-        DrawingScale.Place(db, e6, 1, new Point3d(60000, 8000, 0), sc, 0);
+        double sc = DrawingScale.PaperScale(db);
+        DrawingScale.EnsureToolingLayers(db);
+        DrawingScale.InsertReceiver(db, e5, 1, new Point3d(12000, 5000, 0), sc, 0);
+        DrawingScale.InsertReceiver(db, e6, 1, new Point3d(60000, 8000, 0), sc, 0);
         var floors = FloorStore.LoadFloors(db);
         FloorLinks.ShowEp(floors.First(f => f.Id == 5), 5, 1);
         FloorStore.SaveFloors(db, floors);
@@ -158,7 +158,7 @@ public void PlanCopyTest()
             ed.WriteMessage(string.Format(inv, "  тег {0}#{1} @({2},{3})\n", t.Rid, t.Inst, t.At.X, t.At.Y));
         var arcs     = PlanReader.Read(db).Marks;
         var checkRes = PlanLinker.Check(new[] { e5, e6 }, arcs);
-        ed.WriteMessage($"метки {arcs.Count(a => a.Kind == PlanKind.Ep)}, " +
+        ed.WriteMessage($"метки {arcs.Count}, " +
                         $"проверка замечаний {checkRes.Issues.Count}, размещено приёмников {(checkRes.Placed.TryGetValue(5,out var pc)?pc:0)}\n");
         var gL = Ins(701, 5000, 5000, 12000, 5000);
         Expect("- покинул панель");

@@ -828,8 +828,8 @@ public class LightControlCommands
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             BlockTableRecord ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            DrawingScale.A(tr, db, StringTable.GetString837());
-            DrawingScale.A(tr, db, StringTable.LookupString1446());
+            DrawingScale.RegisterApp(tr, db, StringTable.GetString837());
+            DrawingScale.RegisterApp(tr, db, StringTable.LookupString1446());
             DrawingStandard.EnsureLayer(tr, db, StringTable.GetString839());
             // Every polyline and block carrying route XData for this room is erased first, so a
             // new route replaces the old one. This includes junction boxes from earlier runs. Only
@@ -955,7 +955,7 @@ public class LightControlCommands
                     // A node gets no new box when an unrouted box lies within 0.05 after scaling
                     // by mpu.
                     if (!existing.Any(p => p.DistanceTo(at) * mpu < 0.05))
-                        boxes.Add((DrawingScale.A(db, at, scale), nodeGroups[i]));
+                        boxes.Add((DrawingScale.InsertBox(db, at, scale), nodeGroups[i]));
                 }
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -1180,6 +1180,29 @@ public class LightControlCommands
     }
 
     /// <summary>
+    /// Evacuation fixtures must not share a group with the working fixtures of their room: those
+    /// that do (after a reapplied layout, for example) move to the group SeparateGroup derives from
+    /// the working groups, and the marks are rebuilt. Returns the Roman numbers of the split groups.
+    /// </summary>
+    internal static List<string> Tidy(Database db, ObjectId room)
+    {
+        LightingCommands.RoomContext? ctx = LightingCommands.BuildRoomContext(db, room);
+        if (ctx is null) return new List<string>();
+        List<LightFixture> lums = ReadFixtures(db, room, ctx.Frame);
+        HashSet<int> working = lums.Where(o => o.Emergency != EmergencyKind.Exit).Select(o => o.Group).ToHashSet();
+        List<LightFixture> same = lums.Where(o => o.Emergency == EmergencyKind.Exit && o.Group > 0 && working.Contains(o.Group)).ToList();
+        if (same.Count == 0) return new List<string>();
+        int group = ControlGroups.SeparateGroup(working);
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        {
+            foreach (LightFixture o in same) WriteGroupNumber(tr, o.Id, group);
+            tr.Commit();
+        }
+        RebuildRouteDrawing(db, room);
+        return same.Select(o => o.Group).Distinct().OrderBy(o => o).Select(ControlGroups.Roman).ToList();
+    }
+
+    /// <summary>
     /// Fixtures come from LightingCommands.FindLuminaireBlocks for this room handle. Their X and Y
     /// are room-frame coordinates from the position scaled by mpu, while At keeps the drawing
     /// position.
@@ -1344,7 +1367,7 @@ public class LightControlCommands
         if (anchors.Count > 0 || keyed.Count > 0 || emergency.Count > 0)
         {
             RoomCommands.EnsureLayer(tr, db, StringTable.GetString2354(), 7, true);
-            DrawingScale.A(tr, db, StringTable.GetString1989());
+            DrawingScale.RegisterApp(tr, db, StringTable.GetString1989());
             Vector3d down = -up;
             foreach (LightFixture fixture in emergency)
             {
@@ -1605,7 +1628,7 @@ public class LightControlCommands
         RouteSettings settings = vm is not null && vm.HasActiveProject
             ? vm.RouteSettings
             : new RouteSettings(2, 1.5, 0.5, 3, 1.5, 0, 0.2, 0.4, 0.6, 0.15, 0.3, 0.3, 1, 1.5, 2, 10, true);
-        DrawingScale.WallSnapResult snap = DrawingScale.WallSnapResult.A(db, settings);
+        DrawingScale.WallSnapResult snap = DrawingScale.WallSnapResult.Create(db, settings);
         SymbolWallRule rule = new SymbolWallRule(WallSnapKind.Wall, SwitchSymbol.BackDepthMm(dialog.Kind));
         double rotation = 0;
         int placed = 0;
@@ -1614,7 +1637,7 @@ public class LightControlCommands
         {
             while (true)
             {
-                DrawingScale.PickResult pick = DrawingScale.A(ed, db, StringTable.GetString2382(), scale / 100.0, ref rotation,
+                DrawingScale.PlacementResult pick = DrawingScale.DragSymbol(ed, db, StringTable.GetString2382(), scale / 100.0, ref rotation,
                     string.Concat(StringTable.GetString2383(), dialog.State, StringTable.CachedString637()), snap, rule);
                 if (pick.Status != PromptStatus.OK) break;
                 string state = dialog.State;
@@ -1695,7 +1718,7 @@ public class LightControlCommands
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             BlockTableRecord ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-            DrawingScale.A(tr, db, StringTable.GetString2283());
+            DrawingScale.RegisterApp(tr, db, StringTable.GetString2283());
             switchId = BlockLibrary.Insert(tr, db, ms, StringTable.GetString2382(), at, scale / 100.0, rotation, null, 0, 0);
             BlockLibrary.SetVisibility(tr, switchId, state);
             ((BlockReference)tr.GetObject(switchId, OpenMode.ForWrite)).Layer = StringTable.LookupString1366();

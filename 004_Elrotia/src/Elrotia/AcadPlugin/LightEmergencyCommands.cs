@@ -84,7 +84,7 @@ namespace Elrotia.AcadPlugin
             Database db = doc.Database;
             LightingCommands.LightFixture b = LightingCommands.Describe(db, block);
             if (b is null) return null;
-            List<LightControlCommands.LightControlPoint> lums = LightControlCommands.Measure(db, block, b.Frame);
+            List<LightControlCommands.LightFixture> lums = LightControlCommands.ReadFixtures(db, block, b.Frame);
             if (lums.Count == 0)
             {
                 Ask.Choice(Title, b.Title + ": в помещении не нашёл светильников.", "Понятно");
@@ -140,7 +140,7 @@ namespace Elrotia.AcadPlugin
                 foreach (ObjectId id in ids)
                 {
                     if (tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
-                    string room = LightControlCommands.ReadLumRoom(br);
+                    string room = LightControlCommands.ReadRoomHandle(br);
                     if (room is not { Length: > 0 }) continue;
                     if (roomHandle is null || room == roomHandle) result.Add(id);
                 }
@@ -165,7 +165,7 @@ namespace Elrotia.AcadPlugin
                 foreach (ObjectId id in lums)
                 {
                     if (tr.GetObject(id, OpenMode.ForRead) is not BlockReference br) continue;
-                    string room = LightControlCommands.ReadLumRoom(br);
+                    string room = LightControlCommands.ReadRoomHandle(br);
                     if (room is not { Length: > 0 }) continue;
                     if (!byRoom.TryGetValue(room, out List<ObjectId> list)) byRoom[room] = list = new List<ObjectId>();
                     list.Add(id);
@@ -178,7 +178,7 @@ namespace Elrotia.AcadPlugin
                 if (!db.TryGetObjectId(new Handle(Convert.ToInt64(group.Key, 16)), out ObjectId blockId) || blockId.IsErased) continue;
                 if (LightingCommands.Describe(db, blockId) is not { } b) continue;
                 var picked = new HashSet<ObjectId>(group.Value);
-                List<LightControlCommands.LightControlPoint> all = LightControlCommands.Measure(db, blockId, b.Frame);
+                List<LightControlCommands.LightFixture> all = LightControlCommands.ReadFixtures(db, blockId, b.Frame);
 
                 if (kind == EmergencyKind.Exit && all.All(l => picked.Contains(l.Id) || l.Emergency == EmergencyKind.Exit))
                 { report.Add(b.Title + ": все светильники уже аварийные, менять нечего"); continue; }
@@ -189,17 +189,17 @@ namespace Elrotia.AcadPlugin
                     mainGroup = ControlGroups.SeparateGroup(
                         all.Where(l => !picked.Contains(l.Id) && l.Emergency != EmergencyKind.Exit).Select(x => x.Group).Concat(
                                   kind == EmergencyKind.Exit ? Enumerable.Empty<int>() : all.Where(l => picked.Contains(l.Id) && l.Emergency != EmergencyKind.Exit).Select(x => x.Group)));
-                    foreach (LightControlCommands.LightControlPoint lm in all)
+                    foreach (LightControlCommands.LightFixture lm in all)
                         if (picked.Contains(lm.Id))
-                            LightControlCommands.WriteLum(tr, lm.Id,
+                            LightControlCommands.WriteGroupAndEmergency(tr, lm.Id,
                                 kind == EmergencyKind.Exit ? mainGroup : lm.Emergency == EmergencyKind.Exit ? 0 : (int?)null, kind);
                         else if (lm.Emergency == EmergencyKind.Exit && lm.Group != mainGroup)
-                            LightControlCommands.WriteLum(tr, lm.Id, mainGroup, null);
+                            LightControlCommands.WriteGroupAndEmergency(tr, lm.Id, mainGroup, null);
                     tr.Commit();
                 }
 
-                if (b.Light.Control is { Layout: not ControlLayout.Manual }) LightControlCommands.AutoPlan(db, blockId);
-                else LightControlCommands.Reposition(db, blockId);
+                if (b.Light.Control is { Layout: not ControlLayout.Manual }) LightControlCommands.ReapplyControl(db, blockId);
+                else LightControlCommands.RebuildRouteDrawing(db, blockId);
                 if (ApplyEmergencyToRoom(doc, blockId) is { } bm) report.Add(bm);
                 List<string> same = LightControlCommands.Tidy(db, blockId);
                 if (same.Count > 0) report.Add(b.Title + ": поправлены группы светильников: " + string.Join(", ", same));
@@ -219,7 +219,7 @@ namespace Elrotia.AcadPlugin
             {
                 LightingCommands.LightFixture b = LightingCommands.Describe(db, block);
                 if (b is not { Light.Design: { } design }) return null;
-                List<LightControlCommands.LightControlPoint> lums = LightControlCommands.Measure(db, block, b.Frame);
+                List<LightControlCommands.LightFixture> lums = LightControlCommands.ReadFixtures(db, block, b.Frame);
                 bool anyEm = lums.Any(l => l.Emergency == EmergencyKind.Exit);
                 if (!anyEm && design.EmergencyReceiverId is null) return null;
                 MainViewModel vm = PlanSnapshot.ActiveVmFor(db);
@@ -232,11 +232,11 @@ namespace Elrotia.AcadPlugin
                     ? vm.Receivers.FirstOrDefault(x => x.Model.Id == emerId)
                     : null;
 
-                var rows = new List<(LightControlCommands.LightControlPoint lum, int receiver)>();
+                var rows = new List<(LightControlCommands.LightFixture lum, int receiver)>();
                 using (OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction())
                 using (TransactionScopes.CreateCommitScope(tr))
                 {
-                    foreach (LightControlCommands.LightControlPoint lm in lums)
+                    foreach (LightControlCommands.LightFixture lm in lums)
                     {
                         if (PlanReader.ReadPairXData(tr.GetObject(lm.Id, OpenMode.ForRead)) is not { } link) continue;
                         int receiver = link.Item1;
@@ -246,8 +246,8 @@ namespace Elrotia.AcadPlugin
                     tr.Commit();
                 }
 
-                List<LightControlCommands.LightControlPoint> emergency = rows.Where(r => r.lum.Emergency == EmergencyKind.Exit).Select(r => r.lum).ToList();
-                List<LightControlCommands.LightControlPoint> regular = rows.Where(r => r.lum.Emergency != EmergencyKind.Exit).Select(r => r.lum).ToList();
+                List<LightControlCommands.LightFixture> emergency = rows.Where(r => r.lum.Emergency == EmergencyKind.Exit).Select(r => r.lum).ToList();
+                List<LightControlCommands.LightFixture> regular = rows.Where(r => r.lum.Emergency != EmergencyKind.Exit).Select(r => r.lum).ToList();
                 if (emergency.Count == 0 && emer is null) return null;
                 if (regular.Count == 0) return b.Title + ": в помещении нет обычных светильников, привязанных к схеме.";
 
@@ -294,7 +294,7 @@ namespace Elrotia.AcadPlugin
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    DrawingScale.EnsureRegApp(tr, db, "EL_RECEIVER");
+                    DrawingScale.RegisterApp(tr, db, "EL_RECEIVER");
                     WriteLinks(regular, head.Model);
                     if (emergency.Count > 0 && emer is not null) WriteLinks(emergency, emer.Model);
                     design.EmergencyReceiverId = emergency.Count > 0
@@ -304,7 +304,7 @@ namespace Elrotia.AcadPlugin
                     tr.Commit();
 
                     // Привязка светильников к приёмнику: id приёмника, порядковый номер, имя.
-                    void WriteLinks(List<LightControlCommands.LightControlPoint> items, ElectricalReceiver receiver)
+                    void WriteLinks(List<LightControlCommands.LightFixture> items, ElectricalReceiver receiver)
                     {
                         for (int i = 0; i < items.Count; i++)
                             ((BlockReference)tr.GetObject(items[i].Id, OpenMode.ForWrite)).XData = new ResultBuffer(
@@ -344,11 +344,11 @@ namespace Elrotia.AcadPlugin
                 return;
             }
 
-            List<LightControlCommands.LightControlPoint> lums = LightControlCommands.Measure(db, roomId, b.Frame);
+            List<LightControlCommands.LightFixture> lums = LightControlCommands.ReadFixtures(db, roomId, b.Frame);
             List<ObjectId> ids = ControlGroups.EveryNth(lums.Select(l => (l.X, l.Y)).ToList(), every, b.Light.Control?.RowsAlongX ?? true)
                                               .Select(i => lums[i].Id).ToList();
             List<string> report = BuildEmergencyReport(doc, ids, kind);
-            List<LightControlCommands.LightControlPoint> after = LightControlCommands.Measure(db, roomId, b.Frame);
+            List<LightControlCommands.LightFixture> after = LightControlCommands.ReadFixtures(db, roomId, b.Frame);
             ed.WriteMessage($"\nEL_LIGHT_EMERGENCY: назначено {ids.Count}; виды [{string.Join("", after.Select(l => (int)l.Emergency))}]; группы [{string.Join("", after.Select(l => l.Group))}]"
                 + $"\nотчёт: {string.Join(" | ", report)}");
         }

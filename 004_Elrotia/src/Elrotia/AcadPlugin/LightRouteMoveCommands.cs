@@ -66,9 +66,9 @@ public class LightRouteMoveCommands {
         }
 
         double mpu = PlanRouteBuilder.GetDrawingUnitScale(db);
-        var routed = LightControlCommands.RoutedLines(db, tid, cls.Frame);
-        var lamps = LightControlCommands.MarkedLampsOf(db, key);
-        (Dictionary<int, (double, double)> starts, double clear) = LightControlCommands.SetupHints(cls.Frame, routed, lamps, mpu);
+        var routed = LightControlCommands.ReadFixtures(db, tid, cls.Frame);
+        var lamps = LightControlCommands.ReadSwitches(db, key);
+        (Dictionary<int, (double, double)> starts, double clear) = LightControlCommands.ComputeStartPoints(db, cls.Frame, routed, lamps, mpu);
         if (routed.Count == 0 || !starts.TryGetValue(group, out var cur)) {
             Elrotia.WPF.Views.Ask.Choice(Title, cls.Title + StringTable.NotInDiagramPrefix() + ControlGroups.Roman(group)
                                          + StringTable.NotInDiagramSuffix(), StringTable.Ok());
@@ -77,8 +77,8 @@ public class LightRouteMoveCommands {
         var lums = routed.Select(b => (b.X, b.Y, b.Group)).ToList();
         // The line's current start together with the stored pins must yield a route before dragging.
         Dictionary<int, (double X, double Y)> placed = new() { [group] = cur };
-        Dictionary<int, (bool AlongX, double Coord)> kept = LightControlCommands.StoredPins(db, key, cls.Frame, mpu);
-        double trunkOffset = LightControlCommands.TrunkOffset(db, mpu);
+        Dictionary<int, (bool AlongX, double Coord)> kept = LightControlCommands.CollectRoomPins(db, key, cls.Frame, mpu);
+        double trunkOffset = LightControlCommands.ScaledWallOffset(db, mpu);
         LightRouting.Chain? fit = LightRouting.Chains(lums, placed, true, cls.Frame.Outline, clear, kept, trunkOffset).FirstOrDefault();
         if (fit?.TrunkAlongX is not bool trunkAlongX) {
             Elrotia.WPF.Views.Ask.Choice(Title, cls.Title + StringTable.PinNoFit(), StringTable.Ok());
@@ -94,7 +94,7 @@ public class LightRouteMoveCommands {
             PromptResult pr;
             using (PaletteCommands.SuppressPalettes()) pr = ed.Drag(jig);
             if (pr.Status != PromptStatus.OK || jig.Coord is not double coord) return;
-            using (LeaderLayout.BeginApplying()) done = LightControlCommands.MovePin(doc, tid, new Dictionary<int, (bool, double)> { [group] = (trunkAlongX, coord) }, true);
+            using (LeaderLayout.BeginApplying()) done = LightControlCommands.RouteLightChains(doc, tid, new Dictionary<int, (bool, double)> { [group] = (trunkAlongX, coord) }, true);
         } catch (System.Exception ex) {
             Dbg.Error(StringTable.MoveError(), ex);
         } finally {

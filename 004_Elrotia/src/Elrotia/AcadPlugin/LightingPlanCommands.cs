@@ -121,7 +121,7 @@ public class LightingPlanCommands
         double g = DrawingScale.A(db);
         using var tr = db.TransactionManager.StartTransaction();
         DrawingStandard.EnsureLayer(tr, db, StringTable.xy());
-        DrawingScale.A(tr, db, StringTable.Th());
+        DrawingScale.RegisterApp(tr, db, StringTable.Th());
         var style = DrawingStandard.EnsureTextStyle(tr, db);
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
         // Room frame point --> model space point in drawing units.
@@ -245,7 +245,7 @@ public class LightingPlanCommands
     private static IReadOnlyList<LightingScheduleRow> Build(
         Database db, out List<(string, int)> switches, out string zone)
     {
-        var film = LightControlCommands.A(db);
+        var film = LightControlCommands.BuildRoomSummaries(db);
         switches = ControlGroups.SwitchCounts(film.Values.SelectMany(d => d.SwitchStates));
         var names = new Dictionary<long, string>();
         foreach (var kv in film)

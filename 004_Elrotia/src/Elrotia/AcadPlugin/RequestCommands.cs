@@ -35,7 +35,7 @@ public class RequestCommands
                 case "EL_SHEET": new SchemeCommands().Sheet(); break;
                 case "EL_SCHEME": new SchemeCommands().Scheme(); break;
                 case "EL_LOAD_TABLE": new LoadTableCommands().LoadTable(); break;
-                case "EL_PLAN": new PlanCommands().Plan(); break;
+                case "EL_PLAN": new EpPlanCommands().Row(); break;
                 case "EL_CABLE_TABLE": new CableCalcTableCommands().CableCalc(); break;
                 default: throw new System.InvalidOperationException("неизвестная команда: " + req.Command);
             }

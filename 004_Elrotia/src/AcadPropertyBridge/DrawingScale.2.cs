@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Elrotia.Domain.Lighting;
+using Elrotia.Domain.Models;
+using Elrotia.Domain.Plan;
+
+namespace AcadPropertyBridge;
+
+/// <summary>The forms the callers use for the members of <c>DrawingScale.cs</c>, joined to them.</summary>
+internal static partial class DrawingScale
+{
+    /// <summary>A picked symbol place, as the placing commands name it.</summary>
+    public readonly record struct PickResult(PromptStatus Status, Point3d Point, double Rotation = 0.0)
+    {
+        public static implicit operator PickResult(PlacementResult r) => new(r.Status, r.Point, r.Rotation);
+    }
+
+    public static double A(Database db) => ModelUnitsPerPaperMm(db);
+    public static double a(Database db) => ModelUnitsPerPaperMm(db);
+    public static double PaperMm(Database db) => ModelUnitsPerPaperMm(db);
+    public static double GetFactor(Database db) => ModelUnitsPerPaperMm(db);
+    public static double SymbolScale(Database db) => ModelUnitsPerPaperMm(db);
+    public static double ResolveScale(Database db) => ModelUnitsPerPaperMm(db);
+    public static void SetScale(Database db, int scale) => StorePaperScale(db, scale);
+    public static void A(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
+    public static void EnsureRegApp(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
+    public static void Seed(Database db) => EnsureToolingLayers(db);
+    public static void EnsureLayer(Database db) => EnsureToolingLayers(db);
+    public static ObjectId PlaceBox(Database db, Point3d at, double scale) => InsertBox(db, at, scale);
+    public static ObjectId PlacePanelSymbol(Database db, Panel panel, Point3d at, double scale, double rotation) => InsertPanel(db, panel, at, scale, rotation);
+    public static ObjectId PlaceReceiverSymbol(Database db, ElectricalReceiver ep, int index, Point3d at, double scale, double rotation) => InsertReceiver(db, ep, index, at, scale, rotation);
+    public static ObjectId Place(Database db, Panel panel, Point3d at, double scale, double rotation) => InsertPanel(db, panel, at, scale, rotation);
+    public static ObjectId Place(Database db, ElectricalReceiver ep, int index, Point3d at, double scale, double rotation) => InsertReceiver(db, ep, index, at, scale, rotation);
+    public static ObjectId DefineFromProspect(Database db, IReadOnlyList<ObjectId> ids, Point3d at, ElectricalReceiver receiver) => GroupIntoBlock(db, ids, at, receiver);
+    public static string ComposePanelLabel(Database db, long handle, string name) => PanelLabelFor(db, handle, name);
+    public static void SelectHandles(Editor ed, Database db, IEnumerable<long> handles) => SelectAndZoom(ed, db, handles);
+    public static void A(Editor ed, Database db, IEnumerable<long> handles) => SelectAndZoom(ed, db, handles);
+    public static int Attach(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
+    public static int SyncSymbolLabels(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
+    public static string EnsureUgoBlock(Database db, SymbolGeometry geometry, bool user) => EnsureLightingBlock(db, geometry, user);
+    public static SymbolWallRule WallRuleFor(Database db, ElectricalReceiver ep, double scale) => ReceiverWallRule(db, ep, scale);
+    public static SymbolWallRule WallRuleFor(Database db, Panel panel, double scale) => PanelWallRule(db, panel, scale);
+    public static PickResult PickPoint(Editor ed, Database db, ElectricalReceiver ep, double scale, ref double rotation, string what, WallSnapResult walls) => DragReceiver(ed, db, ep, scale, ref rotation, what, walls);
+    public static PickResult PickPoint(Editor ed, Database db, Panel panel, double scale, ref double rotation, string what, WallSnapResult walls) => DragPanel(ed, db, panel, scale, ref rotation, what, walls);
+    public static PickResult A(Editor ed, Database db, string block, double scale, ref double rotation, string what, WallSnapResult walls = null, SymbolWallRule rule = null) => DragSymbol(ed, db, block, scale, ref rotation, what, walls, rule);
+
+    internal sealed partial class WallSnapResult
+    {
+        public static WallSnapResult A(Database db, RouteSettings settings) => Create(db, settings);
+        public static WallSnapResult Build(Database db, RouteSettings settings) => Create(db, settings);
+        public static WallSnapResult From(Database db, RouteSettings settings) => Create(db, settings);
+    }
+}

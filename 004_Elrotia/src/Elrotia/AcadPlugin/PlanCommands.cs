@@ -1,3 +1,0 @@
-namespace Elrotia.AcadPlugin;
-
-public class PlanCommands { }

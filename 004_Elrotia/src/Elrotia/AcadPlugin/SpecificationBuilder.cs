@@ -1,3 +1,0 @@
-namespace Elrotia.AcadPlugin;
-
-internal static class SpecificationBuilder { }
