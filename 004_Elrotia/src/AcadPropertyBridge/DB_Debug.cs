@@ -176,6 +176,7 @@ internal sealed class LayoutContext : IDisposable
         System.Windows.Point i = w.DeviceIndependentLocation;
         bar.PlaceOver(i.X, i.Y + 6, w.DeviceIndependentSize.Width);
     }
+    public void SetStage(string text, string detail = "") => SetText(text, detail);
     public void SetText(string text, string detail = "")
     {
         try { _bar.SetText(text, detail); } catch { }

@@ -28,6 +28,19 @@ internal static partial class DrawingScale
     public static void EnsureRegApp(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
     public static void Seed(Database db) => EnsureToolingLayers(db);
     public static void EnsureLayer(Database db) => EnsureToolingLayers(db);
+    public static string A(Transaction tr, BlockReference br) => ReadLabel(tr, br);
+    public static double LampScale(Database db) => ModelUnitsPerPaperMm(db);
+    public static double PaperMultiplier(Database db) => ModelUnitsPerPaperMm(db);
+    public static double ReadScale(Database db) => PaperScale(db);
+    public static double GetScale(Database db) => PaperScale(db);
+    public static double Get(Database db) => PaperScale(db);
+    public static Point3d? PlaceholderOrigin(Database db) => FindInsertPoint(db);
+    public static int Update(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
+    public static void Relabel(Database db, IReadOnlyDictionary<long, string> labels) => ApplyLabels(db, labels);
+    public static void A(Database db, IReadOnlyDictionary<long, string> labels) => ApplyLabels(db, labels);
+    public static SplitResult ApplySplits(Database db, IReadOnlyList<(int, int, IReadOnlyList<int>)> splits) => RenumberSplits(db, splits);
+    /// <summary>Re-applies (<paramref name="redo"/>) or reverts the splits of a result.</summary>
+    public static int Replay(SplitResult result, bool redo) => ApplySplitResult(result, !redo);
     public static ObjectId PlaceBox(Database db, Point3d at, double scale) => InsertBox(db, at, scale);
     public static ObjectId PlacePanelSymbol(Database db, Panel panel, Point3d at, double scale, double rotation) => InsertPanel(db, panel, at, scale, rotation);
     public static ObjectId PlaceReceiverSymbol(Database db, ElectricalReceiver ep, int index, Point3d at, double scale, double rotation) => InsertReceiver(db, ep, index, at, scale, rotation);
@@ -46,10 +59,27 @@ internal static partial class DrawingScale
     public static PickResult PickPoint(Editor ed, Database db, Panel panel, double scale, ref double rotation, string what, WallSnapResult walls) => DragPanel(ed, db, panel, scale, ref rotation, what, walls);
     public static PickResult A(Editor ed, Database db, string block, double scale, ref double rotation, string what, WallSnapResult walls = null, SymbolWallRule rule = null) => DragSymbol(ed, db, block, scale, ref rotation, what, walls, rule);
 
+    /// <summary>Puts every entity of a user symbol block on layer 0 in colour ByBlock, so the block takes its reference's look; true when something changed.</summary>
+    private static bool NormalizeSymbolBlock(Transaction tr, Database db, BlockTableRecord btr)
+    {
+        bool changed = false;
+        foreach (ObjectId id in btr)
+        {
+            if (tr.GetObject(id, OpenMode.ForRead) is not Entity e || (e.Layer == "0" && e.ColorIndex == 0)) continue;
+            e.UpgradeOpen();
+            e.Layer = "0";
+            e.ColorIndex = 0;
+            changed = true;
+        }
+        return changed;
+    }
+
     internal sealed partial class WallSnapResult
     {
         public static WallSnapResult A(Database db, RouteSettings settings) => Create(db, settings);
         public static WallSnapResult Build(Database db, RouteSettings settings) => Create(db, settings);
         public static WallSnapResult From(Database db, RouteSettings settings) => Create(db, settings);
+        public (Point3d Point, double Rotation)? Project(Point3d point, SymbolWallRule rule, bool ctrlSuppresses, double? preferredRotation) => Snap(point, rule, ctrlSuppresses, preferredRotation);
+        public (Point3d Point, double Rotation)? ResolveAt(Point3d point, SymbolWallRule rule, bool verifyHandle = false, double? preferredRotation = null) => Snap(point, rule, false, preferredRotation);
     }
 }

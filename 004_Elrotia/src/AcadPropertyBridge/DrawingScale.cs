@@ -10,6 +10,8 @@ using Elrotia.Domain.Lighting;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Plan;
 using Resources;
+using ExtentsHelper = AcadPropertyBridge.BlockGeometry;
+using SymbolChoice = AcadPropertyBridge.BlockGeometry.SymbolChoice;
 
 namespace AcadPropertyBridge;
 

@@ -327,8 +327,8 @@ public class LightControlCommands
         {
             // Regen is only called when the DrawingScale.b result is positive and an interactive
             // editor exists. The console run has no active document to regenerate.
-            if (DrawingScale.b(db) > 0 && !ElrotiaPlugin.CoreConsole) Application.DocumentManager.MdiActiveDocument?.Editor.Regen();
-            DrawingScale.C(db);
+            if (DrawingScale.NormalizeUserSymbolBlocks(db) > 0 && !ElrotiaPlugin.CoreConsole) Application.DocumentManager.MdiActiveDocument?.Editor.Regen();
+            DrawingScale.EnsureToolingLayers(db);
         }
         catch (Exception e)
         {
@@ -944,7 +944,7 @@ public class LightControlCommands
             }
             if (nodes.Count > 0)
             {
-                DrawingScale.B(db);
+                DrawingScale.EnsureToolingLayers(db);
                 double scale = DrawingScale.A(db);
                 List<Point3d> existing = PlanRouteBuilder.FindUnroutedBoxes(db).Select(o => o.Item2).ToList();
                 List<(ObjectId Id, int Group)> boxes = new();
@@ -982,8 +982,8 @@ public class LightControlCommands
 
         try
         {
-            if (DrawingScale.b(db) > 0 && !core) ed.Regen();
-            DrawingScale.C(db);
+            if (DrawingScale.NormalizeUserSymbolBlocks(db) > 0 && !core) ed.Regen();
+            DrawingScale.EnsureToolingLayers(db);
         }
         catch (Exception e)
         {
@@ -1551,7 +1551,7 @@ public class LightControlCommands
             Ask.Choice(StringTable.GetString2371(), StringTable.GetString2372(), new[] { StringTable.LookupString1326() });
             return;
         }
-        DrawingScale.B(db);
+        DrawingScale.EnsureToolingLayers(db);
         double scale = DrawingScale.A(db);
         if (ElrotiaPlugin.CoreConsole)
         {
@@ -1728,6 +1728,17 @@ public class LightControlCommands
         if (room.HasValue && keys.Any(k => k > 0)) RebuildRouteDrawing(db, room.Value);
         return (switchId, room, keys);
     }
+
+    // The forms the plan, palette, tray and 3D code call these helpers by.
+    internal static Dictionary<string, RoomLightingSummary> A(Database db) => BuildRoomSummaries(db);
+    internal static Dictionary<string, RoomLightingSummary> Read(Database db) => BuildRoomSummaries(db);
+    internal static List<string> CollectWarnings(Database db) => RunLightControlCheck(db);
+    internal static bool A(DBObject obj) => HasRouteXData(obj);
+    internal static bool IsLightControlDevice(DBObject obj) => HasRouteXData(obj);
+    internal static string? a(DBObject obj) => ReadLightKey(obj);
+    internal static string? ReadSwitchLink(DBObject obj) => ReadRoomHandle(obj);
+    internal static int ReadLineNumber(DBObject obj) => ReadGroupNumber(obj);
+    internal static double GetWallOffset(Database db, double factor) => ScaledWallOffset(db, factor);
 
     /// <summary>
     /// X and Y are room-frame coordinates scaled by mpu; At is the block position in drawing units.
