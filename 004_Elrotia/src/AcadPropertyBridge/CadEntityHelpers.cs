@@ -39,7 +39,7 @@ namespace AcadPropertyBridge
 
         public static bool HasXData(DBObject obj)
         {
-            using (var rb = obj.GetXDataForApplication(ElrotiaUi.RegAppProp))
+            using (var rb = obj.GetXDataForApplication(RegApp))
                 return rb != null;
         }
 

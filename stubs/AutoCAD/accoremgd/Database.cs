@@ -293,6 +293,7 @@ public sealed class Group : DBObject
     public string Name => Db?.GroupDictionary.NameAt(ObjectId);
     public bool IsAnonymous => Name?.StartsWith("*") == true;
     public void Append(ObjectId id) { if (!Ids.Contains(id)) Ids.Add(id); }
+    public void Append(ObjectIdCollection ids) { foreach (var id in ids) Append(id); }
     public ObjectId[] GetAllEntityIds() => Ids.Where(i => !i.IsErased).ToArray();
     internal override void CloneParts() => Ids = new List<ObjectId>(Ids);
 }
