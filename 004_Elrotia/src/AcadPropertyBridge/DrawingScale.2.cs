@@ -23,6 +23,10 @@ internal static partial class DrawingScale
     public static double GetFactor(Database db) => ModelUnitsPerPaperMm(db);
     public static double SymbolScale(Database db) => ModelUnitsPerPaperMm(db);
     public static double ResolveScale(Database db) => ModelUnitsPerPaperMm(db);
+    public static double TextHeight(Database db) => ModelUnitsPerPaperMm(db);
+    public static double DrawingHeight(Database db) => ModelUnitsPerPaperMm(db);
+    public static int Refresh(Database db) => NormalizeUserSymbolBlocks(db);
+    public static ObjectId EnsureTextStyle(Transaction tr, Database db, params string[] legacy) => Obvovio.Acad.Drawing.DrawingStyle.EnsureTextStyle(tr, db, legacy);
     public static void SetScale(Database db, int scale) => StorePaperScale(db, scale);
     public static void A(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
     public static void EnsureRegApp(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
@@ -58,6 +62,16 @@ internal static partial class DrawingScale
     public static PickResult PickPoint(Editor ed, Database db, ElectricalReceiver ep, double scale, ref double rotation, string what, WallSnapResult walls) => DragReceiver(ed, db, ep, scale, ref rotation, what, walls);
     public static PickResult PickPoint(Editor ed, Database db, Panel panel, double scale, ref double rotation, string what, WallSnapResult walls) => DragPanel(ed, db, panel, scale, ref rotation, what, walls);
     public static PickResult A(Editor ed, Database db, string block, double scale, ref double rotation, string what, WallSnapResult walls = null, SymbolWallRule rule = null) => DragSymbol(ed, db, block, scale, ref rotation, what, walls, rule);
+
+    /// <summary>A layer as the standard defines it, made to plot.</summary>
+    public static void EnsurePrintableLayer(Transaction tr, Database db, string name)
+    {
+        Elrotia.AcadPlugin.DrawingStandard.EnsureLayer(tr, db, name);
+        var layer = (LayerTableRecord)tr.GetObject(((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead))[name], OpenMode.ForRead);
+        if (layer.IsPlottable) return;
+        layer.UpgradeOpen();
+        layer.IsPlottable = true;
+    }
 
     /// <summary>Puts every entity of a user symbol block on layer 0 in colour ByBlock, so the block takes its reference's look; true when something changed.</summary>
     private static bool NormalizeSymbolBlock(Transaction tr, Database db, BlockTableRecord btr)

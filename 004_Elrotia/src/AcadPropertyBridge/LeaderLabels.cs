@@ -296,6 +296,41 @@ internal static class LeaderLabels
         }
     }
 
+    /// Asks for a route line and the place of its label, then labels the panel groups fed along the
+    /// line, the arrow on the line's point nearest to the label.
+    public static void PickTag(Document doc)
+    {
+        var ed = doc.Editor;
+        var db = doc.Database;
+        if (PlanSnapshot.Capture(ed) is not { } plan)
+            return;
+
+        var pick = new PromptEntityOptions("\nЛиния трассы: ");
+        pick.SetRejectMessage("\nНужна линия трассы.");
+        pick.AddAllowedClass(typeof(Curve), false);
+        var picked = ed.GetEntity(pick);
+        if (picked.Status != PromptStatus.OK)
+            return;
+
+        var place = ed.GetPoint(new PromptPointOptions("\nМесто подписи: "));
+        if (place.Status != PromptStatus.OK)
+            return;
+
+        Point3d network;
+        List<int> nodeIds;
+        using (var tx = db.TransactionManager.StartOpenCloseTransaction())
+        {
+            var curve = (Curve)tx.GetObject(picked.ObjectId, OpenMode.ForRead);
+            network = curve.GetClosestPointTo(place.Value, false);
+            nodeIds = CollectNodeIds(tx, db, network, RouteCommands.ReadBoxIds(curve)).ToList();
+            tx.Commit();
+        }
+
+        var text = BuildLabelText(nodeIds, plan.Panels);
+        using (doc.LockDocument())
+            CreateLeader(db, picked.ObjectId, network, place.Value, text.Length == 0 ? StringTable.aik() : text);
+    }
+
     /// Stored identity of a marker: the handle of its curve, a hash of its text and its network point.
     private static ResultBuffer BuildXData(Handle marker, string text, Point3d network) =>
         new(

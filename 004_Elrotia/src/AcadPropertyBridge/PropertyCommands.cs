@@ -1107,6 +1107,43 @@ internal static partial class PropertyCommands
         }, null);
     }
 
+    /// <summary>Rows of a room outline: its data, each editable through <see cref="EditRoom"/>, and its area.</summary>
+    private static List<Dictionary<string, object>> DescribeRoom(ObjectId oid)
+    {
+        var rows = new List<Dictionary<string, object>>();
+        var db = oid.Database;
+        RoomData? data;
+        double area;
+        using (var tr = db.TransactionManager.StartOpenCloseTransaction())
+        using (TransactionScopes.CreateCommitScope(tr))
+        {
+            var outline = ResolveRoomOutline(tr, db, (Polyline)tr.GetObject(oid, OpenMode.ForRead));
+            data = ReadRoomData(outline);
+            area = outline.Area * Math.Pow(PlanRouteBuilder.GetDrawingUnitScale(db), 2);
+        }
+        if (data is not { } room)
+            return rows;
+        string group = StringTable.GetString1894();
+        string Text(object v) => (v as string ?? StringTable.StringAt23()).Trim();
+        rows.Add(Row(group, StringTable.GetString1895(), PropertyField.Text, room.Name, StringTable.StringAt23(), StringTable.StringAt23(), false, null,
+            (id, v) => EditRoom(id, r => ((Text(v), r.Note, r.Height, r.Extra, r.Tag, r.Passage), null)), null, false));
+        rows.Add(Row(group, StringTable.GetString1896(), PropertyField.Text, room.Note, StringTable.StringAt23(), StringTable.StringAt23(), false, null,
+            (id, v) => EditRoom(id, r => ((r.Name, Text(v), r.Height, r.Extra, r.Tag, r.Passage), null)), null, false));
+        rows.Add(Row(group, StringTable.GetString1897(), StringTable.GetString1787(), room.Height, StringTable.GetString1788(), StringTable.GetString1898(), false, null,
+            (id, v) => v is double h && h >= 0d && h <= 50d
+                ? EditRoom(id, r => ((r.Name, r.Note, h > 0d ? h : null, r.Extra, r.Tag, r.Passage), null))
+                : StringTable.GetString4669(), null, false));
+        rows.Add(Row(group, StringTable.GetString1899(), StringTable.GetString1082(), room.Passage ?? false, StringTable.StringAt23(), StringTable.GetString1900(), false, null,
+            (id, v) => EditRoom(id, r => ((r.Name, r.Note, r.Height, r.Extra, r.Tag, v is bool p && p), null)), null, false));
+        rows.Add(Row(group, StringTable.GetString1901(), PropertyField.Text, room.Extra, StringTable.StringAt23(), StringTable.StringAt23(), false, null,
+            (id, v) => EditRoom(id, r => ((r.Name, r.Note, r.Height, Text(v) is { Length: > 0 } e ? e : null, r.Tag, r.Passage), null)), null, false));
+        rows.Add(Row(group, StringTable.GetString1902(), PropertyField.Text, room.Tag, StringTable.StringAt23(), StringTable.StringAt23(), false, null,
+            (id, v) => EditRoom(id, r => ((r.Name, r.Note, r.Height, r.Extra, Text(v) is { Length: > 0 } t ? t : null, r.Passage), null)), null, false));
+        rows.Add(InfoRow(group, StringTable.GetString1903(), FormatNumber(area) + StringTable.GetString1904(), StringTable.StringAt23(), false));
+        AddPaletteRows(rows, StringTable.GetString1745());
+        return rows;
+    }
+
     /// <summary>Rows of an object lying on a floor.</summary>
     private static List<Dictionary<string, object>> DescribeFloor(ObjectId oid)
     {

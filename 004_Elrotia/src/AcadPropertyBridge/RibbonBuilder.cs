@@ -321,6 +321,25 @@ internal static partial class RibbonBuilder
 		return b;
 	}
 
+	/// <summary>The outline icon of that name (Obvovio.Ui.Controls.IconSet) stroked in the panel colour; blank when the set has no such icon.</summary>
+	private static ImageSource CreateIcon(string img, Color c, int size)
+	{
+		DrawingVisual visual = new DrawingVisual();
+		using (DrawingContext dc = visual.RenderOpen())
+		{
+			if (Obvovio.Ui.Controls.IconSet.Get(img) is Geometry g)
+			{
+				dc.PushTransform(new ScaleTransform(size / 24.0, size / 24.0));
+				dc.DrawGeometry(null, new Pen(new SolidColorBrush(c), 1.6) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, LineJoin = PenLineJoin.Round }, g);
+				dc.Pop();
+			}
+		}
+		System.Windows.Media.Imaging.RenderTargetBitmap bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(size, size, 96, 96, PixelFormats.Pbgra32);
+		bitmap.Render(visual);
+		bitmap.Freeze();
+		return bitmap;
+	}
+
 	private static RibbonToolTip CreateToolTip(string title, string command, string fallback)
 	{
 		try

@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Elrotia.AcadPlugin;
+using Elrotia.AcadPlugin.Layout;
 using Elrotia.Domain.Plan;
 using Elrotia.WPF;
 using Elrotia.WPF.ViewModels;

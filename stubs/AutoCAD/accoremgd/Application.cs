@@ -51,6 +51,7 @@ public sealed class Document : DisposableWrapper
     public string Name { get; internal set; }
     public bool IsNamedDrawing => !string.IsNullOrEmpty(Database.Filename);
     public bool IsDisposed { get; internal set; }
+    public bool IsActive => Manager?.MdiActiveDocument == this;
     public string CommandInProgress => CommandInProgressFlag ? Command : "";
     public DocumentLock LockDocument() => new(this, DocumentLockMode.Write, null);
     public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new(this, mode, globalCommandName);

@@ -264,7 +264,7 @@ public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
         return value.ObjectId;
     }
     public ObjectId Remove(string key) { int i = Find(key); if (i < 0) throw new Runtime.Exception(ErrorStatus.KeyNotFound, key); var id = Entries[i].Value; Entries.RemoveAt(i); return id; }
-    internal void Remove(ObjectId id) => Entries.RemoveAll(e => e.Value == id);
+    public void Remove(ObjectId id) => Entries.RemoveAll(e => e.Value == id);
     public void SetName(string oldName, string newName)
     {
         int i = Find(oldName); if (i < 0) throw new Runtime.Exception(ErrorStatus.KeyNotFound, oldName);

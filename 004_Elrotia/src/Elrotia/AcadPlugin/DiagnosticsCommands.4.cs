@@ -36,6 +36,7 @@ public partial class DiagnosticsCommands
                 tr.Commit();
             }
             var boardPos = new Point3d(maxX + 22 * ls, maxY, 0);
+            DrawingScale.EnsureToolingLayers(db);
             var boardId = DrawingScale.InsertPanel(db, new Elrotia.Domain.Models.Panel(), boardPos, ls, 0);
 
             using (var tr = db.TransactionManager.StartTransaction())

@@ -223,7 +223,7 @@ public partial class DiagnosticsCommands
 
     /// <summary>Name of the block definition, the dynamic one for a dynamic block.</summary>
     private static string EffectiveName(Transaction tr, BlockReference br)
-        => ((BlockTableRecord)tr.GetObject(br.IsDynamicBlock ? br.DynamicBlockTableRecord : br.BlockTableRecord, OpenMode.ForRead)).Name;
+        => (br.IsDynamicBlock ? br.DynamicBlockTableRecord : br.BlockTableRecord) is { IsNull: false } id ? ((BlockTableRecord)tr.GetObject(id, OpenMode.ForRead)).Name : "";
 
     /// <summary>Adds a PASS/FAIL line for one check.</summary>
     private static void Assert(bool ok, string text, List<string> lines) => lines.Add($"{(ok ? "PASS" : "FAIL")} {text}");

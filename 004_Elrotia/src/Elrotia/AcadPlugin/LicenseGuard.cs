@@ -12,6 +12,7 @@ using Obvovio.Core.Licensing;
 using Obvovio.Core.Support;
 using Obvovio.Ui;
 using Resources;
+using Ask = Elrotia.WPF.Views.Ask;
 
 namespace Elrotia.AcadPlugin;
 

@@ -28,6 +28,8 @@ using Obvovio.Acad;
 using Obvovio.Core.Lighting;
 using Obvovio.Ui;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Ask = Elrotia.WPF.Views.Ask;
+using CommandHelp = Obvovio.Ui.CommandHelp;
 
 namespace Elrotia.AcadPlugin;
 
@@ -780,7 +782,7 @@ public class ObvovioPalette
                     new(Resources.StringTable.aNJ(), recv.PlacementTag == Resources.StringTable.GetString799() ? Resources.StringTable.xM() : recv.PlacementTag),
                     new(Resources.StringTable.aNj(), PlanLinker.Text(e.Connection)),
                     new(Resources.StringTable.aNK(), PlanLinker.Text(PlanLinker.SymbolFor(e))
-                        + (PlanLinker.SymbolFor(e) == PlanSymbol.Socket ? Resources.StringTable.StringAt306() + PlanLinker.SocketText(e) : Resources.StringTable.StringAt23())),
+                        + (PlanLinker.SymbolFor(e) == Elrotia.Domain.Models.PlanSymbol.Socket ? Resources.StringTable.StringAt306() + PlanLinker.SocketText(e) : Resources.StringTable.StringAt23())),
                     new(Resources.StringTable.RJ(), DescribeHeight(o)),
                     new(Resources.StringTable.zz(), o is Entity ent ? DescribeRoomAt(ent) : Resources.StringTable.GetString799()),
                 },

@@ -209,7 +209,7 @@ public class PaletteCommands
             LeaderLayout.RenamePosition = (position, name) =>
             {
                 if (!mvm.HasActiveProject) return ElrotiaStrings.RenameNoProject;
-                string result = mvm.RenamePositionFromPlan(position, name);
+                string result = mvm.RenamePositionFromPlan(position.ToString(System.Globalization.CultureInfo.InvariantCulture), name);
                 labelTimer.Stop();
                 labelTimer.Start();
                 return result;
@@ -288,7 +288,7 @@ public class PaletteCommands
 
     internal static void InitializeResources()
     {
-        Elrotia.WPF.DialogFit.Register();
+        Obvovio.Ui.DialogFit.Register();
         Elrotia.WPF.Views.Ask.ShowModal = ElrotiaPlugin.ShowAskDialog;
         if (System.Windows.Application.Current is null)
             new System.Windows.Application().ShutdownMode = ShutdownMode.OnExplicitShutdown;

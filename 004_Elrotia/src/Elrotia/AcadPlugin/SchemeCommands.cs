@@ -23,10 +23,10 @@ using Elrotia.WPF.ViewModels;
 using Resources;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Elrotia.AcadPlugin
 {
+    using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
     /// <summary>Однолинейная схема щита.</summary>
     public class SchemeCommands
     {

@@ -185,12 +185,12 @@ public static class SchemeMapping
         {
             var pg = parent.Value.Group;
             if (pg.CableSectionMm2 is not { } psec)
-                return $"Щ:{parent.Value.From.Name}, гр.{pg.GroupNumber}";
+                return $"Щ:{parent.Value.Owner.Name}, гр.{pg.GroupNumber}";
             string pmark = $"{pg.CableType} {(pg.BreakerPoles >= 3 ? 5 : 3)}x{psec.ToString(Ru)}";
             if (pg.CableParallel > 1)
                 pmark = $"{pg.CableParallel}×({pmark})";
             string plen = pg.CableLengthM is { } L && L > 0 ? $" — {Num(L, 1)} м" : "";
-            return $"{pmark}{plen}, {parent.Value.From.Name}, гр.{pg.GroupNumber}";
+            return $"{pmark}{plen}, {parent.Value.Owner.Name}, гр.{pg.GroupNumber}";
         }
         var supplies = project.Supply?.Inputs ?? [];
         bool someBranched = supplies.Any(b => b.Runs.Any(r => r.Kind is RunKind.Distribution or RunKind.Line));

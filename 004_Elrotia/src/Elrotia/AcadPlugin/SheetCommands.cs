@@ -233,8 +233,8 @@ public class SheetCommands
 
                 carried = StampFields.Merge(vm.StampFields(),
                     SheetStamps.Read(SheetDrawing.Scan(database)
-                        .Select(found => found.Frame).ToList(),
-                        out _, out _));
+                        .Select(found => found.Frame).ToList()),
+                        out _, out _);
             }
         }
 

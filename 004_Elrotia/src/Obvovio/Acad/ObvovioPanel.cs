@@ -480,6 +480,15 @@ public static partial class ObvovioPanel
         return AttachTip(b, text, tip, help);
     }
 
+    /// <summary>صورة الزرّ من ملفّها بجوار الإضافة بالمقاس المطلوب؛ صورة فارغة إن غاب الملف.</summary>
+    internal static System.Windows.Media.ImageSource IconFor(string path, int size)
+    {
+        var file = Path.Combine(Path.GetDirectoryName(typeof(ObvovioPanel).Assembly.Location) ?? "", path);
+        if (File.Exists(file))
+            try { return new System.Windows.Media.Imaging.BitmapImage(new Uri(file)) { DecodePixelWidth = size }; } catch { }
+        return System.Windows.Media.Imaging.BitmapSource.Create(size, size, 96, 96, System.Windows.Media.PixelFormats.Pbgra32, null, new byte[size * size * 4], size * 4);
+    }
+
     /// <summary>زر وضع الاستعداد: يبدّل الوضع، وحالته تتبعه.</summary>
     private static RibbonToggleButton TrainingButton()
     {

@@ -27,6 +27,8 @@ public static class ObvovioRibbon
     public const string PlanTabId = "OBVOVIO2_TAB_PLAN";
     public const string DocsTabId = "OBVOVIO2_TAB_DOCS";
     const string Slot = "OBVOVIO.ObvovioRibbon.v1";
+    /// Panel de elección de secciones (común a las dos pestañas) y variable de sistema de la etapa de construcción.
+    const string ChoiceBlockId = "OBVOVIO_CHOICE", StageVariable = "OBVOVIO_STAGE";
 
     static Dictionary<string, object> Store
     {
@@ -113,7 +115,7 @@ public static class ObvovioRibbon
     {
         if (_started || FirstRun.IsConsole) return;
         _started = true;
-        AddPanel(ISection.ChoiceBlockId, new string[0], Both, 0, () => ObvovioPanel.CreateCommon());
+        AddPanel(ChoiceBlockId, new string[0], Both, 0, () => ObvovioPanel.CreateCommon());
         AddPanel(SheetPanel.PanelId, new string[0], Docs, 150, () => SheetPanel.Create());
         AddPanel(ObvovioPanel.PanelId, new string[0], Docs, 160, () => ObvovioPanel.CreateLook());
         lock (Store)
@@ -122,7 +124,7 @@ public static class ObvovioRibbon
         }
         Autodesk.AutoCAD.ApplicationServices.Core.Application.SystemVariableChanged += (_, e) =>
         {
-            if (!string.Equals(e.Name, EtapaDeConstruccion.Variable, StringComparison.OrdinalIgnoreCase)) return;
+            if (!string.Equals(e.Name, StageVariable, StringComparison.OrdinalIgnoreCase)) return;
             _dirty = true;
             Apply();
         };
@@ -202,17 +204,16 @@ public static class ObvovioRibbon
     static string Module(string construction)
     {
         string key = construction.Length > 0 ? Sections.Module(construction) : Sections.Module(OtherPanele());
-        return key == Fitting.SectionId ? Obvovio.Domain.Entities.Fitting.Professions.Module
-               : key == Solvent.SectionId ? Obvovio.Domain.Entities.Solvent.Module
-               : Obvovio.Domain.Entities.Trunk.Professions.Module;
+        string name = Obvovio.Core.Licensing.LicenseModules.Name(key);
+        return name != Obvovio.Core.Licensing.LicenseModules.Norm(key) ? name : ModuleData.Name;
     }
 
-    /// Primera sección con paneles migrados; si no hay ninguna, la de tubería.
-    static string OtherPanele() => Sections.Ids.FirstOrDefault(d => Migrated(d)) ?? Trunk.SectionId;
+    /// Primera sección con paneles migrados; si no hay ninguna, la primera registrada.
+    static string OtherPanele() => Sections.Ids.FirstOrDefault(d => Migrated(d)) ?? Sections.Ids.FirstOrDefault() ?? "";
 
     static RibbonTab CreateTab(RibbonControl ribbon, string id)
     {
-        var tab = new RibbonTab { Id = id, Title = Trunk.Professions.Module };
+        var tab = new RibbonTab { Id = id, Title = ModuleData.Name };
         ribbon.Tabs.Add(tab);
         return tab;
     }

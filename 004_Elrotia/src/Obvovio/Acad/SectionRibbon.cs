@@ -280,7 +280,7 @@ namespace Obvovio.Acad
             }
 
             var watch = Sections.Current;
-            foreach (var (panel, names) in ObvovioRibbon.Panels())
+            foreach (var (panel, names) in ObvovioRibbon.BuiltPanels())
             {
                 var source = panel?.Source;
                 if (source is not null)
@@ -345,6 +345,9 @@ namespace Obvovio.Acad
         }
 
         static readonly List<Autodesk.Windows.RibbonButton> MyButtons = [];
+
+        /// <summary>The switcher's picture, icons/sections_32x32.png beside the plug-in.</summary>
+        static System.Windows.Media.ImageSource Glyph(int size) => ObvovioPanel.IconFor("icons/sections_32x32.png", size);
 
         /// <summary>One fresh button. Its text follows the switcher.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -87,6 +87,9 @@ public static partial class SheetPanel
         return Tip(b, text, command, fallbackTip);
     }
 
+    /// <summary>Button picture icons/&lt;name&gt;.png beside the plug-in.</summary>
+    private static System.Windows.Media.ImageSource Icon(string name, int size) => ObvovioPanel.IconFor("icons/" + name + ".png", size);
+
     private static RibbonButton Tip(RibbonButton b, string title, string command, string fallbackShort)
     {
         b.ToolTip = Tooltip(title, command, fallbackShort);

@@ -31,4 +31,8 @@ public static class NotesHost
     /// <summary>The technical indicators of a section (null when it has none).</summary>
     public static TepData? GetTepData(string section, Database db)
         => Sources.TryGetValue(section, out var s) && s.Tep(db) is { } raw ? TepData.From(raw) : null;
+
+    /// <summary>The section's older notes (JSON of a selection, and of the note-sheet sets); null when it has none.</summary>
+    public static string? GetLegacyNotes(string section, Database db) => Sources.TryGetValue(section, out var s) ? s.LegacyNotes(db) : null;
+    public static string? GetLegacySheetNotes(string section, Database db) => Sources.TryGetValue(section, out var s) ? s.LegacySheetNotes(db) : null;
 }

@@ -237,6 +237,9 @@ public partial class MainViewModel : ObservableObject
     public IReadOnlyList<ReceiverItemViewModel> PoolReceivers => SelectedPanel is { } sp
         ? Receivers.Where(r => r.Model.PanelId == sp.Model.Id && r.Model.PanelGroupId == null).ToList() : Array.Empty<ReceiverItemViewModel>();
 
+    /// <summary>ЭП, отмеченные в списке.</summary>
+    public IReadOnlyList<ElectricalReceiver> SelectedReceiverModels => Receivers.Where(r => r.IsSelected).Select(r => r.Model).ToList();
+
     // ── расчёт ──────────────────────────────────────────────────────
     [RelayCommand]
     public void RecalculateAll()
