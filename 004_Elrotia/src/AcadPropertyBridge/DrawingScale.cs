@@ -858,10 +858,14 @@ internal static partial class DrawingScale
 
         public bool Any => _walls is { Count: > 0 };
 
+        // Kept apart so that Snap compiles where Windows Forms is absent; the core console has no keyboard.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool CtrlHeld() => (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Control) != 0;
+
         // Holding Ctrl suspends snapping while ctrlSuppresses is set.
         public (Point3d Point, double Rotation)? Snap(Point3d point, SymbolWallRule rule, bool ctrlSuppresses = true, double? preferredRotation = null)
         {
-            if (_walls == null || ctrlSuppresses && (System.Windows.Forms.Control.ModifierKeys & System.Windows.Forms.Keys.Control) != 0)
+            if (_walls == null || ctrlSuppresses && !ElrotiaPlugin.CoreConsole && CtrlHeld())
                 return null;
             if (WallSnap.Snap(_walls, new P2(point.X, point.Y), rule, _offMm, _capMm, _paperMm, preferredRotation) is not { } hit)
                 return null;

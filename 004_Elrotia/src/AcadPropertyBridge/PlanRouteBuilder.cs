@@ -73,7 +73,7 @@ internal static class PlanRouteBuilder
                 plan.Panels.Add((panelId, new RoutePanel(br.Handle.Value, panelId, P(br.Position)) { Box = box }));
             else
             {
-                using var rb = br.GetXDataForApplication(RouteCommands.RegAppBox);
+                using var rb = br.GetXDataForApplication(global::Resources.StringTable.MarkerApp()) ?? br.GetXDataForApplication(RouteCommands.RegAppBox);   // as DrawingScale.InsertBox marks them
                 if (rb != null) plan.Boxes.Add((id, br.Position));
             }
         }

@@ -668,7 +668,7 @@ internal partial class StringTable
 	public static string RX() => StringCache[5316] ?? DecodeAndCache(5316, 0, 0);
 	public static string RY() => StringCache[5317] ?? DecodeAndCache(5317, 0, 0);
 	public static string ReachedLabel() => StringCache[5318] ?? DecodeAndCache(5318, 0, 0);
-	public static string ReceiverApp() => StringCache[5319] ?? DecodeAndCache(5319, 0, 0);
+	public static string ReceiverApp() => nu(); // the receiver symbols' XData application, the one PlanReader.ReadPairXData reads
 	public static string ReceiverIdPrefix() => StringCache[5320] ?? DecodeAndCache(5320, 0, 0);
 	public static string RefreshErrorContext() => StringCache[5321] ?? DecodeAndCache(5321, 0, 0);
 	public static string RemovedLinesPrefix() => StringCache[5322] ?? DecodeAndCache(5322, 0, 0);

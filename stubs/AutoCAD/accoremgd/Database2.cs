@@ -125,6 +125,7 @@ public sealed partial class Database : RXObject
         foreach (var id in ids)
         {
             var src = id.Obj;
+            if (src is SymbolTableRecord && owner.Obj is SymbolTable && src.Db != target) { map.Map[id] = target.Import(id); continue; }
             var c = (DBObject)src.Clone();
             if (src.Db != target) target.FixRefs(c);
             if (c is Entity e && owner.Obj is BlockTableRecord b) b.AppendEntity(e);

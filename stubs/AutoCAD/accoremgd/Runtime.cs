@@ -4,6 +4,14 @@ namespace Autodesk.AutoCAD.Runtime;
 [Flags]
 public enum CommandFlags { Modal = 0, UsePickSet = 2, Redraw = 4, NoHistory = 0x10, NoUndoMarker = 0x20, Session = 0x200000 }
 
+/// A function AutoLISP calls by name, as "(name args...)": the method takes a ResultBuffer of the arguments.
+[AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+public sealed class LispFunctionAttribute : Attribute
+{
+    public LispFunctionAttribute(string globalName) { GlobalName = globalName; }
+    public string GlobalName { get; }
+}
+
 [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
 public sealed class CommandMethodAttribute : Attribute
 {

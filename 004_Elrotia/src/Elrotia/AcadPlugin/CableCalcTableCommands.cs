@@ -22,6 +22,7 @@ public class CableCalcTableCommands
     private static readonly double[] ColW = { 1500, 1200, 1000, 1200, 1500, 3000, 1000, 3500, 1200, 900, 1200, 1100, 1100 };
 
     [CommandMethod("EL_CABLE_TABLE")]
+    [CommandMethod("EL_CABLECALC")] // the name the cable section window sends inside AutoCAD
     public void CableCalc()
     {
         var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;

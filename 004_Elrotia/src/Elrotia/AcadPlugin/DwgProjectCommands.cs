@@ -31,18 +31,25 @@ public class DwgProjectCommands
         string? path = System.Environment.GetEnvironmentVariable("CIRCUIT_PROJECT");
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
-            OpenFileDialog dlg = new()
-            {
-                Title = "เลือกไฟล์โปรเจ็กต์ (.project.json) เพื่อฝังลงแบบ",
-                Filter = "Elrotia project (*.project.json)|*.project.json|All files (*.*)|*.*"
-            };
-            if (dlg.ShowDialog() != true) return;
-            path = dlg.FileName;
+            path = PickProject();
+            if (path is null) return;
         }
 
         string json = ProjectSerializer.SaveToString(ProjectSerializer.Load(path));
         using (doc.LockDocument())
             ProjectStorage.SaveProjectJson(doc.Database, json);
         doc.Editor.WriteMessage($"EL_PROJECT_EMBED ✓ {ProjectStorage.DescribeProject(doc.Database)}\n");
+    }
+
+    // The dialog (WPF) apart, so that the console path never loads WPF.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static string? PickProject()
+    {
+        OpenFileDialog dlg = new()
+        {
+            Title = "เลือกไฟล์โปรเจ็กต์ (.project.json) เพื่อฝังลงแบบ",
+            Filter = "Elrotia project (*.project.json)|*.project.json|All files (*.*)|*.*"
+        };
+        return dlg.ShowDialog() == true ? dlg.FileName : null;
     }
 }

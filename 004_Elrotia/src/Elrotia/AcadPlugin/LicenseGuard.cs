@@ -102,6 +102,13 @@ public class LicenseGuard
     public void FeedbackCommand()
     {
         if (ElrotiaPlugin.CoreConsole) return;
+        ShowFeedback();
+    }
+
+    // The window (WPF) apart, so that the console branch never loads WPF.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShowFeedback()
+    {
         try { ElrotiaPlugin.ShowAskDialog(new FeedbackWindow(ScreenShot.CaptureMainWindow())); }
         catch (System.Exception e) { Dbg.Error("FeedbackWindow", e); }
     }

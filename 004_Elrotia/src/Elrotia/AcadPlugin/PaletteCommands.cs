@@ -28,7 +28,8 @@ public class PaletteCommands
 
     /// <summary>Текущая модель палитры.</summary>
     internal static Elrotia.WPF.ViewModels.MainViewModel? CurrentVm
-        => _view?.DataContext as Elrotia.WPF.ViewModels.MainViewModel;
+        => ElrotiaPlugin.CoreConsole ? null : ViewVm();
+    private static Elrotia.WPF.ViewModels.MainViewModel? ViewVm() => _view?.DataContext as Elrotia.WPF.ViewModels.MainViewModel;
 
     /// <summary>Показать приёмник в палитре.</summary>
     internal static void RevealReceiverAt(int id) => _view?.RevealReceiver(id);

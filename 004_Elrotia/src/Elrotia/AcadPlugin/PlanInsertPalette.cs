@@ -135,13 +135,13 @@ public class PlanInsertPalette
                     // SendStringToExecute runs the command later and not during this call.
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(g));
-                    SendCommand("EL_ASSIGN_GROUPS");
+                    SendCommand("EL_ROUTE_ASSIGN");
                 },
                 UnassignRoutesRequested = g =>
                 {
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(g));
-                    SendCommand("EL_ASSIGN_GROUPS_UNDO");
+                    SendCommand("EL_ROUTE_UNASSIGN");
                 },
                 RayRequested = g =>
                 {
@@ -149,11 +149,11 @@ public class PlanInsertPalette
                     // list of groups.
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(new[] { g }));
-                    SendCommand("EL_ASSIGN_GROUP");
+                    SendCommand("EL_ROUTE_RAY");
                 },
                 CalcRoutesRequested = p => global::AcadPropertyBridge.PlanInsertCommands.RouteGroupsForPanel(p),
-                PlaceBoxesRequested = () => SendCommand("EL_PLACE_GROUP_BOXES"),
-                ExtraBoxesRequested = () => SendCommand("EL_EXTRA_BOXES"),
+                PlaceBoxesRequested = () => SendCommand("EL_BOX_PLACE"),
+                ExtraBoxesRequested = () => SendCommand("EL_BOX_EXTRA"),
                 SessionKeyRequested = key =>
                 {
                     // Unlike SendCommand, the text is sent as the key plus a fixed suffix with the
@@ -201,7 +201,7 @@ public class PlanInsertPalette
                 {
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(new[] { g }));
-                    SendCommand("EL_GROUP_CUT");
+                    SendCommand("EL_ROUTE_CUT");
                 },
                 AutoRouteRequested = (g, add) =>
                 {
@@ -233,7 +233,7 @@ public class PlanInsertPalette
                         : floor;
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(groups));
-                    SendCommand("EL_AUTO_BOXES");
+                    SendCommand("EL_BOX_AUTO");
                 },
             };
         }

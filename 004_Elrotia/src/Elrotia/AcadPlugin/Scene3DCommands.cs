@@ -137,7 +137,7 @@ public class Scene3DCommands
             _json = json;
             _version++;
 
-            _ui = Dispatcher.CurrentDispatcher;
+            CaptureUi();
 
             // сервер и его страницы — один раз
             if (_server == null)
@@ -165,6 +165,9 @@ public class Scene3DCommands
             Ask.Choice(StringTable.afj(), StringTable.ajj() + ex.Message, new[] { StringTable.mN() });
         }
     }
+
+    /// <summary>поток AutoCAD'а для правок из браузера (отдельно: WPF-тип грузится только в AutoCAD)</summary>
+    static void CaptureUi() => _ui = Dispatcher.CurrentDispatcher;
 
     /// <summary>Собрать сцену из AutoCAD-документа.</summary>
     static Scene BuildScene(Document doc)

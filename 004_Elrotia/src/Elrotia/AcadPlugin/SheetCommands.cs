@@ -41,6 +41,33 @@ public class SheetCommands
         document?.SendStringToExecute("(EL:openTab \"" + tab + "\")\n", true, false, true);
     }
     /// <summary>
+    /// <c>(EL:openTab "tab")</c>, посылаемый UI-ветками команд листов: открывает в палитре страницу
+    /// «Документы» и запускает зарегистрированную <see cref="Obvovio.Acad.SheetCommands.Start"/> команду,
+    /// которая делает работу вкладки ("sheets" — листы и штампы, "sheet" — рамка, EL_* — общие данные,
+    /// примечания, ТЭП, примечания листа). В консоли палитры нет — ничего не делает.
+    /// </summary>
+    [LispFunction("EL:openTab")]
+    public ResultBuffer OpenTab(ResultBuffer args)
+    {
+        string tab = args?.AsArray().Select(value => value.Value as string).FirstOrDefault(value => value != null) ?? "";
+        string command = tab switch
+        {
+            "sheets" => Resources.StringTable.StringAt316(),
+            "sheet" => Resources.StringTable.StringAt314(),
+            "EL_GENERAL_DATA" => Resources.StringTable.StringAt320(),
+            "EL_NOTES" => Resources.StringTable.StringAt321(),
+            "EL_TEP" => Resources.StringTable.StringAt322(),
+            "EL_SHEET_NOTES" => Resources.StringTable.StringAt323(),
+            _ => null,
+        };
+        if (ElrotiaPlugin.CoreConsole || command == null) return null;
+        ObvovioPalette.ShowTab(ObvovioTab.Docs);
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?
+            .SendStringToExecute(command + " ", true, false, true);
+        return new ResultBuffer(new TypedValue(5005, tab));
+    }
+
+    /// <summary>
     /// Альбом: в консоли — состав, штампы и оглавление; иначе — вкладка панели.
     /// </summary>
     [CommandMethod("EL_SHEETS", CommandFlags.Modal)]

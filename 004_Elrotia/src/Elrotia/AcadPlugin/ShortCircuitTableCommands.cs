@@ -26,14 +26,18 @@ public class ShortCircuitTableCommands
     private const string Layer = "EL_РАСЧЁТ_КАБЕЛЕЙ";
     private const double TextH = 250.0;
 
+    // The WPF palette is only touched here, so the core console never loads WPF.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void AskSupply()
+    {
+        try { PaletteCommands.EnsureMainView().AskSupplyIfMissing(StringTable.KzTableSupplyContext()); }
+        catch (System.Exception x) { Elrotia.WPF.Dbg.Error(StringTable.KzTableSupplyError(), x); }
+    }
+
     [CommandMethod("EL_KZTABLE")]
     public void KzTable()
     {
-        if (!ElrotiaPlugin.CoreConsole)
-        {
-            try { PaletteCommands.EnsureMainView().AskSupplyIfMissing(StringTable.KzTableSupplyContext()); }
-            catch (System.Exception x) { Elrotia.WPF.Dbg.Error(StringTable.KzTableSupplyError(), x); }
-        }
+        if (!ElrotiaPlugin.CoreConsole) AskSupply();
 
         var doc = Application.DocumentManager.MdiActiveDocument;
         var ed = doc.Editor;

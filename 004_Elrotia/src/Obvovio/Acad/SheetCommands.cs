@@ -74,6 +74,61 @@ public static class SheetCommands
         Add(StringTable.StringAt321(), GeneralData.RunNotesCommand);
         Add(StringTable.StringAt322(), GeneralData.RunTepCommand);
         Add(StringTable.StringAt323(), GeneralData.FrameOfBoth);
+        Add(SheetPanel.Delete, DeleteSheet);
+        Add(SheetPanel.ListFrames, NextFrame);
+    }
+
+    /// <summary>Кнопка панели «Стереть лист»: выбранная рамка со штампом стирается, листы перенумеровываются.</summary>
+    static void DeleteSheet()
+    {
+        Document doc = Doc;
+        Database db = doc.Database;
+        var opts = new PromptEntityOptions(StringTable.CachedString395()) { AllowNone = true };
+        opts.AddAllowedClass(typeof(BlockReference), false);
+        PromptEntityResult pick;
+        using (PaletteHiding())
+            pick = doc.Editor.GetEntity(opts);
+        if (pick.Status != PromptStatus.OK)
+            return;
+        if (!SheetDrawing.Scan(db).Any(found => found.Id == pick.ObjectId))
+        {
+            MessageBox.Info(StringTable.StringAt345(), StringTable.StringAt346());
+            return;
+        }
+        using (Transaction tr = db.TransactionManager.StartTransaction())
+        {
+            tr.GetObject(pick.ObjectId, OpenMode.ForWrite).Erase();
+            tr.Commit();
+        }
+        SheetDrawing.Prepare(db);
+        SheetDrawing.Renumber(db, SheetStamps.Read(SheetDrawing.Scan(db).Select(found => found.Frame).ToList()));
+        Sprawl(db);
+        doc.Editor.Regen();
+    }
+
+    static int _nextFrame;
+
+    /// <summary>Кнопка панели «Размещённые рамки»: показывает следующую рамку пространства модели (по порядку листов).</summary>
+    static void NextFrame()
+    {
+        Document doc = Doc;
+        Database db = doc.Database;
+        List<FoundFrame> found = SheetDrawing.Scan(db).Where(frame => frame.Frame.InModel).ToList();
+        if (found.Count == 0)
+        {
+            MessageBox.Info(StringTable.StringAt345(), StringTable.StringAt346());
+            return;
+        }
+        List<SheetEntry> order = SheetStamps.Order(found.Select(frame => frame.Frame));
+        SheetEntry entry = order[_nextFrame++ % order.Count];
+        FrameBox box = SheetDrawing.Box(db, found.First(frame => frame.Frame.Handle == entry.Frame.Handle).Id, SheetHost.GetUnitsPerMm(db));
+        Point3d[] corners = [box.At(0, 0), box.At(box.WidthMm, 0), box.At(box.WidthMm, box.HeightMm), box.At(0, box.HeightMm)];
+        using ViewTableRecord view = doc.Editor.GetCurrentView();
+        view.CenterPoint = new Point2d((corners.Min(c => c.X) + corners.Max(c => c.X)) / 2, (corners.Min(c => c.Y) + corners.Max(c => c.Y)) / 2);
+        view.Width = (corners.Max(c => c.X) - corners.Min(c => c.X)) * 1.05;
+        view.Height = (corners.Max(c => c.Y) - corners.Min(c => c.Y)) * 1.05;
+        doc.Editor.SetCurrentView(view);
+        doc.Editor.WriteMessage(entry.Number + StringTable.StringAt216() + entry.Title + StringTable.StringAt56());
     }
 
     static void Add(string name, Action action)

@@ -138,6 +138,20 @@ public static partial class SheetPanel
         return tip;
     }
 
+    /// <summary>Buttons with no command of their own elsewhere; <see cref="SheetCommands.Start"/> registers them.</summary>
+    public const string Delete = "SHEET_DELETE", ListFrames = "SHEET_LISTFRAMES";
+
+    /// <summary>The command a button's name runs: the sheet command registered for that job.</summary>
+    internal static string Target(string button) => button switch
+    {
+        "SHEET_FROMMODEL" or "SHEET_FROMCORNER" => Resources.StringTable.StringAt315(),
+        "SHEET_FRAME" => Resources.StringTable.StringAt314(),
+        "SHEET_FILL" => Resources.StringTable.StringAt316(),
+        "SHEET_EDITFRAME" => Resources.StringTable.StringAt319(),
+        "SHEET_NEW" => "EL_MAKETEMPLATE",
+        _ => button,
+    };
+
     private sealed class Cmd : System.Windows.Input.ICommand
     {
         public static readonly Cmd Instance = new();
@@ -153,7 +167,7 @@ public static partial class SheetPanel
             try
             {
                 Document? doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-                doc?.SendStringToExecute("" + command + " ", true, false, true);
+                doc?.SendStringToExecute(Target(command) + " ", true, false, true);
             }
             catch (Exception ex)
             {

@@ -15,7 +15,7 @@ namespace Elrotia.WPF;
 ///  2. ищем открытый документ с тем же путём;
 ///  3. создаём JSON-запрос команды и через SendCommand("EL_RUN\n<путь к запросу>\n") просим плагин OBVOVIO
 ///     в AutoCAD её выполнить (если команды EL_RUN ещё нет, плагин сначала загружается через NETLOAD);
-///  4. ждём, пока плагин подтвердит выполнение (файл .done), и удаляем временные файлы.
+///  4. ждём, пока плагин подтвердит выполнение (файл .reply: "ok" или "ERR: …"), и удаляем временные файлы.
 ///
 /// Если чертеж не открыт — ничего не делаем (вернёт false), пользователю останется обычный «сохранить/перезагрузить» — без ошибок.
 /// </summary>
@@ -73,7 +73,7 @@ internal static class LiveAcad
         string tag = $"_acad_request_{DateTime.Now:yyyyMMdd_HHmmss_fff}";
         string reqPath = Path.Combine(requestDir, tag + ".json");
         File.WriteAllText(reqPath, JsonSerializer.Serialize(new { Command = command, Env = env }));
-        string donePath = reqPath + ".done";
+        string donePath = reqPath + ".reply";
 
         try
         {
@@ -94,7 +94,7 @@ internal static class LiveAcad
                 Thread.Sleep(300);
             }
             var status = File.ReadAllText(donePath).Trim();
-            if (!status.StartsWith("OK", StringComparison.Ordinal)) throw new InvalidOperationException("AutoCAD: " + status);
+            if (!status.Equals("ok", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("AutoCAD: " + status);
             return true;
         }
         finally

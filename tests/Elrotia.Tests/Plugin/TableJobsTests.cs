@@ -1,0 +1,92 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Elrotia.Data.Serialization;
+using Elrotia.Domain.Calculators;
+using Elrotia.Tests.Domain;
+
+namespace Elrotia.Tests.Plugin;
+
+/// <summary>
+/// Calculation outputs drawn into the drawing, run behind the licence check on the two-panel
+/// project: each command twice (the first placement answered with a point), then the saved drawing.
+/// </summary>
+public class TableJobsTests
+{
+    private static PluginRun Twice(string command, string? drawing = null)
+    {
+        var project = DomainProject.TwoPanels();
+        project.Supply = DomainProject.TransformerSupply();
+        var file = PluginRun.Write("p.project.json", ProjectSerializer.SaveToString(project));
+        return PluginRun.Run([command, "0,0", command, "0,0"],
+            new Dictionary<string, string> { ["ELROTIA_INPUT"] = file, ["EL_PLAN_PANEL"] = "ЩР2" }, drawing);
+    }
+
+    private static int Count(string saved, string type) => Regex.Matches(saved, $@"^\w+\t{type}\t", RegexOptions.Multiline).Count;
+
+    /// <summary>The table's cell texts, row by row (cells are written escaped, with height and colour after the text).</summary>
+    private static string Cells(string saved) => string.Join("\n", Regex.Matches(saved, @"\tcells=([^\t\n]*)").SelectMany(m =>
+        m.Groups[1].Value.Split('|').Select(c => c.Split(':', 5)).GroupBy(c => c[0]).Select(row => string.Join(" | ",
+            row.Select(c => Uri.UnescapeDataString(Uri.UnescapeDataString(c[4]).Split(',')[0]))))));
+
+    /// <summary>A table kept as one group; the second run replaced the first.</summary>
+    private static string OneGroupedTable(PluginRun run)
+    {
+        Assert.True(Count(run.Saved, "Table") == 1 && Count(run.Saved, "Group") == 1, run.Output);
+        return Cells(run.Saved);
+    }
+
+    [Fact]
+    public void LoadTableDemo_DrawsTheDemoStatementEachRun()
+    {
+        var run = Twice("EL_LOADTABLEDEMO");
+        Assert.Equal(2, Count(run.Saved, "Table"));
+        Assert.Contains("Станок токарный | 4 | 1,90 | 0,70 | 0,80", Cells(run.Saved));
+    }
+
+    [Fact]
+    public void CableNeed_PanelTableReplaced()
+    {
+        var cells = OneGroupedTable(Twice("EL_CABLE_NEED"));
+        Assert.Contains("ЩР2", cells.Split('\n')[0]);
+    }
+
+    [Fact]
+    public void KzTable_RowPerGroupOfThePanel()
+    {
+        var rows = OneGroupedTable(Twice("EL_KZTABLE")).Split('\n');
+        Assert.Contains("ЩР2", rows[0]);
+        Assert.StartsWith("1 | №1", rows[2]);
+        Assert.StartsWith("2 | №2", rows[3]);
+    }
+
+    [Fact]
+    public void ProtocolTable_HoldsTheGroupCurrents()
+    {
+        var run = Twice("EL_PROTOCOL_TABLE");
+        var cells = OneGroupedTable(run);
+        var project = DomainProject.TwoPanels();
+        var loads = new HierarchicalLoads(project.Panels, project.Receivers, project.CalculationMethod);
+        var ip = loads.Group(project.Panels[0].Groups[0]).CurrentA.ToString("0.#", CultureInfo.GetCultureInfo("ru-RU"));
+        Assert.Contains($"ЩР1 гр.1 | Iр ≤ Iдоп кабеля ВВГнг | Iр = {ip} А", cells);
+        Assert.Contains("перезаписан", run.Output);
+    }
+
+    [Fact]
+    public void Spec_CountsThePanels()
+    {
+        var cells = OneGroupedTable(Twice("EL_SPEC"));
+        Assert.Matches(@"ЩР1, ЩР2 \| 1\w*Щит распределительный \|[^|]*\|[^|]*\|[^|]*\| шт \| 2", cells);
+    }
+
+    [Fact]
+    public void TraySpec_PartsOfATrayInTheDrawing()
+    {
+        // A 12 m tray line carrying the tray XData (regapp from the string table, size code, elevation).
+        var empty = PluginRun.Run([]).Saved;
+        var tray = empty.Replace("\titems=11\n", "\titems=11,90\n").Replace("Name=*Model_Space\tents=", "Name=*Model_Space\tents=91")
+            + "90\tRegAppTableRecord\t6\tName=s6164\n"
+            + "91\tLine\t13\tStartPoint=0,0,0\tEndPoint=12000,0,0\tLayer=0\txdata=1001:s:s6164|1000:s:GTS 3050.100.70|1040:d:3\n";
+        var cells = OneGroupedTable(Twice("EL_TRAY_SPEC", tray));
+        Assert.Matches(@"GTS 3050\.100\.70 \|  \| м \| 12 \|", cells);
+    }
+}
