@@ -188,6 +188,8 @@ public class BlockReference : Entity
         foreach (var e in Content()) { var c = e.GetTransformedCopy(m); if (c.LayerName == "0") c.LayerName = LayerName; result.Add(c); }
     }
     internal override IEnumerable<DBObject> Children() => Atts;
+    /// Its attributes go (and come back) with it, as they are owned by it.
+    public override void Erase(bool erasing) { base.Erase(erasing); foreach (var a in Atts) a.Erase(erasing); }
     internal override void CloneParts() => Atts = Atts.Select(a => (AttributeReference)a.Clone()).ToList();
 
 }
