@@ -37,19 +37,7 @@ public static class CableSchedules
     /// с потребителями, для которых не задано сечение или длина линии.</summary>
     public static CableNeedTable Need(IEnumerable<Panel> panels, string title)
     {
-        var entries = new List<(int cores, double sec, string type, double length)>();
-        foreach (var panel in panels)
-            foreach (var g in panel.Groups)
-            {
-                if (g.CableSectionMm2 is not { } sec || string.IsNullOrWhiteSpace(g.CableType) || LineLengthM(g) is not { } L) continue;
-                // Длина, на которой идёт дополнительная жила, учитывается отдельно:
-                // сечение участка — одно на всю линию, просто N+1 жила вместо N.
-                var pe = Math.Min(L, ExtraCoreLengthM(g));
-                var par = Math.Max(1, g.CableParallel);
-                if (L - pe > 1e-9) entries.Add((Cores(g), sec, g.CableType.Trim(), (L - pe) * par));
-                if (pe > 1e-9) entries.Add((Cores(g) + 1, sec, g.CableType.Trim(), pe * par));
-            }
-
+        var entries = Runs(panels);
         var marks = entries.Select(i => i.type).Distinct().OrderBy(m => m, StringComparer.Ordinal).ToList();
 
         // Строки — по сечению, внутри по числу жил (по убыванию).
@@ -67,6 +55,25 @@ public static class CableSchedules
         if (noLine > 0) hint += $"{zenmevel.avg.ahx()}{noLine}{zenmevel.avg.ad()}";
 
         return new CableNeedTable(title, marks, rows, hint);
+    }
+
+    /// <summary>Кабельные участки групп с сечением и длиной линии: число жил, сечение, марка и длина с учётом
+    /// параллельных кабелей; длина с дополнительной жилой — отдельным участком с N+1 жилой.</summary>
+    public static List<(int cores, double sec, string type, double length)> Runs(IEnumerable<Panel> panels)
+    {
+        var entries = new List<(int cores, double sec, string type, double length)>();
+        foreach (var panel in panels)
+            foreach (var g in panel.Groups)
+            {
+                if (g.CableSectionMm2 is not { } sec || string.IsNullOrWhiteSpace(g.CableType) || LineLengthM(g) is not { } L) continue;
+                // Длина, на которой идёт дополнительная жила, учитывается отдельно:
+                // сечение участка — одно на всю линию, просто N+1 жила вместо N.
+                var pe = Math.Min(L, ExtraCoreLengthM(g));
+                var par = Math.Max(1, g.CableParallel);
+                if (L - pe > 1e-9) entries.Add((Cores(g), sec, g.CableType.Trim(), (L - pe) * par));
+                if (pe > 1e-9) entries.Add((Cores(g) + 1, sec, g.CableType.Trim(), pe * par));
+            }
+        return entries;
     }
 
     /// <summary>Способ прокладки: по участкам маршрута плана, если они есть, иначе выбранный для группы.</summary>

@@ -63,18 +63,10 @@ public static class SpecificationBuilder
     private static IEnumerable<SpecItem> Cables(IReadOnlyList<Panel> panels, SupplyData? supply, List<string> omissions)
     {
         // Как в потребности в кабеле: участки с дополнительной жилой — отдельной строкой с N+1 жилой; длина вверх до метра.
-        var runs = new List<(string Mark, int Cores, double Sec, double Length)>();
-        foreach (var g in panels.SelectMany(p => p.Groups))
-        {
-            if (g.CableSectionMm2 is not { } sec || string.IsNullOrWhiteSpace(g.CableType) || CableSchedules.LineLengthM(g) is not { } len) continue;
-            double pe = Math.Min(len, CableSchedules.ExtraCoreLengthM(g)), par = Math.Max(1, g.CableParallel);
-            if (len - pe > 1e-9) runs.Add((g.CableType.Trim(), CableSchedules.Cores(g), sec, (len - pe) * par));
-            if (pe > 1e-9) runs.Add((g.CableType.Trim(), CableSchedules.Cores(g) + 1, sec, pe * par));
-        }
-        foreach (var x in runs.GroupBy(r => (r.Mark, r.Cores, r.Sec)).OrderBy(x => x.Key.Sec).ThenByDescending(x => x.Key.Cores))
+        foreach (var x in CableSchedules.Runs(panels).GroupBy(r => (Mark: r.type, Cores: r.cores, Sec: r.sec)).OrderBy(x => x.Key.Sec).ThenByDescending(x => x.Key.Cores))
         {
             string cores = $"{x.Key.Cores}×{x.Key.Sec.ToString(x.Key.Sec < 1 ? "0.#" : "0.##", Ru)}";
-            yield return new SpecItem("", CableSpec.Name(x.Key.Mark, cores), CableSpec.TypeMark(x.Key.Mark, cores, x.Key.Sec), "м", Math.Ceiling(x.Sum(r => r.Length)));
+            yield return new SpecItem("", CableSpec.Name(x.Key.Mark, cores), CableSpec.TypeMark(x.Key.Mark, cores, x.Key.Sec), "м", Math.Ceiling(x.Sum(r => r.length)));
         }
         foreach (var g in panels.SelectMany(p => p.Groups).Where(g => g.Receivers.Count > 0 && (g.CableSectionMm2 == null || CableSchedules.LineLengthM(g) == null)))
             omissions.Add($"{g.Panel?.Name}, гр.{g.GroupNumber}: не задано сечение или длина кабеля");
