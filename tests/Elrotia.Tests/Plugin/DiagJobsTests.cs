@@ -1,4 +1,3 @@
-using Elrotia.Data.Serialization;
 using Elrotia.Tests.Domain;
 using Xunit;
 
@@ -57,7 +56,7 @@ public class DiagJobsTests
     [Fact]
     public void Diag_PlacedReceiversAndTables()
     {
-        var project = PluginRun.Write("p.json", ProjectSerializer.SaveToString(DomainProject.TwoPanels()));
+        var project = PluginRun.Project();
         var run = PluginRun.Run(new[] { "EL_EP_ROW", "EL_BLOCKDUMP", "EL_LOADTABLEDEMO", "EL_SECTION_CLAIM", "EL_INFO", "EL_QF_STATES", "EL_DIAG_P103",
             "EL_DIAG_P122", "EL_DIAG_P239", "EL_DIAG_P264", "EL_TABLES_DUMP", "EL_DIAG_AUTOROUTE", "", "EL_DIAG_P235" },
             new Dictionary<string, string> { ["s6232"] = project }, Drawing);

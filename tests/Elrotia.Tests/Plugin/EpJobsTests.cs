@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Elrotia.Data.Serialization;
 using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
@@ -17,7 +16,7 @@ public class EpJobsTests
         var project = DomainProject.TwoPanels();
         project.Receivers.Single(r => r.Id == 3).Quantity = 3;
         env ??= new();
-        env[S("oR")] = PluginRun.Write("p.json", ProjectSerializer.SaveToString(project));
+        env[S("oR")] = PluginRun.Project(project);
         return PluginRun.Run(script, env, drawing);
     }
 
@@ -67,7 +66,7 @@ public class EpJobsTests
         var kind = S("GetString1745");
         var run = PluginRun.Run(["EL_PROPS_DUMP", "EL_PROPS_SET", "EL_PROPS_WATCH", "EL_PROPS_POKE"], new Dictionary<string, string>
         {
-            [S("GetString1542")] = PluginRun.Write("p.json", ProjectSerializer.SaveToString(DomainProject.TwoPanels())),
+            [S("GetString1542")] = PluginRun.Project(),
             [S("GetString1949")] = kind + "|" + S("GetString1895") + "|Hall",
             [S("GetString1963")] = kind + "|" + S("GetString1895"),
             [S("GetString1959")] = "group|Наименование|Резерв",

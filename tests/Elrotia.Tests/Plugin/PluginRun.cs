@@ -31,6 +31,10 @@ public sealed record PluginRun(string Output, string Saved, string Folder)
         return new PluginRun(output.Result + error.Result, File.Exists(saved) ? File.ReadAllText(saved) : "", dir);
     }
 
+    /// <summary>A project file for ELROTIA_INPUT and the like: the given project, else the two-panel one.</summary>
+    public static string Project(Elrotia.Domain.Models.Project? project = null) =>
+        Write("p.project.json", Elrotia.Data.Serialization.ProjectSerializer.SaveToString(project ?? Elrotia.Tests.Domain.DomainProject.TwoPanels()));
+
     /// <summary>A file of the test's own in the run's folder, e.g. a project for ELROTIA_INPUT.</summary>
     public static string Write(string name, string text)
     {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
 using System.Text.Json;
-using Elrotia.Data.Serialization;
 using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
@@ -12,7 +11,7 @@ public class ProjectJobsTests
 {
     private static readonly string Bin = AppContext.BaseDirectory, Plugin = Path.Combine(Bin, "Elrotia.dll");
 
-    private static string ProjectFile() => PluginRun.Write("p.project.json", ProjectSerializer.SaveToString(DomainProject.TwoPanels()));
+    private static string ProjectFile() => PluginRun.Project();
 
     /// <summary>The host exe itself, as a user starts it: NETLOAD (so Initialize and the licence check run), then the lines.</summary>
     private static string Started(IDictionary<string, string> env, params string[] lines)

@@ -1,4 +1,3 @@
-using Elrotia.Data.Serialization;
 using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
@@ -43,7 +42,7 @@ public class SheetJobsTests
     [Fact]
     public void SheetListOfProjectGoesOnGeneralData()
     {
-        var project = PluginRun.Write("p.project.json", ProjectSerializer.SaveToString(DomainProject.TwoPanels()));
+        var project = PluginRun.Project();
         var run = PluginRun.Run(["EL_SHEET_LIST"], new Dictionary<string, string> { ["ELROTIA_SHEET_PROJECT"] = project }, Frames(),
             "AcadPropertyBridge.SheetHooks.ConfigureSheetHost");
         Assert.True(run.Output.Contains("Листов 2; присоединил 0 надписей на листе 420×297 мм"), run.Output);

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using Elrotia.Data.Serialization;
 using Elrotia.Domain.Calculators;
 using Elrotia.Tests.Domain;
 
@@ -16,7 +15,7 @@ public class TableJobsTests
     {
         var project = DomainProject.TwoPanels();
         project.Supply = DomainProject.TransformerSupply();
-        var file = PluginRun.Write("p.project.json", ProjectSerializer.SaveToString(project));
+        var file = PluginRun.Project(project);
         return PluginRun.Run([command, "0,0", command, "0,0"],
             new Dictionary<string, string> { ["ELROTIA_INPUT"] = file, ["EL_PLAN_PANEL"] = "ЩР2" }, drawing);
     }
