@@ -11,7 +11,6 @@ public class ProjectJobsTests
 {
     private static readonly string Bin = AppContext.BaseDirectory, Plugin = Path.Combine(Bin, "Elrotia.dll");
 
-    private static string ProjectFile() => PluginRun.Project();
 
     /// <summary>The host exe itself, as a user starts it: NETLOAD (so Initialize and the licence check run), then the lines.</summary>
     private static string Started(IDictionary<string, string> env, params string[] lines)
@@ -64,7 +63,7 @@ public class ProjectJobsTests
     [Fact]
     public void EmbeddedProjectOutlivesSaveAsAndFeedsCommandsWithoutElrotiaInput()
     {
-        var embed = PluginRun.Run(["EL_PROJECT_EMBED"], new Dictionary<string, string> { ["CIRCUIT_PROJECT"] = ProjectFile() });
+        var embed = PluginRun.Run(["EL_PROJECT_EMBED"], new Dictionary<string, string> { ["CIRCUIT_PROJECT"] = PluginRun.Project() });
         Assert.Contains("EL_PROJECT_EMBED ✓", embed.Output);
         Assert.Contains("OBVOVIO_PROJECT", embed.Saved);
 
@@ -79,7 +78,7 @@ public class ProjectJobsTests
     [Fact]
     public void RunRequestSetsItsVariablesRunsItsTargetAndReplies()
     {
-        var project = ProjectFile();
+        var project = PluginRun.Project();
         var table = PluginRun.Write("t.json", """{"Title":"Кабели","Rows":[{"Line":"Гр.1","PowerKw":11,"Cos":0.85,"CurrentA":19.7,"Cable":"ВВГнг 5x4"}]}""");
         var snapshot = (string)typeof(Elrotia.AcadPlugin.ElrotiaPlugin).Assembly.GetType("Resources.StringTable")!.GetMethod("oR")!.Invoke(null, null)!;
         string Request(string command, string key, string value) =>
