@@ -1,10 +1,10 @@
 namespace Elrotia.Domain.Calculators;
 
-/// <summary>Hidden texts of the SP node composition. The encoded data is not in the source: each entry is its token "k&lt;id&gt;".</summary>
+/// <summary>Hidden texts of the SP node composition. The encoded data is not in the source: each entry is its token "k_&lt;id&gt;".</summary>
 internal static class _s
 {
     private static readonly string?[] C = new string?[25];
-    private static string T(int id) => C[id] ??= "k" + id;
+    private static string T(int id) => C[id] ??= "k_" + id;
     internal static string A => T(0);
     internal static string AA => T(1);
     internal static string AB => T(2);
@@ -32,11 +32,11 @@ internal static class _s
     internal static string tw => T(24);
 }
 
-/// <summary>Hidden source notes of the SP node composition. The encoded data is not in the source: each entry is its token "u&lt;id&gt;".</summary>
+/// <summary>Hidden source notes of the SP node composition. The encoded data is not in the source: each entry is its token "u_&lt;id&gt;".</summary>
 internal static class _U
 {
     private static readonly string?[] C = new string?[12];
-    private static string T(int id) => C[id] ??= "u" + id;
+    private static string T(int id) => C[id] ??= "u_" + id;
     internal static string tb => T(0);
     internal static string tf => T(1);
     internal static string tg => T(2);

@@ -1,10 +1,10 @@
 namespace Elrotia.Domain.Reference;
 
-/// <summary>Hidden texts of the reference tables. The encoded data is not in the source: each entry is its token "r&lt;id&gt;".</summary>
+/// <summary>Hidden texts of the reference tables. The encoded data is not in the source: each entry is its token "r_&lt;id&gt;".</summary>
 internal static class Rr
 {
     private static readonly string?[] C = new string?[39];
-    private static string T(int id) => C[id] ??= "r" + id;
+    private static string T(int id) => C[id] ??= "r_" + id;
     internal static string DemandRanges_DemandRanges_Диапазоны_отсутствуют => T(0);
     internal static string DemandRanges_DemandRanges_Диапазоны_числа_ЭО_по_ => T(1);
     internal static string DemandTable710_L100to85Over30kw_AC => T(2);

@@ -1,8 +1,8 @@
 namespace zenmevel
 {
 internal partial class avg {
-// The encoded data is not in the source: every slot holds its token "z<index>", so ert is never reached.
-static avg() { ers = new string[850]; for (int i = 0; i < ers.Length; i++) ers[i] = "z" + i; }
+// The encoded data is not in the source: every slot holds its token "z_<index>", so ert is never reached.
+static avg() { ers = new string[850]; for (int i = 0; i < ers.Length; i++) ers[i] = "z_" + i; }
 public static string dQ() { return ers[375] ?? ert(375, 0, 0);} public static string dR() { return ers[376] ?? ert(376, 0, 0);}
 public static string Ea() { return ers[377] ?? ert(377, 0, 0);} public static string EB() { return ers[378] ?? ert(378, 0, 0);}
 public static string Eb() { return ers[379] ?? ert(379, 0, 0);} public static string EC() { return ers[380] ?? ert(380, 0, 0);}

@@ -1748,7 +1748,7 @@ namespace Resources
 
     private static string DecodeAndCache(int index, int offset, int length)
     {
-      string text = "s" + index; // stand-in: the encoded data is not in the source; the token stands for the text
+      string text = "s_" + index; // stand-in: the encoded data is not in the source; the token stands for the text
       StringTable.StringCache[index] = text;
       return text;
     }

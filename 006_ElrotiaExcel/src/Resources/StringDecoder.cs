@@ -1,7 +1,7 @@
 /*
  * Stand-in for the hidden string table of Elrotia.Excel: the encoded data and its decoder are not in
  * the source, so nothing is decoded. Each accessor returns, and caches, a stable token made from its
- * entry's id alone (DecodedString89() gives "d89").
+ * entry's id alone (DecodedString89() gives "d_89").
  */
 namespace Resources.Text;
 
@@ -9,7 +9,7 @@ internal static class StringDecoder
 {
     private static readonly string?[] Cache = new string?[139];
 
-    private static string DecodeAndCache(int id) => Cache[id] ??= "d" + id;
+    private static string DecodeAndCache(int id) => Cache[id] ??= "d_" + id;
 
     public static string DecodedString2() => DecodeAndCache(2);
     public static string DecodedString3() => DecodeAndCache(3);

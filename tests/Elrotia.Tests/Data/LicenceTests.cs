@@ -35,7 +35,7 @@ public class LicenceTests
         {
             LicenseConfig.Override(serverUrl, modulus, exponent);
             LicenseManager.Folder = dir;
-            File.WriteAllText(Path.Combine(dir, "t189"), key);
+            File.WriteAllText(Path.Combine(dir, "t_189"), key);
             CalcGateBinding.Ensure();
             CalcGate.Allowed = true;
             body(key);

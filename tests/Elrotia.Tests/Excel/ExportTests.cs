@@ -50,16 +50,16 @@ public class ExportTests
     public void ProtocolWritesOneLinePerCheck()
     {
         var p = ExcelModels.Calculated();
-        // Only passed checks: the status colours of the others are hidden strings that are no colours.
+        // The status colours are hidden strings that are no colours: only a status without one is written.
         var rows = Protocol.Build(p.Panels, p.Supply, p.Design, p.Receivers, p.CalculationMethod)
-            .Where(r => r.Status == CheckStatus.Pass).ToList();
+            .Select(r => r with { Status = CheckStatus.Info }).ToList();
         Assert.True(rows.Count >= 3);
         string file = ExcelModels.TempFile(".xlsx");
         ProtocolExporter.Export(p.Name, rows, file, p.Code, p.Stage);
 
         using var wb = new XLWorkbook(file);
-        var ws = wb.Worksheet("d89");                 // the sheet name is a hidden string
-        Assert.Equal("d6", ws.Cell(4, 1).GetString());
+        var ws = wb.Worksheet("d_89");                 // the sheet name is a hidden string
+        Assert.Equal("d_6", ws.Cell(4, 1).GetString());
         Assert.Equal(rows[0].Object, ws.Cell(5, 3).GetString());
         Assert.Equal(rows[^1].Check, ws.Cell(4 + rows.Count, 4).GetString());
         Assert.True(ws.Cell(5 + rows.Count, 1).IsEmpty());
@@ -140,7 +140,7 @@ public class ExportTests
         Assert.Contains(body.Elements<W.Paragraph>(), x => x.InnerText == "— ГОСТ 28249-93");
         var table = Assert.Single(body.Elements<W.Table>());
         var rows = table.Elements<W.TableRow>().Select(r => r.Elements<W.TableCell>().Select(c => c.InnerText).ToList()).ToList();
-        Assert.Equal(["d116", "d117", "d118", "d119", "d120", "d121"], rows[0]);
+        Assert.Equal(["d_116", "d_117", "d_118", "d_119", "d_120", "d_121"], rows[0]);
         Assert.Equal(1 + brief.Count, rows.Count);
         Assert.Contains(rows, r => r[0].Trim() == "ЩР-1");
     }

@@ -59,7 +59,7 @@ public class DiagJobsTests
         var project = PluginRun.Project();
         var run = PluginRun.Run(new[] { "EL_EP_ROW", "EL_BLOCKDUMP", "EL_LOADTABLEDEMO", "EL_SECTION_CLAIM", "EL_INFO", "EL_QF_STATES", "EL_DIAG_P103",
             "EL_DIAG_P122", "EL_DIAG_P239", "EL_DIAG_P264", "EL_TABLES_DUMP", "EL_DIAG_AUTOROUTE", "", "EL_DIAG_P235" },
-            new Dictionary<string, string> { ["s6232"] = project }, Drawing);
+            new Dictionary<string, string> { ["s_6232"] = project }, Drawing);
         var o = run.Output;
         var dump = Seg(o, "EL_BLOCKDUMP");
         Assert.Equal(5, Count(dump, "\nREF def="));

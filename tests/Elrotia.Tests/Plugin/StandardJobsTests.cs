@@ -52,7 +52,7 @@ public class StandardJobsTests
     public void Plan_rescale_brings_symbol_to_sheet_scale()
     {
         var run = PluginRun.Run(["EL_PLAN_RESCALE"], drawing: Dwg("Millimeters",
-            "BlockReference\t13\tBlockTableRecord=14\tPosition=5,5,0\tScaleFactors=200,200,1\txdata=1001:s:s93|1071:i:1"));
+            "BlockReference\t13\tBlockTableRecord=14\tPosition=5,5,0\tScaleFactors=200,200,1\txdata=1001:s:s_93|1071:i:1"));
         Assert.Contains("x0.5", run.Output);
         Assert.Contains("ScaleFactors=100,100,", run.Saved);
     }

@@ -66,7 +66,7 @@ public class TableJobsTests
         var project = DomainProject.TwoPanels();
         var loads = new HierarchicalLoads(project.Panels, project.Receivers, project.CalculationMethod);
         var ip = loads.Group(project.Panels[0].Groups[0]).CurrentA.ToString("0.#", CultureInfo.GetCultureInfo("ru-RU"));
-        Assert.Contains($"ЩР1 гр.1 | Iр ≤ Iдоп кабеля ВВГнг | Iр = {ip} А", cells);
+        Assert.Contains($"ЩР1 гр.1 | Iр ≤ Iдоп кабеля ВВГнг 6 мм² | Iр = {ip} А", cells);
         Assert.Contains("перезаписан", run.Output);
     }
 
@@ -83,8 +83,8 @@ public class TableJobsTests
         // A 12 m tray line carrying the tray XData (regapp from the string table, size code, elevation).
         var empty = PluginRun.Run([]).Saved;
         var tray = empty.Replace("\titems=11\n", "\titems=11,90\n").Replace("Name=*Model_Space\tents=", "Name=*Model_Space\tents=91")
-            + "90\tRegAppTableRecord\t6\tName=s6164\n"
-            + "91\tLine\t13\tStartPoint=0,0,0\tEndPoint=12000,0,0\tLayer=0\txdata=1001:s:s6164|1000:s:GTS 3050.100.70|1040:d:3\n";
+            + "90\tRegAppTableRecord\t6\tName=s_6164\n"
+            + "91\tLine\t13\tStartPoint=0,0,0\tEndPoint=12000,0,0\tLayer=0\txdata=1001:s:s_6164|1000:s:GTS 3050.100.70|1040:d:3\n";
         var cells = OneGroupedTable(Twice("EL_TRAY_SPEC", tray));
         Assert.Matches(@"GTS 3050\.100\.70 \|  \| м \| 12 \|", cells);
     }

@@ -13,13 +13,13 @@ public class LocalWebServerTests
         var server = new LocalWebServer();
         var scene = "{\"rooms\":[],\"items\":[{\"h\":\"1A\"}]}";
         server.MapText("/scene.json", "application/json", () => scene);
-        server.MapFile("/page", "text/html", Path.Combine(AppContext.BaseDirectory, "s5721", "s6063"));
+        server.MapFile("/page", "text/html", Path.Combine(AppContext.BaseDirectory, "s_5721", "s_6063"));
         server.Api = (path, q) => path == "/api/move" ? $"{{\"h\":\"{q["h"]}\",\"dx\":\"{q["dx"]}\"}}" : null;
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
         Assert.StartsWith("http://127.0.0.1:", server.Url);
         Assert.Equal(scene, await http.GetStringAsync(server.Url + "Scene.json"));
-        Assert.Contains("s6038", await http.GetStringAsync(server.Url + "page"));
+        Assert.Contains("s_6038", await http.GetStringAsync(server.Url + "page"));
         var api = await http.GetAsync(server.Url + "api/move?h=1A&dx=-0.5+m");
         Assert.Equal("application/json; charset=utf-8", api.Content.Headers.ContentType!.ToString());
         Assert.Equal("{\"h\":\"1A\",\"dx\":\"-0.5 m\"}", await api.Content.ReadAsStringAsync());

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the hidden string table of this assembly: the encoded data and its decoder are not
  * in the source, so nothing is decoded. Each accessor returns, and caches, a stable token made from
- * its entry's id alone (Text322() gives "t322").
+ * its entry's id alone (Text322() gives "t_322").
  */
 namespace App.Text;
 
@@ -9,7 +9,7 @@ internal static class StringTable
 {
     private static readonly string?[] Cache = new string?[358];
 
-    private static string DecodeAndCache(int id) => Cache[id] ??= "t" + id;
+    private static string DecodeAndCache(int id) => Cache[id] ??= "t_" + id;
 
     public static string Text002() => DecodeAndCache(2);
     public static string Text008() => DecodeAndCache(8);
