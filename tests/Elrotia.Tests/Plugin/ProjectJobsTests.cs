@@ -9,7 +9,11 @@ namespace Elrotia.Tests.Plugin;
 /// <summary>The plug-in's start, the project stored in the drawing, batch requests and the licence (issues 6 and 7).</summary>
 public class ProjectJobsTests
 {
-    private static readonly string Bin = AppContext.BaseDirectory, Plugin = Path.Combine(Bin, "Elrotia.dll");
+    private static readonly string Bin = AppContext.BaseDirectory;
+
+    /// <summary>The plug-in in 004's own output folder, as the README's start loads it (same configuration as the tests).</summary>
+    private static readonly string Plugin = Path.GetFullPath(Path.Combine(Bin, "../../../../../004_Elrotia/bin",
+        new DirectoryInfo(Bin).Parent!.Name, new DirectoryInfo(Bin).Name, "Elrotia.dll"));
 
 
     /// <summary>The host exe itself, as a user starts it: NETLOAD (so Initialize and the licence check run), then the lines.</summary>
@@ -37,12 +41,17 @@ public class ProjectJobsTests
             && a.Constructor.Kind == HandleKind.MemberReference && md.GetMemberReference((MemberReferenceHandle)a.Constructor).Parent is { Kind: HandleKind.TypeReference } t
             && md.GetString(md.GetTypeReference((TypeReferenceHandle)t).Name) == "CommandMethodAttribute");
 
-        var output = Started(new Dictionary<string, string>());
+        var request = PluginRun.Write("r.json", """{"Command":"EL_LOAD_TABLE","Env":{"EL_PLAN_PANEL":"ЩР1"}}""");
+        var output = Started(new Dictionary<string, string> { ["CIRCUIT_PROJECT"] = PluginRun.Project() },
+            "EL_PROJECT_EMBED", "EL_RUN", request, "0,0");
 
         Assert.True(commands > 100);
         Assert.Contains($"\n{commands} commands registered from Elrotia.dll.", output);
         Assert.Matches(@"\nElrotia [\d.]+: .+\nВвод лицензии — EL_LICENSE\.", output);
         Assert.DoesNotContain("Initialize of", output);
+        Assert.Contains("EL_PROJECT_EMBED ✓", output);            // the embedded project read back through the palette's view model
+        Assert.Equal("ok", File.ReadAllText(request + ".reply"));   // no package assembly missing beside the plug-in
+        Assert.Contains("«ЩР1»", output);
     }
 
     [Theory]
