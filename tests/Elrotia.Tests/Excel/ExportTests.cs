@@ -30,13 +30,19 @@ public class ExportTests
     }
 
     [Fact]
-    public void CableRequirementOfAProjectWithoutCablesSaysSo()
+    public void CableRequirementSumsTheLinesOrSaysThereAreNone()
     {
-        // Cable marks are formatted by the domain's CableSchedules with a hidden-string format, so
-        // only a project whose groups have no cable chosen yet can be written here.
         var p = ExcelModels.Calculated();
-        foreach (var g in p.Panels[0].Groups) g.CableSectionMm2 = null;
         string file = ExcelModels.TempFile(".xlsx");
+        CableRequirementExporter.Export(p.Name, p.Panels, file, p.Code, p.Stage);
+        using (var full = new XLWorkbook(file))
+        {
+            var total = full.Worksheet("Зареждания на кабели").Column(1).CellsUsed().Single(c => c.GetString() == "Общо");
+            Assert.Equal(8, total.Address.RowNumber);                  // a row for each section, 2.5 and 4 mm²
+            Assert.Equal(55, total.CellRight(2).GetDouble());          // 20 m + 35 m of the one mark
+        }
+
+        foreach (var g in p.Panels[0].Groups) g.CableSectionMm2 = null;
         CableRequirementExporter.Export(p.Name, p.Panels, file, p.Code, p.Stage);
 
         using var wb = new XLWorkbook(file);
