@@ -161,7 +161,7 @@ namespace AcadPropertyBridge
             }
         }
 
-        /// <summary>Перетаскивание узла библиотеки в чертёж: команда EL_LIB_DROP возьмёт выбранный файл (PendingFile) и точку дропа (PendingPoint).</summary>
+        /// <summary>Перетаскивание узла библиотеки в чертёж: команда EL_LIB_INSERT возьмёт выбранный файл (PendingFile) и точку дропа (PendingPoint).</summary>
         public static void StartFileDrag(System.Windows.Forms.Control source, string filePath)
         {
             try
@@ -228,7 +228,7 @@ namespace AcadPropertyBridge
                     Elrotia.AcadPlugin.LibraryCommands.PendingFile = filePath;
                     Elrotia.AcadPlugin.LibraryCommands.PendingPoint = found ? point : (Point3d?)null;
                     AppendLog($"библиотека: {hit} → файл «{Path.GetFileName(filePath)}»");
-                    StartLibraryParseDeferred(doc, "EL_LIB_DROP ");
+                    StartLibraryParseDeferred(doc, "EL_LIB_INSERT ");
                 }
                 catch (System.Exception ex)
                 {

@@ -112,20 +112,20 @@ public class PlanInsertPalette
         {
             var mvm = (WPF.ViewModels.MainViewModel)mainView.DataContext;
             // Callbacks are wired once and capture this mvm. A panel node always maps to
-            // EL_BIND_PLAN with all receivers whose PanelId matches and the panel itself. Other
-            // nodes send their own receivers with no panel, to EL_INSERT_RECEIVERS when
-            // isReceivers is true and EL_INSERT_PANEL otherwise.
+            // EL_PANEL_PLACE with all receivers whose PanelId matches and the panel itself. Other
+            // nodes send their own receivers with no panel, to EL_EP_ROW when
+            // isReceivers is true and EL_EP_PLACE otherwise.
             _vm = new WPF.ViewModels.PlanInsertViewModel(mvm)
             {
                 InsertRequested = (node, isReceivers) => Insert(
-                    node.Kind == WPF.ViewModels.PlanNodeKind.Panel ? "EL_BIND_PLAN"
-                    : isReceivers ? "EL_INSERT_RECEIVERS" : "EL_INSERT_PANEL",
+                    node.Kind == WPF.ViewModels.PlanNodeKind.Panel ? "EL_PANEL_PLACE"
+                    : isReceivers ? "EL_EP_ROW" : "EL_EP_PLACE",
                     node.Kind == WPF.ViewModels.PlanNodeKind.Panel
                         ? GetReceiversForPanel(mvm, node.Panel!) : node.Receivers,
                     node.Kind == WPF.ViewModels.PlanNodeKind.Panel ? node.Panel! : null),
-                ShowRequested = node => Insert("EL_SHOW_PLAN_RECEIVERS", node.Receivers,
+                ShowRequested = node => Insert("EL_EP_SHOW", node.Receivers,
                     node.Kind == WPF.ViewModels.PlanNodeKind.Panel ? node.Panel : null),
-                CheckRequested = () => Insert("EL_CHECK_PLAN", null, null),
+                CheckRequested = () => Insert("EL_EP_CHECK", null, null),
                 ToggleLabelsRequested = () => Application.DocumentManager.MdiActiveDocument?
                     .SendStringToExecute(global::Resources.StringTable.Text4791(), true, false, true),
                 ScaleChanged = SetScale,
@@ -172,7 +172,7 @@ public class PlanInsertPalette
                 },
                 NewEpRequested = v => AddReceiversFromPlan(mvm, v),
                 DefineEpRequested =
-                    () => Insert("EL_EQUIPMENT_PLACEMENT", null, null),
+                    () => Insert("EL_EP_DEFINE", null, null),
                 DragRequested = node =>
                 {
                     // Null when no palette host exists yet, in which case the drag is skipped.
@@ -186,7 +186,7 @@ public class PlanInsertPalette
                     if (host is not null)
                         global::AcadPropertyBridge.DragDropHelper.StartReceiverDrag(host, rs, null, pos);
                 },
-                SegmentLabelsRequested = () => SendCommand("EL_BIND_GROUPS"),
+                SegmentLabelsRequested = () => SendCommand("EL_ROUTE_LABELS"),
                 ConnectRequested = (g, wide) =>
                 {
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
@@ -207,8 +207,8 @@ public class PlanInsertPalette
                 {
                     global::AcadPropertyBridge.PanelGroupSnapshot.SetPending(
                         new global::AcadPropertyBridge.PanelGroupSnapshot(new[] { g }));
-                    // add true queues EL_MANUAL_ROUTE; add false queues EL_AUTO_ROUTE.
-                    SendCommand(add ? "EL_MANUAL_ROUTE" : "EL_AUTO_ROUTE");
+                    // add true queues EL_PANEL_AUTOROUTE; add false queues EL_GROUP_AUTOROUTE.
+                    SendCommand(add ? "EL_PANEL_AUTOROUTE" : "EL_GROUP_AUTOROUTE");
                 },
                 RouteTagRequested = () => SendCommand("EL_ROUTE_TAG"),
                 GroupFromRouteRequested = () => SendCommand("EL_GROUP_FROM_ROUTE"),
@@ -406,7 +406,7 @@ public class PlanInsertPalette
         // The view model is rebuilt first so the new receivers appear in the palette before they
         // are placed.
         _vm?.Rebuild();
-        Insert("EL_INSERT_PANEL", added.ToList(), null);
+        Insert("EL_EP_PLACE", added.ToList(), null);
     }
 
     internal static void OpenRoutes()
