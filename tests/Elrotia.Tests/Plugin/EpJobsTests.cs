@@ -1,4 +1,7 @@
+using System.Text.Json;
 using System.Text.RegularExpressions;
+using Autodesk.AutoCAD.DatabaseServices;
+using Elrotia.Domain.Models;
 using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
@@ -75,5 +78,35 @@ public class EpJobsTests
         Assert.Contains(S("GetString1054") + "Hall", run.Output.Split("Command: EL_PROPS_WATCH")[1]); // tests begin behind the licence check
         Assert.Contains("|1000:s:Hall|", run.Saved);
         Assert.Contains(S("GetString1962") + "Наименование" + S("GetString1054") + "Резерв", run.Output);
+    }
+
+    /// <summary>The floors of a drawing as FloorStore keeps them: JSON in an Xrecord of the named object dictionary.</summary>
+    private static List<Floor> Floors(string path, List<Floor>? write = null)
+    {
+        using var db = new Database(write != null, true);
+        if (write == null) db.ReadDwgFile(path, FileShare.Read, true, null);
+        using var tr = db.TransactionManager.StartTransaction();
+        var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
+        if (write == null) return JsonSerializer.Deserialize<List<Floor>>((string)((Xrecord)tr.GetObject(nod.GetAt("OBVOVIO_FLOORS"), OpenMode.ForRead)).Data.AsArray()[0].Value)!;
+        var x = new Xrecord { Data = new ResultBuffer(new TypedValue(1, JsonSerializer.Serialize(write))) };
+        nod.SetAt("OBVOVIO_FLOORS", x); tr.AddNewlyCreatedDBObject(x, true); tr.Commit();
+        db.SaveAs(path, DwgVersion.Current);
+        return write;
+    }
+
+    [Fact]
+    public void FloorEditTakesTheScriptsAnswersForTheFloorAtThePointOrForgetsIt()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("elrotia-floors-").FullName, "floors.dwg");
+        Floors(path, [new() { Id = 1, Name = "1 этаж", MaxX = 10000, MaxY = 10000 },
+            new() { Id = 2, Name = "Копия", MasterId = 1, MinX = 20000, MaxX = 30000, MaxY = 10000 },
+            new() { Id = 3, Name = "Кровля", MinX = 40000, MaxX = 50000, MaxY = 10000 }]);
+        var run = PluginRun.Run(["EL_FLOOR_EDIT", "5000,5000", "", "2 этаж", "+3.300", "3,2",
+            "EL_FLOOR_EDIT", "25000,5000", "Нет", "", "Да", "EL_FLOOR_EDIT", "45000,5000", "Да",
+            "EL_FLOOR_EDIT", "70000,0", "EL_FLOOR_EDIT", "5000,5000", "", "", "", "0,5"], drawing: File.ReadAllText(path));
+        File.WriteAllText(path, run.Saved);
+        Assert.Equal(["2 этаж|3.3|3.2|False", "Копия|0|3|True"], Floors(path).Select(f => FormattableString.Invariant($"{f.Name}|{f.LevelM}|{f.CeilingHeightM}|{f.Rooms}")));
+        Assert.Contains("В этой точке нет этажа.", run.Output);
+        Assert.Contains("Высота помещений — от 1 до 30 м", run.Output); // refused: the floor keeps 3.2
     }
 }
