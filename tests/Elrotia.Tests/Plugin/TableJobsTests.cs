@@ -43,10 +43,44 @@ public class TableJobsTests
     }
 
     [Fact]
+    public void LoadTable_RtmStatementOfThePanel()
+    {
+        var run = Twice("EL_LOADTABLE");
+        var cells = OneGroupedTable(run);
+        Assert.Contains("\nСветильники | 1 |", cells);
+        Assert.Contains("\nНасос | 1 |", cells);
+        Assert.Matches(@"Pр 7[.,]60 кВт, Iр 12[.,]59 А", run.Output);  // the lamps 23 % out of balance count three times
+    }
+
+    [Fact]
+    public void LoadTableObject_AllReceiversByTheLinearMethod()
+    {
+        var run = Twice("EL_LOADTABLE_OBJECT");
+        var cells = OneGroupedTable(run);
+        foreach (var name in new[] { "Двигатель", "Нагреватель", "Светильники", "Насос" })
+            Assert.Contains($"\n{name} | 1 |", cells);
+        Assert.Matches(@"Pр 22[.,]20 кВт", run.Output);
+    }
+
+    [Fact]
     public void CableNeed_PanelTableReplaced()
     {
-        var cells = OneGroupedTable(Twice("EL_CABLE_NEED"));
-        Assert.Contains("ЩР2", cells.Split('\n')[0]);
+        var rows = OneGroupedTable(Twice("EL_CABLE_NEED")).Split('\n');
+        Assert.Contains("ЩР2", rows[0]);
+        // A row a section chosen by the calculation (the section prints through its hidden format), by section:
+        // the pump's 5 cores of 1.5 mm², the lamps' 3 cores of 2.5 mm²; one column a mark.
+        Assert.EndsWith("| ВВГнг", rows[2]);
+        Assert.Equal(["5z_44z_33", "3z_44z_33"], rows[3..5].Select(r => r.Split(" | ")[0]));
+    }
+
+    [Fact]
+    public void CableJournal_RowPerGroupWithItsCable()
+    {
+        // Cores, section and length print through hidden formats: one cable of 3 cores (single-phase lamps,
+        // 25 m) and of 5 cores (pump, 15 m); the 0 of the length's format takes the length.
+        var rows = OneGroupedTable(Twice("EL_CABLE_JOURNAL")).Split('\n');
+        Assert.Matches(@"^ЩР2\S*1 \|.* \| ВВГнг \| 1z_4973z_44z_33z_118 \| s_5257 \|", rows[2]);
+        Assert.Matches(@"^ЩР2\S*2 \|.* \| ВВГнг \| 1z_4975z_44z_33z_118 \| s_5157 \|", rows[3]);
     }
 
     [Fact]
@@ -56,6 +90,26 @@ public class TableJobsTests
         Assert.Contains("ЩР2", rows[0]);
         Assert.StartsWith("1 | №1", rows[2]);
         Assert.StartsWith("2 | №2", rows[3]);
+    }
+
+    [Fact]
+    public void KzNet_BreakingCapacityAtEachBusAndGroupChecks()
+    {
+        var rows = OneGroupedTable(Twice("EL_KZ_NET")).Split('\n');
+        // 630 kVA, uk 5.5 %: Ik″ ≈ 16.5 kA at ЩР1; ЩР2 behind 40 m of the 4 mm² cable chosen for the feeding group.
+        Assert.Contains(rows, r => r.StartsWith("   ЩР1 |") && Regex.IsMatch(r, @"\| Icn ≥ 20[.,]0 кА \(Ik″\)$"));
+        Assert.Contains(rows, r => r.StartsWith("      ЩР2 |") && Regex.IsMatch(r, @"\| Icn ≥ 1[.,]5 кА \(Ik″\)$"));
+        Assert.Equal(4, rows.Count(r => r.TrimStart().StartsWith("Группа ") && r.Contains("| ✓ Icn = ")));
+    }
+
+    [Fact]
+    public void KzCalc_ElementsOfEachPointOfThePanel()
+    {
+        var rows = OneGroupedTable(Twice("EL_KZ_CALC")).Split('\n');
+        Assert.Equal(3, rows.Count(r => r.StartsWith("Трансформатор | ТМГ-630/10 Д/Ун-11")));   // the bus and two group ends
+        Assert.Equal(3, rows.Count(r => r.StartsWith("Гр.3 ЩР1→ЩР2 | Cu 4 мм², L = 40 м;")));
+        Assert.Contains(rows, r => r.StartsWith("Гр.1 | Cu 2,5 мм², L = 25 м;"));   // sections chosen by the calculation
+        Assert.Contains(rows, r => r.StartsWith("Гр.2 | Cu 1,5 мм², L = 15 м;"));
     }
 
     [Fact]
