@@ -38,6 +38,19 @@ public sealed class LightingTests
         Assert.True(white.IndirectLx > 0 && white.EAvg > r.EAvg);
     }
 
+    [Fact]
+    public void Norm_picked_by_the_room_name_gives_the_required_illuminance()
+    {
+        // As 005 NormPickerDialog: the rows found (shown by their short text), the chosen one set on the room.
+        var rows = LightingNorms.Search("кабинеты").ToList();
+        Assert.Equal([1, 5, 6], rows.Select(r => r.No));
+        Assert.All(rows, r => Assert.EndsWith(r.Plane, r.Short));
+        var room = new RoomLighting { NoDaylight = true };
+        room.SetNorm(rows[1]);
+        Assert.Equal(rows[1], room.Norm);
+        Assert.Equal(400, room.RequiredLx);   // 300 lx, one step up the scale for a room without daylight
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

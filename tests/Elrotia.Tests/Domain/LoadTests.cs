@@ -21,7 +21,7 @@ public sealed class LoadTests
         RtmProjectCalculator.Recalculate(p.Panels, p.Receivers, true, p.Supply, p.CalculationMethod);
 
     [Fact]
-    public void Recalculate_gives_group_and_panel_loads_by_hand_calculation()
+    public void Recalculate_gives_loads_and_selects_breakers_cables_and_drops_by_hand_calculation()
     {
         var p = DomainProject.TwoPanels();
         var res = Recalculate(p);
@@ -44,6 +44,14 @@ public sealed class LoadTests
         Assert.Equal(22.2, res.Panels[main.Id].Pp, 6);
         Assert.Equal(res.Groups[11].Ip, main.Groups[0].CalculatedCurrentA, 6);
         Assert.Empty(res.Calc.Issues);
+
+        // Equipment: the heater's 9.1 A takes a 10 A breaker and 1.5 mm², dU = √3·I·L·ρ/S/U (ρ Cu 22.5 Ω·mm²/km);
+        // the line to ЩР2 is two ratings above its largest group breaker (16 A → 25 A).
+        Assert.Empty(res.Calc.Errors);
+        var heater = main.Groups[1];
+        Assert.Equal((10, 1.5), (heater.BreakerCurrentA, heater.CableSectionMm2));
+        Assert.Equal(Math.Sqrt(3) * heater.CalculatedCurrentA * 0.020 * 22.5 / 1.5 / 380 * 100, heater.VoltageDropPercent!.Value, 3);
+        Assert.Equal((16, 25), (sub.Groups[1].BreakerCurrentA, main.Groups[2].BreakerCurrentA));
     }
 
     [Fact]

@@ -44,6 +44,23 @@ public sealed class ShortCircuitTests
     }
 
     [Fact]
+    public void Supply_chain_runs_from_the_transformer_through_the_intake_cable_to_the_panel()
+    {
+        // As 005 ObvovioShellViewModel shows an input: one link a step, then the checks at the panel.
+        var p = DomainProject.TwoPanels();
+        var supply = DomainProject.TransformerSupply();
+        supply.SetInputs([new SupplyInput { PanelId = 1, TuBreakerA = 160, Segments = [new CableRun { Mark = "ВВГнг", SectionMm2 = 95, LengthM = 100 }] }]);
+        var chain = SupplyChain.Build(supply, 0, p.Panels, p.Design);
+
+        Assert.EndsWith("Д/Ун-11", chain.Links[0].Sub);
+        Assert.Equal("ВВГнг 4×95, 100 м", chain.Links[1].Sub);
+        Assert.Equal("ЩР1", chain.Links[^1].Title);
+        Assert.Equal(3, chain.Links.Count);
+        // Fault currents at the panel, the breaker of the supply terms checked against them, the voltage drop to the panel.
+        Assert.Equal(3, chain.Summary.Count(l => l.Contains("ЩР1")));
+    }
+
+    [Fact]
     public void Missing_line_data_is_noted_and_no_supply_gives_no_points()
     {
         var p = DomainProject.TwoPanels();                               // the feeding group has no section

@@ -41,6 +41,28 @@ public sealed class TrayTests
     }
 
     [Fact]
+    public void Conduit_is_the_smallest_pipe_within_the_fill_limit_and_billed_in_whole_lengths()
+    {
+        // As 004 LayingCommands.ReadTraces and SpecCommands size and bill a group's pipe run.
+        var cable = new TrayCable("гр.1", 5, 2.5);
+        double area = Math.PI * cable.Diameter * cable.Diameter / 4;
+        var run = Conduits.Fit(LayingMethods.Pipe, 10, [cable], false);
+        var pipe = run.Pipe!;
+        Assert.True(area <= 0.4 * pipe.InnerAreaMm2);
+        Assert.All(ConduitCatalog.Pipes.TakeWhile(x => x != pipe), x => Assert.True(area > 0.4 * x.InnerAreaMm2));
+        Assert.Equal(100 * area / pipe.InnerAreaMm2, run.FillPercent, 6);
+
+        var parts = Conduits.Parts([run]).Parts;
+        Assert.Equal(12, parts.Single(x => x.Code == pipe.Code).Quantity);                              // 10 m in 3 m lengths
+        Assert.Equal(3, parts.Single(x => x.Code == ConduitCatalog.Coupling(pipe.OuterMm).Code).Quantity);
+
+        // Too many cables for the largest pipe: no size, and the problem says so.
+        var full = Conduits.Fit(LayingMethods.Pipe, 10, [cable with { Count = 40 }], false);
+        Assert.Null(full.Pipe);
+        Assert.NotEmpty(full.Problem);
+    }
+
+    [Fact]
     public void Parts_count_three_metre_lengths_and_one_corner_per_bend()
     {
         var a = new TrayLine(1, [new P2(0, 0), new P2(10, 0)], Small, 2.5);

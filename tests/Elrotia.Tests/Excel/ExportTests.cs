@@ -132,22 +132,20 @@ public class ExportTests
     [Fact]
     public void ShortCircuitTableGoesToWord()
     {
-        // ScCalcReport formats with a hidden-string format, so the document is made here around the
-        // domain's node table of the calculated project.
         var p = ExcelModels.Calculated();
-        var brief = ScReport.Build(p.Panels, p.Supply, p.Design);
-        var doc = new ScCalcDocument("Расчёт ТКЗ: " + p.Name, ["ТП не задана"], ["ГОСТ 28249-93"], brief, [], ["без источника"]);
+        var doc = ScCalcReport.Build(p.Name, p.Panels, p.Supply, p.Design, detailed: false);
         string file = ExcelModels.TempFile(".docx");
         ScWordExporter.Export(doc, file, detailed: false);
 
         using var wd = WordprocessingDocument.Open(file, false);
         var body = wd.MainDocumentPart!.Document!.Body!;
-        Assert.Equal("Расчёт ТКЗ: Склад", body.Elements<W.Paragraph>().First().InnerText);
-        Assert.Contains(body.Elements<W.Paragraph>(), x => x.InnerText == "— ГОСТ 28249-93");
+        Assert.Equal(doc.Title, body.Elements<W.Paragraph>().First().InnerText);
+        Assert.EndsWith("Склад", doc.Title);
+        Assert.Equal(doc.Source.Count + doc.Method.Count + doc.Notes.Count, body.Elements<W.Paragraph>().Count(x => x.InnerText.StartsWith("— ")));
         var table = Assert.Single(body.Elements<W.Table>());
         var rows = table.Elements<W.TableRow>().Select(r => r.Elements<W.TableCell>().Select(c => c.InnerText).ToList()).ToList();
         Assert.Equal(["d_116", "d_117", "d_118", "d_119", "d_120", "d_121"], rows[0]);
-        Assert.Equal(1 + brief.Count, rows.Count);
+        Assert.Equal(1 + doc.Brief.Count, rows.Count);
         Assert.Contains(rows, r => r[0].Trim() == "ЩР-1");
     }
 }
