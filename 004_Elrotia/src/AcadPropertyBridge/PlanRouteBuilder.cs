@@ -105,7 +105,8 @@ internal static class PlanRouteBuilder
         var groups = panel.Groups.OrderBy(g => g.GroupNumber).ToList();
         var inputs = groups.Select(g =>
         {
-            var eps = plan.Eps.Where(e => GroupOf(e.Ep.ReceiverId) == g.Id).Select(e => e.Ep).ToList();
+            var eps = plan.Eps.Where(e => GroupOf(e.Ep.ReceiverId) == g.Id)
+                .Select(e => e.Ep with { DropM = settings.EpDropM(PlanLinker.SymbolFor(all.First(r => r.Id == e.Ep.ReceiverId))) }).ToList();
             if (tree != null)
                 foreach (var fed in tree.FedBy(g))
                     if (plan.Panels.FirstOrDefault(p => p.PanelId == fed.Id).Panel is { } sub)
