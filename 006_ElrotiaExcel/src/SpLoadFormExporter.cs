@@ -107,7 +107,7 @@ public static class SpLoadFormExporter
             else
             {
                 ws.Cell(r, 2).Value = row.N;
-                ws.Cell(r, 3).Value = row.Pinst;
+                ws.Cell(r, 3).Value = row.Pinst / row.N;             // one unit's Pinst: the row holds the position's total
                 ws.Cell(r, 4).Value = row.Ks;
                 ws.Cell(r, 5).Value = row.Cos;
                 ws.Cell(r, 6).FormulaA1 = $"B{r}*C{r}";            // Pn = N·Pinst
@@ -126,7 +126,7 @@ public static class SpLoadFormExporter
         // Node names ending in "(узагальнений)" are labelled as a group total, and all others as a
         // panel total.
         ws.Cell(tot, 1).Value = form.NodeName.EndsWith("(узагальнений)", StringComparison.Ordinal) ? "Всього по групі" : "Всього по панелі";
-        ws.Cell(tot, 3).FormulaA1 = $"SUM(C{first}:C{first + count - 1})"; // ΣPінст
+        ws.Cell(tot, 3).FormulaA1 = $"SUM(F{first}:F{first + count - 1})"; // ΣPінст = ΣPn
         ws.Cell(tot, 7).FormulaA1 = $"SUM(G{first}:G{first + count - 1})"; // ΣPp
         ws.Cell(tot, 8).FormulaA1 = $"SUM(H{first}:H{first + count - 1})"; // ΣQp
         ws.Cell(tot, 9).FormulaA1 = $"SQRT(G{tot}^2+H{tot}^2)";           // Sp = √(ΣP²+ΣQ²)

@@ -88,6 +88,16 @@ public class ExportTests
         int tot = 7 + form.Rows.Count;
         Assert.Equal("Всього по панелі", ws.Cell(tot, 1).GetString());
         Assert.Equal($"SUM(G7:G{tot - 1})", ws.Cell(tot, 7).FormulaA1);
+        // The sheet's formulas give the domain's Pр, Qр and Iр (its one position holds 3 units).
+        Assert.Equal(3, form.Rows[0].N);
+        for (int i = 0; i < form.Rows.Count; i++)
+        {
+            Assert.Equal(form.Rows[i].Pp, ws.Cell(7 + i, 7).GetDouble(), 6);
+            Assert.Equal(form.Rows[i].Qp, ws.Cell(7 + i, 8).GetDouble(), 6);
+            Assert.Equal(form.Rows[i].Ip, ws.Cell(7 + i, 10).GetDouble(), 6);
+        }
+        Assert.Equal(form.Total.Pinst, ws.Cell(tot, 3).GetDouble(), 6);
+        Assert.Equal(form.Total.Ip, ws.Cell(tot, 10).GetDouble(), 6);
     }
 
     [Fact]
