@@ -98,12 +98,11 @@ public static class PanelCableTable
     /// <summary>Кабель группы: ВВГнг(А)-LS 5×16, для нескольких — 2 ВВГнг(А)-LS 3×185.</summary>
     public static string Cable(PanelGroup g)
     {
-        // Uses five conductors for three or more poles and three otherwise. Sections below 1 keep
-        // one decimal in ru-RU format, so 0.5 prints as "0,5"; larger sections print as whole
-        // numbers.
+        // Uses five conductors for three or more poles and three otherwise. The section prints as
+        // it is in ru-RU format, so 0.5 reads "0,5", 2.5 "2,5" and 16 "16".
         var wires = g.BreakerPoles >= 3 ? "5" : "3";
         var section = g.CableSectionMm2 is { } s
-            ? s.ToString(s < 1 ? "0.#" : "0", Ru)
+            ? s.ToString(Ru)
             : "?";
         return g.CableParallel <= 1
             ? $"{g.CableType} {wires}×{section}"

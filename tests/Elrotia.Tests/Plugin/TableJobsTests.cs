@@ -88,8 +88,8 @@ public class TableJobsTests
     {
         var rows = OneGroupedTable(Twice("EL_KZTABLE")).Split('\n');
         Assert.Contains("ЩР2", rows[0]);
-        Assert.StartsWith("1 | №1", rows[2]);
-        Assert.StartsWith("2 | №2", rows[3]);
+        Assert.StartsWith("1 | №1 C6 | ВВГнг 3×2,5 |", rows[2]);
+        Assert.StartsWith("2 | №2 C16 | ВВГнг 5×1,5 |", rows[3]);
     }
 
     [Fact]
