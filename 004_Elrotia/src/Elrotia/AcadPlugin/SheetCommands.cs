@@ -309,13 +309,6 @@ public class SheetCommands
 
         int stamps = SheetDrawing.Write(database, found, order, carried);
 
-        foreach (SheetEntry entry in order)
-        {
-            entry.Title = "(надпись листа " + entry.Number;
-        }
-
-        carried.Date = "03.2026";
-
         int toc = SheetDrawing.Write(database, found, order, carried);
 
         List<SheetFrame> confirmed = SheetDrawing.Scan(database).Select(found => found.Frame).ToList();
@@ -325,7 +318,7 @@ public class SheetCommands
             + "{2}; дата в штампах {3}.\n",
             stamps,
             toc,
-            confirmed.Count(frame => frame.Title.StartsWith("(надпись листа ", StringComparison.Ordinal)),
+            confirmed.Count,
             SheetStamps.Read(confirmed).Date));
     }
 
