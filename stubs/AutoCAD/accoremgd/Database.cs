@@ -361,6 +361,8 @@ public class Transaction : RXObject
     public void Commit()
     {
         if (_done) return;
+        // As AutoCAD does when it closes a changed table: the table's block is redone.
+        foreach (var t in Written.Concat(_created).OfType<Table>().Where(t => t.Db != null && !t.Erased).ToList()) t.RecomputeTableBlock(true);
         Finish();
         foreach (var o in Written) if (o.Db != null && !_created.Contains(o)) _tm.Db.RaiseModified(o);
         var parent = _tm.TopTransaction;

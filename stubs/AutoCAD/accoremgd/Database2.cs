@@ -52,6 +52,7 @@ public sealed partial class Database : RXObject
         o.Owner = owner;
         if (o.Db == null) { o.Db = this; o.H = _next++; ByHandle[o.H] = o; }
         foreach (var c in o.Children().Where(c => c != null && c.Db == null).ToList()) AddObject(c, o.ObjectId);
+        if (o is Table t) t.RecomputeTableBlock(true);
         ObjectAppended?.Invoke(this, new ObjectEventArgs(o));
     }
     internal void AddLoaded(DBObject o, long h) { o.Db = this; o.H = h; ByHandle[h] = o; _next = Math.Max(_next, h + 1); }

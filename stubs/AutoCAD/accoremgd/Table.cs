@@ -132,7 +132,9 @@ public sealed class ColumnsCollection : IEnumerable<Column>
 
 internal readonly record struct Merge(int R1, int C1, int R2, int C2) { public bool Contains(int r, int c) => r >= R1 && r <= R2 && c >= C1 && c <= C2; }
 
-/// Table entity: Position is its top-left corner; rows run down, columns run right.
+/// Table entity: Position is its top-left corner; rows run down, columns run right. As in AutoCAD, a table is a block
+/// reference to its own anonymous block (*T1, *T2...) holding its graphics, made when it joins a database and redone on
+/// RecomputeTableBlock and when a transaction that changed it commits.
 public sealed class Table : BlockReference
 {
     internal List<List<CellData>> Data = new();
@@ -169,7 +171,27 @@ public sealed class Table : BlockReference
         Merges.Add(m);
     }
     public void UnmergeCells(CellRange r) => Merges.RemoveAll(o => o.R1 <= r.BottomRow && r.TopRow <= o.R2 && o.C1 <= r.RightColumn && r.LeftColumn <= o.C2);
-    public void RecomputeTableBlock(bool forceUpdate) { }
+    public void RecomputeTableBlock(bool forceUpdate)
+    {
+        if (Db == null) return;
+        var tm = Db.TransactionManager;
+        if (BlockTableRecord.Obj is not BlockTableRecord b || b.Db != Db || b.Erased)
+        {
+            int n = 1; while (Db.Blocks.Has("*T" + n)) n++;
+            b = new BlockTableRecord { Name = "*T" + n };
+            Db.Blocks.Add(b); tm.AddNewlyCreatedDBObject(b, true);
+            BlockTableRecord = b.ObjectId;
+        }
+        foreach (var id in b.Ents.ToList()) Db.Detach(id.Obj);
+        foreach (var e in Graphics(Point3d.Origin, 0, "0")) { b.AppendEntity(e); tm.AddNewlyCreatedDBObject(e, true); }
+    }
+    /// Its block goes (and comes back) with it: AutoCAD keeps no anonymous block that nothing references.
+    public override void Erase(bool erasing)
+    {
+        base.Erase(erasing);
+        if (BlockTableRecord.Obj is not BlockTableRecord b) return;
+        b.Erase(erasing); foreach (var id in b.Ents) id.Obj.Erase(erasing);
+    }
     internal override IEnumerable<Entity> Content() => Enumerable.Empty<Entity>();
     internal override IEnumerable<Point3d> ExtentPoints() { yield return Position; yield return Position + new Vector3d(Width, -Height, 0).RotateBy(Rotation, Vector3d.ZAxis); }
     public override void TransformBy(Matrix3d m)
@@ -180,15 +202,16 @@ public sealed class Table : BlockReference
         for (int i = 0; i < NC; i++) ColW[i] *= k;
         foreach (var c in Data.SelectMany(r => r)) foreach (var t in c.Contents) if (t.TextHeight.HasValue) t.TextHeight *= k;
     }
-    /// Grid lines and one MText a cell (merged cells once, spanning their range).
-    public override void Explode(DBObjectCollection result)
+    public override void Explode(DBObjectCollection result) { foreach (var e in Graphics(Position, Rotation, LayerName)) result.Add(e); }
+    /// Grid lines and one MText a cell (merged cells once, spanning their range), the top-left corner at the given point.
+    private IEnumerable<Entity> Graphics(Point3d at, double rotation, string layer)
     {
-        var rot = Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin);
-        Point3d P(double x, double y) => Position + new Vector3d(x, -y, 0).TransformBy(rot);
+        var rot = Matrix3d.Rotation(rotation, Vector3d.ZAxis, Point3d.Origin);
+        Point3d P(double x, double y) => at + new Vector3d(x, -y, 0).TransformBy(rot);
         double W = Width, y0 = 0;
-        for (int i = 0; i <= NR; i++) { result.Add(new Line(P(0, y0), P(W, y0)) { LayerName = LayerName }); if (i < NR) y0 += RowH[i]; }
+        for (int i = 0; i <= NR; i++) { yield return new Line(P(0, y0), P(W, y0)) { LayerName = layer }; if (i < NR) y0 += RowH[i]; }
         double x0 = 0;
-        for (int j = 0; j <= NC; j++) { result.Add(new Line(P(x0, 0), P(x0, Height)) { LayerName = LayerName }); if (j < NC) x0 += ColW[j]; }
+        for (int j = 0; j <= NC; j++) { yield return new Line(P(x0, 0), P(x0, Height)) { LayerName = layer }; if (j < NC) x0 += ColW[j]; }
         for (int i = 0; i < NR; i++)
             for (int j = 0; j < NC; j++)
             {
@@ -196,12 +219,13 @@ public sealed class Table : BlockReference
                 if (Merges.Any(m => m.Contains(i, j)) && (mg.R1 != i || mg.C1 != j)) continue;
                 var cell = Cells[i, j]; if (string.IsNullOrEmpty(cell.TextString)) continue;
                 double x = ColW.Take(j).Sum(), y = RowH.Take(i).Sum();
-                result.Add(new MText { Contents = cell.TextString, TextHeight = cell.TextHeight ?? 2.5, Location = P(x + 1, y + 1), Rotation = Rotation, LayerName = LayerName, TextStyleId = cell.TextStyleId });
+                yield return new MText { Contents = cell.TextString, TextHeight = cell.TextHeight ?? 2.5, Location = P(x + 1, y + 1), Rotation = rotation, LayerName = layer, TextStyleId = cell.TextStyleId };
             }
     }
     internal override void CloneParts()
     {
         base.CloneParts();
+        BlockTableRecord = default;
         Data = Data.Select(r => r.Select(c => c.Copy()).ToList()).ToList(); RowH = RowH.ToList(); ColW = ColW.ToList(); RowStyle = RowStyle.ToList(); Merges = Merges.ToList();
     }
 }
