@@ -68,6 +68,7 @@ public class DiagJobsTests
         Assert.Contains("section:", Seg(o, "EL_SECTION_CLAIM"));
         Assert.Contains("ТАБЛИЦА 7 строк", Seg(o, "EL_INFO"));
         Assert.Equal(7, Count(Seg(o, "EL_QF_STATES"), "задано «"));
+        Assert.Equal(7, Count(Seg(o, "EL_QF_STATES"), "\n  ATT 13 "));
         Assert.Equal(10, Count(Seg(o, "EL_DIAG_P103"), "PASS"));
         Assert.Equal(7, Count(Seg(o, "EL_DIAG_P122"), "PASS"));
         Assert.Contains("Result checked=", Seg(o, "EL_DIAG_P264"));

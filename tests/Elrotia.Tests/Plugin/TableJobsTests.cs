@@ -20,6 +20,26 @@ public class TableJobsTests
             new Dictionary<string, string> { ["ELROTIA_INPUT"] = file, ["EL_PLAN_PANEL"] = "ЩР2" }, drawing);
     }
 
+    /// <summary>
+    /// ЩР1 of the two-panel project with a third panel, ЩР3 (sockets 2 kW on L2, 18 m), fed by ЩР1's
+    /// group 4 (35 m): the command twice, the first run's placements answered with points.
+    /// </summary>
+    private static PluginRun ThreePanels(string command, int points)
+    {
+        var project = DomainProject.TwoPanels();
+        var sockets = DomainProject.Receiver(5, "Розетки", 2, 1, 0.95, Elrotia.Domain.Models.ProtectionLoadKind.NoMotor);
+        var group = DomainProject.Group(31, 1, Elrotia.Domain.Models.PhaseLeg.L2, 18, sockets);
+        var feed = DomainProject.Group(14, 4, Elrotia.Domain.Models.PhaseLeg.All, 35);
+        var third = new Elrotia.Domain.Models.Panel { Id = 3, Name = "ЩР3", SupplyGroupId = 14, Groups = { group } };
+        project.Panels[0].Groups.Add(feed);
+        project.Panels.Add(third);
+        project.Receivers.Add(sockets);
+        (feed.Panel, feed.PanelId, group.Panel, group.PanelId) = (project.Panels[0], 1, third, 3);
+        (sockets.Panel, sockets.PanelId, sockets.PanelGroup, sockets.PanelGroupId) = (third, 3, group, 31);
+        return PluginRun.Run(new[] { command }.Concat(Enumerable.Repeat("0,0", points)).Append(command),
+            new Dictionary<string, string> { ["ELROTIA_INPUT"] = PluginRun.Project(project), ["EL_PLAN_PANEL"] = "ЩР1" });
+    }
+
     private static int Count(string saved, string type) => Regex.Matches(saved, $@"^\w+\t{type}\t", RegexOptions.Multiline).Count;
 
     /// <summary>The table's cell texts, row by row (cells are written escaped, with height and colour after the text).</summary>
@@ -129,6 +149,35 @@ public class TableJobsTests
     {
         var cells = OneGroupedTable(Twice("EL_SPEC"));
         Assert.Matches(@"ЩР1, ЩР2 \| 1\w*Щит распределительный \|[^|]*\|[^|]*\|[^|]*\| шт \| 2", cells);
+    }
+
+    /// <summary>
+    /// The single-line scheme of ЩР1 kept as one group: breaker ratings in the breaker blocks' attributes,
+    /// cable marks (type, cores, section through the hidden number format: 6 mm² prints s_567) and
+    /// lengths on the lines, loads and lengths in its table.
+    /// </summary>
+    [Fact]
+    public void Scheme_PanelWithItsCalculationReplaced()
+    {
+        var run = ThreePanels("EL_SCHEME", 1);
+        var rows = OneGroupedTable(run).Split('\n');
+        Assert.EndsWith("| 11,00 | 6,00 | 5,20 | 2,00", rows[1]);
+        Assert.EndsWith("| 30,0 | 20,0 | 40,0 | 35,0", rows[8]);
+        Assert.Equal(["25А", "10А", "25А", "20А"], Regex.Matches(run.Saved, @"\tAttributeReference\t\w+\tTag=13\t[^\n]*?\tTextString=([^\t]*)").Select(m => m.Groups[1].Value));
+        foreach (var mark in new[] { "1s_537ВВГнгs_46s_3822s_567", "2s_537ВВГнгs_46s_3822s_527", "3s_537ВВГнгs_46s_3822s_547", "4s_537ВВГнгs_46s_3822s_537", "s_382435,0s_1845" })
+            Assert.Contains("\tContents=" + mark + "\t", run.Saved);
+    }
+
+    /// <summary>The sheet of ЩР1 in the console: scheme, load table, cable need and journal, each its own group, all replaced by the second run.</summary>
+    [Fact]
+    public void Sheet_SchemeAndSchedulesReplaced()
+    {
+        var run = ThreePanels("EL_SHEET", 4);
+        Assert.True(Count(run.Saved, "Table") == 4 && Count(run.Saved, "Group") == 4, run.Output);
+        var cells = Cells(run.Saved);
+        Assert.Contains("| 11,00 | 6,00 | 5,20 | 2,00", cells);
+        Assert.Contains("\nРозетки | 1 |", cells);
+        Assert.Contains("Pр 24.20 кВт, Iр 40.72 А. Обновлено.", run.Output);
     }
 
     [Fact]
