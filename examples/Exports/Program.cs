@@ -1,20 +1,48 @@
 /*
- * Example of the library calls of Elrotia.Drawing and Elrotia.Excel: loads a project file as the
- * program saved it (with its calculated values; nothing is recalculated here) and writes each
- * export into the output folder; the importers then read the load schedule back.
+ * Example of the library calls of Elrotia.Drawing and Elrotia.Excel: loads a project file, calculates
+ * it as the plug-in does (behind its licence) and writes each export into the output folder; the
+ * importers then read the load schedule back.
  * Usage: dotnet run --project examples/Exports -- <project.json> <output folder>
  */
+using Elrotia.Data;
+using Elrotia.Data.Licensing;
 using Elrotia.Data.Serialization;
 using Elrotia.Domain.Calc.ShortCircuit;
+using Elrotia.Domain.Calculators;
+using Elrotia.Domain.Reference;
 using Elrotia.Drawing;
 using Elrotia.Excel;
+using Obvovio.Core.Licensing;
 
 if (args.Length != 2)
 {
     Console.Error.WriteLine("usage: Exports <project.json> <output folder>");
     return 1;
 }
+if (!File.Exists(args[0]))
+{
+    Console.Error.WriteLine("project file not found: " + args[0]);
+    return 1;
+}
 var p = ProjectSerializer.Load(args[0]);
+
+// The project file keeps no calculated values: calculate it as the plug-in does before its exports
+// (004 ProjectService.CalculateProject), with the licence bound to the calculation as at its start.
+CalcGateBinding.Ensure();
+LicenseManager.Start();
+if (CalcGate.Allowed)
+{
+    _ = CableMarkStore.Shared;
+    CalcContext.Of(p).Apply();
+    foreach (var receiver in p.Receivers)
+        if (receiver.Category is null && receiver.CategoryId > 0)
+            receiver.Category = Catalogs.ById(receiver.CategoryId);
+    var calc = RtmProjectCalculator.Recalculate(p.Panels, p.Receivers, true, p.Supply, p.CalculationMethod).Calc;
+    foreach (var (stage, error) in calc?.Errors ?? [])
+        Console.Error.WriteLine($"calculation error «{stage}»: {error.Message}");
+    VoltageDropFromTp.Apply(p.Panels, p.Supply);
+}
+else Console.WriteLine(CalcGate.Message);
 string dir = Directory.CreateDirectory(args[1]).FullName;
 string Out(string name)
 {
