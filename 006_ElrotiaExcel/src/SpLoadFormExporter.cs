@@ -212,13 +212,14 @@ public static class SpLoadFormExporter
     }
 
     /// <summary>
-    /// The eleven headings fill columns A to K, matching the eleven numbered columns and the merge
-    /// width used for the title rows.
+    /// The eleven headings name columns A to K as each row writes them, in the units of the values
+    /// (kW, kvar, kV·A, A), matching the eleven numbered columns and the merge width used for the
+    /// title rows.
     /// </summary>
     private static readonly string[] Head =
     {
-        "Найменування навантаж. вузлів", "Од. вим.", "Кількість N, шт.", "Pінст, Вт", "Кс", "cos φ",
-        "tg φ", "Pр, Вт", "Qр, вар", "Sр, В·А", "Iр, А",
+        "Найменування навантаж. вузлів", "Кількість N, шт.", "Pінст, кВт", "Кс", "cos φ",
+        "Pн = N·Pінст, кВт", "Pр, кВт", "Qр, квар", "Sр, кВ·А", "Iр, А", "Джерело Кс",
     };
 }
 

@@ -84,6 +84,7 @@ public class ExportTests
         using var wb = new XLWorkbook(file);
         var ws = wb.Worksheet("ЩР-1");
         Assert.Equal("Найменування навантаж. вузлів", ws.Cell(5, 1).GetString());
+        Assert.Equal("Pр, кВт", ws.Cell(5, 7).GetString());   // over the Pр the rows write
         Assert.Equal(form.Rows[0].Name, ws.Cell(7, 1).GetString());
         int tot = 7 + form.Rows.Count;
         Assert.Equal("Всього по панелі", ws.Cell(tot, 1).GetString());
