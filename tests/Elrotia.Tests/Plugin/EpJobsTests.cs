@@ -108,5 +108,10 @@ public class EpJobsTests
         Assert.Equal(["2 этаж|3.3|3.2|False", "Копия|0|3|True"], Floors(path).Select(f => FormattableString.Invariant($"{f.Name}|{f.LevelM}|{f.CeilingHeightM}|{f.Rooms}")));
         Assert.Contains("В этой точке нет этажа.", run.Output);
         Assert.Contains("Высота помещений — от 1 до 30 м", run.Output); // refused: the floor keeps 3.2
+        // The frames are redrawn: the new name, the copy naming it as its master, none for the forgotten floor.
+        string[] Captions(string dwg) => Ents(dwg, "MText").Where(l => l.Contains("Layer=OBVOVIO_ЭТАЖИ")).Select(l => Regex.Match(l, "Contents=([^\t]*)").Groups[1].Value).ToArray();
+        Assert.Equal(Floors(path).Select(f => f.FrameCaption(f.MasterId == 1 ? "2 этаж" : null)), Captions(run.Saved));
+        var gone = PluginRun.Run(["EL_FLOOR_EDIT", "5000,5000", "Да", "EL_FLOOR_EDIT", "25000,5000", "Да"], drawing: run.Saved);
+        Assert.Empty(Captions(gone.Saved)); // the last floor's frame goes with it
     }
 }

@@ -40,12 +40,12 @@ public class PlanUnderlayCommands
         Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += OnIdle;
     }
 
-    /// <summary>Erases the old frames and draws one per floor; a drawing without floors is left untouched.</summary>
+    /// <summary>Erases the old frames and draws one per floor; a drawing without floors and frame layer is left untouched.</summary>
     internal static void RefreshFrames(Document doc)
     {
         var db = doc.Database;
         var floors = FloorStore.LoadFloors(db);
-        if (floors.Count == 0) return;
+        if (floors.Count == 0 && IsFrameLayerOn(db) is null) return;
         using var _ = doc.LockDocument();
         using var tr = db.TransactionManager.StartTransaction();
         var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
@@ -91,6 +91,7 @@ public class PlanUnderlayCommands
         if (forget is null) return;
         if (forget.Value) floors.Remove(floor);
         FloorStore.SaveFloors(doc.Database, floors);
+        RefreshFrames(doc);
         ed.WriteMessage(forget.Value ? "\nЭтаж забыт: " + floor.Name : "\nЭтаж: " + floor.Title);
     }
 
