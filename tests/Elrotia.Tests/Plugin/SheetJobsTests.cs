@@ -34,7 +34,7 @@ public class SheetJobsTests
     {
         var run = PluginRun.Run(["EL_SHEETS"], null, Frames());
         Assert.Contains("Состав альбома: 2 листов", run.Output);
-        Assert.Contains("Вписано: штампов у листов 2, записей в оглавлении 0. В оглавлении листов 2; дата в штампах 02.2026", run.Output);
+        Assert.Contains("Вписано: штампов у листов 2. В оглавлении листов 2; дата в штампах 02.2026", run.Output);
         Assert.Matches("Tag=ЛИСТОВ\t[^\n]*\tTextString=2\t", run.Saved);
         // The renumbered sheets keep their own titles and date (read back from the stamps above).
         Assert.Matches("Tag=НАЗВАНИЕ_ЛИСТА\t[^\n]*\tTextString=Общие данные\t", run.Saved);

@@ -309,15 +309,12 @@ public class SheetCommands
 
         int stamps = SheetDrawing.Write(database, found, order, carried);
 
-        int toc = SheetDrawing.Write(database, found, order, carried);
-
         List<SheetFrame> confirmed = SheetDrawing.Scan(database).Select(found => found.Frame).ToList();
 
         editor.WriteMessage(string.Format(
-            "Вписано: штампов у листов {0}, записей в оглавлении {1}. В оглавлении листов "
-            + "{2}; дата в штампах {3}.\n",
+            "Вписано: штампов у листов {0}. В оглавлении листов "
+            + "{1}; дата в штампах {2}.\n",
             stamps,
-            toc,
             confirmed.Count,
             SheetStamps.Read(confirmed).Date));
     }
