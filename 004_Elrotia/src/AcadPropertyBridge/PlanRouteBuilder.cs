@@ -110,7 +110,7 @@ internal static class PlanRouteBuilder
             if (tree != null)
                 foreach (var fed in tree.FedBy(g))
                     if (plan.Panels.FirstOrDefault(p => p.PanelId == fed.Id).Panel is { } sub)
-                        eps.Add(new RouteEp(sub.Handle, -fed.Id, 1, sub.At, 0) { Box = sub.Box });
+                        eps.Add(new RouteEp(sub.Handle, -fed.Id, 1, sub.At, settings.PanelDropM) { Box = sub.Box });
             var others = plan.Eps.Where(e => GroupOf(e.Ep.ReceiverId) != g.Id).Select(e => (e.Ep, GroupOf(e.Ep.ReceiverId))).ToList();
             return new RouteGraph.GroupInput(g.Id, eps, others);
         }).ToList();
