@@ -45,12 +45,12 @@ public class PlanUnderlayCommands
     {
         var db = doc.Database;
         var floors = FloorStore.LoadFloors(db);
-        if (floors.Count == 0 && IsFrameLayerOn(db) is null) return;
         using var _ = doc.LockDocument();
         using var tr = db.TransactionManager.StartTransaction();
         var layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
         if (!layers.Has(FrameLayer))
         {
+            if (floors.Count == 0) return;
             layers.UpgradeOpen();
             var layer = new LayerTableRecord { Name = FrameLayer, IsPlottable = false };
             layers.Add(layer);
