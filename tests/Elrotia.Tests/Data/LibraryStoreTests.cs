@@ -66,6 +66,8 @@ public class LibraryStoreTests
         Assert.Null(LibraryStore.AddGroup(lib, "A"));
         Assert.NotNull(LibraryStore.AddGroup(lib, "A"));
         Assert.DoesNotContain("/", LibraryStore.SafeName("a/b"));
+        Assert.Null(LibraryStore.AddGroup(lib, ".B"));
+        Assert.Contains(LibraryStore.Groups(lib), g => g.Name == "B");
     }
 
     [Fact]

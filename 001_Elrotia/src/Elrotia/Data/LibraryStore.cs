@@ -109,7 +109,7 @@ public class LibraryStore {
         string t = (text ?? "").Trim();
         foreach (char c in System.IO.Path.GetInvalidFileNameChars())
             t = t.Replace(c, ' ');
-        t = t.Trim().TrimEnd('.');
+        t = t.Trim().Trim('.');
         return t.Length == 0 ? null : t;
     }
 
