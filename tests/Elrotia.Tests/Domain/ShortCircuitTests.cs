@@ -66,6 +66,9 @@ public sealed class ShortCircuitTests
         var p = DomainProject.TwoPanels();                               // the feeding group has no section
         var net = ScNetwork.Build(p.Panels, DomainProject.TransformerSupply(), null);
         Assert.Contains(net.Bus(p.Panels[1])!.Notes, n => n.Origin == ValueOrigin.Missing);
+        var supply = DomainProject.TransformerSupply();                  // the second intake run has no section
+        supply.SetInputs([new SupplyInput { PanelId = 1, Segments = [new CableRun { Mark = "ВВГнг", SectionMm2 = 95, LengthM = 100 }, new CableRun { Mark = "ВВГнг", LengthM = 20 }] }]);
+        Assert.Contains(ScNetwork.Build(p.Panels, supply, null).Bus(p.Panels[0])!.Notes, n => n.Origin == ValueOrigin.Missing && n.Text.StartsWith("Участок 2"));
 
         var none = ScNetwork.Build(p.Panels, new SupplyData { SourceKind = SourceKind.Transformer }, null);
         Assert.Empty(none.Buses);

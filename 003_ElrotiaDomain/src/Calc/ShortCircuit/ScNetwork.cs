@@ -76,6 +76,9 @@ public sealed partial class ScNetwork
                 result.Add((run, point));
             }
         }
+        // Notes of trailing runs that were not counted go on the last counted point.
+        if (result.Count > 0 && !ReferenceEquals(result[^1].Point, point))
+            result[^1] = (result[^1].Cable, point);
         return result;
     }
 
