@@ -97,7 +97,7 @@ public static class CableSchedules
                 ? $"{Math.Max(1, g.CableParallel)}{zenmevel.avg.jG()}{Cores(g)}{zenmevel.avg.W()}{Sec(s)}{zenmevel.avg.BH()}"
                 : zenmevel.avg.dQ();
             var length = LineLengthM(g);
-            var pe = length is { } L ? Math.Min(L, ExtraCoreLengthM(g)) : 0;
+            var pe = length is { } L && g.CableSectionMm2 != null ? Math.Min(L, ExtraCoreLengthM(g)) : 0;
 
             rows.Add(new CableJournalRow($"{panel.Name}{zenmevel.avg.Ch()}{g.GroupNumber}", $"{panel.Name}{zenmevel.avg.ahY()}{g.GroupNumber}", Consumer(g),
                 g.CableType, secText, length is { } L0 ? (pe > 1e-9 ? L0 - pe : L0) : null, InstallationText(g),
