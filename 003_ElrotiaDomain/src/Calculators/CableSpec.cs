@@ -62,7 +62,7 @@ public static class CableSpec
         // ng is set only by the «-LS» or «-HF» suffix; the next checks reject a mark that has a
         // prefix but lacks it, so Name falls back to Latin.
         bool ng = m.Groups["ng"].Success;
-        bool xlpe = p == "П" || p == "п", pvc = p == "В" || p == "в";
+        bool xlpe = p == "П" || p == "п", pvc = p == "В" || p == "в" || p == "ВВ" || p == "пВ";
         // An «ПУ» prefix adds the local-screen phrase independently of the insulation choice.
         bool screenLocal = p.StartsWith("ПУ", StringComparison.Ordinal);
         if (p.Length > 0 && !ng) return null;
