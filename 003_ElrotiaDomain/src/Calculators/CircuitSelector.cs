@@ -95,7 +95,7 @@ public static class CircuitSelector
         bool openInstall = false, double upstreamDuPercent = 0)
     {
         // Кабель — контур группы: 3 фазы либо однофазный.
-        bool threePhase = g.BreakerPoles == 3 || g.PhaseCount == 3;
+        bool threePhase = g.BreakerPoles >= 3 || g.PhaseCount == 3;
         double cos = LoadCalculator.GetAveragePowerFactor(g.Receivers);
         // Если у группы есть цепочка участков — ΔU и L/S считаются по пути, а не по длине контура.
         var tree = GroupLineCalculator.Tree(g);

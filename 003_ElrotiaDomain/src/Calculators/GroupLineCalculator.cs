@@ -73,7 +73,7 @@ public static class GroupLineCalculator
             : LoadCalculator.GetAveragePowerFactor(g.Receivers);
         return LoadCalculator.CalculateVoltageDrop(
             g.CalculatedPowerKw, g.CableLengthM.Value, g.CableSectionMm2.Value, pf,
-            g.BreakerPoles == 3 || g.PhaseCount == 3, g.CableType, g.CableParallel);
+            g.BreakerPoles >= 3 || g.PhaseCount == 3, g.CableType, g.CableParallel);
     }
 
     /// <summary>Суммарная длина кабеля группы: вся сеть маршрута/звезды; без сети — CableLengthM.</summary>
@@ -137,7 +137,7 @@ public static class GroupLineCalculator
     /// </summary>
     public static GroupLineResult Calculate(PanelGroup g, IReadOnlyList<LineSegment> tree, double? sectionOverride = null, int? parallelOverride = null)
     {
-        bool ph3 = g.BreakerPoles == 3 || g.PhaseCount == 3;
+        bool ph3 = g.BreakerPoles >= 3 || g.PhaseCount == 3;
         double section = sectionOverride ?? g.CableSectionMm2 ?? 0;
         int par = Math.Max(1, parallelOverride ?? g.CableParallel);
 

@@ -19,7 +19,7 @@ public static class LoadCalculator
         var powerFactor = GetAveragePowerFactor(group.Receivers);
         // Three-phase: explicit PhaseCount==3 or 3-pole Circuit Breaker in group
         var current = CalculateCurrent(connectedKw, powerFactor,
-            group.BreakerPoles == 3 || group.PhaseCount == 3);
+            group.BreakerPoles >= 3 || group.PhaseCount == 3);
 
         return new GroupLoadResult(installedKw, connectedKw, current, powerFactor);
     }

@@ -90,7 +90,7 @@ public static class LoadMethod
             return new GroupLoadResult(0, 0, 0, 1);
         }
         // Трёхфазная группа — по числу полюсов автомата или числу фаз.
-        var t = Node(g.Receivers.ToList(), g.BreakerPoles == 3 || g.PhaseCount == 3, g.InstalledPowerKw);
+        var t = Node(g.Receivers.ToList(), g.BreakerPoles >= 3 || g.PhaseCount == 3, g.InstalledPowerKw);
         return new GroupLoadResult(t.InstalledKw, t.CalculatedKw, t.CurrentA, t.PowerFactor);
     }
 }

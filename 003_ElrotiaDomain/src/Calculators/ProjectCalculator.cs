@@ -174,7 +174,7 @@ public static class ProjectCalculator
         else if (selectEquipment)
         {
             double? maximumALowerRating = group.CableSectionMm2 is { } selectedSection
-                ? CableSelector.GetAllowedCurrent(selectedSection, group.BreakerPoles == 3, false,
+                ? CableSelector.GetAllowedCurrent(selectedSection, group.BreakerPoles >= 3, false,
                     group.CableType, group.CableParallel, false)
                 : null;
             var adjustment = CircuitSelector.ReconcileBreaker(
@@ -184,7 +184,7 @@ public static class ProjectCalculator
             group.BreakerCurrentA = adjustment.BreakerCurrentA;
             if (group.CableSectionMm2 == null)
                 group.CableSectionMm2 = CableSelector.SelectSection(result.CurrentA,
-                    group.BreakerPoles == 3, false, group.CableType, group.CableParallel, false);
+                    group.BreakerPoles >= 3, false, group.CableType, group.CableParallel, false);
         }
 
         // Пересчёт падения по выбранному/заданному сечению
@@ -241,7 +241,7 @@ public static class ProjectCalculator
             // Кабель должен выдерживать номинал автомата.
             if (group.BreakerCurrentA is { } currentA)
             {
-                bool threePhase = group.BreakerPoles == 3;
+                bool threePhase = group.BreakerPoles >= 3;
                 double? allowedA = group.CableSectionMm2 is { } section
                     ? CableSelector.GetAllowedCurrent(section, threePhase, false,
                         group.CableType, group.CableParallel, false)

@@ -87,6 +87,17 @@ public sealed class LoadTests
         Assert.Equal(before, CalcContext.Current);
     }
 
+    [Fact]
+    public void Rtm_group_on_a_four_pole_breaker_is_three_phase()
+    {
+        using var _ = LoadMethod.Use(CalculationMethod.Rtm361832);
+        var g = DomainProject.Group(1, 1, PhaseLeg.All, 10, DomainProject.Receiver(1, "Л", 1.2, 1, 1.0));
+        g.BreakerPoles = 3;
+        double i3 = LoadMethod.Group(g).CurrentA;
+        g.BreakerPoles = 4;
+        Assert.Equal(i3, LoadMethod.Group(g).CurrentA, 6);
+    }
+
     [Theory]
     [InlineData(1, 0.1, false, 8.00)]    // table 1, first row
     [InlineData(10, 0.4, false, 1.07)]   // table 1, nэ = 10
