@@ -80,7 +80,7 @@ public static class PhaseBalancer
 
         // Группа без потребителей считается нагруженной, только если у неё
         // есть расчётная мощность.
-        if (g.Receivers.Count == 0 && g.CalculatedPowerKw > 0)
+        if (g.Receivers.Count > 0 || g.CalculatedPowerKw > 0)
         {
             return g.BreakerPoles >= 3 ? 3 : 1;
         }
