@@ -63,6 +63,7 @@ public static class SupplyChain
             : supply.Inputs.Any(i => i.Runs.Count > 0 || i.Point != null)
                 ? null
                 : PanelTree.Build(panels).Roots.FirstOrDefault();
+        string dropError = null;
         double? voltUp(int n)
         {
             if (panel == null) return null;
@@ -74,7 +75,7 @@ public static class SupplyChain
                 return VoltageDropFromTp.Compute(panels, WithInput(supply, di))
                     .TryGetValue(panel, out TpDrop tpv) ? tpv.Total : (double?)null;
             }
-            catch (Exception) { return null; }
+            catch (Exception ex) { dropError = ex.Message; return null; }
         }
         string srcName = panel?.Name ?? zenmevel.avg.aaM();
         ScPoint src = null, eff = null;
@@ -178,6 +179,7 @@ public static class SupplyChain
                     (inp.Drop switch { ExternalDrop.FromConnection => zenmevel.avg.aoh(),
                         ExternalDrop.Given => zenmevel.avg.aoI(), _ => inp.Point != null ? zenmevel.avg.aoi() : zenmevel.avg.aoJ() }));
             else if (panel == null) verify.Add(zenmevel.avg.aoj());
+            if (dropError != null) verify.Add(zenmevel.avg.aOu() + dropError);
         }
         IReadOnlyList<string> notes = (znAfter ?? eff)?.Notes.Select(n => n.Text).Distinct().ToList()
                                       ?? (IReadOnlyList<string>)new List<string>();
