@@ -241,7 +241,7 @@ public sealed class RoomLighting
             if (n.EGeneralLx is not { } e) return $"{n.Title} (CSN {n.ECombined})";
             var req = $"{e:0} lx" + (StepsUp > 0 ? $" → {RequiredLx:0} lx (+1)" : "");
             var text = $"{req}, rovina {n.Plane}"
-                + (n.DiscomfortM is { } m ? $", M_{(n.MIsGlareP ? "" : "P")}≤{m:0}" : "")
+                + (n.DiscomfortM is { } m ? $", M_{(n.MIsGlareP ? "P" : "")}≤{m:0}" : "")
                 + (n.Pulsation is { Length: > 0 } z ? $", blikání {z}" : "")
                 + (n.ECylLx is { } c ? $", cyl. {c:0} lx" : "");
             if (n.OptimalResidential) text += ". Optimal annual-average illuminances";

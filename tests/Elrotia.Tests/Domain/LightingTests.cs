@@ -49,6 +49,7 @@ public sealed class LightingTests
         room.SetNorm(rows[1]);
         Assert.Equal(rows[1], room.Norm);
         Assert.Equal(400, room.RequiredLx);   // 300 lx, one step up the scale for a room without daylight
+        Assert.Contains("M_≤40", room.NormText);
     }
 
     [Theory]
