@@ -55,7 +55,7 @@ public static class NetworkTopology
         // 1) ראשיים ושורשים
         if (mains.Count == 0)
             issues.Add(new($"לא מסומן ראשי ({tree.Roots.Count} שורשים בעץ) — המערכת לא תיחשב לשרטוט דין"));
-        foreach (var m in mains.Where(d => !mains.Contains(d) && !inputs.Contains(d)))
+        foreach (var m in mains.Where(d => tree.Roots.Contains(d) && !inputs.Contains(d)))
             issues.Add(new($"ראשי ש{m.Name} — אין לו מבוא בחוץ ולא מסועף מלוח משפיע", m));
         foreach (var r in tree.Roots.Where(r => !mains.Contains(r) && !inputs.Contains(r)))
             issues.Add(new($"שורש ללא ראשי ({r.Name}) — מערכת לא תזוהה לשרטוט דין", r));
