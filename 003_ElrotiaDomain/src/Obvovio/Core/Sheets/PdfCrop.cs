@@ -50,6 +50,7 @@ public static class PdfCrop
             {
                 var map = new Dictionary<int, int>();
                 var bodies = new List<(int Num, string Dict, string Body, bool Page)>();
+                var nodes = new Dictionary<int, string>(); string? cat = null;
                 var text = Bytes.GetString(File.ReadAllBytes(parts[p]));
                 var (xrefMap, offXref) = Xref(text);
                 var pos = xrefMap.OrderBy(kv => kv.Value).ToList();
@@ -83,17 +84,20 @@ public static class PdfCrop
                     var dict = dm.Success ? chunk.Substring(0, dm.Index + 2) : chunk;
                     var body = dm.Success ? chunk.Substring(dm.Index + 2) : "";
                     // корень и узел страниц части заменяются общими объектами 1 и 2
-                    if (Regex.IsMatch(dict, @"/Type\s*/Catalog\b")) map[num] = 1;
-                    else if (Regex.IsMatch(dict, @"/Type\s*/Pages\b")) map[num] = 2;
+                    if (Regex.IsMatch(dict, @"/Type\s*/Catalog\b")) { map[num] = 1; cat = dict; }
+                    else if (Regex.IsMatch(dict, @"/Type\s*/Pages\b")) { map[num] = 2; nodes[num] = dict; }
                     else { map[num] = next++; bodies.Add((num, dict, body, Regex.IsMatch(dict, @"/Type\s*/Page\b"))); }
                 }
+                var order = new List<int>(); var inh = new Dictionary<int, Dictionary<string, string>>();
+                var rm = cat == null ? Match.Empty : Regex.Match(cat, @"/Pages\s+(\d+)\s+\d+\s+R\b");
+                if (rm.Success) Walk(int.Parse(rm.Groups[1].Value, Inv), new Dictionary<string, string>(), nodes, order, inh, new HashSet<int>());
                 foreach (var (num, dict, body, page) in bodies)
                 {
-                    var nd = Regex.Replace(dict, @"^\d+\s+\d+\s+obj\b", map[num].ToString(Inv) + " 0 obj");
+                    var src = page && inh.TryGetValue(num, out var up) ? Inherit(dict, up) : dict;
+                    var nd = Regex.Replace(src, @"^\d+\s+\d+\s+obj\b", map[num].ToString(Inv) + " 0 obj");
                     nd = Regex.Replace(nd, @"\b(\d+)\s+0\s+R\b", m => map.TryGetValue(int.Parse(m.Groups[1].Value, Inv), out var to) ? to.ToString(Inv) + " 0 R" : "null");
                     if (page)
                     {
-                        xrefs.Add(map[num]);
                         var pg = p < pages.Count ? pages[p] : default;
                         if (pg.Width > 0 && pg.Height > 0 && (pg.BoxW - pg.Width > 0.6 || pg.BoxH - pg.Height > 0.6))
                         {
@@ -105,6 +109,8 @@ public static class PdfCrop
                     }
                     renamed.Add((map[num], nd + body));
                 }
+                var pageNums = bodies.Where(b => b.Page).Select(b => b.Num).ToList();
+                xrefs.AddRange(order.Where(pageNums.Contains).Concat(pageNums).Distinct().Select(n => map[n]));
             }
             if (xrefs.Count == 0) throw new InvalidDataException("В частях нет страниц под кроп.");
             using var ms = new MemoryStream();
@@ -149,6 +155,45 @@ public static class PdfCrop
     private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static void W(MemoryStream ms, string s) { var b = Bytes.GetBytes(s); ms.Write(b, 0, b.Length); }
+
+    // Обход дерева страниц части: порядок листьев по /Kids и наследуемые записи (ближний узел важнее).
+    private static void Walk(int node, Dictionary<string, string> up, Dictionary<int, string> nodes, List<int> order, Dictionary<int, Dictionary<string, string>> inh, HashSet<int> seen)
+    {
+        if (!seen.Add(node) || !nodes.TryGetValue(node, out var d)) return;
+        up = new Dictionary<string, string>(up);
+        foreach (var key in new[] { "Resources", "MediaBox", "CropBox", "Rotate" })
+            if (Val(d, key) is string v) up[key] = v;
+        var kids = Regex.Match(d, @"/Kids\s*\[([^\]]*)\]");
+        foreach (Match k in Regex.Matches(kids.Groups[1].Value, @"(\d+)\s+\d+\s+R\b"))
+        {
+            var n = int.Parse(k.Groups[1].Value, Inv);
+            if (nodes.ContainsKey(n)) Walk(n, up, nodes, order, inh, seen);
+            else { order.Add(n); inh[n] = up; }
+        }
+    }
+
+    // Значение ключа словаря: ссылка, массив, число или вложенный словарь << >>.
+    private static string? Val(string dict, string key)
+    {
+        var m = Regex.Match(dict, "/" + key + @"\b\s*(\d+\s+\d+\s+R\b|\[[^\]]*\]|<<|-?\d+)");
+        if (!m.Success) return null;
+        if (m.Groups[1].Value != "<<") return m.Groups[1].Value;
+        int d = 0, s = m.Groups[1].Index, k = s;
+        for (; k < dict.Length - 1; k++)
+        {
+            if (dict[k] == '<' && dict[k + 1] == '<') { d++; k++; }
+            else if (dict[k] == '>' && dict[k + 1] == '>') { d--; k++; if (d == 0) break; }
+        }
+        return dict.Substring(s, Math.Min(dict.Length, k + 1) - s);
+    }
+
+    // Дописывает в словарь страницы унаследованные записи, которых в нём нет.
+    private static string Inherit(string dict, Dictionary<string, string> up)
+    {
+        var add = string.Concat(up.Where(kv => !Regex.IsMatch(dict, "/" + kv.Key + @"\b")).Select(kv => " /" + kv.Key + " " + kv.Value));
+        var at = dict.IndexOf("<<", StringComparison.Ordinal);
+        return at < 0 || add.Length == 0 ? dict : dict.Insert(at + 2, add);
+    }
 
     // Разбор классической xref-таблицы последней редакции: номер объекта -> смещение, плюс смещение самой таблицы.
     private static (Dictionary<int, int> Map, int Xref) Xref(string b)
