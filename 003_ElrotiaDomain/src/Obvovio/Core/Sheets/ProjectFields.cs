@@ -91,20 +91,24 @@ public static class ProjectFields
     {
         try
         {
-            var path = System.IO.Path.Combine(folder, PeopleFile);
-            if (!System.IO.File.Exists(path)) return new List<string>();
-            using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(path));
-            return doc.RootElement.GetProperty("names").EnumerateArray()
-                   .Select(e => (e.GetString() ?? "").Trim()).Where(s => s.Length > 0)
-                   .Distinct(StringComparer.OrdinalIgnoreCase)
-                   .OrderBy(s => s, StringComparer.CurrentCultureIgnoreCase).ToList();
+            return ReadPeople(System.IO.Path.Combine(folder, PeopleFile));
         }
         catch { return new List<string>(); }
     }
 
+    private static List<string> ReadPeople(string path)
+    {
+        if (!System.IO.File.Exists(path)) return new List<string>();
+        using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(path));
+        return doc.RootElement.GetProperty("names").EnumerateArray()
+               .Select(e => (e.GetString() ?? "").Trim()).Where(s => s.Length > 0)
+               .Distinct(StringComparer.OrdinalIgnoreCase)
+               .OrderBy(s => s, StringComparer.CurrentCultureIgnoreCase).ToList();
+    }
+
     public static void SavePeople(string folder, IEnumerable<string> add, IEnumerable<string>? forget = null)
     {
-        var have = People(folder);
+        var have = ReadPeople(Path.Combine(folder, PeopleFile));
         foreach (var x in add.Select(s => (s ?? "").Trim()).Where(s => s.Length > 0))
             if (!have.Contains(x, StringComparer.OrdinalIgnoreCase)) have.Add(x);
         if (forget != null) foreach (var x in forget)
