@@ -80,6 +80,10 @@ public sealed class SheetTests
     }
 
     [Fact]
+    public void Stamp_caption_GIP_is_the_chief_engineer() =>
+        Assert.Equal(Obvovio.Core.Sheets.StampRole.ChiefEngineer, Obvovio.Core.Sheets.SheetStamps.Role("ГИП"));
+
+    [Fact]
     public void Protocol_rows_check_each_group_and_conclude_per_panel()
     {
         var p = DomainProject.TwoPanels();

@@ -58,7 +58,8 @@ namespace Obvovio.Core.Sheets
         {
             var letters = new string((caption ?? "").Where(char.IsLetter).ToArray()).ToLowerInvariant();
 
-            if (letters.StartsWith("главн", StringComparison.Ordinal)) return StampRole.ChiefEngineer;
+            if (letters.StartsWith("главн", StringComparison.Ordinal)
+             || letters.StartsWith("гип", StringComparison.Ordinal)) return StampRole.ChiefEngineer;
             if (letters.StartsWith("разраб", StringComparison.Ordinal)) return StampRole.Designer;
             if (letters.StartsWith("пров", StringComparison.Ordinal)) return StampRole.Checker;
             if (letters.StartsWith("нконт", StringComparison.Ordinal)
