@@ -11,7 +11,7 @@ return(cursorX-b.Left,cursorY-b.Top);
 public static string Describe(int argX,int argY,int cursorX,int cursorY,ScreenRect? view,(int x,int y)? client){
 var basis=$"arg plan-point ({argX},{argY}) · cursor screen ({cursorX},{cursorY}) · drag offset ({cursorX-argX},{cursorY-argY})";
 var window=view is ScreenRect b?$" · game window screen ({b.Left},{b.Top}) {b.Width}x{b.Height}":" · game window screen unknown (not connected)";
-var mapped=client is (int cx,int cy)?$" · mapped to client ({cx},{cy}":" · mapped to client unknown (cursor outside the window)";
+var mapped=client is (int cx,int cy)?$" · mapped to client ({cx},{cy})":" · mapped to client unknown (cursor outside the window)";
 return basis+window+mapped;
 }
 }
