@@ -86,7 +86,7 @@ public static class Rooms
         foreach (var g in sorted.GroupBy(d => (d.Block ?? "").Trim()))
         {
             if (grouped)
-                rows.Add(new ExplicationRow(true, "", g.Key.Length > 0 ? g.Key : "Без помещения", "", ""));
+                rows.Add(new ExplicationRow(true, "", g.Key.Length > 0 ? g.Key : "Без блока", "", ""));
             rows.AddRange(g.Select(d => new ExplicationRow(false, d.Number, d.Name, Area(d.AreaM2), d.Category ?? "")));
         }
         return rows;
