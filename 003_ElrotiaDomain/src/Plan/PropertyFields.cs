@@ -146,7 +146,7 @@ public static class PropertyFields
 
     /// <summary>Formats a cable section: its shortest digits, decimal comma.</summary>
     public static string SectionText(double? s) => s is { } v
-        ? v.ToString("0.#", Ru) : "";
+        ? v.ToString("0.##", Ru) : "";
 
     private static string At(string[] titles, int index) => index >= 0 && index < titles.Length ? titles[index] : "";
 
