@@ -134,7 +134,7 @@ public static partial class RouteGraph
             Edges.RemoveAt(edge);
             Edges.Add((a, node, this.Length(a, node)));
             Edges.Add((node, b, this.Length(node, b)));
-            if (shared) { _shared.Add(Key(a, node)); _shared.Add(Key(node, b)); }
+            if (shared) { _shared.Remove(Key(a, b)); _shared.Add(Key(a, node)); _shared.Add(Key(node, b)); }
             if (_tray.TryGetValue(Key(a, b), out var t)) { _tray.Remove(Key(a, b)); _tray[Key(a, node)] = t; _tray[Key(node, b)] = t; }
             if (_laying.TryGetValue(Key(a, b), out var ly)) { _laying.Remove(Key(a, b)); _laying[Key(a, node)] = ly; _laying[Key(node, b)] = ly; }
         }
