@@ -74,7 +74,7 @@ public static class TxTaskParser
         // Phase rules in order: an explicit 3P/4P marker, then 380 or 400 V means three-phase, and
         // otherwise the default is 1. A line with power but no voltage gets a doubt.
         int ph = 1;
-        if (phm.Success) ph = phm.Groups[1].Value == "3" ? 3 : 1;
+        if (phm.Success) ph = 3;
         else if (v is 380 or 400) ph = 3;                          // «380В» без «3P/4P» — трёхфазный
         else if (v is null && p is > 0) doubts.Add("фаза не указана — 1P или 3P");
         if (phm.Success && v is int vv && ph == 3 != vv is 380 or 400)
@@ -119,7 +119,7 @@ public static class TxTaskParser
         if (pos.Success)
         {
             position = pos.Groups[1].Value.Replace(',', '.');
-            var tail = pos.Groups[2].Value.Trim();
+            var tail = txt[(pos.Index + pos.Length)..].Trim();
             if (name.Length == 0 && tail.Length >= 3 && char.IsLetter(tail[0]) && !Height.IsMatch(tail) && !Power.IsMatch(tail) && !Phase.IsMatch(tail))
                 name = char.ToUpper(tail[0], CultureInfo.GetCultureInfo("ru-RU")) + tail[1..];
             // Имя, схлопнувшееся до шаблона позиции, — не имя
@@ -190,7 +190,7 @@ public static class TxTaskParser
     /// "1.2", and an all-zero part gives "0".
     /// </summary>
     public static string NormPosition(string? p)
-        => string.Join(".", (p ?? "").Trim().Replace(',', '.').Split('.').Select(m => m.TrimStart('0').Length > 0 ? m.TrimStart('0') : "0"));
+        => string.Join(".", (p ?? "").Trim().Replace(',', '.').Split('.').Select(m => m.Trim().TrimStart('0').Length > 0 ? m.Trim().TrimStart('0') : "0"));
 
     /// <summary>Размер в метрах; значение больше 10 считается миллиметрами.</summary>
     private static double? MM(Match m) => m.Success && MM(m.Groups[1].Value) is {} d ? (d > 10 ? d / 1000 : d) : null;
