@@ -146,7 +146,7 @@ namespace Elrotia.Domain.Reference
                 CableMarks.NgshvbPlus,
             };
             var index = global::System.Array.IndexOf(series, name);
-            return index >= 0 ? index : series.Length + (name.Contains("А") ? 2 : name.StartsWith("А", StringComparison.Ordinal) ? 1 : 0);
+            return index >= 0 ? index : series.Length + (name.StartsWith("А", StringComparison.Ordinal) ? 1 : name.Contains("А") ? 2 : 0);
         }
 
         private static CableMark Build(string name, ConductorMaterial material, string insulation, bool armored, bool xlpe = false)
@@ -156,7 +156,7 @@ namespace Elrotia.Domain.Reference
             foreach (var (s, airCopper, groundCopper) in CopperBase)
             {
                 if (alu && s < AluminiumMinSection) continue;
-                var se = AmpacityTables.GostMultiCore(material, xlpe, s);
+                var se = AmpacityTables.GostMultiCore(material, xlpe || insulation == "XLPE", s);
                 rows.Add(new CableSizeData
                 {
                     SectionMm2 = s,
