@@ -112,17 +112,17 @@ public static class GostCable
         if (m.IndexOf('Э') >= 0) return null; // экранированные не входят в ГОСТ 31996
         var rx = MarkRx.Match(m);
         if (!rx.Success) return null;
-        var tail = rx.Groups[6].Value;
+        var tail = rx.Groups[5].Value;
         if (tail.StartsWith("PH3", StringComparison.Ordinal)) return null;
         // Допустимы только известные суффиксы маркировки.
         if (tail.Length > 0
             && !tail.StartsWith("Pg", StringComparison.Ordinal)
             && !tail.StartsWith("Pm", StringComparison.Ordinal)
             && !tail.StartsWith("Ch", StringComparison.Ordinal)) return null;
-        CableInsulation insulation = rx.Groups[2].Value switch
+        CableInsulation insulation = rx.Groups[2].Value.TrimStart('Y') switch
         {
-            "хп" => CableInsulation.Xlpe,
-            "пэ" => CableInsulation.HalogenFree,
+            "хппъ" => CableInsulation.Xlpe,
+            "пэпъ" => CableInsulation.HalogenFree,
             _ => CableInsulation.Pvc,
         };
         var armorGroup = rx.Groups[3].Value;
@@ -132,7 +132,7 @@ public static class GostCable
             rx.Groups[1].Length > 0 ? Models.ConductorMaterial.Aluminium : Models.ConductorMaterial.Copper,
             insulation,
             armor,
-            rx.Groups[4].Value == "г",
+            rx.Groups[3].Value is "г" or "G",
             tail.Contains("A", StringComparison.OrdinalIgnoreCase),
             tail.Contains("LS", StringComparison.OrdinalIgnoreCase) || tail.IndexOf('б', StringComparison.OrdinalIgnoreCase) >= 0);
     }
