@@ -76,7 +76,7 @@ public static class GeneralNotes
             : p.Panels.Select(pn => tree.MethodOf(pn, p.CalculationMethod)).Distinct().ToArray();
         var rtm = methods.Contains(CalculationMethod.Rtm361832);
         var sp = methods.Contains(CalculationMethod.Sp040404);
-        var rcdGroups = groups.Any(g => g.PhaseCount <= 3);
+        var rcdGroups = groups.Any(SocketProtection.HasRcd);
         var routes = p.Routes ?? new RouteSettings(2d, 1.5, 0.5, 3d, 1.5, 0d, 0.2, 0.4, 0.6, 0.15, 0.3, 0.3, 1d, 1.5, 2d, 10d, true);
         return new NoteFacts(
             Category: p.Supply?.ReliabilityCategory ?? 3,
@@ -222,6 +222,7 @@ public static class GeneralNotes
             sb.Append("**").Append(topic).Append(@"**\P");
             foreach (var row in rows) sb.Append(++index).Append(" ").Append(row).Append(@"\P");
         }
-        return sb.ToString().TrimEnd('\\', 'P');
+        var text = sb.ToString();
+        return text.EndsWith(@"\P", StringComparison.Ordinal) ? text[..^2] : text;
     }
 }

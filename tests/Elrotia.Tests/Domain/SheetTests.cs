@@ -21,7 +21,9 @@ public sealed class SheetTests
         var facts = GeneralNotes.Facts(p);
         Assert.Equal(("380/220 В", "TN-C-S", 2, "ЩР1, ЩР2", "22,2"),
             (facts.VoltageText, facts.Earthing, facts.Category, facts.PanelsText, facts.CalcPowerKw));
-        Assert.True(facts.ThreePhase && facts.Production && !facts.Sockets);
+        Assert.True(facts.ThreePhase && facts.Production && !facts.Sockets && !facts.Rcd);
+        p.Panels[1].Groups[0].BreakerType = BreakerType.RCBO;
+        Assert.True(GeneralNotes.Facts(p).Rcd);
 
         var selection = GeneralNotes.Suggest(facts);
         Assert.Contains("pr.grounding", selection.Chosen.Keys);          // TN-C-S
