@@ -136,7 +136,7 @@ public static class SheetNotes
         if (items.Count == 1) return "Примечания: " + items[0];
         var sb = new StringBuilder(@"\pxi-1.5,l10,fi-10;");
         for (var i = 0; i < items.Count; i++)
-            sb.Append(@"\P").Append(i + 1).Append(". ").Append(items[i]);
+            sb.Append(i > 0 ? @"\P" : "").Append(i + 1).Append(". ").Append(items[i]);
         return sb.ToString();
     }
 
