@@ -58,7 +58,7 @@ public static class TechIndicators
             new("Установленная мощность (кВт)",
                 inputs.Select(p => p.CalculatedPowerKw.ToString("0.0", Inv)).ToList(), "кВт"),
             new("Максимальная расчётная нагрузка (вводной/|годовой макс.)",
-                inputs.Select(p => p.CalculatedPowerFactor.ToString("0.0", Inv)).ToList(), ""),
+                inputs.Select(p => p.CalculatedPowerFactor.ToString("0.00", Inv)).ToList(), ""),
             new("Расчётный ток (А)",
                 inputs.Select(p => p.CalculatedCurrentA.ToString("0.0", Inv)).ToList(), "А"),
         };
