@@ -43,7 +43,7 @@ public static class CableClips
         foreach (var (max, code, name) in Nail)
             if (diameterMm <= max + 1e-9) return (code, "\"Грид\" " + name + NameSuffix);
         foreach (var (max, code, name) in Sliding)
-            if (diameterMm <= max + 1e-9) return (code, "\"Грид\" Лоток " + "кабельный " + name + NameSuffix);
+            if (diameterMm <= max + 1e-9) return (code, "\"Грид\" " + name + NameSuffix);
         return null;
     }
 
