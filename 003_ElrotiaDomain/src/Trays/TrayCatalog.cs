@@ -364,10 +364,14 @@ public static class TrayCatalog
         // letters are upper-cased with the invariant culture, so ' gts 3050.50.70 ' becomes 'GTS
         // 3050.50.70' whatever the current culture is.
         var c = (code ?? "").Trim().ToUpperInvariant();
+        // A code that matches a row as typed is returned before any suffix is removed.
+        var exact = All.FirstOrDefault(d => d.Code == c);
+        if (exact is not null)
+            return exact;
         // The suffixes are tried in order on the shrinking string, so '-P' is removed whole before
         // a bare 'P' is checked, and each is removed at most once. Traced: ' gts 3080.100.100p '
-        // becomes 'GTS 3080.100.100P'; '-P' does not match but 'P' does, leaving 'GTS
-        // 3080.100.100', the 1.0 mm perforated 80 high row of S5Thick. With 'GTS 3080.100.100-P',
+        // becomes 'GTS 3080.100.100P', which matches the 1.0 mm plain 80 high row of S5Thick as
+        // typed, so no suffix is removed. With 'GTS 3080.100.100-P',
         // the '-P' is cut and the rest no longer ends in 'P'.
         foreach (var suffix in new[] { "-P", "P" })
             if (c.EndsWith(suffix, StringComparison.Ordinal))

@@ -68,6 +68,7 @@ public sealed class TrayTests
         var a = new TrayLine(1, [new P2(0, 0), new P2(10, 0)], Small, 2.5);
         var b = new TrayLine(2, [new P2(10, 0), new P2(10, 6)], Small, 2.5);
         var bent = TrayParts.Compute([a, b]);
+        Assert.True(TrayCatalog.ByCode("GTS 3050.50.70P")!.Perforated);  // a stored code reads back its own row
         Assert.Equal(18, bent.Count(Small.Code));                         // 4 + 2 lengths of 3 m
         Assert.Equal(1, bent.Parts.Where(p => p.Group == 2).Sum(p => p.Quantity));
         Assert.Empty(bent.Notes);
