@@ -41,7 +41,7 @@ public sealed record TrayFillResult(
         get
         {
             var ru = CultureInfo.GetCultureInfo("ru-RU");
-            return $"{CablesAreaMm2.ToString("0.#", ru)} мм² / {Tray.UsefulAreaMm2.ToString("0.#", ru)} мм² = {FillPercent.ToString("F2", ru)}% (норма {(FillPercent <= LimitPercent + 1e-9 ? "" : "не")} более {LimitPercent.ToString("F0", ru)}%)";
+            return $"{CablesAreaMm2.ToString("0.#", ru)} мм² / {Tray.UsefulAreaMm2.ToString("0.#", ru)} мм² = {FillPercent.ToString("F2", ru)}% (норма не более {LimitPercent.ToString("F0", ru)}%)";
         }
     }
 }

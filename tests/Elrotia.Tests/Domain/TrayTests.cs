@@ -26,6 +26,7 @@ public sealed class TrayTests
         Assert.True(load.Ok);
         Assert.Equal(2, load.MaxCables);
         Assert.Same(load.Spans[1], load.Worst);
+        Assert.Contains("(норма не более 40%)", load.Worst.Fill.Formula);
     }
 
     [Fact]
@@ -38,6 +39,7 @@ public sealed class TrayTests
         Assert.True(load.CanChange);
         Assert.True(load.Suggested.UsefulAreaMm2 > Small.UsefulAreaMm2);
         Assert.True(TrayFill.Check(load.Suggested, load.Worst.Cables, new TrayFillOptions()).Ok);
+        Assert.Contains("(норма не более 40%)", load.Worst.Fill.Formula);
     }
 
     [Fact]
