@@ -71,7 +71,7 @@ public static class TrayLevels
         { s = s[..^1]; }
 
         // the sign is read from the start of the text, so the exponent's minus in "1e-2" does not count
-        bool relative = s.StartsWith("+", StringComparison.Ordinal) || s.StartsWith("−", StringComparison.Ordinal);
+        bool relative = s.StartsWith("+", StringComparison.Ordinal) || s.StartsWith("-", StringComparison.Ordinal);
         if (!double.TryParse(s, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double v)
             || double.IsNaN(v) || double.IsInfinity(v))
             return (null, $"«{text?.Trim()}» is not a level or a step in metres — write it like 2,8 or +0,3");
