@@ -148,6 +148,11 @@ public static class TrayMount
             case TrayMounting.Studs:
             {
                 var light  = width <= Brackets[^1].TubeMm;
+                if (!light && width > Traverses[^1].TubeMm)
+                {
+                    problems.Add($"אין כמות למד של {width} מ״מ");
+                    break;
+                }
                 var tube   = light ? Brackets.First(b => b.TubeMm >= width).Code : Traverses.First(t => t.TubeMm >= width).Code;
                 fixings.Add(light ? new($"גטישה GO {Brackets.First(b => b.TubeMm >= width).TubeMm} מ״מ", tube, 1, "\"M8 BFZ 20 mm\"", 5)
                                   : new($"מד {width}", tube, 1, "\"M8 BFZ 20 mm\"", 5));
