@@ -211,7 +211,7 @@ internal static class BlockInserter
                     // for write fails.
                     if (!id.IsErased)
                     {
-                        transaction.GetObject(id, OpenMode.ForWrite).Erase();
+                        transaction.GetObject(id, OpenMode.ForWrite, false, true).Erase();
                     }
                 }
 

@@ -99,7 +99,7 @@ namespace AcadPropertyBridge
             using (Transaction transaction = db.TransactionManager.StartTransaction())
             {
                 foreach (ObjectId id in list)
-                    transaction.GetObject(id, OpenMode.ForWrite).Erase();
+                    transaction.GetObject(id, OpenMode.ForWrite, false, true).Erase();
 
                 transaction.Commit();
                 return list.Count;

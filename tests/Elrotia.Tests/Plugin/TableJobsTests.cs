@@ -70,6 +70,12 @@ public class TableJobsTests
         Assert.Contains("\nСветильники | 1 |", cells);
         Assert.Contains("\nНасос | 1 |", cells);
         Assert.Matches(@"Pр 7[.,]60 кВт, Iр 12[.,]59 А", run.Output);  // the lamps 23 % out of balance count three times
+
+        // A re-run replaces the table although its layer is locked.
+        var locked = run.Saved.Replace("IsLocked=0\tIsPlottable=1\tLineWeight=ByLineWeightDefault\tDescription=\tName=EL_НАГРУЗКИ", "IsLocked=1\tIsPlottable=1\tLineWeight=ByLineWeightDefault\tDescription=\tName=EL_НАГРУЗКИ");
+        var again = PluginRun.Run(["EL_LOADTABLE"], new Dictionary<string, string> { ["ELROTIA_INPUT"] = PluginRun.Project(), ["EL_PLAN_PANEL"] = "ЩР2" }, locked);
+        Assert.True(locked != run.Saved && !again.Output.Contains("error"), again.Output);
+        OneGroupedTable(again);
     }
 
     [Fact]
