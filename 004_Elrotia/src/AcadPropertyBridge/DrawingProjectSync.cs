@@ -31,6 +31,7 @@ internal static class DrawingProjectSync
         docs.DocumentActivated += (_, e) => BindDocument(e.Document);
         docs.DocumentToBeDestroyed += (_, e) =>
         {
+            if (e.Document != null) _hooked.Remove(e.Document.Database);
             if (e.Document?.Database != _bound) return;
             _bound = null;
             try
@@ -166,7 +167,13 @@ internal static class DrawingProjectSync
         string name = DrawingName(doc);
         string? json = null;
         try { json = ProjectStorage.LoadProjectJson(doc.Database); }
-        catch (Exception ex) { Dbg.Error(Resources.StringTable.Nr(), ex); }
+        catch (Exception ex)
+        {
+            Dbg.Error(Resources.StringTable.Nr(), ex);
+            _bound = null;
+            _vm.CloseProject(name);
+            return;
+        }
 
         if (json != null)
         {
@@ -181,6 +188,8 @@ internal static class DrawingProjectSync
                 Dbg.Error(Resources.StringTable.NS(), ex);
                 doc.Editor.WriteMessage(Resources.StringTable.Ns() + name + Resources.StringTable.NT() + ex.Message + "\n");
                 _vm.CloseProject(name);
+                _bound = null;
+                return;
             }
         }
         else
@@ -201,6 +210,7 @@ internal static class DrawingProjectSync
         if (_vm == null || doc == null) return false;
         if (doc.Database != _bound)
             BindDocument(doc);
+        if (doc.Database != _bound) return false;
         try
         {
             using (doc.LockDocument())
