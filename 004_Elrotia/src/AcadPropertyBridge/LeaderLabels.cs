@@ -463,6 +463,7 @@ internal static class LeaderLabels
             if (label.Length == 0)
                 label = StringTable.aik();
 
+            var changed = false;
             if (text != HashLabel(label))
             {
                 marker.UpgradeOpen();
@@ -470,11 +471,14 @@ internal static class LeaderLabels
                 content.Contents = label;
                 marker.MText = content;
                 marker.XData = BuildXData(curve?.Handle ?? new Handle(handle), label, network ?? Point3d.Origin);
-                added++;
+                changed = true;
             }
 
             // The arrow leaves the label from the side facing the network.
             if (network is { } placed && ReattachLeader(marker, placed))
+                changed = true;
+
+            if (changed)
                 added++;
         }
 
