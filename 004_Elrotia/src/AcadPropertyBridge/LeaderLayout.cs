@@ -1487,7 +1487,7 @@ namespace AcadPropertyBridge
             using (DB.Transaction tr = db.TransactionManager.StartTransaction())
             {
                 var ms = (DB.BlockTableRecord)tr.GetObject(DB.SymbolUtilityServices.GetBlockModelSpaceId(db), DB.OpenMode.ForWrite);
-                var pending = new List<(DB.BlockReference Sym, string Label, string Layer, bool Visible)>();
+                var pending = new List<(DB.BlockReference Sym, string Label, string Layer, bool Visible, int Kind)>();
                 foreach (KeyValuePair<long, DB.ObjectId> pair in IndexLeadersByHandle(tr, db))
                 {
                     if (tr.GetObject(pair.Value, DB.OpenMode.ForRead) is not DB.MLeader ml) continue;
@@ -1496,15 +1496,15 @@ namespace AcadPropertyBridge
                     string label = ReadLabelText(ml) ?? StringTable.StringAt23();
                     if (PlanReader.ReadIntXData(sym).HasValue && !label.Contains(StringTable.sw()))
                         label = Domain.PlanLinker.PanelLabel(label, Elrotia.AcadPlugin.SymbolHeight.Read(sym));
-                    pending.Add((sym, label, ml.Layer, ml.Visible));
+                    pending.Add((sym, label, ml.Layer, ml.Visible, ReadXDataInt(ml)));
                     ml.UpgradeOpen();
                     ml.Erase();
                 }
                 _busy = null;
                 BusyLines.Clear();
-                foreach ((DB.BlockReference sym, string label, string layer, bool visible) in pending)
+                foreach ((DB.BlockReference sym, string label, string layer, bool visible, int kind) in pending)
                 {
-                    DB.ObjectId id = CreateCalloutLeader(tr, db, ms, sym, label, scale, layer, 0);
+                    DB.ObjectId id = CreateCalloutLeader(tr, db, ms, sym, label, scale, layer, kind);
                     if (!visible)
                         ((DB.Entity)tr.GetObject(id, DB.OpenMode.ForWrite)).Visible = false;
                     count++;
