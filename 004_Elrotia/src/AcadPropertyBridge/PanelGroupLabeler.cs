@@ -41,8 +41,8 @@ namespace AcadPropertyBridge
             if (HasLabels(database, panel.Id))
             {
                 int n = EraseLabels(database, panel.Id);
-                editor.WriteMessage($"\r  «{panel.Name}»: {n} тексто(в)ых надписей уже есть. "
-                                    + "Удалите их (кнопка «Удалить надписи»), затем снова поймайте щит и выводите.");
+                editor.WriteMessage($"\r  «{panel.Name}»: удалено текстовых надписей: {n}. "
+                                    + "Чтобы вывести их заново, снова поймайте щит и выводите.");
                 return;
             }
 
