@@ -255,7 +255,10 @@ internal static class TrayRouting
 						merged.Reverse();
 					}
 					double width = kept.GetStartWidthAt(0);
-					kept.UpgradeOpen();
+					if (!kept.IsWriteEnabled)
+					{
+						kept.UpgradeOpen();
+					}
 					while (kept.NumberOfVertices > merged.Count)
 					{
 						kept.RemoveVertexAt(kept.NumberOfVertices - 1);
@@ -271,7 +274,10 @@ internal static class TrayRouting
 							kept.AddVertexAt(j, merged[j], 0.0, width, width);
 						}
 					}
-					removed.UpgradeOpen();
+					if (!removed.IsWriteEnabled)
+					{
+						removed.UpgradeOpen();
+					}
 					removed.Erase();
 					candidates.Remove(removed);
 					joined++;
@@ -759,12 +765,18 @@ internal static class TrayRouting
 			Line line = new Line(splitPoint, sourceLine.EndPoint);
 			line.SetDatabaseDefaults(database);
 			AppendLikeSource(line, curve, modelSpace, transaction);
-			sourceLine.UpgradeOpen();
+			if (!sourceLine.IsWriteEnabled)
+			{
+				sourceLine.UpgradeOpen();
+			}
 			sourceLine.EndPoint = splitPoint;
 			return line;
 		}
 		Polyline polyline = (Polyline)curve;
-		polyline.UpgradeOpen();
+		if (!polyline.IsWriteEnabled)
+		{
+			polyline.UpgradeOpen();
+		}
 		int numberOfVertices = polyline.NumberOfVertices;
 		int splitIndex = -1;
 		double travelled = 0.0;
