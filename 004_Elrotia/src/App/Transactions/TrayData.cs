@@ -985,7 +985,7 @@ internal static class TrayData
         }
         catch
         {
-            return 0;
+            return double.PositiveInfinity;
         }
     }
 
