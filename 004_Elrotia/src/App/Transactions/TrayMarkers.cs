@@ -144,7 +144,8 @@ internal static class TrayMarkers
         int erased = 0;
         foreach (var old1 in old)
         {
-            try { old1.UpgradeOpen(); old1.Erase(); erased++; } catch { }
+            if (!old1.IsWriteEnabled) old1.UpgradeOpen();
+            old1.Erase(); erased++;
         }
         if (marksAll.Count == 0) return erased;
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
