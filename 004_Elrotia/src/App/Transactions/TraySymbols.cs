@@ -89,11 +89,12 @@ internal static class TraySymbols
             && Math.Abs(e.Rotation - Ang(w.rot)) <= 1e-6)))
       return 0;
     int n = 0;
+    bool eraseFailed = false;
     foreach (var e in existing)
     {
-      try { e.UpgradeOpen(); e.Erase(); n++; } catch { }
+      try { e.UpgradeOpen(); e.Erase(); n++; } catch { eraseFailed = true; }
     }
-    if (want.Count == 0) return n;
+    if (eraseFailed || want.Count == 0) return n;
     var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices
         .GetBlockModelSpaceId(db), OpenMode.ForWrite);
     DrawingScale.A(tr, db, StringTable.Td());
