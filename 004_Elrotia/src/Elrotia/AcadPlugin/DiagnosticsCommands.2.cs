@@ -105,7 +105,7 @@ namespace Elrotia.AcadPlugin
             recorder.lines = new List<string>();
 
             DocumentHandle docHandle = DatabaseRegistry.HandleFor(doc);
-            recorder.Record(ReferenceEquals(DatabaseRegistry.Resolve(docHandle), doc) || DatabaseRegistry.Resolve(docHandle) is not null, StringTable.GetString929());
+            recorder.Record(ReferenceEquals(DatabaseRegistry.Resolve(docHandle), doc), StringTable.GetString929());
 
             Database sideDatabase = new Database(true, true);
             DocumentHandle sideHandle = DatabaseRegistry.HandleFor(sideDatabase);
