@@ -50,8 +50,9 @@ public partial class DiagnosticsCommands
             using (var pieces = new DBObjectCollection())
             {
                 try { device.Explode(pieces); }
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    ed.WriteMessage($"\n  explode failed h={device.Handle}: {ex.Message}");
                 }
                 foreach (DBObject objectValue in pieces)
                 {
