@@ -75,10 +75,13 @@ public partial class DiagnosticsCommands
                             .Select(p => p.X.ToString("F0") + "," + p.Y.ToString("F0"))));
                 }
                 var all = new Extents3d();
+                bool anyExt = false;
                 foreach (var p in bpairs)
                 {
                     var e = BlockGeometry.GetExtents(p.Item2);
-                    if (e != null) all.AddExtents(e.Value);
+                    if (e == null) continue;
+                    if (anyExt) all.AddExtents(e.Value);
+                    else { all = e.Value; anyExt = true; }
                 }
                 ed.WriteMessage(StringTable.GetString981() +
                     ls.ToString(StringTable.CachedString505()) +
