@@ -156,8 +156,9 @@ public partial class DiagnosticsCommands
                 tr.AddNewlyCreatedDBObject(br, true);
 
                 var att = new AttributeReference();
-                att.SetAttributeFromBlock(new AttributeDefinition(Point3d.Origin, StringTable.TestAttributeText(),
-                    StringTable.TestAttributeTag(), StringTable.StringAt23(), db.Textstyle) { Height = 2.5 }, br.BlockTransform);
+                using var tmpAttDef = new AttributeDefinition(Point3d.Origin, StringTable.TestAttributeText(),
+                    StringTable.TestAttributeTag(), StringTable.StringAt23(), db.Textstyle) { Height = 2.5 };
+                att.SetAttributeFromBlock(tmpAttDef, br.BlockTransform);
                 br.AttributeCollection.AppendAttribute(att);
                 tr.AddNewlyCreatedDBObject(att, true);
 
