@@ -25,10 +25,10 @@ private static long _p243Client;
 public void SectionClaim()
 {
     var doc   = Application.DocumentManager.MdiActiveDocument;
-    var cold  = BlockCounter.CountBlockReferences(doc.Database);
     var sw     = System.Diagnostics.Stopwatch.StartNew();
-    var warm  = BlockCounter.CountBlockReferences(doc.Database);
+    var cold  = BlockCounter.CountBlockReferences(doc.Database);
     sw.Stop();  var coldMs = sw.Elapsed.TotalMilliseconds;
+    var warm  = BlockCounter.CountBlockReferences(doc.Database);
     doc.Editor.WriteMessage(
         $"porozliv: section:0 записей={warm}, сборка={cold}, чтение из файла~{coldMs:F0} мс\n");
 }
@@ -182,7 +182,7 @@ public void PlanCopyTest()
 
     foreach (var f in FloorStore.LoadFloors(db))
         ed.WriteMessage(string.Format(inv, "этаж {0}: «{1}» слой «{2}» x {3}..{4} y {5}..{6} master {7} +({8};{9}) все {10} панели [{11}]\n",
-            f.Id, f.Name, f.LayerName, f.MinX, f.MinY, f.MaxX, f.MaxY, f.MasterId, f.OffsetX, f.OffsetY,
+            f.Id, f.Name, f.LayerName, f.MinX, f.MaxX, f.MinY, f.MaxY, f.MasterId, f.OffsetX, f.OffsetY,
             f.AllPanels, string.Join(",", f.PanelIds)));
     foreach (var t in PanelRegistry.Tags(db))
         ed.WriteMessage(string.Format(inv, "метка панели {0} @({1:0.#};{2:0.#}) поворот {3:0.##}\n",
