@@ -35,10 +35,14 @@ public class DwgProjectCommands
             if (path is null) return;
         }
 
-        string json = ProjectSerializer.SaveToString(ProjectSerializer.Load(path));
-        using (doc.LockDocument())
-            ProjectStorage.SaveProjectJson(doc.Database, json);
-        doc.Editor.WriteMessage($"EL_PROJECT_EMBED ✓ {ProjectStorage.DescribeProject(doc.Database)}\n");
+        try
+        {
+            string json = ProjectSerializer.SaveToString(ProjectSerializer.Load(path));
+            using (doc.LockDocument())
+                ProjectStorage.SaveProjectJson(doc.Database, json);
+            doc.Editor.WriteMessage($"EL_PROJECT_EMBED ✓ {ProjectStorage.DescribeProject(doc.Database)}\n");
+        }
+        catch (System.Exception ex) { doc.Editor.WriteMessage($"EL_PROJECT_EMBED ✗ {ex.Message}\n"); }
     }
 
     // The dialog (WPF) apart, so that the console path never loads WPF.
