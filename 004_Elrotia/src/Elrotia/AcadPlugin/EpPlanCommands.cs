@@ -252,7 +252,7 @@ public class EpPlanCommands
             DrawingScale.SelectHandles(ed, db, existing.Select(x => x.Item1));
             if (Ask.Choice(StringTable.PanelPlaceTitle(),
                     $"{StringTable.PanelMessagePrefix()}{panel.Name}{StringTable.PanelExistingCount()}{existing.Count}{StringTable.PanelExistingSuffix()}" + StringTable.PanelReplaceQuestion(),
-                    new[] { StringTable.PanelReplaceYes(), StringTable.PanelReplaceNo() }).GetValueOrDefault() != 1)
+                    new[] { StringTable.PanelReplaceYes(), StringTable.PanelReplaceNo() }) != 0)
                 return;
             addAnother = true;
         }
