@@ -1510,6 +1510,11 @@ public class LightControlCommands
             return;
         }
         string[] xy = at.Split(';');
+        if (xy.Length < 2)
+        {
+            ed.WriteMessage(StringTable.GetString2305());
+            return;
+        }
         CultureInfo inv = CultureInfo.InvariantCulture;
         Point3d point = new Point3d(double.Parse(xy[0], inv), double.Parse(xy[1], inv), 0);
         LightingCommands.RoomContext? ctx = null;
@@ -1556,7 +1561,7 @@ public class LightControlCommands
         if (ElrotiaPlugin.CoreConsole)
         {
             string[] parts = (Environment.GetEnvironmentVariable(StringTable.GetString2373()) ?? StringTable.StringAt23()).Split('|');
-            if (parts.Length < 2)
+            if (parts.Length < 2 || parts[1].Split(';').Length < 2)
             {
                 ed.WriteMessage(StringTable.GetString2374());
                 return;
