@@ -180,7 +180,7 @@ namespace Elrotia.AcadPlugin
                 var picked = new HashSet<ObjectId>(group.Value);
                 List<LightControlCommands.LightFixture> all = LightControlCommands.ReadFixtures(db, blockId, b.Frame);
 
-                if (kind == EmergencyKind.Exit && all.All(l => picked.Contains(l.Id) || l.Emergency == EmergencyKind.Exit))
+                if (kind == EmergencyKind.Exit && all.All(l => l.Emergency == EmergencyKind.Exit))
                 { report.Add(b.Title + ": все светильники уже аварийные, менять нечего"); continue; }
 
                 int mainGroup;
