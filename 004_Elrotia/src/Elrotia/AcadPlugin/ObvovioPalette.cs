@@ -680,7 +680,7 @@ public class ObvovioPalette
         double v = LightingCriterion.ByAverage(l.Norm) ? d.EAvgLx : d.EMinLx;
         string e = v.ToString(Resources.StringTable.StringAt335(), ru) + Resources.StringTable.sw() + need.ToString(Resources.StringTable.StringAt335(), ru);
         string kind = v >= need - 1e-6 ? Resources.StringTable.aMg() : Resources.StringTable.aNb();
-        string hint = $"{l.NormText}{Resources.StringTable.StringAt56()}{d.LuminaireName}{Resources.StringTable.Vf()}{d.Count}{Resources.StringTable.aNF()}{d.EAvgLx.ToString(Resources.StringTable.StringAt335())}{Resources.StringTable.aNf()}{d.PowerDensityWm2.ToString(Resources.StringTable.GetString800(), ru)}{Resources.StringTable.aNG()}";
+        string hint = $"{l.NormText}{Resources.StringTable.StringAt56()}{d.LuminaireName}{Resources.StringTable.Vf()}{d.Count}{Resources.StringTable.aNF()}{d.EAvgLx.ToString(Resources.StringTable.StringAt335(), ru)}{Resources.StringTable.aNf()}{d.PowerDensityWm2.ToString(Resources.StringTable.GetString800(), ru)}{Resources.StringTable.aNG()}";
         return (e, kind, hint);
     }
 
