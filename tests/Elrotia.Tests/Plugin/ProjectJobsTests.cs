@@ -104,5 +104,9 @@ public class ProjectJobsTests
         Assert.All(["Двигатель", "Нагреватель", "Светильники", "Насос"], r => Assert.Contains("|1000:s:" + r, run.Saved)); // the plan's symbols
         Assert.DoesNotContain("неизвестная", replies[2]);
         Assert.Equal("ERR: неизвестная команда: EL_NONE", replies[3]);
+
+        // A variable the host already had is given back after the request, not deleted.
+        var again = PluginRun.Run(["EL_RUN", requests[0], "0,0", "EL_CABLECALC", "0,0"], new Dictionary<string, string> { ["ELROTIA_CABLECALC"] = table });
+        Assert.DoesNotContain("нет файла таблицы", again.Output);
     }
 }

@@ -23,13 +23,18 @@ public class RequestCommands
         var path = res.StringResult.Trim().Trim('"');
         var replyFile = "";
         AcadRequest? req = null;
+        var savedEnv = new Dictionary<string, string?>(System.StringComparer.OrdinalIgnoreCase);
         try
         {
             req = System.Text.Json.JsonSerializer.Deserialize<AcadRequest>(System.IO.File.ReadAllText(path))
                   ?? throw new System.InvalidOperationException("пустой запрос");
 
-            // переменные среды — на время команды, затем сбрасываем
-            foreach (var kv in req.Env) System.Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+            // переменные среды — на время команды, затем восстанавливаем прежние значения
+            foreach (var kv in req.Env)
+            {
+                if (!savedEnv.ContainsKey(kv.Key)) savedEnv[kv.Key] = System.Environment.GetEnvironmentVariable(kv.Key);
+                System.Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+            }
             switch (req.Command)
             {
                 case "EL_SHEET": new SchemeCommands().Sheet(); break;
@@ -51,7 +56,7 @@ public class RequestCommands
         {
             if (req is not null)
             {
-                foreach (var k in req.Env.Keys) System.Environment.SetEnvironmentVariable(k, null);
+                foreach (var kv in savedEnv) System.Environment.SetEnvironmentVariable(kv.Key, kv.Value);
             }
         }
 
