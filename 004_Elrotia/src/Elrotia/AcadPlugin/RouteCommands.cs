@@ -146,6 +146,7 @@ public class RouteCommands
         Database db = doc.Database;
         int count = 0;
         var groupNumbers = EntityStyler.BuildGroupNumberMap(ctx.Panels);
+        using (doc.LockDocument())
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             DrawingScale.EnsurePrintableLayer(tr, db, Colors.LineLayer);
@@ -237,6 +238,7 @@ public class RouteCommands
         IEnumerable<ElectricalReceiver> moved = removals.Where(e => !e.IsPartial).Select(e => e.Receiver).Concat(vm.LastSplits.Select(s => vm.Receivers.Select(r => r.Model).FirstOrDefault(r => r.Id == s.Item2)).Where(r => r != null).Cast<ElectricalReceiver>());
         PanelGroup? group = moved.Select(r => r.PanelGroup).FirstOrDefault(g => g != null && panel.Groups.Contains(g));
         if (group == null) { ed.WriteMessage(S.OsnGroupNotFound(panel.Name)); PlanInsertCommands.RefreshRoutes(doc); return; }
+        using (doc.LockDocument())
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             DrawingScale.EnsurePrintableLayer(tr, db, Colors.LineLayer);
@@ -287,6 +289,7 @@ public class RouteCommands
         else pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = S.SelectLinesToUnassign });
         if (pr.Status != PromptStatus.OK) return;
         int count = 0;
+        using (doc.LockDocument())
         using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
         {
             foreach (ObjectId id in pr.Value.GetObjectIds())
