@@ -155,6 +155,14 @@ namespace Elrotia.AcadPlugin
 
         private static double ColumnX(int column) => FirstColX + column * Pitch;
 
+        private static string ColumnLetters(int index)
+        {
+            string s = "";
+            for (int i = index + 1; i > 0; i = (i - 1) / 26)
+                s = (char)('A' + (i - 1) % 26) + s;
+            return s;
+        }
+
         /// <summary>EL_SCHEMEDEMO — схема демонстрационного щита.</summary>
         [CommandMethod("EL_SCHEMEDEMO")]
         public void SchemeDemo()
@@ -1003,7 +1011,7 @@ namespace Elrotia.AcadPlugin
                 int colB = col - 1;
                 int ca = 2 + colA, cb = 2 + colB;
                 // Table column letters for formulas; for example, table column 2 is 'C'.
-                char cA = (char)('A' + ca), cB = (char)('A' + cb);
+                string cA = ColumnLetters(ca), cB = ColumnLetters(cb);
 
                 double sumP = 0, sumPcos = 0;
                 // Power factor is weighted by power across the span. For example, 0.6 kW at 0.8
