@@ -109,7 +109,7 @@ public static class SchemeMapping
         if (g.BreakerType == BreakerType.Rcd)
         {
             attrs["13"] = amps; attrs["14"] = amps;
-            attrs["16"] = "два полюса";
+            attrs["16"] = is3 ? "четыре полюса" : "два полюса";
             attrs[is3 ? "19" : "18"] = g.BreakerCurrentA is { } rcboA
                 ? RcdCatalog.Rcbo(rcboA, g.BreakerPoles, g.BreakerCurve, 30)?.Text ?? ""
                 : "";
@@ -122,7 +122,7 @@ public static class SchemeMapping
             attrs["17"] = BreakerAnalogName(g);
             attrs["20"] = $"QF{g.GroupNumber}.1";
             attrs["21"] = SocketProtection.RcdRatingA(g.BreakerCurrentA) is { } rcdA ? $"{rcdA}А" : "—";
-            attrs["22"] = "два полюса";
+            attrs["22"] = is3 ? "четыре полюса" : "два полюса";
             attrs["23"] = SocketProtection.RcdRatingA(g.BreakerCurrentA) is { } rcdRating
                 ? RcdCatalog.Rcd(rcdRating, is3 ? 4 : 2, 30)?.Text ?? ""
                 : "";
