@@ -208,7 +208,15 @@ public class SheetCommands
         string[] place = (Environment.GetEnvironmentVariable("ELROTIA_SHEET_AT")
             ?? "").Split('|');
 
-        double[] at = place[0].Split(';').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        double[] at = place[0].Split(';').Select(v => double.TryParse(v, NumberStyles.Float | NumberStyles.AllowThousands,
+            CultureInfo.InvariantCulture, out double d) ? d : double.NaN).ToArray();
+
+        if (at.Length < 4 || at.Take(4).Any(double.IsNaN))
+        {
+            document.Editor.WriteMessage("Координаты рамки не заданы (ELROTIA_SHEET_AT = \"x1;y1;x2;y2|имя-формата\").\n");
+
+            return;
+        }
 
         document.Editor.WriteMessage("Блок рамки: " + (SheetFrameBlock.Ensure(database) ? "собран.\n" : "на месте.\n"));
 
