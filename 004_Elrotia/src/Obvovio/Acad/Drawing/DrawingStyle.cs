@@ -236,7 +236,7 @@ public static class DrawingStyle
         foreach (ObjectId spaceId in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))
         {
             BlockTableRecord space = (BlockTableRecord)tr.GetObject(spaceId, OpenMode.ForRead);
-            if (!space.IsLayout) continue;
+            if (space.IsFromExternalReference) continue;
             foreach (ObjectId entId in space)
             {
                 if (entId.ObjectClass.DxfName != StringTable.CachedString447()) continue;
