@@ -169,7 +169,7 @@ public class DrawingStandard
         if (lt.Has(name)) return false;
 
         var def = Layers.FirstOrDefault(l => l.Name == name);
-        lt.UpgradeOpen();
+        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
         var rec = new LayerTableRecord { Name = name };
         if (def is not null)
         {

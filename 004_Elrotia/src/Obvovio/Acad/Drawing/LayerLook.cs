@@ -131,7 +131,7 @@ public static class LayerLook
                     r = (LayerTableRecord)tr.GetObject(lt[p.Key], OpenMode.ForWrite);
                 else
                 {
-                    lt.UpgradeOpen();
+                    if (!lt.IsWriteEnabled) lt.UpgradeOpen();
                     r = new LayerTableRecord { Name = p.Key };
                     lt.Add(r);
                     tr.AddNewlyCreatedDBObject(r, true);
