@@ -95,7 +95,7 @@ public static class FirstRun
                 catch (System.Exception ex) { ErrorJournal.Report("FirstRun.ShowPalette", ex); }
                 return;
             }
-            if (res != 0) return;
+            if (res != 0 && res != 2) return;
             WriteState("ok");
         }
 
