@@ -461,7 +461,11 @@ public static class ObjectActions
 			else
 				RunCommand((string)main["cmd"], false);
 		}
-		catch { }
+		catch (Exception ex)
+		{
+			if (e.Handled)
+				ErrorJournal.Report("контекстное меню", ex);
+		}
 	}
 
 	private static bool _dblHooked;
