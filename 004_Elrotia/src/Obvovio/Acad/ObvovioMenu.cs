@@ -334,7 +334,7 @@ namespace Obvovio.Acad {
             object pop = null;
             try { pop = Invoke(root, "Item", MenuName); } catch { }//ссылок на отсутствующее подменю движок меню не терпит
             if (pop == null) pop = Invoke(root, "Add", MenuName);
-            else for (int i = System.Convert.ToInt32(GetProp(pop, "Count")) - 1; i >= 0; i--) Invoke(Invoke(pop, "Item", i), "RemoveAllItems");
+            else for (int i = System.Convert.ToInt32(GetProp(pop, "Count")) - 1; i >= 0; i--) Invoke(Invoke(pop, "Item", i), "Delete");
             FillMenu(pop, f);
             // на случай, если подменю ещё не внесено в верхнее меню
             if (!System.Convert.ToBoolean(GetProp(pop, "OnMenuBar"))) Invoke(pop, "InsertInMenuBar", System.Convert.ToInt32(GetProp(GetProp(ih, global::Resources.StringTable.StringAt169()), "Count")));
