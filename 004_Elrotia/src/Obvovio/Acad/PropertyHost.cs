@@ -59,7 +59,7 @@ public static class PropertyHost
         Find(id) is var f && f.HasValue ? f.Value.describe(id) ?? new() : new();
 
     /// <summary>Tanlovdagi barcha obyektlarda bor umumiy belgilar (group:label bo'yicha);
-    /// set farq qilsa set=null va <c>multiValue</c> qo'yiladi.</summary>
+    /// value farq qilsa <c>multiValue</c> qo'yiladi; set bor-yo'qligi farq qilsa set=null ham.</summary>
     public static List<Dictionary<string, object?>> Common(IReadOnlyList<ObjectId> ids)
     {
         var result = new List<Dictionary<string, object?>>();
@@ -74,6 +74,8 @@ public static class PropertyHost
             var merged = new Dictionary<string, object?>(d);
             if (rest.Select(x => x!.TryGetValue("set", out var s) ? s?.ToString() : null).Distinct().Count() > 1)
             { merged["set"] = null; merged["multiValue"] = true; }
+            if (rest.Select(x => x!.TryGetValue("value", out var v) ? v?.ToString() : null).Distinct().Count() > 1)
+                merged["multiValue"] = true;
             result.Add(merged);
         }
         return result;
