@@ -169,7 +169,7 @@ public static class PropertyPalette
         catch (Exception crash)
         {
             ErrorJournal.Report(StringTable.StringAt74(), crash);
-            _view?.ShowStatus(StringTable.StringAt75() + crash.Message, warn: true);
+            _view?.ShowNotice(StringTable.StringAt75() + crash.Message, warn: true);
         }
         Changed();
     }
@@ -575,7 +575,7 @@ public static class PropertyPalette
                     {
                     }
                 }
-                ShowStatus(fails.Count > 0 ? string.Join(StringTable.StringAt46(), fails.Distinct())
+                ShowNotice(fails.Count > 0 ? string.Join(StringTable.StringAt46(), fails.Distinct())
                         : arr.Length > 1 ? StringTable.avj() + arr.Length + StringTable.StringAt196() : StringTable.avJ(),
                     warn: fails.Count > 0);
             });
