@@ -253,7 +253,10 @@ public static class SheetCommands
                     StringTable.StringAt23(), value => string.IsNullOrWhiteSpace(value) ? StringTable.aSC() : null, StringTable.StringAt330());
                 if (title is null)
                     break;
-                Report(ed, SheetFrameBlock.PlaceInModel(db, wa, wb, title, view));
+                PlaceResult placed = SheetFrameBlock.PlaceInModel(db, wa, wb, title, view);
+                Report(ed, placed);
+                if (!placed.Ok)
+                    MessageBox.Info(StringTable.StringAt326(), placed.Report);
             }
         }
     }
