@@ -37,7 +37,7 @@ if (id.IsErased) {
 continue;
 }
 
-tx.GetObject(id, OpenMode.ForWrite).Erase();
+tx.GetObject(id, OpenMode.ForWrite, false, true).Erase();
 }
 
 group.Erase();
@@ -174,7 +174,7 @@ if (offset is { } shift && shift.Length > 1e-6) {
 using var fix = db.TransactionManager.StartTransaction();
 var matrix = Matrix3d.Displacement(shift);
 foreach (var id in created) {
-((Entity)fix.GetObject(id, OpenMode.ForWrite)).TransformBy(matrix);
+((Entity)fix.GetObject(id, OpenMode.ForWrite, false, true)).TransformBy(matrix);
 }
 
 fix.Commit();
