@@ -157,7 +157,6 @@ public static class ProjectCard {
 
     /// <summary>Регистрирует команду карточки проекта один раз на домен.</summary>
     public static void Start() {
-        if (System.Diagnostics.Process.GetCurrentProcess().ProcessName.StartsWith("acad", StringComparison.OrdinalIgnoreCase)) return;
         lock (typeof(AppDomain)) {
             if (AppDomain.CurrentDomain.GetData(Resources.StringTable.CachedString590()) is not null) return;
             AppDomain.CurrentDomain.SetData(Resources.StringTable.CachedString590(), Resources.StringTable.StringAt6());
