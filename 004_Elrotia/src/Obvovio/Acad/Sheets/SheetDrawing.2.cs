@@ -18,7 +18,7 @@ public static class SheetDrawing
 
     static readonly string[] DefaultCaptions = ["/ЛИСТ/", "", "/ЛИСТОВ/", "/Изм п/", "/Кол п/", "/№ док/"];
 
-    static readonly Regex CustomDp = new(@"^\s*%<\\[^ ;]*AcVar CustomDP [^ ;]*\s([^>]*)>%\s*$",
+    static readonly Regex CustomDp = new(@"%<\\[^ ;]*AcVar CustomDP [^ ;]*\s([^>]*)>%",
         RegexOptions.CultureInvariant);
 
     /// <summary>Copy text box: "prefix%<…CustomDP prop eval>%suffix". Empty prop — plain free text.</summary>
@@ -264,7 +264,7 @@ public static class SheetDrawing
                         a.UpgradeOpen();
                         if (a.IsMTextAttribute)
                         {
-                            var m = a.MTextAttribute;
+                            using var m = a.MTextAttribute;
                             m.Contents = value;
                             a.MTextAttribute = m;
                             a.UpdateMTextAttribute();
