@@ -333,7 +333,7 @@ public static class SheetHost
 		catch { }
 	}
 
-	static double Default(Database d) => d.Insunits switch { UnitsValue.Meters => 0.5, UnitsValue.Centimeters => 10, _ => 100 };
+	static double Default(Database d) => d.Insunits switch { UnitsValue.Meters => 0.1, UnitsValue.Centimeters => 10, _ => 100 };
 
 	internal static double GetMetersPerUnit(Database d)
 	{
