@@ -186,7 +186,10 @@ namespace Obvovio.Acad.Sheets
                                     validator.RefreshLists(ps);
                                     var sel = PickMedia(validator.GetCanonicalMediaNameList(ps).Cast<string>(), p.WidthMm, p.HeightMm);
                                     if (!sel.HasValue)
+                                    {
+                                        engine.EndPlot(null);
                                         return $"D:\\Temp\\not_valid.txt {p.Title}: {p.WidthMm:0.#} x {p.HeightMm:0.#} mm, {SheetPdf.Device}";
+                                    }
                                     p.Media = sel.Value.Media; p.PaperW = sel.Value.W; p.PaperH = sel.Value.H;
                                     validator.SetPlotConfigurationName(ps, SheetPdf.Device, p.Media);
                                     var flattenedCorners = (p.Corners.Length == 4 ? p.Corners
@@ -209,7 +212,12 @@ namespace Obvovio.Acad.Sheets
                                         engine.BeginDocument(info, doc.Name, null, 1, true, files[i]);
                                         if (dlg != null)
                                         {
-                                            if (dlg.IsPlotCancelled) return "D:\\Temp\\not_valid.txt";
+                                            if (dlg.IsPlotCancelled)
+                                            {
+                                                engine.EndDocument(null);
+                                                engine.EndPlot(null);
+                                                return "D:\\Temp\\not_valid.txt";
+                                            }
                                             dlg.OnBeginSheet();
                                             dlg.LowerSheetProgressRange = 0;
                                             dlg.UpperSheetProgressRange = 100;
