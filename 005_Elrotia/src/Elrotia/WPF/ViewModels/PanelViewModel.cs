@@ -48,6 +48,7 @@ public partial class PanelViewModel : ObservableObject
                 BeforeEdit?.Invoke();      // снимок ДО изменения — чтобы Ctrl+Z вернул имя
                 Model.Name = value2;
                 OnPropertyChanged(nameof(Name));
+                OnPropertyChanged(nameof(TabTitle));
                 OnPropertyChanged(nameof(TotalsLabel));
                 OnPropertyChanged(nameof(HeaderStats));
                 AnyEdited?.Invoke();
