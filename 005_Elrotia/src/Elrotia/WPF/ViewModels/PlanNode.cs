@@ -30,7 +30,8 @@ public partial class PlanNode : ObservableObject
     public ObservableCollection<PlanNode> Children { get; } = new();
 
     /// <summary>Узел является ли заголовком.</summary>
-    public bool IsHeader => Kind is PlanNodeKind.Header or PlanNodeKind.Unassigned;
+    public bool IsHeader => Kind is PlanNodeKind.Header or PlanNodeKind.Panel or PlanNodeKind.Group
+        or PlanNodeKind.Pool or PlanNodeKind.Unassigned or PlanNodeKind.Category;
 
     /// <summary>
     /// Стабильный ключ для сохранения раскрытия при перестроении из
