@@ -147,6 +147,11 @@ namespace Elrotia.WPF.ViewModels
             OnPropertyChanged(nameof(Quantity));
             OnPropertyChanged(nameof(TotalPowerKw));
             OnPropertyChanged(nameof(RemainingQuantity));
+            OnPropertyChanged(nameof(NameWithQty));
+            OnPropertyChanged(nameof(CurrentA));
+            OnPropertyChanged(nameof(CurrentText));
+            OnPropertyChanged(nameof(PlanText));
+            OnPropertyChanged(nameof(PlanState));
         }
 
         /// <summary>Обновить проекции после inline-правки полей (на лету)</summary>
@@ -156,6 +161,9 @@ namespace Elrotia.WPF.ViewModels
             OnPropertyChanged(nameof(NameWithQty));
             OnPropertyChanged(nameof(PowerKw));
             OnPropertyChanged(nameof(Quantity));
+            OnPropertyChanged(nameof(RemainingQuantity));
+            OnPropertyChanged(nameof(PlanText));
+            OnPropertyChanged(nameof(PlanState));
             OnPropertyChanged(nameof(TotalPowerKw));
             OnPropertyChanged(nameof(PhaseText));
             OnPropertyChanged(nameof(Ki));
