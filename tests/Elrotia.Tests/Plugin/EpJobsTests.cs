@@ -103,11 +103,11 @@ public class EpJobsTests
             new() { Id = 3, Name = "Кровля", MinX = 40000, MaxX = 50000, MaxY = 10000 }]);
         var run = PluginRun.Run(["EL_FLOOR_EDIT", "5000,5000", "", "2 этаж", "+3.300", "3,2",
             "EL_FLOOR_EDIT", "25000,5000", "Нет", "", "Да", "EL_FLOOR_EDIT", "45000,5000", "Да",
-            "EL_FLOOR_EDIT", "70000,0", "EL_FLOOR_EDIT", "5000,5000", "", "", "", "0,5"], drawing: File.ReadAllText(path));
+            "EL_FLOOR_EDIT", "70000,0", "EL_FLOOR_EDIT", "5000,5000", "", "", "", "0,5", "EL_FLOOR_EDIT", "5000,5000", "", "", "", "1"], drawing: File.ReadAllText(path));
         File.WriteAllText(path, run.Saved);
-        Assert.Equal(["2 этаж|3.3|3.2|False", "Копия|0|3|True"], Floors(path).Select(f => FormattableString.Invariant($"{f.Name}|{f.LevelM}|{f.CeilingHeightM}|{f.Rooms}")));
+        Assert.Equal(["2 этаж|3.3|1|False", "Копия|0|3|True"], Floors(path).Select(f => FormattableString.Invariant($"{f.Name}|{f.LevelM}|{f.CeilingHeightM}|{f.Rooms}")));
         Assert.Contains("В этой точке нет этажа.", run.Output);
-        Assert.Contains("Высота помещений — от 1 до 30 м", run.Output); // refused: the floor keeps 3.2
+        Assert.Contains("Высота помещений — от 1 до 30 м", run.Output); // 0,5 is refused, 1 m is taken
         // The frames are redrawn: the new name, the copy naming it as its master, none for the forgotten floor.
         string[] Captions(string dwg) => Ents(dwg, "MText").Where(l => l.Contains("Layer=OBVOVIO_ЭТАЖИ")).Select(l => Regex.Match(l, "Contents=([^\t]*)").Groups[1].Value).ToArray();
         Assert.Equal(Floors(path).Select(f => f.FrameCaption(f.MasterId == 1 ? "2 этаж" : null)), Captions(run.Saved));

@@ -127,7 +127,7 @@ public class PlanUnderlayCommands
         if (Answer("Отметка уровня, м", Floor.Level(floor.LevelM)) is not { } level) return null;
         if (Num(level) is not { } levelM) { ed.WriteMessage("\nОтметка — число, например 0.000 или +3.300."); return null; }
         if (Answer("Высота помещений, м", floor.CeilingHeightM.ToString(CultureInfo.InvariantCulture)) is not { } height) return null;
-        if (Num(height) is not { } heightM || heightM <= 1 || heightM > 30) { ed.WriteMessage("\nВысота помещений — от 1 до 30 м, например 3,0."); return null; }
+        if (Num(height) is not { } heightM || heightM < 1 || heightM > 30) { ed.WriteMessage("\nВысота помещений — от 1 до 30 м, например 3,0."); return null; }
         (floor.Name, floor.LevelM, floor.CeilingHeightM) = (name, levelM, heightM);
         return false;
     }

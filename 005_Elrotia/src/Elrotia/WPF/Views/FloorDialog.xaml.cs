@@ -68,7 +68,7 @@ public partial class FloorDialog : Window
         var lvl = ParseNum(TxtLevel.Text);
         if (lvl == null) { MessageBox.Show(this, "Отметка — число, например 0.000 или +3.300.", Title); return; }
         var h = ParseNum(TxtHeight.Text);
-        if (h == null || h <= 1 || h > 30) { MessageBox.Show(this, "Высота помещений — от 1 до 30 м, например 3,0.", Title); return; }
+        if (h == null || h < 1 || h > 30) { MessageBox.Show(this, "Высота помещений — от 1 до 30 м, например 3,0.", Title); return; }
         LevelM = lvl.Value; HeightM = h.Value;
         DialogResult = true;
     }

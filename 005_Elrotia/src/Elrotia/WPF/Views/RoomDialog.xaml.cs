@@ -92,7 +92,7 @@ public partial class RoomDialog : Window
     {
         if (Number.Length == 0) { MessageBox.Show(this, "Укажите номер помещения.", Title); return; }
         if (TxtHeight.Text.Trim().Length > 0
-            && (FloorDialog.ParseNum(TxtHeight.Text) is not { } h || h is <= 1 or > 30))
+            && (FloorDialog.ParseNum(TxtHeight.Text) is not { } h || h is < 1 or > 30))
         { MessageBox.Show(this, "Высота — от 1 до 30 м или пусто (высота этажа).", Title); return; }
         if (TxtHeight.Text.Trim().Length > 0) HeightM = FloorDialog.ParseNum(TxtHeight.Text);
         foreach (var (cmb, s, name) in new[] { (CmbCeil, Surface.Ceiling, "потолка"), (CmbWalls, Surface.Walls, "стен"), (CmbFloor, Surface.Floor, "пола") })
