@@ -171,13 +171,18 @@ public partial class LightingCalcDialog
     {
         BtnAuto.IsEnabled = BtnManual.IsEnabled = BtnPlan.IsEnabled = false;
         TxtBusy.Text = "Расчёт…";
+        var entry = Entry;
         return Task.Run(() =>
         {
             IReadOnlyList<LayoutOption>? list = null;
             Exception? error = null;
             try { list = calc(); }
             catch (Exception ex) { error = ex; }
-            _ = Dispatcher.BeginInvoke(() => Done(list, error, req, empty));
+            _ = Dispatcher.BeginInvoke(() =>
+            {
+                if (ReferenceEquals(entry, Entry)) { Done(list, error, req, empty); }
+                else { TxtBusy.Text = ""; BtnAuto.IsEnabled = BtnManual.IsEnabled = BtnPlan.IsEnabled = true; }
+            });
         });
     }
 
