@@ -104,12 +104,13 @@ public partial class PlanInsertView : UserControl
     // ---- Routes tab.
 
     // Switch to the routes tab and compute. The first visit to the tab computes
-    // in SelectionChanged; when the tab is already shown, compute directly.
+    // in SelectionChanged; later visits and an already shown tab compute directly.
     public void ShowRoutesTab()
     {
+        bool computeHere = _routesShown || Tabs.SelectedIndex == 1;
         if (Tabs.SelectedIndex != 1)
             Tabs.SelectedIndex = 1;
-        else
+        if (computeHere)
             Vm?.CalcRoutes();
     }
 
