@@ -9,9 +9,12 @@ public partial class QuantityDialog : Window
 {
     public int Result { get; private set; }
 
+    readonly int _available;
+
     public QuantityDialog(string epName, int available)
     {
         InitializeComponent();
+        _available = available;
         TxtLabel.Text = epName ?? "";
         TxtMax.Text = $"из {available}";
         TxtQty.Text = available == 1 ? "1" : "1";
@@ -32,7 +35,7 @@ public partial class QuantityDialog : Window
 
     void Confirm()
     {
-        if (int.TryParse(TxtQty.Text, out var n) && n > 0)
+        if (int.TryParse(TxtQty.Text, out var n) && n > 0 && n <= _available)
         {
             Result = n;
             DialogResult = true;
