@@ -150,8 +150,9 @@ public sealed class LayerColorsWindow : Window
             var weightBox = new ComboBox { Height = 24, Margin = new Thickness(0, 2, 0, 2) };
             weightBox.ItemsSource = Weights.Select(w => w.Name).ToList();
             weightBox.ToolTip = $"Толщина слоя «{item.Layer}»";
-            weightBox.SelectedIndex = Math.Max(0,
-                Array.FindIndex(Weights, w => w.Code == (item.Weight ?? item.DefaultWeight)));
+            // Толщину не из списка не подменяем на умолчание: список остаётся без выбора.
+            weightBox.SelectedIndex =
+                Array.FindIndex(Weights, w => w.Code == (item.Weight ?? item.DefaultWeight));
 
             int row = grid.RowDefinitions.Count;
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -248,7 +249,9 @@ public sealed class LayerColorsWindow : Window
         foreach (var (row, colorBox, weightBox) in _rows)
         {
             var aci = (colorBox.SelectedItem as Choice)?.Aci ?? 0;
-            var weightCode = Weights[Math.Max(0, weightBox.SelectedIndex)].Code;
+            var weightCode = weightBox.SelectedIndex < 0
+                ? (row.Weight ?? row.DefaultWeight)
+                : Weights[weightBox.SelectedIndex].Code;
             // Меняем только то, что реально отличается, чтобы не переписывать слоям их текущий цвет.
             bool changedColor = aci != 0 && (row.Color ?? row.DefaultColor) != aci;
             bool changedWeight = (row.Weight ?? row.DefaultWeight) != weightCode;
