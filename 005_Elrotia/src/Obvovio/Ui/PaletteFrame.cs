@@ -133,6 +133,7 @@ public sealed class PaletteFrame : Border
             var common = PalettePages.CommonShown;
             var selected = common ? PalettePages.Selected("") : (section.Length > 0 ? PalettePages.Selected(section) : "");
             var muted = section.Length > 0 && Sections.Locked(section);
+            if (section.Length > 0)
             foreach (var id in PalettePages.Of(section))
             {
                 var item = RailItem(id, id == selected);
