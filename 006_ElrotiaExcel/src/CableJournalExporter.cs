@@ -98,7 +98,7 @@ namespace Elrotia.Excel
             if (!string.IsNullOrWhiteSpace(g.Description)) return g.Description!;
             if (g.Receivers.Count == 1) return g.Receivers[0].Name;
             var dom = g.Receivers.OrderByDescending(x => x.TotalPowerKw).First();
-            return $"{dom.Name} и още {g.Receivers.Count}";
+            return $"{dom.Name} и още {g.Receivers.Count - 1}";
         }
 
         private static string CableStr(PanelGroup g)

@@ -27,6 +27,13 @@ public class ExportTests
         Assert.Equal("ЩР-1 / гр.2", ws.Cell(6, 2).GetString());
         Assert.Equal(panel.Groups[1].CalculatedCurrentA, ws.Cell(6, 7).GetDouble(), 6);
         Assert.True(ws.Cell(7, 1).IsEmpty());
+
+        // Two receivers: the dominant one and "one more", not two.
+        panel.Groups[0].Receivers.Add(new Elrotia.Domain.Models.ElectricalReceiver { Id = 3, Name = "Лампа", PowerKw = 0.1 });
+        string file2 = ExcelModels.TempFile(".xlsx");
+        CableJournalExporter.Export(p.Name, p.Panels, file2, p.Code, p.Stage);
+        using var wb2 = new XLWorkbook(file2);
+        Assert.Equal("Розетки и още 1", wb2.Worksheet("Кабелен дневник").Cell(5, 3).GetString());
     }
 
     [Fact]
