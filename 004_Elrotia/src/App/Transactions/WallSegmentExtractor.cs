@@ -73,7 +73,11 @@ internal static class WallSegmentExtractor
         hasLayers = false;
         var floors = FloorStore.LoadFloors(db);
         if (floors.Any(f => f.LayerName.Length > 0))
-            return GetWallIndex(db, gridStep);
+        {
+            var layerIndex = GetWallIndex(db, gridStep);
+            hasLayers = layerIndex != null;
+            return layerIndex;
+        }
 
         var segs = new List<(P2 A, P2 B)>();
         using var tr = db.TransactionManager.StartOpenCloseTransaction();
