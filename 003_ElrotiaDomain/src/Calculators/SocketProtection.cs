@@ -36,7 +36,7 @@ public static partial class SocketProtection
     {
         if (breakerA is not > 0) return null;
         var b = breakerA.Value;
-        return new[] { 16, 25, 40, 63, 80, 100, 125 }.FirstOrDefault(r => r >= b) is 0 ? (int?)null : new[] { 16, 25, 40, 63, 80, 100, 125 }.First(r => r >= b);
+        return new[] { 16, 25, 40, 63, 80, 100, 125 }.FirstOrDefault(r => r >= b) is 0 ? null : new[] { 16, 25, 40, 63, 80, 100, 125 }.First(r => r >= b);
     }
 
     /// <summary>Группу заполнили розетками без УЗО — ставится дифавтомат.</summary>

@@ -73,7 +73,7 @@ public static class SupplyChain
                 di.Segments = di.Segments.Take(n).ToList();
                 di.PanelId = panel.Id;
                 return VoltageDropFromTp.Compute(panels, WithInput(supply, di))
-                    .TryGetValue(panel, out TpDrop tpv) ? tpv.Total : (double?)null;
+                    .TryGetValue(panel, out TpDrop tpv) ? tpv.Total : null;
             }
             catch (Exception ex) { dropError = ex.Message; return null; }
         }

@@ -192,7 +192,7 @@ namespace Elrotia.AcadPlugin
                     foreach (LightControlCommands.LightFixture lm in all)
                         if (picked.Contains(lm.Id))
                             LightControlCommands.WriteGroupAndEmergency(tr, lm.Id,
-                                kind == EmergencyKind.Exit ? mainGroup : lm.Emergency == EmergencyKind.Exit ? 0 : (int?)null, kind);
+                                kind == EmergencyKind.Exit ? mainGroup : lm.Emergency == EmergencyKind.Exit ? 0 : null, kind);
                         else if (lm.Emergency == EmergencyKind.Exit && lm.Group != mainGroup)
                             LightControlCommands.WriteGroupAndEmergency(tr, lm.Id, mainGroup, null);
                     tr.Commit();

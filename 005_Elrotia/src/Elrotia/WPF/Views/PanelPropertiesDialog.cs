@@ -419,7 +419,7 @@ public partial class PanelPropertiesDialog : Window
         _panel.IncomingBreakerAuto = ChkIncomingAuto.IsChecked == true;
         if (!_panel.IncomingBreakerAuto)
         {
-            _panel.IncomingBreakerCurrentA = int.TryParse(incomingText, out var v) && v > 0 ? v : (int?)null;
+            _panel.IncomingBreakerCurrentA = int.TryParse(incomingText, out var v) && v > 0 ? v : null;
         }
         _panel.IncomingBreakerPoles = ((Item<int>)CmbIncomingPoles.SelectedItem).Value;
         _panel.HasMetering = ChkMetering.IsChecked == true;

@@ -116,7 +116,7 @@ public partial class TypicalReceiverEditor : Window
             Phase = IsProduction ? 3 : 1,
             Cos = 0.85,
             CategoryId = groupId,
-            Ki = IsProduction ? 0.5 : (double?)null,
+            Ki = IsProduction ? 0.5 : null,
         });
         ResetFilters();
         Reload();
