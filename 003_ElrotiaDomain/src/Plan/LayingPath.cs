@@ -52,8 +52,7 @@ public static class LayingPath
             }
             run += seg;
         }
-        var last = l.Points[^1];
-        return last;
+        return l.Points[^1];
     }
 
     public static double Length(LayingLine l)

@@ -49,8 +49,7 @@ public static partial class SheetPanel
         secondRow.Items.Add(Small("Geplaatste\nkaders", "sheet-from-model", "SHEET_LISTFRAMES", "Zoom to a placed model frame; again for the next"));
         src.Items.Add(secondRow);
 
-        RibbonPanel panel = new RibbonPanel { Source = src };
-        return panel;
+        return new RibbonPanel { Source = src };
     }
 
     private static RibbonButton Big(string text, string icon, string command, string fallbackTip)
