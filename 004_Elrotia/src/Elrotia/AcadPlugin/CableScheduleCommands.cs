@@ -171,15 +171,15 @@ public class CableScheduleCommands
             table.Columns[col].Width = widths[col];
         }
 
-        table.Rows[0].Height = 600;
+        table.Rows[0].Height = HTitle;
         for (var row = 1; row < firstData; row++)
         {
-            table.Rows[row].Height = 900;
+            table.Rows[row].Height = HHead;
         }
 
         for (var row = firstData; row < footRow; row++)
         {
-            table.Rows[row].Height = 520;
+            table.Rows[row].Height = HData;
         }
 
         try
@@ -192,7 +192,7 @@ public class CableScheduleCommands
 
         table.Cells[0, 0].TextString = title;
 
-        table.Rows[footRow].Height = 900;
+        table.Rows[footRow].Height = HNote;
         for (var row = 0; row < table.Rows.Count; row++)
         {
             for (var col = 0; col < cols; col++)

@@ -119,12 +119,12 @@ namespace Obvovio.Ui
                 if (e.Title.Length == 0) res.Add(e.Command + ": нет заголовка");
                 if (e.What.Length == 0) res.Add(e.Command + ": не сказано, что делает");
                 if (e.Result.Length == 0) res.Add(e.Command + ": не сказано, что получится");
-                Len("что делает", e.What, 160);
-                Len("сначала", e.Before, 140);
-                Len("получится", e.Result, 160);
-                Len("дальше", e.Next, 100);
-                if (e.Steps.Length > 4) res.Add(e.Command + ": шагов больше 4");
-                foreach (string s in e.Steps) Len("шаг", s, 110);
+                Len("что делает", e.What, MaxWhat);
+                Len("сначала", e.Before, MaxBefore);
+                Len("получится", e.Result, MaxResult);
+                Len("дальше", e.Next, MaxNext);
+                if (e.Steps.Length > MaxSteps) res.Add(e.Command + ": шагов больше 4");
+                foreach (string s in e.Steps) Len("шаг", s, MaxStep);
                 foreach (string text in new[] { e.What, e.Before, e.Result, e.Next }.Concat(e.Steps))
                     if (internalName.IsMatch(text) || text.Contains("функци") || text.Contains("опци") || text.Contains("диалог"))
                         res.Add(e.Command + ": рабочее слово в тексте — «" + text + "»");
