@@ -6,7 +6,7 @@ using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
 
-/// <summary>Receivers and panels on the plan, labels, selection, properties (issue 10), behind the licence check.</summary>
+/// <summary>Receivers and panels on the plan, labels, selection, properties, behind the licence check.</summary>
 public class EpJobsTests
 {
     /// <summary>What a string-table accessor of the plug-in returns (texts, env names and XData apps are its tokens).</summary>

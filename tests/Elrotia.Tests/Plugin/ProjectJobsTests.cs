@@ -6,7 +6,7 @@ using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
 
-/// <summary>The plug-in's start, the project stored in the drawing, batch requests and the licence (issues 6 and 7).</summary>
+/// <summary>The plug-in's start, the project stored in the drawing, batch requests and the licence.</summary>
 public class ProjectJobsTests
 {
     private static readonly string Bin = AppContext.BaseDirectory;

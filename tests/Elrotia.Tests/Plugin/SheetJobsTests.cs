@@ -2,7 +2,7 @@ using Elrotia.Tests.Domain;
 
 namespace Elrotia.Tests.Plugin;
 
-/// <summary>Sheets and album in the console (issue 14): two GOST frames at 1:100 in model space, run behind the licence check.</summary>
+/// <summary>Sheets and album in the console: two GOST frames at 1:100 in model space, run behind the licence check.</summary>
 public class SheetJobsTests
 {
     private static readonly (string Tag, int X, int Y)[] Tags =

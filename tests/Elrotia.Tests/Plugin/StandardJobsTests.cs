@@ -2,7 +2,7 @@ using Elrotia.Data;
 
 namespace Elrotia.Tests.Plugin;
 
-/// <summary>Drawing standard, template, text restyle, plan units (issue 9) and the drawing library (issue 15).</summary>
+/// <summary>Drawing standard, template, text restyle, plan units and the drawing library.</summary>
 public class StandardJobsTests
 {
     /// <summary>A drawing in the stand-in's format: eight 6-unit walls, a text on Standard, and extra rows (handles from 29).</summary>
