@@ -162,7 +162,7 @@ public static class PropertyFields
 
     private static void AddEp(List<PropertyField> all)
     {
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Позиция", General, "Обозначение на плане", PropertyKind.Text,
             r => r.Position ?? "",
             (ctx, r, v) =>
@@ -176,7 +176,7 @@ public static class PropertyFields
                 return null;
             },
             new PropertyOptions { Single = true, Help = "Обозначение, под которым приёмник ждёт линий на однолинейной схеме" }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Наименование", General, "Как приёмник назван на схеме", PropertyKind.Text,
             r => r.Name,
             (_, r, v) =>
@@ -187,7 +187,7 @@ public static class PropertyFields
                 return null;
             },
             new PropertyOptions { Single = true }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Мощность", Electrical, "Установленная, кВт", PropertyKind.Number,
             r => PropertyField.Decimal(r.PowerKw), (_, r, v) =>
             {
@@ -195,7 +195,7 @@ public static class PropertyFields
                 r.PowerKw = w;
                 return null;
             }, new PropertyOptions { Unit = "кВт", Help = "Коэффициент спроса группы считается от суммы установленных — меняя одну позицию считать заново" }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Количество", Electrical, "Одинаковых электроприёмников", PropertyKind.Number,
             r => r.Quantity.ToString(CultureInfo.InvariantCulture), (_, r, v) =>
             {
@@ -204,7 +204,7 @@ public static class PropertyFields
                 r.Quantity = (int)Math.Round(n);
                 return null;
             }, new PropertyOptions { Help = "Одинаковые приёмники позиции считают вместе" }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Число фаз питания", Electrical, "Число фаз питающей линии электроприёмника", PropertyKind.Enum,
             r => r.PhaseCount == 3 ? "3" : "1",
             (_, r, v) =>
@@ -212,7 +212,7 @@ public static class PropertyFields
                 r.PhaseCount = v == "3" ? 3 : 1;
                 return null;
             }, new PropertyOptions { Options = (_, _) => PhaseCounts }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Коэф. мощности", Electrical, "cos φ (0…1), пусто — по категории", PropertyKind.Number,
             r => PropertyField.Decimal(r.PowerFactor),
             (_, r, v) =>
@@ -227,7 +227,7 @@ public static class PropertyFields
                 Help = "Пусто — коэффициент мощности берут по категории электроприёмника",
                 Fallback = (ctx, id) => ctx.Receiver(id)?.Category?.PowerFactorFor(ctx.Receiver(id)!.PowerKw),
             }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Категория", Electrical, "Общепромышленные, Лифт…", PropertyKind.Enum,
             r => r.Category?.Name ?? "",
             (_, r, v) =>
@@ -239,7 +239,7 @@ public static class PropertyFields
                 return null;
             }, new PropertyOptions
             {
-                Shown = Sp,
+                Shown = IsSpReceiver,
                 Options = (ctx, id) =>
                 {
                     // A category the catalog no longer carries stays offered, so the cell still shows it.
@@ -250,7 +250,7 @@ public static class PropertyFields
                 },
                 Help = "Категория задаёт коэффициенты расчёта нагрузки",
             }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Коэф. использования Ku", Electrical, "Ку (0…1), пусто — по категории, 1 для единичного", PropertyKind.Number,
             r => PropertyField.Decimal(r.UtilizationFactor),
             (_, r, v) =>
@@ -260,8 +260,8 @@ public static class PropertyFields
                 if (ku is { } m && (m < 0 || m > 1)) return "Коэффициент использования — от 0 до 1";
                 r.UtilizationFactor = ku;
                 return null;
-            }, new PropertyOptions { Shown = Rtm, Help = "Пусто — коэффициент использования берут по категории" }));
-        all.Add(Ep0(
+            }, new PropertyOptions { Shown = IsRtmReceiver, Help = "Пусто — коэффициент использования берут по категории" }));
+        all.Add(ReceiverField(
             "Режим работы", Electrical, "Длительный / ПКР — для ручного инструмента", PropertyKind.Enum,
             r => ModeTitles[(int)r.OperatingMode],
             (_, r, v) =>
@@ -270,8 +270,8 @@ public static class PropertyFields
                 if (i < 0) return "Неизвестный режим работы электроприёмника";
                 r.OperatingMode = (OperatingMode)i;
                 return null;
-            }, new PropertyOptions { Shown = Rtm, Options = (_, _) => ModeTitles }));
-        all.Add(Ep0(
+            }, new PropertyOptions { Shown = IsRtmReceiver, Options = (_, _) => ModeTitles }));
+        all.Add(ReceiverField(
             "ПВ, %", Electrical, "Паспортная продолжительность включения 15/25/40/60", PropertyKind.Number,
             r => r.DutyCyclePercent?.ToString(CultureInfo.InvariantCulture) ?? "",
             (_, r, v) =>
@@ -284,10 +284,10 @@ public static class PropertyFields
             }, new PropertyOptions
             {
                 Unit = "%",
-                Shown = (ctx, id) => Rtm(ctx, id) && ctx.Receiver(id)?.OperatingMode == OperatingMode.IntermittentDuty,
+                Shown = (ctx, id) => IsRtmReceiver(ctx, id) && ctx.Receiver(id)?.OperatingMode == OperatingMode.IntermittentDuty,
                 Help = "Нагрузку ПКР приводят к ПВ=100% делением на √ПВ — от неё считают линию, удлинители, коробку и гибкую подводку. Юридически значим только СП 06; графическим изданиям мощность ПКР к 100% не приводят",
             }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Кратность пуска", Electrical, "Iп/Iн (1…12) — пусто: 5,5 / 1,2 / 1,0", PropertyKind.Number,
             r => PropertyField.Decimal(r.StartMultiplier),
             (_, r, v) =>
@@ -298,7 +298,7 @@ public static class PropertyFields
                 r.StartMultiplier = sm;
                 return null;
             }, new PropertyOptions { Fallback = (ctx, id) => ctx.Receiver(id)?.EffectiveStartMultiplier, Help = "Дугогасительную камеру выбирают по пусковому току — он не бывает меньше номинального" }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Длина ответвления", Electrical, "Метры · пусто — 3 м силовая / 30 м освещение", PropertyKind.Number,
             r => PropertyField.Decimal(r.BranchLengthM),
             (_, r, v) =>
@@ -309,7 +309,7 @@ public static class PropertyFields
                 r.BranchLengthM = b;
                 return null;
             }, new PropertyOptions { Unit = "м", Help = "Пусто — длину берут по умолчанию для вида нагрузки" }));
-        all.Add(Ep0(
+        all.Add(ReceiverField(
             "Как подключён", Connection, "У розетки / на своём щите / РОЩ…", PropertyKind.Enum,
             r => PlanLinker.Text(r.Connection),
             (_, r, v) =>
@@ -327,7 +327,7 @@ public static class PropertyFields
 
     private static void AddPanel(List<PropertyField> all)
     {
-        all.Add(Pn(
+        all.Add(PanelField(
             "Наименование", General, "Имя щита в дереве и на схеме", PropertyKind.Text,
             p => p.Name, (ctx, p, v) =>
             {
@@ -338,35 +338,35 @@ public static class PropertyFields
                 p.Name = v;
                 return null;
             }, new PropertyOptions { Single = true, Help = "ГРЩ — главный, панели групп — подчинённые; имя уникально по плану" }));
-        all.Add(Pn("Тип щита", General, "Квартиры / силовой / групповой / этажный / ВРУ", PanelKindTitles,
+        all.Add(PanelField("Тип щита", General, "Квартиры / силовой / групповой / этажный / ВРУ", PanelKindTitles,
             p => (int)p.Kind, (p, v) => p.Kind = (PanelKind)v, ""));
-        all.Add(Pn(
+        all.Add(PanelField(
             "Расположение", General, "Где установлен щит — на схеме подписывают это место", PropertyKind.Text,
             p => p.Location ?? "", (_, p, v) =>
             {
                 p.Location = string.IsNullOrWhiteSpace(v) ? null : v.Trim();
                 return null;
             }));
-        all.Add(Pn("Число фаз питания", Construction, "Однофазный / трёхфазный — сечения и схема питания", PhaseTitles,
+        all.Add(PanelField("Число фаз питания", Construction, "Однофазный / трёхфазный — сечения и схема питания", PhaseTitles,
             p => (int)p.Phases, (p, v) => p.Phases = (PanelPhases)v, ""));
-        all.Add(Pn("Исполнение", Construction, "Наружный / встроенный / на опоре", MountingTitles,
+        all.Add(PanelField("Исполнение", Construction, "Наружный / встроенный / на опоре", MountingTitles,
             p => (int)p.Mounting, (p, v) => p.Mounting = (PanelMounting)v, ""));
-        all.Add(Pn("Материал", Construction, "Металл / полимер — на выбор корпуса", MaterialTitles,
+        all.Add(PanelField("Материал", Construction, "Металл / полимер — на выбор корпуса", MaterialTitles,
             p => (int)p.Material, (p, v) => p.Material = (EnclosureMaterial)v, ""));
-        all.Add(Pn("Степень защиты", Construction, "IP20 сухое / IP54-55 пыле-влагозащищённое", PropertyKind.Enum,
+        all.Add(PanelField("Степень защиты", Construction, "IP20 сухое / IP54-55 пыле-влагозащищённое", PropertyKind.Enum,
             p => p.IpRating, (_, p, v) => { p.IpRating = v; return null; },
             new PropertyOptions { Options = (ctx, id) => AddedChoice(IpRatings, ctx.Panel(id)?.IpRating) }));
-        all.Add(Pn("Климатическое исполнение", Construction, "Климатическое исполнение — например УХЛ3", PropertyKind.Enum,
+        all.Add(PanelField("Климатическое исполнение", Construction, "Климатическое исполнение — например УХЛ3", PropertyKind.Enum,
             p => p.ClimaticVersion, (_, p, v) => { p.ClimaticVersion = v; return null; },
             new PropertyOptions { Options = (ctx, id) => AddedChoice(ClimaticVersions, ctx.Panel(id)?.ClimaticVersion) }));
-        all.Add(Pn("Заземляющее устройство", Construction, "TN-S / TN-C-S / TT / IT — как защищает человека", EarthingTitles,
+        all.Add(PanelField("Заземляющее устройство", Construction, "TN-S / TN-C-S / TT / IT — как защищает человека", EarthingTitles,
             p => (int)p.Earthing, (p, v) => p.Earthing = (EarthingSystem)v, ""));
-        all.Add(Pn(
+        all.Add(PanelField(
             "Автомат ввода", Breaker, "Ручной номинал или подбор под группы и ПРА", PropertyKind.Bool,
             p => p.IncomingBreakerAuto ? "1" : "0",
             (_, p, v) => { p.IncomingBreakerAuto = v == "1"; return null; },
             new PropertyOptions { Help = "Номинал автомата ввода подбирают по нагрузке групп" }));
-        all.Add(Pn(
+        all.Add(PanelField(
             "Номинал автомата", Breaker, "Ростовская шкала МЭК 898 — стандартная ближайшая сверху к сумме групп", PropertyKind.Enum,
             p => p.IncomingBreakerCurrentA?.ToString(CultureInfo.InvariantCulture) ?? "",
             (_, p, v) =>
@@ -385,7 +385,7 @@ public static class PropertyFields
                 Locked = (ctx, id) => ctx.Panel(id)?.IncomingBreakerAuto ?? false,
                 Help = "Номинал задают вручную, когда подбор автомата ввода выключен",
             }));
-        all.Add(Pn("Число полюсов автомата", Breaker,
+        all.Add(PanelField("Число полюсов автомата", Breaker,
             "Однополюсный при автомате ввода меньше 25 А — электромеханический счётчик включают одной фазой", PropertyKind.Enum,
             p => p.IncomingBreakerPoles == 1 ? "Однополюсный" : "Трёхполюсный",
             (_, p, v) =>
@@ -393,13 +393,13 @@ public static class PropertyFields
                 p.IncomingBreakerPoles = v == "Однополюсный" ? 1 : 3;
                 return null;
             }, new PropertyOptions { Options = (_, _) => new[] { "Однополюсный", "Трёхполюсный" } }));
-        all.Add(Pn("Гибкий ввод — автомат", Breaker, "Предохранители и автомат в начале гибкого ввода", CurveTitles,
+        all.Add(PanelField("Гибкий ввод — автомат", Breaker, "Предохранители и автомат в начале гибкого ввода", CurveTitles,
             p => (int)p.IncomingBreakerCurve, (p, v) => p.IncomingBreakerCurve = (TripCurve)v, ""));
-        all.Add(Pn(
+        all.Add(PanelField(
             "Учёт энергии", Breaker, "Счётчик ввода — шкаф с заводским клеймом, мощности панели считают его владельцем", PropertyKind.Bool,
             p => p.HasMetering ? "1" : "0",
             (_, p, v) => { p.HasMetering = v == "1"; return null; }));
-        all.Add(Pn("Коэф. участия Ки", Electrical,
+        all.Add(PanelField("Коэф. участия Ки", Electrical,
             "Еп диапазона цеха считают с их мощностью, а щит цеха его уже не содержит: ставят Ки группы вводом", PropertyKind.Number,
             p => PropertyField.Decimal(p.CoincidenceFactor), (_, p, v) =>
             {
@@ -417,13 +417,13 @@ public static class PropertyFields
 
     private static void AddGroup(List<PropertyField> all)
     {
-        all.Add(Грп("Наименование", General, "Что питает линия", PropertyKind.Text,
+        all.Add(GroupField("Наименование", General, "Что питает линия", PropertyKind.Text,
             g => g.Description ?? "", (_, g, v) =>
             {
                 g.Description = string.IsNullOrWhiteSpace(v) ? null : v.Trim();
                 return null;
             }, new PropertyOptions { Single = true, Help = "Освещение, розетки холла, вытяжка — что ляжет подписью линии" }));
-        all.Add(Грп("Тип защиты", Breaker, "Автомат / выключатель нагрузки / отключение без защиты", PropertyKind.Enum,
+        all.Add(GroupField("Тип защиты", Breaker, "Автомат / выключатель нагрузки / отключение без защиты", PropertyKind.Enum,
             g => ProtectionTitles[(int)g.BreakerType],
             (_, g, v) =>
             {
@@ -433,11 +433,11 @@ public static class PropertyFields
                 return null;
             }, new PropertyOptions
             {
-                Shown = Em,
+                Shown = HasNoCommonRcd,
                 Options = (_, _) => ProtectionTitles,
                 Help = "Аппарат, которым защищена линия группы",
             }));
-        all.Add(Грп("Характеристика", Breaker, "По нагреву и пуску длительно работающей нагрузки", PropertyKind.Enum,
+        all.Add(GroupField("Характеристика", Breaker, "По нагреву и пуску длительно работающей нагрузки", PropertyKind.Enum,
             g => CurveTitles[(int)g.BreakerCurve], (_, g, v) =>
             {
                 int i = Array.IndexOf(CurveTitles, v);
@@ -445,7 +445,7 @@ public static class PropertyFields
                 g.BreakerCurve = (TripCurve)i;
                 return null;
             }, new PropertyOptions { Options = (_, _) => CurveTitles }));
-        all.Add(Грп(
+        all.Add(GroupField(
             "Номинал, А", Breaker, "Ростовская шкала МЭК 898 — берут ближайшую стандартную сверху, кию", PropertyKind.Enum,
             g => g.BreakerCurrentA?.ToString(CultureInfo.InvariantCulture) ?? "",
             (_, g, v) =>
@@ -462,7 +462,7 @@ public static class PropertyFields
                     ctx.Group(id)?.BreakerCurrentA?.ToString(CultureInfo.InvariantCulture)),
                 Help = "Номинальный ток аппарата защиты линии",
             }));
-        all.Add(Грп(
+        all.Add(GroupField(
             "Тип кабеля", Cable, "Из каталога о видах прокладки — допустимый ток по двойному условию", PropertyKind.Enum,
             g => g.CableType, (_, g, v) =>
             {
@@ -470,7 +470,7 @@ public static class PropertyFields
                 g.CableType = v;
                 return null;
             }, new PropertyOptions { Options = (ctx, id) => AddedChoice(CableCatalog.Names().ToArray(), ctx.Group(id)?.CableType) }));
-        all.Add(Грп(
+        all.Add(GroupField(
             "Сечение, мм²", Cable, "Кнопки-подсказки — стандартные от выбранного типа; ручное задание берут как есть", PropertyKind.Enum,
             g => SectionText(g.CableSectionMm2), (_, g, v) =>
             {
@@ -487,7 +487,7 @@ public static class PropertyFields
                     : Array.Empty<string>(),
                 Help = "Заданное вручную сечение отключает его подбор",
             }));
-        all.Add(Грп(
+        all.Add(GroupField(
             "Автоподбор сечения", Cable, "Отметьте, чтобы сечение снова подобрали под длину и падение напряжения", PropertyKind.Bool,
             g => g.CableSectionAuto ? "1" : "0",
             (_, g, v) =>
@@ -495,7 +495,7 @@ public static class PropertyFields
                 g.CableSectionAuto = v == "1";
                 return null;
             }, new PropertyOptions { Help = "Сечение подбирают по току, длине и падению напряжения" }));
-        all.Add(Грп(
+        all.Add(GroupField(
             "Число жил", Cable, "Жилы линии параллельно — в кабелях 1 кВ сечением от 240 мм² каталога не бывает", PropertyKind.Number,
             g => g.CableParallel.ToString(CultureInfo.InvariantCulture), (_, g, v) =>
             {
@@ -508,7 +508,7 @@ public static class PropertyFields
     }
 
     /// <summary>A field of a receiver, reading and writing the receiver of the given id.</summary>
-    internal static PropertyField Ep0(
+    internal static PropertyField ReceiverField(
         string label, string group, string help, string kind,
         Func<ElectricalReceiver, string> get,
         Func<PropertyContext, ElectricalReceiver, string, string?> set,
@@ -521,21 +521,21 @@ public static class PropertyFields
     }
 
     /// <summary>True when the receiver is calculated by the SP method.</summary>
-    internal static bool Sp(PropertyContext ctx, int id)
+    internal static bool IsSpReceiver(PropertyContext ctx, int id)
     {
         ElectricalReceiver? r = ctx.Receiver(id);
         return r is not null && ctx.MethodOf(r) == CalculationMethod.Sp040404;
     }
 
     /// <summary>True when the receiver is calculated by the RTM method.</summary>
-    internal static bool Rtm(PropertyContext ctx, int id)
+    internal static bool IsRtmReceiver(PropertyContext ctx, int id)
     {
         ElectricalReceiver? r = ctx.Receiver(id);
         return r is not null && ctx.MethodOf(r) == CalculationMethod.Rtm361832;
     }
 
     /// <summary>A panel field, reading and writing the panel of the given id.</summary>
-    internal static PropertyField Pn(
+    internal static PropertyField PanelField(
         string label, string group, string help, string kind,
         Func<Models.Panel, string> get,
         Func<PropertyContext, Models.Panel, string, string?> set,
@@ -548,14 +548,14 @@ public static class PropertyFields
     }
 
     /// <summary>An enum field of a panel, writing the index of the chosen title into the panel.</summary>
-    internal static PropertyField Pn(
+    internal static PropertyField PanelField(
         string label, string group, string help,
         string[] titles,
         Func<Models.Panel, int> index,
         Action<Models.Panel, int> write,
         string help2 = "")
     {
-        return Pn(label, group, help, PropertyKind.Enum,
+        return PanelField(label, group, help, PropertyKind.Enum,
             p => At(titles, index(p)),
             (_, p, v) =>
             {
@@ -567,7 +567,7 @@ public static class PropertyFields
     }
 
     /// <summary>A group field, reading and writing the group of the given id.</summary>
-    internal static PropertyField Грп(
+    internal static PropertyField GroupField(
         string label, string group, string help, string kind,
         Func<PanelGroup, string> get,
         Func<PropertyContext, PanelGroup, string, string?> set,
@@ -580,7 +580,7 @@ public static class PropertyFields
     }
 
     /// <summary>True for a group that no common residual-current device covers.</summary>
-    internal static bool Em(PropertyContext ctx, int id)
+    internal static bool HasNoCommonRcd(PropertyContext ctx, int id)
     {
         PanelGroup? g = ctx.Group(id);
         return g is not null && Elrotia.Domain.Calculators.CommonRcd.Of(g) is null;
