@@ -29,7 +29,7 @@ public class EpConnectionCommand
         var vm  = PaletteCommands.CurrentVm;
         if (vm is null || !vm.HasActiveProject)
         {
-            Ask.Choice(Tr.EP_CN_NoProject, Tr.EP_CN_NoProjectQ, Tr.EP_SP_Ok);
+            Ask.Choice(EpCommandTexts.EP_CN_NoProject, EpCommandTexts.EP_CN_NoProjectQ, EpCommandTexts.EP_SP_Ok);
             return; // ← no project open
         }
 
@@ -38,7 +38,7 @@ public class EpConnectionCommand
         PromptSelectionResult sel = ed.SelectImplied();
         if (sel.Status != PromptStatus.OK || sel.Value.Count == 0)
             using (PaletteCommands.SuppressPalettes())
-                sel = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = Tr.EP_CN_SelectReceivers });
+                sel = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = EpCommandTexts.EP_CN_SelectReceivers });
 
         if (sel.Status != PromptStatus.OK)
             return; // ← cancelled
@@ -63,7 +63,7 @@ public class EpConnectionCommand
         var matched = vm.Receivers.Where(b => ids.Contains(b.Model.Id)).ToList();
         if (matched.Count == 0)
         {
-            Ask.Choice(Tr.EP_CN_NoProject, Tr.EP_CN_None, Tr.EP_SP_Ok);
+            Ask.Choice(EpCommandTexts.EP_CN_NoProject, EpCommandTexts.EP_CN_None, EpCommandTexts.EP_SP_Ok);
             return; // ← selection holds no project receivers
         }
 
@@ -87,7 +87,7 @@ public class EpConnectionCommand
         }
         catch (System.Exception ex)
         {
-            Dbg.Error(Tr.EP_CN_AttachErr, ex);
+            Dbg.Error(EpCommandTexts.EP_CN_AttachErr, ex);
         }
 
         // Let the plan status and the insert palette pick up the change.
@@ -96,8 +96,8 @@ public class EpConnectionCommand
 
         ed.SetImpliedSelection(Array.Empty<ObjectId>());
         var sym = PlanLinker.SymbolFor(matched[0].Model);
-        ed.WriteMessage($"{Tr.EP_CN_Done1}{matched.Count}{Tr.EP_CN_Done2}{PlanLinker.Text(matched[0].Model.Connection)}{Tr.EP_CN_Done3}{PlanLinker.Text(sym)}{Tr.EP_CN_Done4}{n}{Tr.EP_CN_Done5}");
+        ed.WriteMessage($"{EpCommandTexts.EP_CN_Done1}{matched.Count}{EpCommandTexts.EP_CN_Done2}{PlanLinker.Text(matched[0].Model.Connection)}{EpCommandTexts.EP_CN_Done3}{PlanLinker.Text(sym)}{EpCommandTexts.EP_CN_Done4}{n}{EpCommandTexts.EP_CN_Done5}");
         if (gctIds.Count > 0)
-            vm.StatusText = Tr.EP_CN_GctEnsured + string.Join(Tr.EP_CN_Sep, gctIds) + Tr.EP_CN_GctWhere;
+            vm.StatusText = EpCommandTexts.EP_CN_GctEnsured + string.Join(EpCommandTexts.EP_CN_Sep, gctIds) + EpCommandTexts.EP_CN_GctWhere;
     }
 }

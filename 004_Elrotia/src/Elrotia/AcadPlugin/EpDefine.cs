@@ -39,7 +39,7 @@ public class EpDefine
         var vm  = PaletteCommands.CurrentVm;
         if (vm is null || !vm.HasActiveProject)
         {
-            ed.WriteMessage(Tr.EP_DF_NoProject);
+            ed.WriteMessage(EpCommandTexts.EP_DF_NoProject);
             return; // ← no project open
         }
 
@@ -58,7 +58,7 @@ public class EpDefine
             else using (PaletteCommands.SuppressPalettes())
                 sel = ed.GetSelection(new PromptSelectionOptions
                 {
-                    MessageForAdding = defined == 0 ? Tr.EP_DF_Prompt : Tr.EP_DF_PromptMore,
+                    MessageForAdding = defined == 0 ? EpCommandTexts.EP_DF_Prompt : EpCommandTexts.EP_DF_PromptMore,
                 });
             first = false;
             if (sel.Status != PromptStatus.OK) break;
@@ -80,7 +80,7 @@ public class EpDefine
 
             if (prospects.Count == 0 || bounds is null)
             {
-                ed.WriteMessage(Tr.EP_DF_NoProspect);
+                ed.WriteMessage(EpCommandTexts.EP_DF_NoProspect);
                 continue; // selection without prospects → keep asking
             }
 
@@ -92,9 +92,9 @@ public class EpDefine
             var pLabel = new Point3d((b0.MinPoint.X + b0.MaxPoint.X) / 2, (b0.MinPoint.Y + b0.MaxPoint.Y) / 2, 0);
             using (PaletteCommands.SuppressPalettes())
             {
-                var pr = ed.GetPoint(new PromptPointOptions(Tr.EP_DF_LabelPt) { AllowNone = true });
+                var pr = ed.GetPoint(new PromptPointOptions(EpCommandTexts.EP_DF_LabelPt) { AllowNone = true });
                 if (pr.Status == PromptStatus.OK) pLabel = new Point3d(pr.Value.X, pr.Value.Y, 0);
-                else if (pr.Status != PromptStatus.None) { ed.WriteMessage(Tr.EP_DF_Cancel); break; /* Esc — abort the round */ }
+                else if (pr.Status != PromptStatus.None) { ed.WriteMessage(EpCommandTexts.EP_DF_Cancel); break; /* Esc — abort the round */ }
             }
 
             var dlg = new AddReceiverDialog(isThreePhase: false, vm.AddBaseIsProduction, vm.ProjectIndustry)
@@ -102,17 +102,17 @@ public class EpDefine
                 // Positions already used by other receivers.
                 TakenPositions = vm.Receivers.Where(r => !string.IsNullOrWhiteSpace(r.Model.Position)).Select(r => r.Model.Position).ToArray(),
             };
-            dlg.SetDefineFromPlan(Tr.EP_DF_Defining(prospects.Count));
-            if (ElrotiaPlugin.ShowAskDialog(dlg) != true || dlg.Result is null) { ed.WriteMessage(Tr.EP_DF_Cancel); break; }
+            dlg.SetDefineFromPlan(EpCommandTexts.EP_DF_Defining(prospects.Count));
+            if (ElrotiaPlugin.ShowAskDialog(dlg) != true || dlg.Result is null) { ed.WriteMessage(EpCommandTexts.EP_DF_Cancel); break; }
 
             vm.AddReceiver(dlg.Result, openPanelDialogOnPanelNeeded: false);
             var rec = vm.LastAddedReceivers![0];
             DrawingScale.DefineFromProspect(db, prospects, pLabel, rec);
             defined++;
-            ed.WriteMessage($"{Tr.EP_DF_Defined1} [{PlanLinker.PositionOf(rec)}] {rec.Name} ({rec.PowerKw:0.#} kW){Tr.EP_DF_Defined2}{(dlg.BaseNote is { } bn ? "  — " + bn : "")}");
+            ed.WriteMessage($"{EpCommandTexts.EP_DF_Defined1} [{PlanLinker.PositionOf(rec)}] {rec.Name} ({rec.PowerKw:0.#} kW){EpCommandTexts.EP_DF_Defined2}{(dlg.BaseNote is { } bn ? "  — " + bn : "")}");
         }
 
         if (defined > 0) { DocumentWatcher.RefreshPlanStatus(doc); PlanInsertPalette.RefreshOnDocumentChange(doc); }
-        ed.WriteMessage($"{Tr.EP_DF_Total1}{defined}{Tr.EP_DF_Total2}");
+        ed.WriteMessage($"{EpCommandTexts.EP_DF_Total1}{defined}{EpCommandTexts.EP_DF_Total2}");
     }
 }

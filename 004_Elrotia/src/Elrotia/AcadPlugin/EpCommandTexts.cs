@@ -1,7 +1,7 @@
 namespace Elrotia.AcadPlugin;
 
 /// <summary>Texts of the receiver commands that work from drawn objects (EL_EP_DEFINE, EL_EP_CONNECTION).</summary>
-internal static class Tr
+internal static class EpCommandTexts
 {
     public const string EP_SP_Ok = "Понятно";
     public const string EP_DF_NoProject = "\nСначала откройте проект в палитре «Электрик».";
