@@ -37,14 +37,14 @@ public class RouteCommands
         using (PaletteCommands.SuppressPalettes())
             while (true)
             {
-                PromptPointResult pr = ed.GetPoint(new PromptPointOptions(S.PickBoxPt) { AllowNone = true });
+                PromptPointResult pr = ed.GetPoint(new PromptPointOptions(RouteCommandTexts.PickBoxPt) { AllowNone = true });
                 if (pr.Status != PromptStatus.OK) break;
                 Point3d? snap = PlanRouteBuilder.FindClosestRoutedPoint(db, pr.Value, toPaper);
-                if (snap == null) ed.WriteMessage(S.CommitWarnNoSnap);
+                if (snap == null) ed.WriteMessage(RouteCommandTexts.CommitWarnNoSnap);
                 DrawingScale.PlaceBox(db, snap ?? pr.Value, scale);
                 placed++;
             }
-        ed.WriteMessage(S.PlacedN(placed));
+        ed.WriteMessage(RouteCommandTexts.PlacedN(placed));
         PlanInsertCommands.RefreshRoutes(doc);
     }
 
@@ -59,7 +59,7 @@ public class RouteCommands
         if (ctx == null) return;
         PanelGroup? first = session?.Groups.FirstOrDefault();
         Panel? panel = (first == null ? null : ctx.Panels.FirstOrDefault(p => p.Groups.Contains(first))) ?? PlanInsertCommands.FindRoutePanel() ?? ctx.SelectedPanel;
-        if (panel == null) { ed.WriteMessage(S.OpenPanelFirst); return; }
+        if (panel == null) { ed.WriteMessage(RouteCommandTexts.OpenPanelFirst); return; }
         Database db = doc.Database;
         UnitAgreement.ConfirmUnits(doc);
         DrawingScale.Seed(db);
@@ -73,16 +73,16 @@ public class RouteCommands
                 if (!jumps.Any(m => m.DistanceTo(j) < ctx.Routes.SnapM))
                     jumps.Add(j);
         }
-        string names = requested == null ? S.CommitWarnPanelOnly(panel.Name) : string.Join(", ", session!.Groups.Select(g => S.GroupLabel(g.GroupNumber)));
-        if (jumps.Count == 0) { ed.WriteMessage(S.boxAutoNone(names)); return; }
+        string names = requested == null ? RouteCommandTexts.CommitWarnPanelOnly(panel.Name) : string.Join(", ", session!.Groups.Select(g => RouteCommandTexts.GroupLabel(g.GroupNumber)));
+        if (jumps.Count == 0) { ed.WriteMessage(RouteCommandTexts.boxAutoNone(names)); return; }
         double rMap = 0.004 * DrawingScale.DrawingHeight(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
         TransientOverlay.ShowPoints(doc, jumps.Select(p => PlanRouteBuilder.ToDrawingPoint(db, p)), 2, rMap);
         int? ask;
-        try { ask = Ask.Choice(S.boxAutoTitle, S.AutoBoxConfirm(names, jumps.Count), new[] { S.BtnPlace(jumps.Count), S.BtnCancel }); }
+        try { ask = Ask.Choice(RouteCommandTexts.boxAutoTitle, RouteCommandTexts.AutoBoxConfirm(names, jumps.Count), new[] { RouteCommandTexts.BtnPlace(jumps.Count), RouteCommandTexts.BtnCancel }); }
         finally { TransientOverlay.ClearOverlay(); }
-        if (ask != 0) { ed.WriteMessage(S.boxAutoCancel); return; }
+        if (ask != 0) { ed.WriteMessage(RouteCommandTexts.boxAutoCancel); return; }
         foreach (P2 j in jumps) DrawingScale.PlaceBox(db, PlanRouteBuilder.ToDrawingPoint(db, j), scale);
-        ed.WriteMessage(S.boxAutoDone(names, jumps.Count));
+        ed.WriteMessage(RouteCommandTexts.boxAutoDone(names, jumps.Count));
         PlanInsertCommands.RefreshRoutes(doc);
     }
 
@@ -96,26 +96,26 @@ public class RouteCommands
         if (ctx == null) return;
         Database db = doc.Database;
         var boxes = PlanRouteBuilder.FindUnroutedBoxes(db);
-        if (boxes.Count == 0) { ed.WriteMessage(S.NoBoxes); return; }
+        if (boxes.Count == 0) { ed.WriteMessage(RouteCommandTexts.NoBoxes); return; }
         var used = new HashSet<int>();   // ящики, к которым ведут ветви маршрутов щитов
         foreach (Panel p in ctx.Panels)
             foreach (var (_, r) in PlanRouteBuilder.BuildPanelRoutes(db, p, ctx.Routes))
                 foreach (int bid in r.BranchBoxes) used.Add(bid);
         var free = boxes.Where((b, i) => !used.Contains(i)).ToList();
-        if (free.Count == 0) { ed.WriteMessage(S.NoFreeBoxes); return; }
+        if (free.Count == 0) { ed.WriteMessage(RouteCommandTexts.NoFreeBoxes); return; }
         double rMap = 0.004 * DrawingScale.DrawingHeight(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
         TransientOverlay.ShowPoints(doc, free.Select(b => b.Item2), 1, rMap);
         int? ask;
-        try { ask = Ask.Choice(S.extraBoxTitle, S.extraBoxConfirm(free.Count), new[] { S.BtnDelete(free.Count), S.BtnCancel }); }
+        try { ask = Ask.Choice(RouteCommandTexts.extraBoxTitle, RouteCommandTexts.extraBoxConfirm(free.Count), new[] { RouteCommandTexts.BtnDelete(free.Count), RouteCommandTexts.BtnCancel }); }
         finally { TransientOverlay.ClearOverlay(); }
-        if (ask != 0) { ed.WriteMessage(S.extraBoxCancel); return; }
+        if (ask != 0) { ed.WriteMessage(RouteCommandTexts.extraBoxCancel); return; }
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             foreach (var (id, _) in free)
                 if (!id.IsErased) ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Erase();
             tr.Commit();
         }
-        ed.WriteMessage(S.extraBoxDone(free.Count));
+        ed.WriteMessage(RouteCommandTexts.extraBoxDone(free.Count));
         PlanInsertCommands.RefreshRoutes(doc);
     }
 
@@ -132,16 +132,16 @@ public class RouteCommands
         if (session?.Groups is { Count: > 0 }) groups = session.Groups.ToList();   // выбрано в редакторе плана
         else
         {
-            PanelGroup? g = Ask.Group(S.RouteAssignTitle, S.PickGroupToAssign, ctx.Panels,
+            PanelGroup? g = Ask.Group(RouteCommandTexts.RouteAssignTitle, RouteCommandTexts.PickGroupToAssign, ctx.Panels,
                 PlanInsertCommands.FindRoutePanel() ?? ctx.SelectedPanel);
             if (g == null) return;
             groups = new List<PanelGroup> { g };
         }
-        string names = string.Join(", ", groups.Select(g => S.GroupLabel(g.GroupNumber)));
-        SelectionFilter filter = new(new[] { new TypedValue((int)DxfCode.Operator, "<or"), new TypedValue((int)DxfCode.Start, S.Line), new TypedValue((int)DxfCode.Start, S.Lwpline), new TypedValue((int)DxfCode.Start, S.Polyline), new TypedValue((int)DxfCode.Start, S.Arc), new TypedValue((int)DxfCode.Operator, "or>") });
+        string names = string.Join(", ", groups.Select(g => RouteCommandTexts.GroupLabel(g.GroupNumber)));
+        SelectionFilter filter = new(new[] { new TypedValue((int)DxfCode.Operator, "<or"), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Line), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Lwpline), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Polyline), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Arc), new TypedValue((int)DxfCode.Operator, "or>") });
         PromptSelectionResult pr;
         if (ed.SelectImplied() is { Status: PromptStatus.OK } implied) { pr = implied; ed.SetImpliedSelection(Array.Empty<ObjectId>()); }   // предварительная выборка используется и сбрасывается
-        else using (PaletteCommands.SuppressPalettes()) pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = S.SelectLinesToAssign(names) }, filter);
+        else using (PaletteCommands.SuppressPalettes()) pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = RouteCommandTexts.SelectLinesToAssign(names) }, filter);
         if (pr.Status != PromptStatus.OK) return;
         Database db = doc.Database;
         int count = 0;
@@ -164,7 +164,7 @@ public class RouteCommands
             }
             tr.Commit();
         }
-        ed.WriteMessage(S.RouteAssigned(count, names));
+        ed.WriteMessage(RouteCommandTexts.RouteAssigned(count, names));
         if (groups.Count == 1 && ctx.Vm != null && !ElrotiaPlugin.CoreConsole)
         {
             try
@@ -176,8 +176,8 @@ public class RouteCommands
                 var taken = (got?.Foreign ?? Array.Empty<(int, int, int?)>()).Where(f => f.Item3 == null).Select(f => f.Item1).Distinct().Select(id => all.FirstOrDefault(r => r.Id == id)).Where(r => r != null).Cast<ElectricalReceiver>().ToList();
                 if (taken.Count > 0)
                 {
-                    if (Ask.Choice(S.RouteAssignTitle, S.ForeignRoutesPrompt(string.Join(", ", taken.Select(r => S.ReceiverPrefix + PlanLinker.PositionOf(r))), panel!.Name, g.GroupNumber), new[] { S.MakeSureBtn(g.GroupNumber), S.BtnAskLater }) == 0)
-                        ctx.Vm.ApplyRedistribution(taken.Select(r => new EpMove(r, g, S.MoveToGroupReason(g.GroupNumber), null, null, null)).ToList(), false, true);
+                    if (Ask.Choice(RouteCommandTexts.RouteAssignTitle, RouteCommandTexts.ForeignRoutesPrompt(string.Join(", ", taken.Select(r => RouteCommandTexts.ReceiverPrefix + PlanLinker.PositionOf(r))), panel!.Name, g.GroupNumber), new[] { RouteCommandTexts.MakeSureBtn(g.GroupNumber), RouteCommandTexts.BtnAskLater }) == 0)
+                        ctx.Vm.ApplyRedistribution(taken.Select(r => new EpMove(r, g, RouteCommandTexts.MoveToGroupReason(g.GroupNumber), null, null, null)).ToList(), false, true);
                 }
             }
             catch (System.Exception ex) { Dbg.Error("EL_ROUTE_ASSIGN: подсказка по чужим маршрутам", ex); }
@@ -193,11 +193,11 @@ public class RouteCommands
         Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
         MainViewModel? vm = PaletteCommands.CurrentVm;
-        if (vm == null || !vm.HasActiveProject) { ed.WriteMessage(S.FirstOpenSchema); return; }
-        SelectionFilter filter = new(new[] { new TypedValue((int)DxfCode.Operator, "<or"), new TypedValue((int)DxfCode.Start, S.Line), new TypedValue((int)DxfCode.Start, S.Lwpline), new TypedValue((int)DxfCode.Start, S.Polyline), new TypedValue((int)DxfCode.Start, S.Arc), new TypedValue((int)DxfCode.Operator, "or>") });
+        if (vm == null || !vm.HasActiveProject) { ed.WriteMessage(RouteCommandTexts.FirstOpenSchema); return; }
+        SelectionFilter filter = new(new[] { new TypedValue((int)DxfCode.Operator, "<or"), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Line), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Lwpline), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Polyline), new TypedValue((int)DxfCode.Start, RouteCommandTexts.Arc), new TypedValue((int)DxfCode.Operator, "or>") });
         PromptSelectionResult pr;
         if (ed.SelectImplied() is { Status: PromptStatus.OK } implied) { pr = implied; ed.SetImpliedSelection(Array.Empty<ObjectId>()); }   // предварительная выборка используется и сбрасывается
-        else using (PaletteCommands.SuppressPalettes()) pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = S.SelectOsnLines }, filter);
+        else using (PaletteCommands.SuppressPalettes()) pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = RouteCommandTexts.SelectOsnLines }, filter);
         if (pr.Status != PromptStatus.OK) return;
         Database db = doc.Database;
         var linesSel = new List<ObjectId>();
@@ -207,7 +207,7 @@ public class RouteCommands
             foreach (ObjectId id in pr.Value.GetObjectIds()) if (tr.GetObject(id, OpenMode.ForRead) is Curve) linesSel.Add(id);
             tr.Commit();
         }
-        if (linesSel.Count == 0) { ed.WriteMessage(S.NoOsnLinesInSel); return; }
+        if (linesSel.Count == 0) { ed.WriteMessage(RouteCommandTexts.NoOsnLinesInSel); return; }
         var (jid, osns) = PlanRouteBuilder.FindNearestPanelAndEps(db, linesSel, vm.RouteSettings);
         List<Panel> panels = vm.Panels.Select(p => p.Model).ToList();
         Panel? panel = jid == null ? null : panels.FirstOrDefault(p => p.Id == jid);
@@ -215,7 +215,7 @@ public class RouteCommands
         {
             using (PaletteCommands.SuppressPalettes())
             {
-                var e = ed.GetEntity(new PromptEntityOptions(S.PickOsnPanel));
+                var e = ed.GetEntity(new PromptEntityOptions(RouteCommandTexts.PickOsnPanel));
                 if (e.Status != PromptStatus.OK) return;
                 using OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction();
                 using (TransactionScopes.CreateCommitScope(tr))
@@ -224,20 +224,20 @@ public class RouteCommands
                     tr.Commit();
                 }
             }
-            if (panel == null) { ed.WriteMessage(S.OsnPanelNotFound); return; }
+            if (panel == null) { ed.WriteMessage(RouteCommandTexts.OsnPanelNotFound); return; }
         }
         Dictionary<int, ElectricalReceiver> byId = vm.Receivers.Select(r => r.Model).GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.First());
         List<EpMove> removals = osns.Where(x => byId.ContainsKey(x.Item1)).GroupBy(x => x.Item1).Select(x =>
         {
             ElectricalReceiver e = byId[x.Key];
             List<int> keep = x.Select(v => v.Item2).Distinct().OrderBy(k => k).ToList();
-            return new EpMove(e, null, S.osnRemoveReason, panel, e.Quantity > 1 && keep.Count < e.Quantity ? (int?)keep.Count : null, keep);
+            return new EpMove(e, null, RouteCommandTexts.osnRemoveReason, panel, e.Quantity > 1 && keep.Count < e.Quantity ? (int?)keep.Count : null, keep);
         }).ToList();
-        if (removals.Count == 0) { Ask.Choice(S.NoOsnTitle, S.NoOsnInTable + S.EpSnapHint(vm.RouteSettings.EpSnapM), new[] { S.Ok }); return; }
-        if (PlanInsertPalette.ShowRedistributionDialog(new RedistributionViewModel(vm, removals, S.OsnRemoveTitle + panel.Name)) == 0) { ed.WriteMessage(S.OsnRemoveCancel); return; }
+        if (removals.Count == 0) { Ask.Choice(RouteCommandTexts.NoOsnTitle, RouteCommandTexts.NoOsnInTable + RouteCommandTexts.EpSnapHint(vm.RouteSettings.EpSnapM), new[] { RouteCommandTexts.Ok }); return; }
+        if (PlanInsertPalette.ShowRedistributionDialog(new RedistributionViewModel(vm, removals, RouteCommandTexts.OsnRemoveTitle + panel.Name)) == 0) { ed.WriteMessage(RouteCommandTexts.OsnRemoveCancel); return; }
         IEnumerable<ElectricalReceiver> moved = removals.Where(e => !e.IsPartial).Select(e => e.Receiver).Concat(vm.LastSplits.Select(s => vm.Receivers.Select(r => r.Model).FirstOrDefault(r => r.Id == s.Item2)).Where(r => r != null).Cast<ElectricalReceiver>());
         PanelGroup? group = moved.Select(r => r.PanelGroup).FirstOrDefault(g => g != null && panel.Groups.Contains(g));
-        if (group == null) { ed.WriteMessage(S.OsnGroupNotFound(panel.Name)); PlanInsertCommands.RefreshRoutes(doc); return; }
+        if (group == null) { ed.WriteMessage(RouteCommandTexts.OsnGroupNotFound(panel.Name)); PlanInsertCommands.RefreshRoutes(doc); return; }
         using (doc.LockDocument())
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
@@ -254,9 +254,9 @@ public class RouteCommands
         if (r2 != null && r2.HasLength)
         {
             vm.ApplyRouteLengths(new[] { (group, r2.Tree, r2.LmaxM, r2.Formula) }, new Dictionary<PanelGroup, string> { [group] = LayingMethods.Pack(r2.Laying) });
-            ed.WriteMessage(S.GroupFromOsnDone(panel.Name, group.GroupNumber, group.Receivers.Count, r2.LmaxM, r2.Formula));
+            ed.WriteMessage(RouteCommandTexts.GroupFromOsnDone(panel.Name, group.GroupNumber, group.Receivers.Count, r2.LmaxM, r2.Formula));
         }
-        else ed.WriteMessage(S.GroupFromOsnNoRoute(group.GroupNumber, r2?.Formula));
+        else ed.WriteMessage(RouteCommandTexts.GroupFromOsnNoRoute(group.GroupNumber, r2?.Formula));
         PlanInsertCommands.RefreshRoutes(doc);
         DocumentWatcher.RefreshPlanStatus(doc);
     }
@@ -286,7 +286,7 @@ public class RouteCommands
         PanelGroupSnapshot? session = PanelGroupSnapshot.TakePending();
         PromptSelectionResult pr;
         if (ed.SelectImplied() is { Status: PromptStatus.OK } implied) pr = implied;   // предварительная выборка — без запроса
-        else pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = S.SelectLinesToUnassign });
+        else pr = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = RouteCommandTexts.SelectLinesToUnassign });
         if (pr.Status != PromptStatus.OK) return;
         int count = 0;
         using (doc.LockDocument())
@@ -306,7 +306,7 @@ public class RouteCommands
             tr.Commit();
         }
         ed.SetImpliedSelection(Array.Empty<ObjectId>());
-        ed.WriteMessage(S.RouteCleared(count));
+        ed.WriteMessage(RouteCommandTexts.RouteCleared(count));
         PlanInsertCommands.RefreshRoutes(doc);
     }
 
@@ -319,26 +319,26 @@ public class RouteCommands
         Editor ed = doc.Editor;
         PlanSnapshot? ctx = PlanSnapshot.Capture(ed);
         Panel? panel = ctx?.SelectedPanel;
-        if (panel == null) { ed.WriteMessage(S.OpenPanelFirst); return; }
+        if (panel == null) { ed.WriteMessage(RouteCommandTexts.OpenPanelFirst); return; }
         var computed = PlanRouteBuilder.BuildPanelRoutes(doc.Database, panel, ctx!.Routes, out Dictionary<long, string> branchFor, ctx.Receivers);
         int casualties = PlanRouteBuilder.ApplyBoxNameChanges(doc.Database, branchFor);
-        ed.WriteMessage(S.RouteCalcHeader(panel.Name, computed.Count, branchFor.Count) + (casualties > 0 ? S.UproiOsnov(casualties) : "") + S.RouteCalcHeaderEnd);
+        ed.WriteMessage(RouteCommandTexts.RouteCalcHeader(panel.Name, computed.Count, branchFor.Count) + (casualties > 0 ? RouteCommandTexts.UproiOsnov(casualties) : "") + RouteCommandTexts.RouteCalcHeaderEnd);
         foreach (KeyValuePair<long, string> kv in branchFor.OrderBy(k => k.Value))
-            ed.WriteMessage(S.RouteCalcBranchX + kv.Value);
+            ed.WriteMessage(RouteCommandTexts.RouteCalcBranchX + kv.Value);
         foreach ((PanelGroup g, GroupRouteResult r) in computed)
         {
-            string len = r.HasLength ? S.RouteCalcLen(r.LmaxM, r.PlanLengthM, r.TotalCableM) : S.RouteCalcNoLen + r.Formula;
-            ed.WriteMessage(S.RouteCalcGroup(g.GroupNumber, g.CableLengthM?.ToString(S.Dim2) ?? S.NoValue, len));
-            if (r.Unreached.Count > 0) ed.WriteMessage(S.RouteCalcUnreached(r.Unreached.Count));
-            if (r.DanglingEnds > 0) ed.WriteMessage(S.RouteCalcDangling(r.DanglingEnds));
-            if (r.Foreign.Count > 0) ed.WriteMessage(S.RouteCalcForeign + string.Join(", ", r.Foreign.Select(f => S.ForeignPrefix + f.Item1 + (f.Item3 == null ? S.ForeignWhole : "")).Distinct()));
+            string len = r.HasLength ? RouteCommandTexts.RouteCalcLen(r.LmaxM, r.PlanLengthM, r.TotalCableM) : RouteCommandTexts.RouteCalcNoLen + r.Formula;
+            ed.WriteMessage(RouteCommandTexts.RouteCalcGroup(g.GroupNumber, g.CableLengthM?.ToString(RouteCommandTexts.Dim2) ?? RouteCommandTexts.NoValue, len));
+            if (r.Unreached.Count > 0) ed.WriteMessage(RouteCommandTexts.RouteCalcUnreached(r.Unreached.Count));
+            if (r.DanglingEnds > 0) ed.WriteMessage(RouteCommandTexts.RouteCalcDangling(r.DanglingEnds));
+            if (r.Foreign.Count > 0) ed.WriteMessage(RouteCommandTexts.RouteCalcForeign + string.Join(", ", r.Foreign.Select(f => RouteCommandTexts.ForeignPrefix + f.Item1 + (f.Item3 == null ? RouteCommandTexts.ForeignWhole : "")).Distinct()));
             if (r.HasLength)
             {
-                ed.WriteMessage(S.RouteCalcFormula + r.Formula);
-                if (r.Laying.Count > 0) ed.WriteMessage(S.RouteCalcLaying + LayingMethods.Text(r.Laying));
+                ed.WriteMessage(RouteCommandTexts.RouteCalcFormula + r.Formula);
+                if (r.Laying.Count > 0) ed.WriteMessage(RouteCommandTexts.RouteCalcLaying + LayingMethods.Text(r.Laying));
             }
         }
-        ed.WriteMessage(S.CommitSuffix);
+        ed.WriteMessage(RouteCommandTexts.CommitSuffix);
         PlanInsertCommands.RefreshRoutes(doc);
     }
 
@@ -356,7 +356,7 @@ public class RouteCommands
         Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
         bool b = PlanRouteBuilder.ToggleRoutingLayer(doc.Database);
         try { doc.Editor.Regen(); } catch { }
-        doc.Editor.WriteMessage(S.BoxLabelsStatus(b ? S.Normal : S.emergency, S.BoxLabelsHint));
+        doc.Editor.WriteMessage(RouteCommandTexts.BoxLabelsStatus(b ? RouteCommandTexts.Normal : RouteCommandTexts.emergency, RouteCommandTexts.BoxLabelsHint));
     }
 
     /// <summary>Выноски с длинами маршрутов.</summary>
@@ -378,12 +378,12 @@ public class RouteCommands
         PlanSnapshot? ctx = PlanSnapshot.Capture(ed);
         if (ctx == null) return;
         PanelGroup? g = session?.Groups.FirstOrDefault();
-        if (g == null) { ed.WriteMessage(S.RayNeedGroup); return; }
+        if (g == null) { ed.WriteMessage(RouteCommandTexts.RayNeedGroup); return; }
         Panel? panel = ctx.Panels.FirstOrDefault(p => p.Groups.Contains(g)) ?? PlanInsertCommands.FindRoutePanel() ?? g.Panel;
         if (panel == null) return;
         GroupRouteResult? res = PlanRouteBuilder.BuildPanelRoutes(doc.Database, panel, ctx.Routes).FirstOrDefault(x => x.Item1 == g).Item2;
-        if (res == null || !res.HasLength) { ed.WriteMessage(S.RayNoRoute(g.GroupNumber, res?.Formula)); return; }
+        if (res == null || !res.HasLength) { ed.WriteMessage(RouteCommandTexts.RayNoRoute(g.GroupNumber, res?.Formula)); return; }
         TransientHighlighter.ShowPreview(doc, res.FarthestPath.Select(p => PlanRouteBuilder.ToDrawingPoint(doc.Database, p)).ToList());
-        ed.WriteMessage(S.RayOn(g.GroupNumber, res.LmaxM, res.Formula));
+        ed.WriteMessage(RouteCommandTexts.RayOn(g.GroupNumber, res.LmaxM, res.Formula));
     }
 }

@@ -1,7 +1,7 @@
 namespace Elrotia.AcadPlugin;
 
 /// <summary>Texts of the route and box commands (RouteCommands), with their number formats.</summary>
-internal static class S
+internal static class RouteCommandTexts
 {
     private static readonly System.Globalization.CultureInfo Ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
     private static string M(double v) => v.ToString("0.0", Ru);
