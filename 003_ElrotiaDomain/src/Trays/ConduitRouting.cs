@@ -23,9 +23,9 @@ public sealed record ConduitRun(
     public int CableCount => Cables.Sum(b => Math.Max(1, b.Count));
 
     /// <summary>Readable sizing label for cut lists and UI.</summary>
-    public string SizeText => Pipe is not null ? $"{Resources.Str.TrayPipeSchedule}{Pipe.OuterMm}"
-                               : Duct is not null ? $"{Resources.Str.TrayDuctGauge}{Duct.Mark}"
-                               : Resources.Str.TrayUncontrolled;
+    public string SizeText => Pipe is not null ? $"{Resources.TraySizeTexts.TrayPipeSchedule}{Pipe.OuterMm}"
+                               : Duct is not null ? $"{Resources.TraySizeTexts.TrayDuctGauge}{Duct.Mark}"
+                               : Resources.TraySizeTexts.TrayUncontrolled;
 
     public override string ToString()
     {

@@ -1,7 +1,7 @@
 namespace Resources;
 
 /// <summary>Texts of the tray and conduit sizing labels.</summary>
-internal static class Str
+internal static class TraySizeTexts
 {
     public const string TrayPipeSchedule = "труба Ø";
     public const string TrayDuctGauge = "короб ";
