@@ -102,7 +102,7 @@ public static partial class RouteGraph
     /// <summary>
     /// Culture used by FormatM.
     /// </summary>
-    private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo(Strings.ru);
+    private static readonly CultureInfo Ru = CultureInfo.GetCultureInfo(Strings.RuCulture);
 
     public static GroupRouteResult Build(int groupId, RoutePanel panel, IEnumerable<RoutePolyline> routes,
         IEnumerable<RouteEp> eps, RouteSettings s, IEnumerable<P2>? boxes = null,
@@ -245,10 +245,10 @@ public static partial class RouteGraph
     }
 
     /// <summary>
-    /// Formats with Strings.f1 under the Ru culture.
+    /// Formats with Strings.OneDecimal under the Ru culture.
     /// </summary>
     private static string FormatM(double value)
     {
-        return value.ToString(Strings.f1, Ru);
+        return value.ToString(Strings.OneDecimal, Ru);
     }
 }

@@ -3,6 +3,6 @@ namespace Elrotia.Domain.Plan;
 /// <summary>Culture and number format of the route texts.</summary>
 internal static class Strings
 {
-    public const string ru = "ru-RU";
-    public const string f1 = "0.0";
+    public const string RuCulture = "ru-RU";
+    public const string OneDecimal = "0.0";
 }
