@@ -424,7 +424,7 @@ internal static partial class PropertyCommands
                 if (batch.Laying)
                     TrayRouting.ProcessTrayLayout(batch.Database, null, null);
                 if (batch.Trays || batch.Laying || batch.Heights.Count > 0)
-                    DocumentSync2.MarkDirty(batch.Database);
+                    LeaderLabelSync.MarkDirty(batch.Database);
                 if (batch.Plan || batch.Heights.Count > 0)
                     RefreshPlan(doc, batch.Host);
             }

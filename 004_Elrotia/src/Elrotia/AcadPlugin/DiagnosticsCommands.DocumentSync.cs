@@ -70,7 +70,7 @@ namespace Elrotia.AcadPlugin
             ObjectId taggedBlock = context.CreateTaggedBlock();
             IdleQueue.RunPending(doc);
             context.NudgeProbe(firstProbe);
-            bool syncPending = DocumentSync2.HasPendingWork(context.db);
+            bool syncPending = LeaderLabelSync.HasPendingWork(context.db);
             using (Transaction tr = context.db.TransactionManager.StartTransaction())
             {
                 BlockReference block = (BlockReference)tr.GetObject(taggedBlock, OpenMode.ForRead);
@@ -85,7 +85,7 @@ namespace Elrotia.AcadPlugin
             ObjectId secondProbe = context.CreateProbe(true);
             IdleQueue.RunPending(doc);
             context.NudgeProbe(secondProbe);
-            bool secondPending = DocumentSync2.HasPendingWork(context.db);
+            bool secondPending = LeaderLabelSync.HasPendingWork(context.db);
             IdleQueue.RunPending(doc);
             bool envFlag = Environment.GetEnvironmentVariable(StringTable.GetString919()) == StringTable.StringAt6();
             ed.WriteMessage(

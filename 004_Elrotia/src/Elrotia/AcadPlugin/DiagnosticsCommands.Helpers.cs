@@ -170,7 +170,7 @@ public partial class DiagnosticsCommands
         /// <summary>Нет ли отложенной работы синхронизации и выносок.</summary>
         internal bool IsIdle()
         {
-            return !DocumentSync2.HasPendingWork(db) && !LeaderLayout.HasPendingLeaderWork(db);
+            return !LeaderLabelSync.HasPendingWork(db) && !LeaderLayout.HasPendingLeaderWork(db);
         }
     }
     /// <summary>The edits of EL_DIAG_P103 that need no context, and the verdict of a result line.</summary>

@@ -69,7 +69,7 @@ public class ElrotiaPlugin : IExtensionApplication
         foreach (Document d in docs)
         {
             LeaderLayout.AttachDocument(d);
-            DocumentSync2.AttachDocument(d);
+            LeaderLabelSync.AttachDocument(d);
             LayerRegistrar.HookCommandEvents(d);
             PropertyCommands.HookDocument(d);
             PlanUnderlayCommands.ScheduleFrameRefresh(d);
@@ -80,7 +80,7 @@ public class ElrotiaPlugin : IExtensionApplication
         docs.DocumentCreated += (_, e) =>
         {
             LeaderLayout.AttachDocument(e.Document);
-            DocumentSync2.AttachDocument(e.Document);
+            LeaderLabelSync.AttachDocument(e.Document);
             LayerRegistrar.HookCommandEvents(e.Document);
             PropertyCommands.HookDocument(e.Document);
             PlanUnderlayCommands.ScheduleFrameRefresh(e.Document);

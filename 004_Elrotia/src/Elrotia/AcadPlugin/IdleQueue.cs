@@ -92,7 +92,7 @@ namespace AcadPropertyBridge
 			for (int cycle = 0; cycle < 3; cycle++)
 			{
 				bool synced = false, flushed = false;
-				try { synced = DocumentSync2.TryProcess(doc); } catch (System.Exception ex) { Dbg.Error(StringTable.GetString761(), ex); }
+				try { synced = LeaderLabelSync.TryProcess(doc); } catch (System.Exception ex) { Dbg.Error(StringTable.GetString761(), ex); }
 				try { flushed = LeaderLayout.TryFlushChanges(doc); } catch (System.Exception ex) { Dbg.Error(StringTable.GetString762(), ex); }
 				if (!synced && !flushed) break;
 			}

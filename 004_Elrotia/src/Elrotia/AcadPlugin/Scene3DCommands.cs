@@ -449,7 +449,7 @@ public class Scene3DCommands
                 tr.Commit();
             }
 
-            int shifted = pairs.Count > 0 ? DocumentSync2.A(doc, pairs) : 0;
+            int shifted = pairs.Count > 0 ? LeaderLabelSync.A(doc, pairs) : 0;
 
             string? rerouted = null;
             if (pairs.Count > 0)
@@ -481,7 +481,7 @@ public class Scene3DCommands
                 try { TrayData.RebuildTrayLabels(db); } catch (System.Exception e) { Dbg.Error(StringTable.ajU(), e); }
             if (done + wired > 0)
             {
-                DocumentSync2.MarkDirty(db);
+                LeaderLabelSync.MarkDirty(db);
                 try { PlanInsertCommands.RefreshRoutes(doc); }
                 catch (System.Exception e) { Dbg.Error(StringTable.aju(), e); }
             }

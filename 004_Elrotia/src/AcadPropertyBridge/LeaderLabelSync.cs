@@ -10,7 +10,7 @@ namespace AcadPropertyBridge;
 /// Follows edits of the plan symbols: a modified symbol marks its drawing dirty, and the queued
 /// EL_OBVOVIO_AFTER pass brings the leader labels in step (<see cref="TryProcess"/>).
 /// </summary>
-internal static class DocumentSync2
+internal static class LeaderLabelSync
 {
     private static readonly HashSet<Database> Attached = new();
     private static readonly HashSet<Database> Dirty = new();
