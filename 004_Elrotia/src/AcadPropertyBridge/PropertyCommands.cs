@@ -1605,7 +1605,7 @@ internal static partial class PropertyCommands
     }
 
     /// <summary>The text of one tray drop, empty when there is none.</summary>
-    internal static string DropText(TrayDrop2 drop, string end)
+    internal static string DropText(TrayEndDrop drop, string end)
     {
         if (drop != null)
             return end + StringTable.GetString2030() + TrayLine.LevelText(drop.ToM) + StringTable.GetString1845();

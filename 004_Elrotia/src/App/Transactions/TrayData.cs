@@ -38,7 +38,7 @@ internal static class TrayData
         bool cover = false;
 
         int field = 0;
-        TrayDrop2 dropStart = null, dropEnd = null;
+        TrayEndDrop dropStart = null, dropEnd = null;
 
         foreach (TypedValue tv in rb.AsArray())
         {
@@ -47,7 +47,7 @@ internal static class TrayData
                 case 1000:                        // код типоразмера, переразмерения концов, монтаж
                     if (code is null)
                         code = tv.Value as string;
-                    else if (TrayDrop2.TryParseDrop(tv.Value as string) is { } drop)
+                    else if (TrayEndDrop.TryParseDrop(tv.Value as string) is { } drop)
                     {
                         if (drop.Item1)
                             dropStart = drop.Item2;
@@ -151,7 +151,7 @@ internal static class TrayData
             new TypedValue(1040, line.SupportStepM),
             new TypedValue(1000, TrayMount.Get(line.Mounting).Key));
 
-        TrayDrop2 dropStart = line.DropStart, dropEnd = line.DropEnd;
+        TrayEndDrop dropStart = line.DropStart, dropEnd = line.DropEnd;
         if (dropStart != null)
             rb.Add(new TypedValue(1000, dropStart.BuildLabel(true)));
         if (dropEnd != null)

@@ -10,7 +10,7 @@ namespace App.Transactions;
 internal sealed record TrayPlacement(string Code, double ElevationM, bool Cover = false,
     double? LimitPercent = null, double SupportStepM = 1.5,
     TrayMounting Mounting = TrayMounting.Normal,
-    TrayDrop2? DropStart = null, TrayDrop2? DropEnd = null)
+    TrayEndDrop? DropStart = null, TrayEndDrop? DropEnd = null)
 {
   public TraySize Size => TrayCatalog.ByCode(Code);
   public string Code { get; set; } = Code;
@@ -19,8 +19,8 @@ internal sealed record TrayPlacement(string Code, double ElevationM, bool Cover 
   public double? LimitPercent { get; set; } = LimitPercent;
   public double SupportStepM { get; set; } = SupportStepM;
   public TrayMounting Mounting { get; set; } = Mounting;
-  public TrayDrop2? DropStart { get; set; } = DropStart;
-  public TrayDrop2? DropEnd { get; set; } = DropEnd;
+  public TrayEndDrop? DropStart { get; set; } = DropStart;
+  public TrayEndDrop? DropEnd { get; set; } = DropEnd;
 }
 
 /// <summary>A record may not have a member named Clone; the callers' copy is this extension.</summary>
@@ -32,7 +32,7 @@ internal static class TrayPlacementCopy
 /// <summary>
 /// Спуск/подъём на конце трассы: отметка в метрах и способ монтажа.
 /// </summary>
-internal sealed record TrayDrop2(double ToM,
+internal sealed record TrayEndDrop(double ToM,
     TrayDropMounting Mounting = TrayDropMounting.Depends)
 {
   private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -40,11 +40,11 @@ internal sealed record TrayDrop2(double ToM,
   /// <summary>Строка-ключ: префикс, направление, отметка и способ монтажа.</summary>
   public string BuildLabel(bool down) => $"{StringTable.aqh()}{(down ? StringTable.nA() : StringTable.aqI())}{StringTable.GetString865()}{ToM.ToString(StringTable.CachedString509(), Inv)}{StringTable.GetString865()}{TrayDrop.Key(Mounting)}";
 
-  public static (bool Down, TrayDrop2 Meta)? TryParseDrop(string? s)
+  public static (bool Down, TrayEndDrop Meta)? TryParseDrop(string? s)
   {
     string[] p = (s ?? StringTable.StringAt23()).Split(':');
     if (p.Length < 3 || p[0] != StringTable.aqi()
         || !double.TryParse(p[2], System.Globalization.NumberStyles.Float, Inv, out double to)) return null;
-    return (p[1] == StringTable.nA(), new TrayDrop2(to, TrayDrop.Parse(p.Length > 3 ? p[3] : null)));
+    return (p[1] == StringTable.nA(), new TrayEndDrop(to, TrayDrop.Parse(p.Length > 3 ? p[3] : null)));
   }
 }

@@ -1084,7 +1084,7 @@ public class ObvovioPalette
         };
     }
 
-    internal static string DescribeDrop(TrayDrop2? drop)
+    internal static string DescribeDrop(TrayEndDrop? drop)
     {
         if (drop is not null)
             return Resources.StringTable.ani() + TrayLine.LevelText(drop.ToM) + Resources.StringTable.GetString1111()
