@@ -48,11 +48,11 @@ namespace Elrotia.AcadPlugin
 
             List<string> results = new List<string>
             {
-                context.RunCase(StringTable.GetString905(), DelegateCache.Callbacks.Case1),
+                context.RunCase(StringTable.GetString905(), ProbeCases.Callbacks.Case1),
                 context.RunCase(StringTable.GetString906(), context.Case2),
-                context.RunCase(StringTable.GetString907(), DelegateCache.Callbacks.Case3),
-                context.RunCase(StringTable.GetString908(), DelegateCache.Callbacks.Case4),
-                context.RunCase(StringTable.GetString909(), DelegateCache.Callbacks.Case5),
+                context.RunCase(StringTable.GetString907(), ProbeCases.Callbacks.Case3),
+                context.RunCase(StringTable.GetString908(), ProbeCases.Callbacks.Case4),
+                context.RunCase(StringTable.GetString909(), ProbeCases.Callbacks.Case5),
                 context.RunCase(StringTable.GetString910(), context.Case6),
                 context.RunCase(StringTable.GetString911(), context.Case7),
                 context.RunCase(StringTable.GetString912(), context.Case8),
@@ -63,7 +63,7 @@ namespace Elrotia.AcadPlugin
             {
                 ed.WriteMessage(StringTable.GetString915() + line);
             }
-            int passed = results.Skip(2).Count(DelegateCache.Callbacks.IsPassLine);
+            int passed = results.Skip(2).Count(ProbeCases.Callbacks.IsPassLine);
             ed.WriteMessage($"{StringTable.GetString916()}{results.Count - 2}{StringTable.GetString917()}{passed}{StringTable.StringAt56()}");
 
             ObjectId firstProbe = context.CreateProbe(false);
@@ -128,7 +128,7 @@ namespace Elrotia.AcadPlugin
             {
                 ed.WriteMessage(StringTable.GetString936() + line);
             }
-            ed.WriteMessage($"{StringTable.GetString937()}{recorder.lines.Count(DelegateCache.Callbacks.IsFailLine)}{StringTable.StringAt56()}");
+            ed.WriteMessage($"{StringTable.GetString937()}{recorder.lines.Count(ProbeCases.Callbacks.IsFailLine)}{StringTable.StringAt56()}");
         }
 
         [CommandMethod("EL_DIAG_P239")]

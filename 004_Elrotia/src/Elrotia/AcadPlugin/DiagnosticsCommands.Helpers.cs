@@ -174,7 +174,7 @@ public partial class DiagnosticsCommands
         }
     }
     /// <summary>The edits of EL_DIAG_P103 that need no context, and the verdict of a result line.</summary>
-    private static class DelegateCache
+    private static class ProbeCases
     {
         internal static class Callbacks
         {
