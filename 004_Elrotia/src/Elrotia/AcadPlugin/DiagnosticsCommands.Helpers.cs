@@ -259,7 +259,7 @@ public partial class DiagnosticsCommands
     private static string? _planState;
 
     /// <summary>Draws a group cable line through the x,y pairs; the plan state before it is the baseline of <see cref="Expect"/>.</summary>
-    private static ObjectId Ins(int group, params double[] xy)
+    private static ObjectId DrawGroupLine(int group, params double[] xy)
     {
         var db = Application.DocumentManager.MdiActiveDocument.Database;
         _planState = PlanState(db);

@@ -160,10 +160,10 @@ public void PlanCopyTest()
         var checkRes = PlanLinker.Check(new[] { e5, e6 }, arcs);
         ed.WriteMessage($"метки {arcs.Count}, " +
                         $"проверка замечаний {checkRes.Issues.Count}, размещено приёмников {(checkRes.Placed.TryGetValue(5,out var pc)?pc:0)}\n");
-        var gL = Ins(701, 5000, 5000, 12000, 5000);
+        var gL = DrawGroupLine(701, 5000, 5000, 12000, 5000);
         Expect("- покинул панель");
-        Ins(701, 45000, 5000, 52000, 5000); Expect("+ вернулся на панель");
-        Ins(702, 45000, 5000, 60000, 5000, 60000, 8000); Expect("+ перешёл в группу 702");
+        DrawGroupLine(701, 45000, 5000, 52000, 5000); Expect("+ вернулся на панель");
+        DrawGroupLine(702, 45000, 5000, 60000, 5000, 60000, 8000); Expect("+ перешёл в группу 702");
         using (var tr = db.TransactionManager.StartTransaction()) { tr.GetObject(gL, OpenMode.ForWrite).Erase(); tr.Commit(); }
         Expect("- линия удалена");
         ed.WriteMessage("ПРОВЕРКИ ПРОЙДЕНЫ\n");
