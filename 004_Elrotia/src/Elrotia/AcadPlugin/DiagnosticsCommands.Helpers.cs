@@ -220,7 +220,7 @@ public partial class DiagnosticsCommands
     }
 
     /// <summary>Cell text on one line.</summary>
-    private static string One(string? text) => (text ?? "").Replace("\r", "").Replace("\n", " / ").Trim();
+    private static string OneLine(string? text) => (text ?? "").Replace("\r", "").Replace("\n", " / ").Trim();
 
     /// <summary>Name of the block definition, the dynamic one for a dynamic block.</summary>
     private static string EffectiveName(Transaction tr, BlockReference br)

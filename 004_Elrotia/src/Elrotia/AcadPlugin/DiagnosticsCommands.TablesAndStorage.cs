@@ -59,7 +59,7 @@ public partial class DiagnosticsCommands
             ed.WriteMessage(
                 $"\nТаблица {table.Handle}: строк={table.Rows.Count}, колонок={table.Columns.Count}, " +
                 $"ext=({ext.MinPoint.X:F1},{ext.MinPoint.Y:F1})-({ext.MaxPoint.X:F1},{ext.MaxPoint.Y:F1}), " +
-                $"cell(0,0)=\"{One(table.Cells[0, 0].TextString)}\"");
+                $"cell(0,0)=\"{OneLine(table.Cells[0, 0].TextString)}\"");
 
             var fontCount = new Dictionary<string, int>();
             var cellsWithReal = 0;
@@ -100,7 +100,7 @@ public partial class DiagnosticsCommands
                     {
                         try
                         {
-                            var text = One(table.Cells[row, col].TextString);
+                            var text = OneLine(table.Cells[row, col].TextString);
                             return text.Length == 0 ? "." : $"[{text}]";
                         }
                         catch
