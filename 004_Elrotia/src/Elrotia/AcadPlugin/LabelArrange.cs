@@ -89,7 +89,7 @@ public class LabelArrange {
                 onFile.Add(id);
             }
         }
-        var found = new Dictionary<long, B>();
+        var found = new Dictionary<long, LabelItem>();
         foreach (var sid in onFile) {
             if (tr.GetObject(sid, OpenMode.ForRead) is not BlockReference sym) continue;
             if (PlanReader.ReadPairXData(sym) is not { } pair) continue;
@@ -103,7 +103,7 @@ public class LabelArrange {
             }
             var box = BlockGeometry.Bounds(sym) ?? new Extents3d(sym.Position - new Vector3d(2 * paper, 2 * paper, 0), sym.Position + new Vector3d(2 * paper, 2 * paper, 0));
             var center = new Point3d((box.MinPoint.X + box.MaxPoint.X) / 2, (box.MinPoint.Y + box.MaxPoint.Y) / 2, 0);
-            var b = new B { Sym = sym, Label = label, Box = box, Floor = Floor.At(floors, center.X, center.Y)?.Id ?? 0, Rid = rid, Inst = inst };
+            var b = new LabelItem { Sym = sym, Label = label, Box = box, Floor = Floor.At(floors, center.X, center.Y)?.Id ?? 0, Rid = rid, Inst = inst };
             string h = SymbolHeight.Read(sym)?.ToString(StringTable.CachedString509(), System.Globalization.CultureInfo.InvariantCulture) ?? StringTable.StringAt23();
             if (byId.TryGetValue(rid, out var rcv)) {
                 b.Key = $"{rcv.Name}{StringTable.StringAt143()}{rcv.PowerKw.ToString(StringTable.CachedString509())}{StringTable.StringAt143()}{rcv.PhaseCount}{StringTable.StringAt143()}{rcv.Connection}{StringTable.StringAt143()}{BlockGeometry.SelfName(tr, sym)}{StringTable.StringAt143()}{h}";
@@ -188,9 +188,9 @@ public class LabelArrange {
         tr.Commit();
         return new Result(groups, moved, comb, shorts, fulls, oldTag);
 
-        ElectricalReceiver? ReceiverOf(B b) => byId.GetValueOrDefault(b.Rid);
+        ElectricalReceiver? ReceiverOf(LabelItem b) => byId.GetValueOrDefault(b.Rid);
 
-        string BuildLabelText(B b, int percent) {
+        string BuildLabelText(LabelItem b, int percent) {
             var receiver = byId.GetValueOrDefault(b.Rid);
             if (receiver != null) {
                 var others = b.Members.Select(ReceiverOf).Where(r => r != null && r.Id != receiver.Id).Select(r => r!);
@@ -210,7 +210,7 @@ public class LabelArrange {
             };
         }
 
-        void WriteLabel(B b, int percent) {
+        void WriteLabel(LabelItem b, int percent) {
             string text = BuildLabelText(b, percent);
             if (b.Label != null) { b.Label.UpgradeOpen(); b.Label.Erase(); }
             var labelId = LeaderLayout.CreateCalloutLeader(tr, db, ms, b.Sym, text, paper, StringTable.CalloutStyleName(), percent);
@@ -243,10 +243,10 @@ public class LabelArrange {
             Full > 0 ? $"{StringTable.FullTextPrefix()}{Full}" : null,
             OldStyle > 0 ? $"{StringTable.OldStyleTextPrefix()}{OldStyle}{StringTable.OldStyleTextSuffix()}" : null }.Where(s => s != null));
     }
-    sealed class B {
+    sealed class LabelItem {
         public BlockReference Sym = null!; public BlockReference? Label; public Extents3d Box; public int Floor; public int Rid, Inst;
         public string Key = StringTable.StringAt23(), Position = StringTable.StringAt23();
         public P2 Center => new((Box.MinPoint.X + Box.MaxPoint.X) / 2, (Box.MinPoint.Y + Box.MaxPoint.Y) / 2);
-        public B Lead = null!; public readonly List<B> Members = [];
+        public LabelItem Lead = null!; public readonly List<LabelItem> Members = [];
     }
 }
