@@ -75,28 +75,28 @@ public static class ObvovioUi
 /// </summary>
 public static class Conv
 {
-    public static readonly IValueConverter NotNullToVisible = new F(v => v is null ? Visibility.Collapsed : Visibility.Visible);
-    public static readonly IValueConverter NotEmptyToVisible = new F(v => string.IsNullOrEmpty(v as string) ? Visibility.Collapsed : Visibility.Visible);
-    public static readonly IValueConverter NullToVisible = new F(v => v is null ? Visibility.Visible : Visibility.Collapsed);
+    public static readonly IValueConverter NotNullToVisible = new LambdaConverter(v => v is null ? Visibility.Collapsed : Visibility.Visible);
+    public static readonly IValueConverter NotEmptyToVisible = new LambdaConverter(v => string.IsNullOrEmpty(v as string) ? Visibility.Collapsed : Visibility.Visible);
+    public static readonly IValueConverter NullToVisible = new LambdaConverter(v => v is null ? Visibility.Visible : Visibility.Collapsed);
     /// <summary>
     /// Any value that is not an int collapses the element, both here and in NotZeroToVisible, so
     /// null hides both.
     /// </summary>
-    public static readonly IValueConverter ZeroToVisible = new F(v => v is int i && i == 0 ? Visibility.Visible : Visibility.Collapsed);
-    public static readonly IValueConverter NotZeroToVisible = new F(v => v is int i && i != 0 ? Visibility.Visible : Visibility.Collapsed);
+    public static readonly IValueConverter ZeroToVisible = new LambdaConverter(v => v is int i && i == 0 ? Visibility.Visible : Visibility.Collapsed);
+    public static readonly IValueConverter NotZeroToVisible = new LambdaConverter(v => v is int i && i != 0 ? Visibility.Visible : Visibility.Collapsed);
     /// <summary>True → Collapsed, false → Visible: спрятать панель, пока идёт работа.</summary>
-    public static readonly IValueConverter InvertBoolToVisible = new F(v => v is bool b && b ? Visibility.Collapsed : Visibility.Visible);
+    public static readonly IValueConverter InvertBoolToVisible = new LambdaConverter(v => v is bool b && b ? Visibility.Collapsed : Visibility.Visible);
     /// <summary>
     /// This always uses the ru-RU format, whatever the binding culture: 12.5 becomes "12,50", and a
     /// value that is not a double becomes "".
     /// </summary>
-    public static readonly IValueConverter Kw = new F(v => v is double d ? d.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) : "");
+    public static readonly IValueConverter Kw = new LambdaConverter(v => v is double d ? d.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) : "");
     /// <summary>
     /// 12.34 becomes "12,3 м", 3.0 becomes "3 м", and a value that is not a double becomes "".
     /// </summary>
-    public static readonly IValueConverter Meters = new F(v => v is double d ? d.ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " м" : "");
+    public static readonly IValueConverter Meters = new LambdaConverter(v => v is double d ? d.ToString("0.#", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " м" : "");
 
-    private sealed class F(Func<object?, object?> f) : IValueConverter
+    private sealed class LambdaConverter(Func<object?, object?> f) : IValueConverter
     {
         /// <summary>
         /// targetType, parameter and culture are ignored; the lambda alone decides the result.
