@@ -125,7 +125,7 @@ public partial class DiagnosticsCommands
                 rows.Add(new ConduitRow { Size = "PR20", Method = "C", Length = "12м", Cables = "3*2.5", Fill = "70%" });
             }
         }
-        var allGroups = Enumerable.Range(1, 40).Select(g => new GroupRow { Number = g, Gsm = $"G{g}", Length = $"{g * 10}м" }).ToList();
+        var allGroups = Enumerable.Range(1, 40).Select(g => new GroupRow { Number = g, CableMark = $"G{g}", Length = $"{g * 10}м" }).ToList();
 
         const string ln = "123";
         LayingCommands.Run(doc, 0, ln, "main", groups, allGroups, rows, "■ MainNetwork ■");

@@ -4,6 +4,6 @@ namespace Elrotia.AcadPlugin;
 public sealed class GroupRow
 {
     public int Number { get; set; }
-    public string Gsm { get; set; } = "";
+    public string CableMark { get; set; } = "";
     public string Length { get; set; } = "";
 }

@@ -51,7 +51,7 @@ public class LayingCommands
         var ids = new List<ObjectId>
         {
             DrawTable(db, k, kind, $"{title} {ln}", new[] { 40.0, 25, 40, 25, 20 }, groups.Select(r => (r.Total, new[] { r.Method, r.Key, r.Cable, r.Length, r.Share }))),
-            DrawTable(db, k, kind, title, new[] { 15.0, 60, 25 }, allGroups.Select(g => (false, new[] { g.Number.ToString(), g.Gsm, g.Length }))),
+            DrawTable(db, k, kind, title, new[] { 15.0, 60, 25 }, allGroups.Select(g => (false, new[] { g.Number.ToString(), g.CableMark, g.Length }))),
             DrawTable(db, k, kind, title, new[] { 30.0, 20, 20, 30, 20, 60 }, conduits.Select(r => (r.Total, new[] { r.Size, r.Method, r.Length, r.Cables, r.Fill, r.Note }))),
         };
         var sheets = TableSheetLayout.LayoutTables(db, ids, (i, kk) => TableSheetLayout.ColumnOrigin(Autodesk.AutoCAD.Geometry.Point3d.Origin, column + i, kk), title);
