@@ -140,8 +140,8 @@ internal sealed class LayoutContext : IDisposable
         {
             Elrotia.WPF.Views.CommandBar panel = new Elrotia.WPF.Views.CommandBar(title);
             panel.SetText(title, StringTable.StringAt23());
-            foreach ((string fA, string fB, string fC, bool fD) in buttons)
-                panel.Add(fA, fB, fC, fD);
+            foreach ((string text, string key, string tip, bool primary) in buttons)
+                panel.Add(text, key, tip, primary);
             panel.Pressed += key => SendKey(doc, key);
             PlaceBar(doc, panel);
             Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModelessWindow(
@@ -159,10 +159,10 @@ internal sealed class LayoutContext : IDisposable
     {
         try
         {
-            string loadErrorText = key == StringTable.UnterminatedKey()
+            string input = key == StringTable.UnterminatedKey()
                 ? StringTable.UnterminatedKey()
                 : key + StringTable.StringAt56();
-            doc.SendStringToExecute(loadErrorText, true, false, false);
+            doc.SendStringToExecute(input, true, false, false);
             Autodesk.AutoCAD.Internal.Utils.SetFocusToDwgView();
         }
         catch { }
