@@ -46,9 +46,9 @@ namespace Elrotia.AcadPlugin
         /// more negative values.
         /// </summary>
         private const double BusY = -3727;    // сборные шины ВРУ
-        private const double QFy = -3987;   // выключатели
-        private const double KKy = -11027;  // кабели
-        private const double SKy = -14388;  // нагрузки
+        private const double BreakerY = -3987;   // выключатели
+        private const double CableY = -11027;  // кабели
+        private const double LoadY = -14388;  // нагрузки
 
         /// <summary>
         /// Lower edge of the band between the cable level and the load level; both the frame
@@ -129,7 +129,7 @@ namespace Elrotia.AcadPlugin
         /// </summary>
         private ObjectId InsertApparatus(Transaction tr, Database db, BlockTableRecord ms, PanelGroup g, double x)
         {
-            var id = BlockLibrary.Insert(tr, db, ms, StringTable.GetString859(), new Point3d(x, QFy, 0), 1, 0, SchemeMapping.ApparatusAttributes(g), TextH, 0.85);
+            var id = BlockLibrary.Insert(tr, db, ms, StringTable.GetString859(), new Point3d(x, BreakerY, 0), 1, 0, SchemeMapping.ApparatusAttributes(g), TextH, 0.85);
             SetLayer(tr, id, StringTable.LookupString1359());
             BlockLibrary.SetVisibility(tr, id, SchemeMapping.ApparatusState(g));
             if (_rcdLink.TryGetValue(g, out var link) && link > 0)
@@ -151,7 +151,7 @@ namespace Elrotia.AcadPlugin
         /// A single block uses the fixed label level. For a double block the label goes midway
         /// between the block bottom and the cable level: (-8577.6165 - 11027) / 2 = -9802.30825.
         /// </summary>
-        private static double TrunkMarkY(PanelGroup g) => !SchemeMapping.ApparatusIsDouble(g) ? CableMarkaY : (ApparatusBottomY(g) + KKy) / 2;
+        private static double TrunkMarkY(PanelGroup g) => !SchemeMapping.ApparatusIsDouble(g) ? CableMarkaY : (ApparatusBottomY(g) + CableY) / 2;
 
         private static double ColumnX(int column) => FirstColX + column * Pitch;
 
@@ -441,13 +441,13 @@ namespace Elrotia.AcadPlugin
             L(0, 0, 0, TableTopY);
             L(BokRight, 0, BokRight, TableTopY);
             L(0, TableTopY, BokRight, TableTopY);
-            foreach (double y in new[] { -980, -4990, -7240, -10450, StarterBandY, SKy })
+            foreach (double y in new[] { -980, -4990, -7240, -10450, StarterBandY, LoadY })
                 L(0, y, BokRight, y);
             L(1040, -2900, BokRight, -2900);
             L(1040, -980, 1040, -7240);
             L(2527.371, -7240, 2527.371, -10450);
             L(1167.371, -10450, 1167.371, StarterBandY);
-            L(2400, StarterBandY, 2400, SKy);
+            L(2400, StarterBandY, 2400, LoadY);
 
             T(StringTable.GetString3810(), 3035, -490, BokRight, false, AttachmentPoint.MiddleCenter);
             T(StringTable.GetString3811(), 520, -4990, 4010, true, AttachmentPoint.MiddleLeft, 0.8);
@@ -459,8 +459,8 @@ namespace Elrotia.AcadPlugin
             T(StringTable.GetString3817(), 4298.685, -10450, 3210, true);
             T(StringTable.GetString3818(), 583.685, StarterBandY, 1530, true);
             T(StringTable.GetString3819(), 1167.371, -11215, 4902.629, false);
-            T(StringTable.GetString3816(), 1221.564, SKy, 2408, true);
-            T(StringTable.GetString3817(), 4235, SKy, 2408, true, AttachmentPoint.MiddleLeft, 0.8);
+            T(StringTable.GetString3816(), 1221.564, LoadY, 2408, true);
+            T(StringTable.GetString3817(), 4235, LoadY, 2408, true, AttachmentPoint.MiddleLeft, 0.8);
             T(StringTable.GetString3820(), 3035, -14888, BokRight, false, AttachmentPoint.MiddleCenter);
 
             // Every frame line goes on the scheme layer, which must already exist because
@@ -556,7 +556,7 @@ namespace Elrotia.AcadPlugin
         /// </summary>
         private void InsertLoad(Transaction tr, Database db, BlockTableRecord ms, ElectricalReceiver? ep, double x)
         {
-            var at = new Point3d(x, SKy, 0);
+            var at = new Point3d(x, LoadY, 0);
             var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             ObjectId id;
             string? state;
@@ -593,7 +593,7 @@ namespace Elrotia.AcadPlugin
             double dy = -14988 - ext.MinPoint.Y;
             br.TransformBy(Matrix3d.Displacement(new Vector3d(0, dy, 0)));
             double topY = (pin is { } p0 ? p0.Y : ext.MaxPoint.Y) + dy;
-            // The column wire already ends at `SKy` (-14388), so a stub is added only when the
+            // The column wire already ends at `LoadY` (-14388), so a stub is added only when the
             // moved pin lies more than a unit lower.
             if (topY < -14389) Wire(tr, ms, at, new Point3d(x, topY, 0));
         }
@@ -613,8 +613,8 @@ namespace Elrotia.AcadPlugin
         {
             double x = (ColumnX(first) + ColumnX(last)) / 2;
             InsertApparatus(tr, db, ms, g, x);
-            Wire(tr, ms, new Point3d(x, ApparatusBottomY(g), 0), new Point3d(x, KKy, 0));
-            var node = BlockLibrary.Insert(tr, db, ms, StringTable.LookupString1288(), new Point3d(x, KKy, 0), 1, 0, null, 0, 0);
+            Wire(tr, ms, new Point3d(x, ApparatusBottomY(g), 0), new Point3d(x, CableY, 0));
+            var node = BlockLibrary.Insert(tr, db, ms, StringTable.LookupString1288(), new Point3d(x, CableY, 0), 1, 0, null, 0, 0);
             SetLayer(tr, node, StringTable.LookupString1359());
             BlockLibrary.SetVisibility(tr, node, StringTable.StringAt2750());
 
@@ -631,11 +631,11 @@ namespace Elrotia.AcadPlugin
             if (trunk != null) PutText(tr, ms, trunk, x + 280, TrunkMarkY(g), 0, Math.PI / 2);
 
             // A horizontal cable line is drawn only when the group spans more than one column.
-            if (last > first) Wire(tr, ms, new Point3d(ColumnX(first), KKy, 0), new Point3d(ColumnX(last), KKy, 0));
+            if (last > first) Wire(tr, ms, new Point3d(ColumnX(first), CableY, 0), new Point3d(ColumnX(last), CableY, 0));
             for (int c = first; c <= last; c++)
             {
                 double cx = ColumnX(c);
-                Wire(tr, ms, new Point3d(cx, KKy, 0), new Point3d(cx, SKy, 0));
+                Wire(tr, ms, new Point3d(cx, CableY, 0), new Point3d(cx, LoadY, 0));
                 int i = c - first;
                 InsertLoad(tr, db, ms, i < g.Receivers.Count ? g.Receivers[i] : null, cx);
                 PutText(tr, ms, mark, cx - 350, BranchMarkaY, 0, Math.PI / 2);
@@ -775,8 +775,8 @@ namespace Elrotia.AcadPlugin
             foreach (var ep in g.Receivers.Where(e => !attachOf.ContainsKey(e.Id)))
             {
                 double cx = ColumnX(colOf[ep.Id]);
-                Wire(tr, ms, new Point3d(cx, DepthY(1), 0), new Point3d(cx, SKy, 0));
-                PutText(tr, ms, StringTable.GetString3826(), cx + 280, (DepthY(1) + SKy) / 2, 0, Math.PI / 2);
+                Wire(tr, ms, new Point3d(cx, DepthY(1), 0), new Point3d(cx, LoadY, 0));
+                PutText(tr, ms, StringTable.GetString3826(), cx + 280, (DepthY(1) + LoadY) / 2, 0, Math.PI / 2);
             }
             // Loads are inserted after all wires, with a null receiver for any column beyond the
             // receiver list.
@@ -818,7 +818,7 @@ namespace Elrotia.AcadPlugin
             // Level 1 sits at the cable level and the deepest level 1837 units lower. With
             // maxDepth = 3 the levels are -11027, -11945.5 and -12864; with one level every
             // segment is at the cable level.
-            double DepthY(int level) => maxDepth != 1 ? KKy - (level - 1) * 1837.0 / (maxDepth - 1) : KKy;
+            double DepthY(int level) => maxDepth != 1 ? CableY - (level - 1) * 1837.0 / (maxDepth - 1) : CableY;
 
             double ColumnCenterX(LineSegment s)
             {
@@ -873,8 +873,8 @@ namespace Elrotia.AcadPlugin
                     if (drops != null && drops.Count == 1 && dropLen[drops[0].Receiver].Count == 1)
                     {
                         double dx = ColumnX(drops[0].Column);
-                        Wire(tr, ms, new Point3d(dx, sy, 0), new Point3d(dx, SKy, 0));
-                        PutText(tr, ms, LengthText(length + dropLen[drops[0].Receiver].Length), dx + 280, (sy + SKy) / 2, 0, Math.PI / 2);
+                        Wire(tr, ms, new Point3d(dx, sy, 0), new Point3d(dx, LoadY, 0));
+                        PutText(tr, ms, LengthText(length + dropLen[drops[0].Receiver].Length), dx + 280, (sy + LoadY) / 2, 0, Math.PI / 2);
                     }
                     else
                     {
@@ -891,11 +891,11 @@ namespace Elrotia.AcadPlugin
                 foreach (var (receiver, column) in attached)
                 {
                     double dx = ColumnX(column);
-                    Wire(tr, ms, new Point3d(dx, sy, 0), new Point3d(dx, SKy, 0));
+                    Wire(tr, ms, new Point3d(dx, sy, 0), new Point3d(dx, LoadY, 0));
                     var (dropLength, count) = dropLen[receiver];
                     // A load fed by several drops shows the count and the longest drop length.
                     string text = count <= 1 ? LengthText(dropLength) : $"{count}{StringTable.Text4899()}{LengthText(dropLength)}";
-                    PutText(tr, ms, text, dx + 280, (sy + SKy) / 2, 0, Math.PI / 2);
+                    PutText(tr, ms, text, dx + 280, (sy + LoadY) / 2, 0, Math.PI / 2);
                 }
             }
         }
