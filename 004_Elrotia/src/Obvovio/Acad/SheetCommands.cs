@@ -17,7 +17,6 @@ using Obvovio.Acad.Drawing;
 using Obvovio.Acad.Sheets;
 using Obvovio.Core.Sheets;
 using Obvovio.Ui;
-using MessageBox = Obvovio.Ui.Ask;
 
 namespace Obvovio.Acad;
 
@@ -92,7 +91,7 @@ public static class SheetCommands
             return;
         if (!SheetDrawing.Scan(db).Any(found => found.Id == pick.ObjectId))
         {
-            MessageBox.Info(StringTable.StringAt345(), StringTable.StringAt346());
+            Ask.Info(StringTable.StringAt345(), StringTable.StringAt346());
             return;
         }
         using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -116,7 +115,7 @@ public static class SheetCommands
         List<FoundFrame> found = SheetDrawing.Scan(db).Where(frame => frame.Frame.InModel).ToList();
         if (found.Count == 0)
         {
-            MessageBox.Info(StringTable.StringAt345(), StringTable.StringAt346());
+            Ask.Info(StringTable.StringAt345(), StringTable.StringAt346());
             return;
         }
         List<SheetEntry> order = SheetStamps.Order(found.Select(frame => frame.Frame));
@@ -162,7 +161,7 @@ public static class SheetCommands
         catch (Exception ex)
         {
             SheetHost.ReportError(StringTable.StringAt89() + name, ex);
-            MessageBox.Info(StringTable.CachedString385(), StringTable.mm() + ex.Message);
+            Ask.Info(StringTable.CachedString385(), StringTable.mm() + ex.Message);
         }
     }
 
@@ -197,14 +196,14 @@ public static class SheetCommands
         Editor ed = doc.Editor;
         if (!SheetFrameBlock.Ensure(db))
         {
-            MessageBox.Info(StringTable.StringAt326(), StringTable.StringAt327());
+            Ask.Info(StringTable.StringAt326(), StringTable.StringAt327());
             return;
         }
 
         if (!InModel)
         {
             string layout = LayoutManager.Current.CurrentLayout;
-            string? title = MessageBox.Text(StringTable.StringAt326(),
+            string? title = Ask.Text(StringTable.StringAt326(),
                 StringTable.StringAt328() + layout + StringTable.StringAt329(),
                 layout, value => string.IsNullOrWhiteSpace(value) ? StringTable.aSC() : null, StringTable.StringAt330());
             if (title is null)
@@ -212,7 +211,7 @@ public static class SheetCommands
             PlaceResult onLayout = SheetLayouts.OnLayout(db, layout, title);
             Report(ed, onLayout);
             if (!onLayout.Ok)
-                MessageBox.Info(StringTable.StringAt326(), onLayout.Report);
+                Ask.Info(StringTable.StringAt326(), onLayout.Report);
             return;
         }
 
@@ -241,7 +240,7 @@ public static class SheetCommands
             double mm = SheetHost.GetUnitsPerMm(db);
             SheetFit? fit = SheetFrameBlock.Fit(db, lp, lq, mm, out string why);
             if (fit is null)
-                MessageBox.Info(StringTable.StringAt326(), why);
+                Ask.Info(StringTable.StringAt326(), why);
             else
             {
                 CultureInfo culture = CultureInfo.GetCultureInfo(StringTable.StringAt333());
@@ -249,14 +248,14 @@ public static class SheetCommands
                                     (Math.Abs(lp.X - lq.X) / mm).ToString(StringTable.StringAt335(), culture) + StringTable.StringAt336() +
                                     (Math.Abs(lp.Y - lq.Y) / mm).ToString(StringTable.StringAt335(), culture) + StringTable.StringAt337() +
                                     fit.Format.Name + StringTable.StringAt338();
-                string? title = MessageBox.Text(StringTable.StringAt326(), formatHint,
+                string? title = Ask.Text(StringTable.StringAt326(), formatHint,
                     StringTable.StringAt23(), value => string.IsNullOrWhiteSpace(value) ? StringTable.aSC() : null, StringTable.StringAt330());
                 if (title is null)
                     break;
                 PlaceResult placed = SheetFrameBlock.PlaceInModel(db, wa, wb, title, view);
                 Report(ed, placed);
                 if (!placed.Ok)
-                    MessageBox.Info(StringTable.StringAt326(), placed.Report);
+                    Ask.Info(StringTable.StringAt326(), placed.Report);
             }
         }
     }
@@ -308,12 +307,12 @@ public static class SheetCommands
         Editor ed = doc.Editor;
         if (!InModel)
         {
-            MessageBox.Info(StringTable.StringAt341(), StringTable.StringAt342());
+            Ask.Info(StringTable.StringAt341(), StringTable.StringAt342());
             return;
         }
         if (!SheetFrameBlock.Ensure(db))
         {
-            MessageBox.Info(StringTable.StringAt341(), StringTable.StringAt327());
+            Ask.Info(StringTable.StringAt341(), StringTable.StringAt327());
             return;
         }
 
@@ -347,13 +346,13 @@ public static class SheetCommands
                 return why ?? StringTable.StringAt23();
             },
             StringTable.StringAt23());
-        if (MessageBox.ShowModal(win) != true)
+        if (Ask.ShowModal(win) != true)
             return;
         PlaceResult made = SheetLayouts.FromModel(db, wa, wb, win.SheetTitle,
             SheetHost.UnitsFor(db, win.Scale), view);
         if (!made.Ok)
         {
-            MessageBox.Info(StringTable.StringAt341(), made.Report);
+            Ask.Info(StringTable.StringAt341(), made.Report);
             return;
         }
 
@@ -383,7 +382,7 @@ public static class SheetCommands
         List<FoundFrame> all = SheetDrawing.Scan(db);
         if (all.Count == 0)
         {
-            MessageBox.Info(StringTable.StringAt345(), StringTable.StringAt346());
+            Ask.Info(StringTable.StringAt345(), StringTable.StringAt346());
             return;
         }
         List<SheetFrame> frames = all.Select(found => found.Frame).ToList();
@@ -401,7 +400,7 @@ public static class SheetCommands
                 return Prefill(db, frames);
             };
         var win = new SheetsWindow(defaults, SheetStamps.Order(frames), provenance, loadProject);
-        if (MessageBox.ShowModal(win) != true)
+        if (Ask.ShowModal(win) != true)
             return;
         int rewritten = SheetDrawing.Write(db, all, win.Sheets, win.Data);
         bool card = SheetHost.GetCard(db) is not null;
@@ -409,7 +408,7 @@ public static class SheetCommands
             SheetHost.SetCard(db, StampFields.ToDict(win.Data));
         Sprawl(db);
         ed.Regen();
-        MessageBox.Info(StringTable.StringAt345(),
+        Ask.Info(StringTable.StringAt345(),
             StringTable.StringAt347() + win.Sheets.Count + StringTable.StringAt348() + rewritten + StringTable.StringAt196() +
             (card ? StringTable.StringAt349() : StringTable.StringAt23()));
     }
@@ -430,7 +429,7 @@ public static class SheetCommands
                         (toGroup > 0 ? StringTable.StringAt356() + toGroup + StringTable.StringAt357() : StringTable.StringAt23()) +
                         StringTable.StringAt56());
         if (toGroup > 0)
-            MessageBox.Info(StringTable.StringAt345(),
+            Ask.Info(StringTable.StringAt345(),
                 StringTable.StringAt358() + toFrame + StringTable.StringAt359() + toGroup + StringTable.StringAt360());
     }
 
@@ -494,7 +493,7 @@ public static class SheetCommands
         Database db = doc.Database;
         if (SheetDrawing.Scan(db).Count == 0)
         {
-            MessageBox.Info(StringTable.CachedString382(), StringTable.StringAt371());
+            Ask.Info(StringTable.CachedString382(), StringTable.StringAt371());
             return;
         }
         string drawing = db.Filename ?? StringTable.StringAt23();
@@ -528,7 +527,7 @@ public static class SheetCommands
         SheetPdf.Result res = SheetPdf.Export(doc, dialog.FileName, true);
         if (res.Error.Length > 0)
         {
-            MessageBox.Info(StringTable.CachedString382(), res.Error);
+            Ask.Info(StringTable.CachedString382(), res.Error);
             return;
         }
         if (Ask.Choice(StringTable.CachedString382(), StringTable.CachedString390() + res.Pages.Count + StringTable.CachedString391() + dialog.FileName,
@@ -586,11 +585,11 @@ public static class SheetCommands
 
             if (SheetFrameBlock.IsOwn(block))
             {
-                MessageBox.Info(StringTable.CachedString397(), StringTable.CachedString398());
+                Ask.Info(StringTable.CachedString397(), StringTable.CachedString398());
                 continue;
             }
             string title = TitleFromStamp(db, pick.ObjectId, attrs);
-            string? name = MessageBox.Text(StringTable.CachedString397(),
+            string? name = Ask.Text(StringTable.CachedString397(),
                 StringTable.CachedString399() + block +
                 StringTable.CachedString400() + block + StringTable.CachedString401() +
                 StringTable.CachedString402(),
@@ -600,7 +599,7 @@ public static class SheetCommands
             PlaceResult done = SheetFrameBlock.Replace(db, pick.ObjectId, name);
             if (!done.Ok)
             {
-                MessageBox.Info(StringTable.CachedString397(), done.Report);
+                Ask.Info(StringTable.CachedString397(), done.Report);
                 continue;
             }
             Sprawl(db);
