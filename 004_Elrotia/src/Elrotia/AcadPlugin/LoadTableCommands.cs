@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.Geometry;
 using Elrotia.Domain.Calculators;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Network;
-using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Elrotia.AcadPlugin;
 
@@ -49,7 +49,7 @@ public class LoadTableCommands
     [Autodesk.AutoCAD.Runtime.CommandMethodAttribute("EL_LOADTABLEDEMO")]
     public void LoadTableDemo()
     {
-        Document doc = ApplicationServices.DocumentManager.MdiActiveDocument;
+        Document doc = AcadApp.DocumentManager.MdiActiveDocument;
 
         // Демо-данные: 4 электроприёмника.
         var rows = new List<SpLoadRow>
@@ -71,7 +71,7 @@ public class LoadTableCommands
     [Autodesk.AutoCAD.Runtime.CommandMethodAttribute("EL_LOADTABLE_OBJECT")]
     public void LoadTableObject()
     {
-        Document doc = ApplicationServices.DocumentManager.MdiActiveDocument;
+        Document doc = AcadApp.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
         string? path = ProjectService.ExportDiagramToTemp(ed);
         if (path is null) return;
@@ -104,7 +104,7 @@ public class LoadTableCommands
     [Autodesk.AutoCAD.Runtime.CommandMethodAttribute("EL_LOADTABLE")]
     public void LoadTable()
     {
-        Document doc = ApplicationServices.DocumentManager.MdiActiveDocument;
+        Document doc = AcadApp.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
         string? path = ProjectService.ExportDiagramToTemp(ed);
         if (path is null) return;
