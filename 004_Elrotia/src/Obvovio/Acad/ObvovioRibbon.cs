@@ -13,7 +13,6 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using System.Collections;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.Windows;
-using type = System.Type;
 using Exception = System.Exception;
 
 namespace Obvovio.Acad;
