@@ -7,8 +7,6 @@ using Autodesk.AutoCAD.Geometry;
 
 using System.Collections.Generic;
 using System.Linq;
-using Dx = Autodesk.AutoCAD.DatabaseServices;
-using Sw = Obvovio.Core.Sheets;
 
 namespace Obvovio.Acad.Sheets;
 
@@ -210,7 +208,7 @@ public static class SheetDrawing
     public static int Write(Database db, IList<FoundFrame> found, IReadOnlyList<SheetEntry> sheets,
         StampData data)
     {
-        var totals = sheets.GroupBy(s => Sw.SheetStamps.Suffix(s.Frame.Document), StringComparer.OrdinalIgnoreCase)
+        var totals = sheets.GroupBy(s => SheetStamps.Suffix(s.Frame.Document), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
         var byHandle = found.ToDictionary(f => f.Frame.Handle);
         var writes = new Dictionary<string, string>(StringComparer.Ordinal); // prop → value
@@ -224,7 +222,7 @@ public static class SheetDrawing
                     tr.GetObject(f.Id, OpenMode.ForRead) is not BlockReference br)
                     continue;
 
-                var want = Sw.SheetStamps.Values(e.Frame, e.Number, totals[Sw.SheetStamps.Suffix(e.Frame.Document)],
+                var want = SheetStamps.Values(e.Frame, e.Number, totals[SheetStamps.Suffix(e.Frame.Document)],
                     e.Title, data);
                 var byTag = new Dictionary<string, (string Expected, string Value)>(StringComparer.OrdinalIgnoreCase);
                 foreach (var (expected, value) in want)
@@ -294,14 +292,14 @@ public static class SheetDrawing
         Prepare(db);
         var found = Scan(db);
         var listed = found.Select(f => f.Frame).ToList();
-        var sheets = Sw.SheetStamps.Order(listed); // numbering order — one for all consumers
+        var sheets = SheetStamps.Order(listed); // numbering order — one for all consumers
         if (data == null)
         {
-            var read = Sw.SheetStamps.Read(listed);
+            var read = SheetStamps.Read(listed);
             var title = SheetHost.GetCard(db);
             data = title == null
                 ? read
-                : Sw.StampFields.Merge(Sw.StampFields.FromDict(title), read, out _, out _);
+                : StampFields.Merge(StampFields.FromDict(title), read, out _, out _);
         }
         Write(db, found, sheets, data);
         return sheets;
