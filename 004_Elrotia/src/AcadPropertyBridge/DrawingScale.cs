@@ -10,7 +10,6 @@ using Elrotia.Domain.Lighting;
 using Elrotia.Domain.Models;
 using Elrotia.Domain.Plan;
 using Resources;
-using ExtentsHelper = AcadPropertyBridge.BlockGeometry;
 using SymbolChoice = AcadPropertyBridge.BlockGeometry.SymbolChoice;
 
 namespace AcadPropertyBridge;
@@ -96,7 +95,7 @@ internal static partial class DrawingScale
 
     public static void EnsureToolingLayers(Database db)
     {
-        try { ExtentsHelper.EnsureAllRegLayers(db); } catch { }
+        try { BlockGeometry.EnsureAllRegLayers(db); } catch { }
         using var tr = db.TransactionManager.StartTransaction();
         DrawingStandard.EnsureLayer(tr, db, StringTable.RenderLayer());
         var h = DrawingStandard.EnsureStyles(tr, db, true);
@@ -326,7 +325,7 @@ internal static partial class DrawingScale
 
     public static ObjectId InsertReceiver(Database db, ElectricalReceiver receiver, int index, Point3d at, double scale, double rotation)
     {
-        var choice = ExtentsHelper.ResolveSymbol(db, receiver, scale);
+        var choice = BlockGeometry.ResolveSymbol(db, receiver, scale);
         return InsertSymbol(db, choice.Block, at, choice.Scale, rotation, PlanLinker.Label(receiver, null), true,
             new ResultBuffer(
                 new TypedValue((int)DxfCode.ExtendedDataRegAppName, StringTable.ReceiverApp()),
@@ -338,12 +337,12 @@ internal static partial class DrawingScale
 
     public static PlacementResult DragReceiver(Editor ed, Database db, ElectricalReceiver receiver, double scale, ref double rotation, string what, WallSnapResult walls)
     {
-        var choice = ExtentsHelper.ResolveSymbol(db, receiver, scale);
+        var choice = BlockGeometry.ResolveSymbol(db, receiver, scale);
         return DragSymbol(ed, db, choice.Block, choice.Scale, ref rotation, what, walls, choice.Rule);
     }
 
     public static SymbolWallRule ReceiverWallRule(Database db, ElectricalReceiver receiver, double scale)
-        => ExtentsHelper.ResolveSymbol(db, receiver, scale).Rule;
+        => BlockGeometry.ResolveSymbol(db, receiver, scale).Rule;
 
     public static ObjectId InsertReceiver(Database db, ElectricalReceiver receiver, int index, string blockName, Point3d at, double scale, double rotation, bool withLeader)
     {
@@ -431,7 +430,7 @@ internal static partial class DrawingScale
 
     public static ObjectId InsertPanel(Database db, Panel panel, Point3d at, double scale, double rotation)
     {
-        var choice = ExtentsHelper.ResolveSymbol(db, panel, scale);
+        var choice = BlockGeometry.ResolveSymbol(db, panel, scale);
         return InsertSymbol(db, choice.Block, at, choice.Scale, rotation,
             choice.User ? PlanLinker.PanelLabel(panel.Name, null) : panel.Name, choice.User,
             new ResultBuffer(
@@ -442,12 +441,12 @@ internal static partial class DrawingScale
 
     public static PlacementResult DragPanel(Editor ed, Database db, Panel panel, double scale, ref double rotation, string what, WallSnapResult walls)
     {
-        var choice = ExtentsHelper.ResolveSymbol(db, panel, scale);
+        var choice = BlockGeometry.ResolveSymbol(db, panel, scale);
         return DragSymbol(ed, db, choice.Block, choice.Scale, ref rotation, what, walls, choice.Rule);
     }
 
     public static SymbolWallRule PanelWallRule(Database db, Panel panel, double scale)
-        => ExtentsHelper.ResolveSymbol(db, panel, scale).Rule;
+        => BlockGeometry.ResolveSymbol(db, panel, scale).Rule;
 
     // Adds the label attribute to an older box definition that lacks it.
     public static void EnsureLabelAttribute(Transaction tr, Database db)
@@ -671,9 +670,9 @@ internal static partial class DrawingScale
                 else if (PlanReader.ReadIntXData(br) is { } panelId)
                     panelById.TryGetValue(panelId, out panel);
                 if (receiver == null && panel == null) continue;
-                string block = ExtentsHelper.BlockName(tr, br);
+                string block = BlockGeometry.BlockName(tr, br);
                 if (managed.Contains(block))
-                    found.Add((id, receiver, panel, block, ExtentsHelper.VisibilityState(br)));
+                    found.Add((id, receiver, panel, block, BlockGeometry.VisibilityState(br)));
             }
             tr.Commit();
         }
@@ -682,7 +681,7 @@ internal static partial class DrawingScale
         var changes = new List<(ObjectId, SymbolChoice, bool)>();
         foreach (var (id, receiver, panel, block, state) in found)
         {
-            var choice = receiver != null ? ExtentsHelper.ResolveSymbol(db, receiver, scale) : ExtentsHelper.ResolveSymbol(db, panel, scale);
+            var choice = receiver != null ? BlockGeometry.ResolveSymbol(db, receiver, scale) : BlockGeometry.ResolveSymbol(db, panel, scale);
             bool swap = !string.Equals(block, choice.Block, StringComparison.OrdinalIgnoreCase);
             if (swap || choice.State != null && state != choice.State)
                 changes.Add((id, choice, swap));
