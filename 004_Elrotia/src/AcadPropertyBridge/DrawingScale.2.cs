@@ -17,43 +17,27 @@ internal static partial class DrawingScale
         public static implicit operator PickResult(PlacementResult r) => new(r.Status, r.Point, r.Rotation);
     }
 
-    public static double A(Database db) => ModelUnitsPerPaperMm(db);
-    public static double a(Database db) => ModelUnitsPerPaperMm(db);
-    public static double PaperMm(Database db) => ModelUnitsPerPaperMm(db);
-    public static double GetFactor(Database db) => ModelUnitsPerPaperMm(db);
-    public static double SymbolScale(Database db) => ModelUnitsPerPaperMm(db);
-    public static double ResolveScale(Database db) => ModelUnitsPerPaperMm(db);
-    public static double TextHeight(Database db) => ModelUnitsPerPaperMm(db);
-    public static double DrawingHeight(Database db) => ModelUnitsPerPaperMm(db);
     public static int Refresh(Database db) => NormalizeUserSymbolBlocks(db);
     public static ObjectId EnsureTextStyle(Transaction tr, Database db, params string[] legacy) => Obvovio.Acad.Drawing.DrawingStyle.EnsureTextStyle(tr, db, legacy);
     public static void SetScale(Database db, int scale) => StorePaperScale(db, scale);
-    public static void A(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
     public static void EnsureRegApp(Transaction tr, Database db, string app) => RegisterApp(tr, db, app);
     public static void Seed(Database db) => EnsureToolingLayers(db);
     public static void EnsureLayer(Database db) => EnsureToolingLayers(db);
-    public static string A(Transaction tr, BlockReference br) => ReadLabel(tr, br);
-    public static double LampScale(Database db) => ModelUnitsPerPaperMm(db);
-    public static double PaperMultiplier(Database db) => ModelUnitsPerPaperMm(db);
     public static double ReadScale(Database db) => PaperScale(db);
     public static double GetScale(Database db) => PaperScale(db);
     public static double Get(Database db) => PaperScale(db);
     public static Point3d? PlaceholderOrigin(Database db) => FindInsertPoint(db);
     public static int Update(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
     public static void Relabel(Database db, IReadOnlyDictionary<long, string> labels) => ApplyLabels(db, labels);
-    public static void A(Database db, IReadOnlyDictionary<long, string> labels) => ApplyLabels(db, labels);
     public static SplitResult ApplySplits(Database db, IReadOnlyList<(int, int, IReadOnlyList<int>)> splits) => RenumberSplits(db, splits);
     /// <summary>Re-applies (<paramref name="redo"/>) or reverts the splits of a result.</summary>
     public static int Replay(SplitResult result, bool redo) => ApplySplitResult(result, !redo);
     public static ObjectId PlaceBox(Database db, Point3d at, double scale) => InsertBox(db, at, scale);
     public static ObjectId PlacePanelSymbol(Database db, Panel panel, Point3d at, double scale, double rotation) => InsertPanel(db, panel, at, scale, rotation);
     public static ObjectId PlaceReceiverSymbol(Database db, ElectricalReceiver ep, int index, Point3d at, double scale, double rotation) => InsertReceiver(db, ep, index, at, scale, rotation);
-    public static ObjectId Place(Database db, Panel panel, Point3d at, double scale, double rotation) => InsertPanel(db, panel, at, scale, rotation);
-    public static ObjectId Place(Database db, ElectricalReceiver ep, int index, Point3d at, double scale, double rotation) => InsertReceiver(db, ep, index, at, scale, rotation);
     public static ObjectId DefineFromProspect(Database db, IReadOnlyList<ObjectId> ids, Point3d at, ElectricalReceiver receiver) => GroupIntoBlock(db, ids, at, receiver);
     public static string ComposePanelLabel(Database db, long handle, string name) => PanelLabelFor(db, handle, name);
     public static void SelectHandles(Editor ed, Database db, IEnumerable<long> handles) => SelectAndZoom(ed, db, handles);
-    public static void A(Editor ed, Database db, IEnumerable<long> handles) => SelectAndZoom(ed, db, handles);
     public static int Attach(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
     public static int SyncSymbolLabels(Database db, IReadOnlyList<ElectricalReceiver> receivers, IReadOnlyList<Panel> panels) => RefreshSymbols(db, receivers, panels);
     public static string EnsureUgoBlock(Database db, SymbolGeometry geometry, bool user) => EnsureLightingBlock(db, geometry, user);
@@ -61,7 +45,6 @@ internal static partial class DrawingScale
     public static SymbolWallRule WallRuleFor(Database db, Panel panel, double scale) => PanelWallRule(db, panel, scale);
     public static PickResult PickPoint(Editor ed, Database db, ElectricalReceiver ep, double scale, ref double rotation, string what, WallSnapResult walls) => DragReceiver(ed, db, ep, scale, ref rotation, what, walls);
     public static PickResult PickPoint(Editor ed, Database db, Panel panel, double scale, ref double rotation, string what, WallSnapResult walls) => DragPanel(ed, db, panel, scale, ref rotation, what, walls);
-    public static PickResult A(Editor ed, Database db, string block, double scale, ref double rotation, string what, WallSnapResult walls = null, SymbolWallRule rule = null) => DragSymbol(ed, db, block, scale, ref rotation, what, walls, rule);
 
     /// <summary>A layer as the standard defines it, made to plot.</summary>
     public static void EnsurePrintableLayer(Transaction tr, Database db, string name)
@@ -90,7 +73,6 @@ internal static partial class DrawingScale
 
     internal sealed partial class WallSnapResult
     {
-        public static WallSnapResult A(Database db, RouteSettings settings) => Create(db, settings);
         public static WallSnapResult Build(Database db, RouteSettings settings) => Create(db, settings);
         public static WallSnapResult From(Database db, RouteSettings settings) => Create(db, settings);
         public (Point3d Point, double Rotation)? Project(Point3d point, SymbolWallRule rule, bool ctrlSuppresses, double? preferredRotation) => Snap(point, rule, ctrlSuppresses, preferredRotation);

@@ -53,11 +53,11 @@ internal static class LeaderLabels
     /// Leader from the network point to the annotation, with the arrow on the network.
     private static void CreateLeader(Database database, ObjectId pivotId, Point3d network, Point3d annotation, string text)
     {
-        var textScale = DrawingScale.A(database);
+        var textScale = DrawingScale.ModelUnitsPerPaperMm(database);
 
         using var tx = database.TransactionManager.StartTransaction();
         DrawingStandard.EnsureLayer(tx, database, StringTable.Nj());
-        DrawingScale.A(tx, database, StringTable.nW());
+        DrawingScale.RegisterApp(tx, database, StringTable.nW());
         var textStyle = LeaderLayout.GetTextStyleId(tx, database);
 
         var space = (BlockTableRecord)tx.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
@@ -226,7 +226,7 @@ internal static class LeaderLabels
     /// leaves from the wrong side, and reports whether it was moved to the network's side.
     public static void DrawSampleLabels(Database database)
     {
-        var textHeight = DrawingScale.A(database);
+        var textHeight = DrawingScale.ModelUnitsPerPaperMm(database);
         using (var tx = database.TransactionManager.StartTransaction())
         {
             var space = (BlockTableRecord)tx.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(database), OpenMode.ForWrite);
@@ -342,7 +342,7 @@ internal static class LeaderLabels
     /// The given node ids plus those of every curve passing within the snap radius of the network point.
     private static IEnumerable<int> CollectNodeIds(Transaction tx, Database db, Point3d network, IEnumerable<int> fallback)
     {
-        var radius = Math.Max(0.3 / PlanRouteBuilder.GetDrawingUnitScale(db), 3 * DrawingScale.A(db));
+        var radius = Math.Max(0.3 / PlanRouteBuilder.GetDrawingUnitScale(db), 3 * DrawingScale.ModelUnitsPerPaperMm(db));
         var found = new List<int>(fallback);
         var anchor = new Point3d(network.X, network.Y, 0);
 

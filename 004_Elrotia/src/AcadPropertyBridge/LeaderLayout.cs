@@ -85,7 +85,7 @@ namespace AcadPropertyBridge
         {
             DB.ObjectId style = Elrotia.AcadPlugin.DrawingStandard.EnsureTextStyle(tr, db);
             Elrotia.AcadPlugin.DrawingStandard.EnsureLayer(tr, db, annoLayer);
-            DrawingScale.A(tr, db, StringTable.oz());
+            DrawingScale.RegisterApp(tr, db, StringTable.oz());
             Geo.Point3d a = sym.Position;
             // відступ від позиції вставки до правого краю символа
             double half = SymbolR * scale;
@@ -788,7 +788,7 @@ namespace AcadPropertyBridge
 
         internal static void WriteXData(DB.Transaction tr, DB.Database db, DB.DBObject obj, long? handle, string text = "")
         {
-            DrawingScale.A(tr, db, StringTable.aca());
+            DrawingScale.RegisterApp(tr, db, StringTable.aca());
             obj.XData = handle.HasValue
                 ? new DB.ResultBuffer(
                     new DB.TypedValue((int)DB.DxfCode.ExtendedDataRegAppName, StringTable.aca()),
@@ -1482,7 +1482,7 @@ namespace AcadPropertyBridge
         {
             if (!BlockGeometry.C(db)) return -1;
             int count = 0;
-            double scale = DrawingScale.A(db);
+            double scale = DrawingScale.ModelUnitsPerPaperMm(db);
             using (BeginApplying())
             using (DB.Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -1534,7 +1534,7 @@ namespace AcadPropertyBridge
             {
                 _applying = true;
                 using (doc.LockDocument())
-                    DrawingScale.A(db, check.Relabel);
+                    DrawingScale.ApplyLabels(db, check.Relabel);
             }
             finally
             {

@@ -118,7 +118,7 @@ namespace AcadPropertyBridge
         public static int CreateLabels(Database db, Panel panel,
             IReadOnlyList<(PanelGroup, GroupRouteResult)> res)
         {
-            double scale = DrawingScale.GetFactor(db);
+            double scale = DrawingScale.ModelUnitsPerPaperMm(db);
             double height = 2.0 * scale;
             CultureInfo invariant = CultureInfo.GetCultureInfo("ru-RU");
             List<Point3d> mids = new List<Point3d>();

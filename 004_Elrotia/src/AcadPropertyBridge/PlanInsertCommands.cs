@@ -144,7 +144,7 @@ internal static class PlanInsertCommands
             try
             {
                 var db = doc.Database;
-                double excess = System.Math.Max(0.4, 0.005 * DrawingScale.TextHeight(db)) / PlanRouteBuilder.GetDrawingUnitScale(db);
+                double excess = System.Math.Max(0.4, 0.005 * DrawingScale.ModelUnitsPerPaperMm(db)) / PlanRouteBuilder.GetDrawingUnitScale(db);
                 var numberOf = EntityStyler.BuildGroupNumberMap(vm.Main.Panels.Select(p => p.Model));
                 var splices = TransientOverlay.CollectSymbols(db);
                 int moved = 0;

@@ -75,7 +75,7 @@ internal static class PlanReader
             {
                 var panelFloor = ReadIntXData(br);
                 if (!panelFloor.HasValue) continue;
-                panels.Add((br.Handle.Value, panelFloor.GetValueOrDefault(), DrawingScale.A(tr, br)));
+                panels.Add((br.Handle.Value, panelFloor.GetValueOrDefault(), DrawingScale.ReadLabel(tr, br)));
             }
         }
         tr.Commit();

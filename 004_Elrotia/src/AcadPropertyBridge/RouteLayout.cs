@@ -96,7 +96,7 @@ internal static class RouteLayout
 
     public static int PlaceRouteLabels(Transaction tr, Database db, IReadOnlyList<Curve> routes, Func<Curve, string> kindOf, IReadOnlyList<BlockReference> referencesList)
     {
-        double paper = DrawingScale.PaperMultiplier(db);
+        double paper = DrawingScale.ModelUnitsPerPaperMm(db);
         double inv = PlanRouteBuilder.GetDrawingUnitScale(db);
         double joint = 0.005 / inv;
         double text = 0.5 * paper;

@@ -39,7 +39,7 @@ internal static class SheetHooks
     internal static void ConfigureSheetHost()
     {
 
-        SheetHost.UnitsPerMm = DrawingScale.A;
+        SheetHost.UnitsPerMm = DrawingScale.ModelUnitsPerPaperMm;
 
         SheetHost.AttributeStyle = static (transaction, database) => DrawingStandard.EnsureTextStyle(transaction, database);
 

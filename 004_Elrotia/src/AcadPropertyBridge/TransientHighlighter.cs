@@ -31,7 +31,7 @@ namespace AcadPropertyBridge
             for (int i = 0; i < path.Count; i++)
                 polyline.AddVertexAt(i, new Point2d(path[i].X, path[i].Y), 0.0, 0.0, 0.0);
             polyline.ColorIndex = 4;
-            double num = 0.6 * DrawingScale.GetFactor(doc.Database);
+            double num = 0.6 * DrawingScale.ModelUnitsPerPaperMm(doc.Database);
             polyline.ConstantWidth = num;
             TransientManager.CurrentTransientManager.AddTransient(polyline,
                 TransientDrawingMode.DirectTopmost, 128, new IntegerCollection());

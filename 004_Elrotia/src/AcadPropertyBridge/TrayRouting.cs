@@ -93,7 +93,7 @@ internal static class TrayRouting
 
 	public static void WriteLinkedHandle(Transaction transaction, Database database, DBObject obj, long handle)
 	{
-		DrawingScale.A(transaction, database, StringTable.aIX());
+		DrawingScale.RegisterApp(transaction, database, StringTable.aIX());
 		obj.XData = new ResultBuffer(new TypedValue(1001, StringTable.aIX()), new TypedValue(1000, StringTable.qN()), new TypedValue(1005, handle.ToString(StringTable.CachedString523())));
 		if (obj is Entity entity)
 		{
@@ -103,7 +103,7 @@ internal static class TrayRouting
 
 	public static void ResetXData(Transaction transaction, Database database, DBObject obj)
 	{
-		DrawingScale.A(transaction, database, StringTable.aIX());
+		DrawingScale.RegisterApp(transaction, database, StringTable.aIX());
 		obj.XData = new ResultBuffer(new TypedValue(1001, StringTable.aIX()));
 	}
 
@@ -112,7 +112,7 @@ internal static class TrayRouting
 		using ResultBuffer resultBuffer = source.GetXDataForApplication(StringTable.aIX());
 		if (resultBuffer != null)
 		{
-			DrawingScale.A(transaction, database, StringTable.aIX());
+			DrawingScale.RegisterApp(transaction, database, StringTable.aIX());
 			target.XData = resultBuffer;
 		}
 	}
@@ -125,7 +125,7 @@ internal static class TrayRouting
 		{
 			normalized = StringTable.aIx();
 		}
-		DrawingScale.A(transaction, database, StringTable.aIX());
+		DrawingScale.RegisterApp(transaction, database, StringTable.aIX());
 		obj.XData = ((normalized != null) ? new ResultBuffer(new TypedValue(1001, StringTable.aIX()), new TypedValue(1000, normalized)) : new ResultBuffer(new TypedValue(1001, StringTable.aIX())));
 		double? storedElevation = CadEntityHelpers.ReadDoubleXData(obj);
 		double? previousElevation = LayingMethods.Get(previous).ElevationM;
@@ -167,7 +167,7 @@ internal static class TrayRouting
 
 	public static void WriteKeyIfValid(Transaction transaction, Database database, DBObject obj, string? key)
 	{
-		DrawingScale.A(transaction, database, StringTable.aIX());
+		DrawingScale.RegisterApp(transaction, database, StringTable.aIX());
 		obj.XData = ((key != null && key != StringTable.qN() && LayingMethods.All.Any((LayingWay way) => way.Key == key)) ? new ResultBuffer(new TypedValue(1001, StringTable.aIX()), new TypedValue(1000, key)) : new ResultBuffer(new TypedValue(1001, StringTable.aIX())));
 	}
 

@@ -135,7 +135,7 @@ internal static class TrayData
     /// <summary>Записывает прикладные данные трассы и приводит её к стилю трасс.</summary>
     public static void WriteTrayData(Transaction tr, Database db, Entity e, TrayPlacement line)
     {
-        DrawingScale.A(tr, db, StringTable.aqK());
+        DrawingScale.RegisterApp(tr, db, StringTable.aqK());
         e.XData = Xdata(line);
         ApplyTrayStyle(tr, db, e);
     }
@@ -682,7 +682,7 @@ internal static class TrayData
             return 0;
 
         int count = 0;
-        double unit = DrawingScale.A(db);
+        double unit = DrawingScale.ModelUnitsPerPaperMm(db);
         double h = 2.5 * unit;
         double join = Math.Max(0.2 / PlanRouteBuilder.GetDrawingUnitScale(db), unit);
         List<Floor> floors = FloorStore.LoadFloors(db);
@@ -893,7 +893,7 @@ internal static class TrayData
                 if (mark is null)
                 {
                     mark = (BlockTableRecord)tr.GetObject(ms.ObjectId, OpenMode.ForWrite);
-                    DrawingScale.A(tr, db, StringTable.Tf());
+                    DrawingScale.RegisterApp(tr, db, StringTable.Tf());
                     markStyle = DrawingStandard.EnsureTextStyle(tr, db);
                 }
 

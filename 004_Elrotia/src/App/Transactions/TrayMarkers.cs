@@ -86,7 +86,7 @@ internal static class TrayMarkers
     public static int ReplaceTrayMarkers(Transaction tr, Database db, IReadOnlyList<(Curve c, TrayPlacement v)> trays,
         IReadOnlyList<Entity> old, IReadOnlyList<Floor> floors)
     {
-        double paper = DrawingScale.A(db);
+        double paper = DrawingScale.ModelUnitsPerPaperMm(db);
         var marksAll = new List<(long hc, bool isUp, Point3d loc, string text)>();
         foreach (var (c, v) in trays)
         {
@@ -149,7 +149,7 @@ internal static class TrayMarkers
         }
         if (marksAll.Count == 0) return erased;
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
-        DrawingScale.A(tr, db, StringTable.Te());
+        DrawingScale.RegisterApp(tr, db, StringTable.Te());
         DrawingStandard.EnsureLayer(tr, db, StringTable.NN());
         var tid = DrawingStandard.EnsureTextStyle(tr, db);
         foreach (var w in marksAll)

@@ -55,7 +55,7 @@ internal static class TraySymbols
       IReadOnlyList<(Curve route, TrayPlacement meta)> trays,
       IReadOnlyList<BlockReference> existing)
   {
-    double paper = DrawingScale.A(db);
+    double paper = DrawingScale.ModelUnitsPerPaperMm(db);
     var want = new List<(long id, bool cover, Point3d pos, double rot)>();
     foreach (var (route, meta) in trays)
     {
@@ -97,7 +97,7 @@ internal static class TraySymbols
     if (eraseFailed || want.Count == 0) return n;
     var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices
         .GetBlockModelSpaceId(db), OpenMode.ForWrite);
-    DrawingScale.A(tr, db, StringTable.Td());
+    DrawingScale.RegisterApp(tr, db, StringTable.Td());
     DrawingStandard.EnsureLayer(tr, db, StringTable.NN());
     foreach (var w in want)
     {

@@ -43,7 +43,7 @@ public class EpPlanCommands
         }
         var db = doc.Database;
         UnitAgreement.ConfirmUnits(doc);
-        double scale = DrawingScale.ResolveScale(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         DrawingScale.EnsureLayer(db);
         double originX = 0;
         int placed = 0;
@@ -146,7 +146,7 @@ public class EpPlanCommands
         var ed = doc.Editor;
         var db = doc.Database;
         UnitAgreement.ConfirmUnits(doc);
-        var scale = DrawingScale.ResolveScale(db);
+        var scale = DrawingScale.ModelUnitsPerPaperMm(db);
         DrawingScale.EnsureLayer(db);
         var scan = PlanReader.Read(db);
         var todo = new List<(ElectricalReceiver ep, int instance)>();
@@ -258,7 +258,7 @@ public class EpPlanCommands
         }
 
         UnitAgreement.ConfirmUnits(doc);
-        double scale = DrawingScale.ResolveScale(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         DrawingScale.EnsureLayer(db);
         double originX = 0;
         DrawingScale.PickResult pick;

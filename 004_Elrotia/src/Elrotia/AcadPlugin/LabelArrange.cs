@@ -67,7 +67,7 @@ public class LabelArrange {
     }
     public static Result Run(Document doc, IEnumerable<ObjectId>? picked, Mode mode = Mode.Auto) {
         var db = doc.Database;
-        double paper = DrawingScale.PaperMm(db);
+        double paper = DrawingScale.ModelUnitsPerPaperMm(db);
         var cmp = (Options with { MaxSlide = DepthMm }).Scaled(paper);
         var floors = FloorStore.LoadFloors(db);
         MainViewModel? vm = PaletteCommands.CurrentVm; if (vm is not { HasActiveProject: true }) vm = null;

@@ -325,7 +325,7 @@ public class LightControlCommands
     {
         try
         {
-            // Regen is only called when the DrawingScale.b result is positive and an interactive
+            // Regen is only called when the DrawingScale.NormalizeUserSymbolBlocks result is positive and an interactive
             // editor exists. The console run has no active document to regenerate.
             if (DrawingScale.NormalizeUserSymbolBlocks(db) > 0 && !ElrotiaPlugin.CoreConsole) Application.DocumentManager.MdiActiveDocument?.Editor.Regen();
             DrawingScale.EnsureToolingLayers(db);
@@ -401,8 +401,8 @@ public class LightControlCommands
             doc.Editor.WriteMessage(StringTable.GetString2290());
             return;
         }
-        // The mark size is 4.5 times this DrawingScale.A value.
-        double u = DrawingScale.A(db);
+        // The mark size is 4.5 times this DrawingScale.ModelUnitsPerPaperMm value.
+        double u = DrawingScale.ModelUnitsPerPaperMm(db);
         List<(Point3d At, double D, short Aci)> marks = new();
         using (OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction())
         using (TransactionScopes.CreateCommitScope(tr))
@@ -458,7 +458,7 @@ public class LightControlCommands
             Ask.Choice(StringTable.GetString2295(), StringTable.GetString2296(), new[] { StringTable.LookupString1326() });
             return;
         }
-        double u = DrawingScale.A(db);
+        double u = DrawingScale.ModelUnitsPerPaperMm(db);
         // The stored room is a hexadecimal handle, so "2A3" is parsed as 0x2A3. If it does not
         // resolve to a live object, the room is looked up from the switch geometry as at
         // insertion.
@@ -632,7 +632,7 @@ public class LightControlCommands
     /// <summary>
     /// Takes the wall offset from the active project's route settings, or from the same default set
     /// PlaceSwitches uses. A negative offset counts as 0. The result is that offset times the
-    /// DrawingScale.A value times factor.
+    /// DrawingScale.ModelUnitsPerPaperMm value times factor.
     /// </summary>
     internal static double ScaledWallOffset(Database db, double factor)
     {
@@ -640,7 +640,7 @@ public class LightControlCommands
         RouteSettings settings = vm is not null && vm.HasActiveProject
             ? vm.RouteSettings
             : new RouteSettings(2, 1.5, 0.5, 3, 1.5, 0, 0.2, 0.4, 0.6, 0.15, 0.3, 0.3, 1, 1.5, 2, 10, true);
-        return Math.Max(0, settings.WallOffsetMm) * DrawingScale.A(db) * factor;
+        return Math.Max(0, settings.WallOffsetMm) * DrawingScale.ModelUnitsPerPaperMm(db) * factor;
     }
 
     /// <summary>
@@ -945,7 +945,7 @@ public class LightControlCommands
             if (nodes.Count > 0)
             {
                 DrawingScale.EnsureToolingLayers(db);
-                double scale = DrawingScale.A(db);
+                double scale = DrawingScale.ModelUnitsPerPaperMm(db);
                 List<Point3d> existing = PlanRouteBuilder.FindUnroutedBoxes(db).Select(o => o.Item2).ToList();
                 List<(ObjectId Id, int Group)> boxes = new();
                 for (int i = 0; i < nodes.Count; i++)
@@ -1300,7 +1300,7 @@ public class LightControlCommands
         List<LightSwitch> keyed = ReadSwitches(db, handle).Where(o => o.Keys.Any(k => k > 0)).ToList();
         List<LightFixture> emergency = lums.Where(o => o.Emergency != EmergencyKind.None).ToList();
         bool block = (anchors.Count > 0 || keyed.Count > 0) && BlockGeometry.b(db);
-        double paper = DrawingScale.A(db);
+        double paper = DrawingScale.ModelUnitsPerPaperMm(db);
         double ang = ctx.Frame.Angle;
         Vector3d up = new Vector3d(-Math.Sin(ang), Math.Cos(ang), 0);
         using Transaction tr = db.TransactionManager.StartTransaction();
@@ -1557,7 +1557,7 @@ public class LightControlCommands
             return;
         }
         DrawingScale.EnsureToolingLayers(db);
-        double scale = DrawingScale.A(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         if (ElrotiaPlugin.CoreConsole)
         {
             string[] parts = (Environment.GetEnvironmentVariable(StringTable.GetString2373()) ?? StringTable.StringAt23()).Split('|');
@@ -1622,7 +1622,7 @@ public class LightControlCommands
     {
         Editor ed = doc.Editor;
         Database db = doc.Database;
-        double scale = DrawingScale.A(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         string? hint = null;
         // The hint is shown only when the room already has groups and some of them are still free.
         if (room.HasValue && SwitchContext(db, room.Value) is { } start && start.HasGroups && start.FreeGroups is { Count: > 0 })

@@ -89,7 +89,7 @@ public class LightRouteMoveCommands {
         bool done = false;
         try {
             using LightRouteJig jig = new(cls.Frame, mpu, lums, placed, clear, kept,
-                group, trunkAlongX, ci, DrawingScale.LampScale(db) * 0.9,
+                group, trunkAlongX, ci, DrawingScale.ModelUnitsPerPaperMm(db) * 0.9,
                 routed.Select(b => (b.X, b.Y)).Append(cur).ToList(), trunkOffset);
             PromptResult pr;
             using (PaletteCommands.SuppressPalettes()) pr = ed.Drag(jig);

@@ -118,7 +118,7 @@ public class LightingPlanCommands
         ClearLightMarks(db, handle);
         // mpu — drawing unit scale, g — text scale of the drawing.
         double mpu = PlanRouteBuilder.GetDrawingUnitScale(db);
-        double g = DrawingScale.A(db);
+        double g = DrawingScale.ModelUnitsPerPaperMm(db);
         using var tr = db.TransactionManager.StartTransaction();
         DrawingStandard.EnsureLayer(tr, db, StringTable.xy());
         DrawingScale.RegisterApp(tr, db, StringTable.Th());
@@ -277,7 +277,7 @@ public class LightingPlanCommands
         IReadOnlyList<(string Name, int Lamps)> switches, string zone, Point3d origin)
     {
         var db = doc.Database;
-        double k = DrawingScale.A(db);
+        double k = DrawingScale.ModelUnitsPerPaperMm(db);
         double[] w = { 12, 45, 14, 18, 10, 60, 12, 14, 22, 14, 44 };
         string[] head = { StringTable.YD(), StringTable.Yd(), StringTable.YE(), StringTable.Ye(), StringTable.YF(), StringTable.GetString882(),
             StringTable.Yf(), StringTable.YG(), StringTable.Yg(), StringTable.YH(), StringTable.Yh() };

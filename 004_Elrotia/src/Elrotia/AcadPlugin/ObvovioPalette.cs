@@ -544,7 +544,7 @@ public class ObvovioPalette
             || TakePendingObjectId(d.Database) is not { } id)
             return;
 
-        DrawingScale.A(d.Editor, d.Database, new[] { id.Handle.Value });
+        DrawingScale.SelectAndZoom(d.Editor, d.Database, new[] { id.Handle.Value });
     }
 
     private static void OnTabChanged(ObvovioTab tab)

@@ -31,7 +31,7 @@ public class RouteCommands
         Database db = doc.Database;
         UnitAgreement.ConfirmUnits(doc);
         DrawingScale.Seed(db);
-        double scale = DrawingScale.SymbolScale(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         double toPaper = 1 / PlanRouteBuilder.GetDrawingUnitScale(db);
         int placed = 0;
         using (PaletteCommands.SuppressPalettes())
@@ -63,7 +63,7 @@ public class RouteCommands
         Database db = doc.Database;
         UnitAgreement.ConfirmUnits(doc);
         DrawingScale.Seed(db);
-        double scale = DrawingScale.SymbolScale(db);
+        double scale = DrawingScale.ModelUnitsPerPaperMm(db);
         HashSet<int>? requested = session?.Groups is not { Count: > 0 } ? null : session!.Groups.Select(g => g.Id).ToHashSet();
         var jumps = new List<P2>();
         foreach ((PanelGroup pg, GroupRouteResult res) in PlanRouteBuilder.BuildPanelRoutes(db, panel, ctx.Routes))
@@ -75,7 +75,7 @@ public class RouteCommands
         }
         string names = requested == null ? RouteCommandTexts.CommitWarnPanelOnly(panel.Name) : string.Join(", ", session!.Groups.Select(g => RouteCommandTexts.GroupLabel(g.GroupNumber)));
         if (jumps.Count == 0) { ed.WriteMessage(RouteCommandTexts.boxAutoNone(names)); return; }
-        double rMap = 0.004 * DrawingScale.DrawingHeight(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
+        double rMap = 0.004 * DrawingScale.ModelUnitsPerPaperMm(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
         TransientOverlay.ShowPoints(doc, jumps.Select(p => PlanRouteBuilder.ToDrawingPoint(db, p)), 2, rMap);
         int? ask;
         try { ask = Ask.Choice(RouteCommandTexts.boxAutoTitle, RouteCommandTexts.AutoBoxConfirm(names, jumps.Count), new[] { RouteCommandTexts.BtnPlace(jumps.Count), RouteCommandTexts.BtnCancel }); }
@@ -103,7 +103,7 @@ public class RouteCommands
                 foreach (int bid in r.BranchBoxes) used.Add(bid);
         var free = boxes.Where((b, i) => !used.Contains(i)).ToList();
         if (free.Count == 0) { ed.WriteMessage(RouteCommandTexts.NoFreeBoxes); return; }
-        double rMap = 0.004 * DrawingScale.DrawingHeight(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
+        double rMap = 0.004 * DrawingScale.ModelUnitsPerPaperMm(db) / PlanRouteBuilder.GetDrawingUnitScale(db);
         TransientOverlay.ShowPoints(doc, free.Select(b => b.Item2), 1, rMap);
         int? ask;
         try { ask = Ask.Choice(RouteCommandTexts.extraBoxTitle, RouteCommandTexts.extraBoxConfirm(free.Count), new[] { RouteCommandTexts.BtnDelete(free.Count), RouteCommandTexts.BtnCancel }); }

@@ -75,7 +75,7 @@ namespace Elrotia.AcadPlugin
             session.gname = $"{panel?.Name}{StringTable.GetString1027()}{session.group.GroupNumber}";
             session.numberOf = EntityStyler.BuildGroupNumberMap(plan.Panels);
             double unitScale = PlanRouteBuilder.GetDrawingUnitScale(session.db);
-            session.snap = Math.Max(0.4, 0.005 * DrawingScale.a(session.db)) / unitScale;
+            session.snap = Math.Max(0.4, 0.005 * DrawingScale.ModelUnitsPerPaperMm(session.db)) / unitScale;
             session.mine = new HashSet<int>(session.group.Receivers.Select(r => r.Id));
             session.posOf = plan.Receivers.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => PlanLinker.PositionOf(g.First()));
             TransientOverlay.ShowPanelRoutes(doc, session.group, panel, Array.Empty<(int, int)>(), null);

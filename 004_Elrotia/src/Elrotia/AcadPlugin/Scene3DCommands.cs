@@ -616,7 +616,7 @@ public class Scene3DCommands
                 if (active == null || !Alive(active.Database)) return;
                 using (active.LockDocument())
                 {
-                    DrawingScale.A(active.Editor, active.Database, new long[] { handle });
+                    DrawingScale.SelectAndZoom(active.Editor, active.Database, new long[] { handle });
                 }
                 try { SetForegroundWindow(Application.MainWindow.Handle); } catch { }
             }
