@@ -44,13 +44,10 @@ internal static class DatabaseRegistry
         }
     }
     // The forms the callers use for Hook, GetHandle, FindDocument and OnDestroying.
-    public static void A() => Hook();
-    public static DocumentHandle a(Database db) => GetHandle(db);
     public static DocumentHandle KeyOf(Database db) => GetHandle(db);
     public static DocumentHandle HandleFor(Database db) => GetHandle(db);
     public static DocumentHandle HandleFor(Autodesk.AutoCAD.ApplicationServices.Document doc) => GetHandle(doc);
     public static DocumentHandle HandleOf(Autodesk.AutoCAD.ApplicationServices.Document doc) => GetHandle(doc);
-    public static Autodesk.AutoCAD.ApplicationServices.Document A(DocumentHandle handle) => FindDocument(handle);
     public static Autodesk.AutoCAD.ApplicationServices.Document DocumentOf(DocumentHandle handle) => FindDocument(handle);
     public static Autodesk.AutoCAD.ApplicationServices.Document Resolve(DocumentHandle handle) => FindDocument(handle);
     public static void Forget(Database db) => OnDestroying(db);

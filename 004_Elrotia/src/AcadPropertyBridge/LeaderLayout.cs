@@ -1093,11 +1093,11 @@ namespace AcadPropertyBridge
         {
             if (state.IdleQueued || Elrotia.AcadPlugin.ElrotiaPlugin.CoreConsole) return;
             state.IdleQueued = true;
-            DocumentHandle handle = DatabaseRegistry.a(db);
+            DocumentHandle handle = DatabaseRegistry.GetHandle(db);
             EventHandler onIdle = null;
             onIdle = (s, e) =>
             {
-                Acad.Document doc = DatabaseRegistry.A(handle);
+                Acad.Document doc = DatabaseRegistry.FindDocument(handle);
                 if (doc == null)
                 {
                     AcadApp.Idle -= onIdle;

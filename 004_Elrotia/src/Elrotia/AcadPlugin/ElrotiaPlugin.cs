@@ -44,7 +44,7 @@ public class ElrotiaPlugin : IExtensionApplication
 
         try
         {
-            DatabaseRegistry.A();
+            DatabaseRegistry.Hook();
             DatabaseRegistry.Destroyed += Scene3DCommands.ReleaseDatabase;
         }
         catch (System.Exception ex) { Obvovio.Core.Support.ErrorJournal.Report("SceneStore.Load", ex); }
