@@ -116,22 +116,16 @@ internal static class BlockInserter
         return $"{StringTable.CachedString579()}{kind}{StringTable.CachedString580()}{index}";
     }
 
-    // The forms the callers use for BuildKey, ReplaceGroupLayout, HasEntitiesAfterAction, MoveEntitiesTo, GroupHasEntities, EraseGroup and GetNextSheetOrigin.
-    public static string A(string kind, int index) => BuildKey(kind, index);
+    // The forms the callers use for BuildKey, ReplaceGroupLayout and GetNextSheetOrigin.
     public static string Anchor(string kind, int index) => BuildKey(kind, index);
     public static string Tag(string kind, int index) => BuildKey(kind, index);
     public static string Find(string kind, int index) => BuildKey(kind, index);
     public static string Block(string kind, int index) => BuildKey(kind, index);
     public static string BlockName(string kind, int index) => BuildKey(kind, index);
-    public static InsertionResult A(Document d, string key, string title, Action draw, bool keepTopLeft = false, bool? tableKind = null, string? sheetTitle = null, string? newMode = null, int formatHint = 0) => ReplaceGroupLayout(d, key, title, draw, keepTopLeft, tableKind, sheetTitle, newMode, formatHint);
     public static InsertionResult Place(Document d, string key, string title, Action draw, bool keepTopLeft = false, bool? tableKind = null, string? sheetTitle = null, string? newMode = null, int formatHint = 0) => ReplaceGroupLayout(d, key, title, draw, keepTopLeft, tableKind, sheetTitle, newMode, formatHint);
     public static InsertionResult For(Document d, string key, string title, Action draw, bool keepTopLeft = false, bool? tableKind = null, string? sheetTitle = null, string? newMode = null, int formatHint = 0) => ReplaceGroupLayout(d, key, title, draw, keepTopLeft, tableKind, sheetTitle, newMode, formatHint);
     public static InsertionResult InsertOrReplace(Document d, string key, string title, Action draw, bool keepTopLeft = false, bool? tableKind = null, string? sheetTitle = null, string? newMode = null, int formatHint = 0) => ReplaceGroupLayout(d, key, title, draw, keepTopLeft, tableKind, sheetTitle, newMode, formatHint);
     public static InsertionResult PlaceBlockChrome(Document d, string key, string title, Action draw, bool keepTopLeft = false, bool? tableKind = null, string? sheetTitle = null, string? newMode = null, int formatHint = 0) => ReplaceGroupLayout(d, key, title, draw, keepTopLeft, tableKind, sheetTitle, newMode, formatHint);
-    public static bool a(Document d, Action draw) => HasEntitiesAfterAction(d, draw);
-    public static bool A(Document d, Action draw, Point3d target) => MoveEntitiesTo(d, draw, target);
-    public static bool a(Database db, string key) => GroupHasEntities(db, key);
-    public static bool B(Database db, string key) => EraseGroup(db, key);
     public static Point3d? FindInsertPoint(Database db) => GetNextSheetOrigin(db);
 
     /// <summary>Extracts the kind from a group key built by <see cref="BuildKey"/>.</summary>

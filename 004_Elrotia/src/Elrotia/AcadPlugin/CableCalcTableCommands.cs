@@ -33,7 +33,7 @@ public class CableCalcTableCommands
             return;
         }
         var table = JsonSerializer.Deserialize<CableCalcTable>(File.ReadAllText(path)) ?? new CableCalcTable();
-        var result = BlockInserter.A(doc, BlockInserter.A("EL_CABLECALC", 0), table.Title, () => Draw(doc.Database, table, Point3d.Origin));
+        var result = BlockInserter.ReplaceGroupLayout(doc, BlockInserter.BuildKey("EL_CABLECALC", 0), table.Title, () => Draw(doc.Database, table, Point3d.Origin));
         doc.Editor.WriteMessage($"\nТаблица «{table.Title}»: строк {table.Rows.Count}{(result.Replaced ? ", прежняя заменена" : "")}.");
     }
 

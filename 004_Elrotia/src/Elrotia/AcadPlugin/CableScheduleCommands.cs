@@ -72,7 +72,7 @@ public class CableScheduleCommands
         Action<Document, Panel> render, string? newMode)
     {
         BlockInserter.InsertionResult result = default;
-        result = BlockInserter.A(doc, BlockInserter.A(kind, panel.Id),
+        result = BlockInserter.ReplaceGroupLayout(doc, BlockInserter.BuildKey(kind, panel.Id),
             StringTable.GetString821() + caption + StringTable.GetString822() + panel.Name,
             () => render(doc, panel), false, null, null, newMode, default);
         var editor = doc.Editor;

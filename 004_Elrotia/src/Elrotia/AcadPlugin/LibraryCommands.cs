@@ -104,8 +104,8 @@ public class LibraryCommands
 
             bool ok;
             using (LeaderLayout.BeginApplying()) ok = pt == null
-                ? BlockInserter.a(doc, CloneIntoBlock)
-                : BlockInserter.A(doc, CloneIntoBlock, pt.Value);
+                ? BlockInserter.HasEntitiesAfterAction(doc, CloneIntoBlock)
+                : BlockInserter.MoveEntitiesTo(doc, CloneIntoBlock, pt.Value);
 
             Log(path, ok ? "вставлен успешно" : "провалился");
 

@@ -215,7 +215,7 @@ public class LightingPlanCommands
         if (rows.Count == 0)
         { Ask.Choice(StringTable.tA(), StringTable.YA(), new[] { StringTable.mN() }); return; }
         // A previously placed schedule is replaced.
-        var inserted = BlockInserter.A(doc, BlockInserter.A(StringTable.Pv(), 0), StringTable.Ya(),
+        var inserted = BlockInserter.ReplaceGroupLayout(doc, BlockInserter.BuildKey(StringTable.Pv(), 0), StringTable.Ya(),
             () => Draw(doc, rows, switches, zone, Point3d.Origin), false, null, null, null, 0);
         doc.Editor.WriteMessage(StringTable.YB() + (rows.Count - 1) + StringTable.Yb() + switches.Sum(s => s.Item2)
             + (inserted.Replaced ? StringTable.CachedString489() : StringTable.StringAt23()) + StringTable.CachedString380());
@@ -226,17 +226,17 @@ public class LightingPlanCommands
     internal static string RunLightingSchedule(Document doc)
     {
         var db = doc.Database;
-        string tag = BlockInserter.A(StringTable.Pv(), 0);
-        if (!BlockInserter.a(db, tag)) return null;
+        string tag = BlockInserter.BuildKey(StringTable.Pv(), 0);
+        if (!BlockInserter.GroupHasEntities(db, tag)) return null;
         using (LeaderLayout.BeginApplying())
         {
             var rows = Build(db, out var switches, out var zone);
             if (rows.Count == 0)
             {
-                BlockInserter.B(db, tag);
+                BlockInserter.EraseGroup(db, tag);
                 return StringTable.YC();
             }
-            BlockInserter.A(doc, tag, StringTable.Ya(),
+            BlockInserter.ReplaceGroupLayout(doc, tag, StringTable.Ya(),
                 () => Draw(doc, rows, switches, zone, Point3d.Origin), false, null, null, null, 0);
             return StringTable.Yc();
         }
