@@ -89,7 +89,7 @@ namespace AcadPropertyBridge
             Geo.Point3d a = sym.Position;
             // відступ від позиції вставки до правого краю символа
             double half = SymbolR * scale;
-            DB.Extents3d? pe = BlockGeometry.A(sym);
+            DB.Extents3d? pe = BlockGeometry.GetExtents(sym);
             if (pe != null && pe.GetValueOrDefault().MaxPoint.X > a.X)
                 half = pe.GetValueOrDefault().MaxPoint.X - a.X;
             Geo.Point3d start = a + new Geo.Vector3d(half, 0, 0);
@@ -138,13 +138,13 @@ namespace AcadPropertyBridge
         /// точка контуру в напрямку <paramref name="toward"/> або перетин з еліпсом габариту.</summary>
         internal static Geo.Point3d ShelfAnchorPoint(DB.BlockReference sym, Geo.Point3d toward, Geo.Point3d elbow)
         {
-            var anchors = BlockGeometry.A(sym, toward.Z);
+            var anchors = BlockGeometry.GetTerminalPoints(sym, toward.Z);
             if (anchors.Count > 0)
                 return anchors.OrderBy(p => p.DistanceTo(toward)).First();
-            Geo.Point3d? located = BlockGeometry.A(sym, toward);
+            Geo.Point3d? located = BlockGeometry.OutlinePointToward(sym, toward);
             if (located != null) return located.GetValueOrDefault();
 
-            DB.Extents3d? sb = BlockGeometry.A(sym);
+            DB.Extents3d? sb = BlockGeometry.GetExtents(sym);
             if (sb == null) return elbow;
             double cx = (sb.GetValueOrDefault().MinPoint.X + sb.GetValueOrDefault().MaxPoint.X) / 2;
             double cy = (sb.GetValueOrDefault().MinPoint.Y + sb.GetValueOrDefault().MaxPoint.Y) / 2;
@@ -194,7 +194,7 @@ namespace AcadPropertyBridge
                             continue;
                         }
                         if (IsTrackedSymbol(br) || Elrotia.AcadPlugin.LightControlCommands.A(br))
-                            res.Add((br.Handle.Value, LabelBox.FromExtents(BlockGeometry.A(br) ?? br.GeometricExtents)));
+                            res.Add((br.Handle.Value, LabelBox.FromExtents(BlockGeometry.GetExtents(br) ?? br.GeometricExtents)));
                         continue;
                     }
                     if (tn == StringTable.oV()
@@ -228,7 +228,7 @@ namespace AcadPropertyBridge
             Geo.Point3d center = sym.Position;
             double rx = SymbolR * scale;
             double ry = SymbolR * scale;
-            DB.Extents3d? ext = BlockGeometry.A(sym);
+            DB.Extents3d? ext = BlockGeometry.GetExtents(sym);
             if (ext != null)
             {
                 DB.Extents3d e = ext.GetValueOrDefault();
@@ -442,9 +442,9 @@ namespace AcadPropertyBridge
         internal static bool IsNearShelf(DB.BlockReference sym, Geo.Point3d point, double scale)
         {
             double tol = ShelfStart * scale;
-            Geo.Point3d? near = BlockGeometry.A(sym, point);
+            Geo.Point3d? near = BlockGeometry.OutlinePointToward(sym, point);
             if (near != null) return near.GetValueOrDefault().DistanceTo(point) <= tol;
-            DB.Extents3d? e = BlockGeometry.A(sym);
+            DB.Extents3d? e = BlockGeometry.GetExtents(sym);
             if (e == null) return true;
             DB.Extents3d ext = e.GetValueOrDefault();
             return point.X >= ext.MinPoint.X - tol &&
@@ -498,7 +498,7 @@ namespace AcadPropertyBridge
         internal static bool IsFarFromLabel(DB.BlockReference label, DB.BlockReference sym, double scale)
         {
             Geo.Point3d shelf = GetShelfPoint(label);
-            DB.Extents3d? e = BlockGeometry.A(sym);
+            DB.Extents3d? e = BlockGeometry.GetExtents(sym);
             if (e == null) return shelf.DistanceTo(sym.Position) > 30000 * scale;
             DB.Extents3d ext = e.GetValueOrDefault();
             double dx = Math.Max(0, Math.Max(ext.MinPoint.X - shelf.X, shelf.X - ext.MaxPoint.X));
@@ -620,7 +620,7 @@ namespace AcadPropertyBridge
         private static void MirrorToSide(DB.BlockReference label, DB.BlockReference sym, bool left)
         {
             double mid = sym.Position.X;
-            DB.Extents3d? e = BlockGeometry.A(sym);
+            DB.Extents3d? e = BlockGeometry.GetExtents(sym);
             if (e != null)
                 mid = (e.GetValueOrDefault().MinPoint.X + e.GetValueOrDefault().MaxPoint.X) / 2;
             if ((label.Position.X < mid) != left)

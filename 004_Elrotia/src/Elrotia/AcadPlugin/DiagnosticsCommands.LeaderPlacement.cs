@@ -42,7 +42,7 @@ public partial class DiagnosticsCommands
             double scale = Math.Abs(device.ScaleFactors.X);
             double cellPitch = scale * 100.0;
             var (draftLength, width) = LeaderLayout.GetLabelSizes(tr, device);
-            double centerline = BlockGeometry.A(draft, position.Value) is Point3d center ? center.DistanceTo(position.Value) / cellPitch : double.NaN;
+            double centerline = BlockGeometry.OutlinePointToward(draft, position.Value) is Point3d center ? center.DistanceTo(position.Value) / cellPitch : double.NaN;
 
             double visibleWidth = 0.0;
             double bestLength = 0.0;

@@ -77,7 +77,7 @@ public partial class DiagnosticsCommands
                     if (obj is BlockReference br && PlanReader.ReadIntXData(br) is int)
                     {
                         ed.WriteMessage($"{StringTable.GetString1020()}{br.Position.X.ToString(StringTable.StringAt335())}{StringTable.CachedString502()}{br.Position.Y.ToString(StringTable.StringAt335())}{StringTable.StringAt364()}" +
-                            (BlockGeometry.A(br) is { } b
+                            (BlockGeometry.GetExtents(br) is { } b
                                 ? $"{StringTable.GetString1022()}{b.MinPoint.X.ToString(StringTable.StringAt335())}{StringTable.CachedString502()}{b.MinPoint.Y.ToString(StringTable.StringAt335())}" +
                                   $"{StringTable.GetString844()}{b.MaxPoint.X.ToString(StringTable.StringAt335())}{StringTable.CachedString502()}{b.MaxPoint.Y.ToString(StringTable.StringAt335())}{StringTable.StringAt364()}"
                                 : StringTable.GetString1021()));

@@ -1299,7 +1299,7 @@ public class LightControlCommands
         string handle = room.Handle.ToString();
         List<LightSwitch> keyed = ReadSwitches(db, handle).Where(o => o.Keys.Any(k => k > 0)).ToList();
         List<LightFixture> emergency = lums.Where(o => o.Emergency != EmergencyKind.None).ToList();
-        bool block = (anchors.Count > 0 || keyed.Count > 0) && BlockGeometry.b(db);
+        bool block = (anchors.Count > 0 || keyed.Count > 0) && BlockGeometry.EnsureSwitchBlocks(db);
         double paper = DrawingScale.ModelUnitsPerPaperMm(db);
         double ang = ctx.Frame.Angle;
         Vector3d up = new Vector3d(-Math.Sin(ang), Math.Cos(ang), 0);
@@ -1342,7 +1342,7 @@ public class LightControlCommands
         static double Reach(BlockReference br, Vector3d dir)
         {
             double reach = 0;
-            if (BlockGeometry.A(br) is { } ext)
+            if (BlockGeometry.GetExtents(br) is { } ext)
             {
                 Point3d[] corners = { ext.MinPoint, ext.MaxPoint, new Point3d(ext.MinPoint.X, ext.MaxPoint.Y, 0), new Point3d(ext.MaxPoint.X, ext.MinPoint.Y, 0) };
                 foreach (Point3d c in corners) reach = Math.Max(reach, (c - br.Position).DotProduct(dir));
@@ -1531,11 +1531,11 @@ public class LightControlCommands
         int maxGroup = groups.Length == 0 ? 0 : groups.Max();
         int rebuilt = ApplyControl(db, room, ctx.Light, lums, new LightingControl { Layout = layout, Groups = Math.Max(1, maxGroup), RowsAlongX = alongX }, groups);
         List<LightFixture> after = ReadFixtures(db, room, ctx.Frame);
-        ed.WriteMessage($"{StringTable.GetString2364()}{lums.Count}{StringTable.GetString2365()}{maxGroup}{StringTable.GetString2366()}{rebuilt}{StringTable.GetString2367()}{BlockGeometry.b(db)}{StringTable.StringAt46()}{StringTable.GetString2368()}{string.Join(StringTable.StringAt23(), after.Select(o => o.Group))}{StringTable.GetString2369()}{LightingCommands.BuildRoomContext(db, room)?.Light.Control?.Layout}");
+        ed.WriteMessage($"{StringTable.GetString2364()}{lums.Count}{StringTable.GetString2365()}{maxGroup}{StringTable.GetString2366()}{rebuilt}{StringTable.GetString2367()}{BlockGeometry.EnsureSwitchBlocks(db)}{StringTable.StringAt46()}{StringTable.GetString2368()}{string.Join(StringTable.StringAt23(), after.Select(o => o.Group))}{StringTable.GetString2369()}{LightingCommands.BuildRoomContext(db, room)?.Light.Control?.Layout}");
     }
 
     /// <summary>
-    /// Places switch blocks. Nothing is placed when BlockGeometry.b(db) is false. A console run
+    /// Places switch blocks. Nothing is placed when BlockGeometry.EnsureSwitchBlocks(db) is false. A console run
     /// reads "state|x;y|angleDeg" from the environment, inserts one switch and prints its room
     /// binding, keys and issues. Interactive runs go to PlaceSwitches.
     /// </summary>
@@ -1546,7 +1546,7 @@ public class LightControlCommands
         Document doc = Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
         Database db = doc.Database;
-        if (!BlockGeometry.b(db))
+        if (!BlockGeometry.EnsureSwitchBlocks(db))
         {
             if (ElrotiaPlugin.CoreConsole)
             {
@@ -1573,7 +1573,7 @@ public class LightControlCommands
             using OpenCloseTransaction tr = db.TransactionManager.StartOpenCloseTransaction();
             using IDisposable scope = TransactionScopes.CreateCommitScope(tr);
             string issues = room.HasValue ? string.Join(StringTable.CachedString518(), GetRoomIssues(db, room.Value)) : StringTable.StringAt23();
-            ed.WriteMessage($"{StringTable.GetString2375()}{BlockGeometry.a((BlockReference)tr.GetObject(switchId, OpenMode.ForRead))}{StringTable.GetString2376()}{(room.HasValue ? StringTable.GetString2377() : StringTable.StringAt156())}{StringTable.StringAt46()}{StringTable.GetString2378()}{string.Join(StringTable.StringAt142(), keys)}{StringTable.GetString2379()}{issues}");
+            ed.WriteMessage($"{StringTable.GetString2375()}{BlockGeometry.NameAndState((BlockReference)tr.GetObject(switchId, OpenMode.ForRead))}{StringTable.GetString2376()}{(room.HasValue ? StringTable.GetString2377() : StringTable.StringAt156())}{StringTable.StringAt46()}{StringTable.GetString2378()}{string.Join(StringTable.StringAt142(), keys)}{StringTable.GetString2379()}{issues}");
             tr.Commit();
             return;
         }
