@@ -71,7 +71,6 @@ public class LightingCommands
         return new LightFixture { Id = room, Room = r, Title = title, Frame = frame, Light = light, OnPlan = onPlan };
     }
 
-    public static LightFixture? A(Database db, ObjectId room) => BuildRoomContext(db, room);
     public static LightFixture? Describe(Database db, ObjectId room) => BuildRoomContext(db, room);
     public static LightFixture? FindLightFrame(Database db, ObjectId room) => BuildRoomContext(db, room);
 }

@@ -83,7 +83,7 @@ public class LightingPlanCommands
     internal static (LightingCommands.LightFixture Ctx, LightResult Res,
         LightingDesign Design)? LoadLightingContext(Database db, ObjectId household)
     {
-        var ctx = LightingCommands.A(db, household);
+        var ctx = LightingCommands.BuildRoomContext(db, household);
         if (ctx is null) return null;
         var design = ctx.Light.Design;
         if (design is null || ctx.OnPlan.Count == 0)
