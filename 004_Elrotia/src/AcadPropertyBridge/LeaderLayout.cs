@@ -193,7 +193,7 @@ namespace AcadPropertyBridge
                             }
                             continue;
                         }
-                        if (IsTrackedSymbol(br) || Elrotia.AcadPlugin.LightControlCommands.A(br))
+                        if (IsTrackedSymbol(br) || Elrotia.AcadPlugin.LightControlCommands.HasRouteXData(br))
                             res.Add((br.Handle.Value, LabelBox.FromExtents(BlockGeometry.GetExtents(br) ?? br.GeometricExtents)));
                         continue;
                     }

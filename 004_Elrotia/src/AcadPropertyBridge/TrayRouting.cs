@@ -336,7 +336,7 @@ internal static class TrayRouting
 			{
 				foreach (Curve laying in layings.ToList())
 				{
-					if (ReadLayingKey(laying) != null || !IsStraightTray(laying) || LightControlCommands.a(laying) != null)
+					if (ReadLayingKey(laying) != null || !IsStraightTray(laying) || LightControlCommands.ReadLightKey(laying) != null)
 					{
 						continue;
 					}
@@ -486,7 +486,7 @@ internal static class TrayRouting
 			foreach (Curve laying in layings)
 			{
 				List<Point3d> pts = PlanRouteBuilder.EnumerateCurvePoints(laying).ToList();
-				List<Curve> carrying = ((pts.Count >= 2 && LightControlCommands.a(laying) == null) ? trays.Where((Curve tray) => Enumerable.Range(1, pts.Count - 1).All((int i) => IsAlongCurve(tray, pts[i - 1], pts[i]))).ToList() : new List<Curve>());
+				List<Curve> carrying = ((pts.Count >= 2 && LightControlCommands.ReadLightKey(laying) == null) ? trays.Where((Curve tray) => Enumerable.Range(1, pts.Count - 1).All((int i) => IsAlongCurve(tray, pts[i - 1], pts[i]))).ToList() : new List<Curve>());
 				string? key = ReadLayingKey(laying);
 				long? handle = ReadLinkedHandle(laying);
 				try
@@ -857,7 +857,7 @@ internal static class TrayRouting
 	{
 		if (curve is Polyline { Closed: false } && IsStraightTray(curve))
 		{
-			return LightControlCommands.a(curve) == null;
+			return LightControlCommands.ReadLightKey(curve) == null;
 		}
 		return false;
 	}

@@ -1735,12 +1735,9 @@ public class LightControlCommands
     }
 
     // The forms the plan, palette, tray and 3D code call these helpers by.
-    internal static Dictionary<string, RoomLightingSummary> A(Database db) => BuildRoomSummaries(db);
     internal static Dictionary<string, RoomLightingSummary> Read(Database db) => BuildRoomSummaries(db);
     internal static List<string> CollectWarnings(Database db) => RunLightControlCheck(db);
-    internal static bool A(DBObject obj) => HasRouteXData(obj);
     internal static bool IsLightControlDevice(DBObject obj) => HasRouteXData(obj);
-    internal static string? a(DBObject obj) => ReadLightKey(obj);
     internal static string? ReadSwitchLink(DBObject obj) => ReadRoomHandle(obj);
     internal static int ReadLineNumber(DBObject obj) => ReadGroupNumber(obj);
     internal static double GetWallOffset(Database db, double factor) => ScaledWallOffset(db, factor);

@@ -632,7 +632,7 @@ public class ObvovioPalette
     {
         var rows = new List<(RoomRow Row, string Key)>();
         var ru = CultureInfo.GetCultureInfo(Resources.StringTable.StringAt333());
-        var tags = LightControlCommands.A(db);
+        var tags = LightControlCommands.BuildRoomSummaries(db);
         using var tr = db.TransactionManager.StartOpenCloseTransaction();
         using var _ = TransactionScopes.CreateCommitScope(tr);
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
@@ -824,7 +824,7 @@ public class ObvovioPalette
         {
             var lighting = RoomCommands.LoadRoomLighting(tr, roomPl);
             string calc = DescribeLighting(lighting, ru).E;
-            var tags = LightControlCommands.A(db);
+            var tags = LightControlCommands.BuildRoomSummaries(db);
             tags.TryGetValue(roomPl.Handle.ToString(), out var tag);
             return new SelectionInfo
             {
@@ -919,7 +919,7 @@ public class ObvovioPalette
                             ? dia.ToString(Resources.StringTable.ajL(), ru) + Resources.StringTable.rm()
                             : 0.9.ToString(Resources.StringTable.GetString800(), ru) + Resources.StringTable.aNY()),
                     };
-                    if (host.Length > 0 && LightControlCommands.A(db).TryGetValue(host, out var hostTag) && hostTag.Issues.Count > 0)
+                    if (host.Length > 0 && LightControlCommands.BuildRoomSummaries(db).TryGetValue(host, out var hostTag) && hostTag.Issues.Count > 0)
                         fields.Add(new SelectionField(Resources.StringTable.aNy(), string.Join(Resources.StringTable.CachedString518(), hostTag.Issues)));
 
                     var actions = new List<SelectionAction>

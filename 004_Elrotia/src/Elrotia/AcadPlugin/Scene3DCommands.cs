@@ -761,7 +761,7 @@ public class Scene3DCommands
                     if (LeaderLayout.HasXDataMarker(br))
                         extras.Add(new SceneItemIn(br.Handle.Value, SceneKind.Label, StringTable.aKQ(), p, br.Rotation,
                             height.GetValueOrDefault(), null, height.HasValue ? StringTable.StringAt23() : StringTable.aKq(), null));
-                    else if (LightControlCommands.A(br))
+                    else if (LightControlCommands.HasRouteXData(br))
                         extras.Add(new SceneItemIn(br.Handle.Value, SceneKind.Sensor, StringTable.wp(), p, br.Rotation,
                             height ?? 0.9, null, StringTable.StringAt23(), null));
                 }
