@@ -78,7 +78,7 @@ internal static class PanelRegistry
     }
 
     /// <summary>Handles of the room outlines that lie on floor copies (their master floor is designed instead).</summary>
-    public static HashSet<long> a(Transaction tr, Database db)
+    public static HashSet<long> FloorCopyRoomHandles(Transaction tr, Database db)
     {
         var copies = FloorStore.LoadFloors(db).Where(f => f.IsCopy).ToList();
         var set = new HashSet<long>();
@@ -99,7 +99,4 @@ internal static class PanelRegistry
         if (!symbols.Any()) return;
         using (LeaderLayout.BeginApplying()) LeaderLayout.RefreshLeaderLabels(db);
     }
-
-    /// <summary>The same after symbols were moved or lifted in the 3D view.</summary>
-    public static void A(Database db, IEnumerable<ObjectId> touched) => RefreshSymbolHeights(db, touched);
 }

@@ -257,7 +257,7 @@ public class LightingPlanCommands
         using (TransactionScopes.CreateCommitScope(tr))
         {
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-            var wardens = PanelRegistry.a(tr, db);
+            var wardens = PanelRegistry.FloorCopyRoomHandles(tr, db);
             foreach (ObjectId id in ms)
             {
                 if (id.ObjectClass.DxfName != StringTable.GetString1042()) continue;

@@ -636,7 +636,7 @@ public class ObvovioPalette
         using var tr = db.TransactionManager.StartOpenCloseTransaction();
         using var _ = TransactionScopes.CreateCommitScope(tr);
         var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-        var inDesign = PanelRegistry.a(tr, db);
+        var inDesign = PanelRegistry.FloorCopyRoomHandles(tr, db);
         foreach (ObjectId id in ms)
         {
             if (id.ObjectClass.DxfName != Resources.StringTable.GetString1042()) continue;

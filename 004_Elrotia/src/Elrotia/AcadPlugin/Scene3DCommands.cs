@@ -466,7 +466,7 @@ public class Scene3DCommands
                 doc.Editor.WriteMessage($"{StringTable.StringAt56()}{(_core ? StringTable.ain() : StringTable.afj())}{StringTable.GetString902()}{rerouted}{StringTable.StringAt56()}");
             if (touched.Count > 0)
             {
-                try { PanelRegistry.A(db, touched); } catch (System.Exception e) { Dbg.Error(StringTable.ajT(), e); }
+                try { PanelRegistry.RefreshSymbolHeights(db, touched); } catch (System.Exception e) { Dbg.Error(StringTable.ajT(), e); }
                 try
                 {
                     var vm = PaletteCommands.CurrentVm;
