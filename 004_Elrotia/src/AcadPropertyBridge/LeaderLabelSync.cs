@@ -43,7 +43,7 @@ internal static class LeaderLabelSync
     }
 
     /// <summary>Moves the labels of moved symbols by the same shift (symbol id, its position before the move); returns how many moved.</summary>
-    public static int A(Document doc, IReadOnlyList<KeyValuePair<ObjectId, Point3d>> moved)
+    public static int MoveLabelsWithSymbols(Document doc, IReadOnlyList<KeyValuePair<ObjectId, Point3d>> moved)
     {
         var db = doc.Database;
         int n = 0;

@@ -449,7 +449,7 @@ public class Scene3DCommands
                 tr.Commit();
             }
 
-            int shifted = pairs.Count > 0 ? LeaderLabelSync.A(doc, pairs) : 0;
+            int shifted = pairs.Count > 0 ? LeaderLabelSync.MoveLabelsWithSymbols(doc, pairs) : 0;
 
             string? rerouted = null;
             if (pairs.Count > 0)
