@@ -36,7 +36,7 @@ public partial class DiagnosticsCommands
                     continue;
                 var e = RoomCommands.ReadRoom(poly, db);
                 if (e is null) continue;
-                var ops = RoomCommands.a(poly);
+                var ops = RoomCommands.ReadOpenings(poly);
                 var opsText = ops is not { } list ? StringTable.GetString1043()
                     : $"{list.Count}" + (list.Count == 0 ? StringTable.StringAt23() : StringTable.GetString902() + string.Join(StringTable.CachedString518(), list.Select(o => o.A.DistanceTo(o.B).ToString(inv))));
                 ed.WriteMessage($"{StringTable.GetString1044()}{e.Number}{StringTable.CachedString643()}{e.Name}{StringTable.GetString1045()}{e.Category ?? StringTable.GetString799()}{StringTable.GetString1046()}{(e.IsPassage ? StringTable.CachedString513() : StringTable.CachedString515())}" +

@@ -79,8 +79,6 @@ public class RoomCommands
         return list;
     }
 
-    public static List<RoomOpening> a(DBObject outline) => ReadOpenings(outline);
-
     private static double Mpu(Database db) => PlanRouteBuilder.GetDrawingUnitScale(db);
 
     private static List<(double X, double Y)> Vertices(Polyline pl, double k)
