@@ -26,7 +26,7 @@ public static class SpLoadFormBuilder
     public const string SummaryNameWhole = "Итого по щиту";
 
     /// <summary>Ссылка на таблицу коэффициентов спроса.</summary>
-    public static string A(DemandTableType t) => t switch
+    public static string DemandTableSource(DemandTableType t) => t switch
     {
         DemandTableType.AlwaysOne => "Кс = 1",
         DemandTableType.Table73_WaterHeaters => "СП 4.04.04-2023, табл. 7.3",

@@ -87,7 +87,7 @@ public static class SpNode
             else
             {
                 ks = LoadCalculator.GetDemandFactor(c, N);
-                src = c is null ? _U.tm : SpLoadFormBuilder.A(c.DemandTableType) + (LoadCalculator.IsDemandFactorInterpolated(c, N) ? _U.vz : _s.A);
+                src = c is null ? _U.tm : SpLoadFormBuilder.DemandTableSource(c.DemandTableType) + (LoadCalculator.IsDemandFactorInterpolated(c, N) ? _U.vz : _s.A);
             }
 
             if (nEff != N) src += _U.uq + nEff;

@@ -1480,7 +1480,7 @@ namespace AcadPropertyBridge
         /// <summary>Замінює MLeader-написи блоками виноски; -1, якщо перебудова недоступна.</summary>
         public static int RebuildLeaders(DB.Database db)
         {
-            if (!BlockGeometry.C(db)) return -1;
+            if (!BlockGeometry.EnsureLeaderLabelBlock(db)) return -1;
             int count = 0;
             double scale = DrawingScale.ModelUnitsPerPaperMm(db);
             using (BeginApplying())
