@@ -31,8 +31,8 @@ public static class ShortCircuitTable
         var gost = bus is null
             ? string.Empty
             : $"ГОСТ 28249 (360 В~): пиковый ударный ток Iп = √2·Iк(3)·Куд — "
-              + $"{bus.Ik3Max(uV):F2} кА, тепловой импульс Bк = (Iп/2)²·(0,05 + Ta) — {bus.Iud(kud, uV):F4} кА²·с "
-              + $"при Kуд {bus.Kud(kud):F2} и Ta = " + (bus.Ik1Max is { } iu ? $"{iu:F2} ms" : "(нет на шкале)") + "; "
+              + $"{bus.Iud(kud, uV):F2} кА, тепловой импульс Bк = (Iп/2)²·(0,05 + Ta) — {Gost28249.Bk(bus.Ik3Max(uV), 0.05, bus.Ta):F4} кА²·с "
+              + $"при Kуд {bus.Kud(kud):F2} и Ta = " + (double.IsFinite(bus.Ta) ? $"{bus.Ta * 1000:F2} ms" : "(нет на шкале)") + "; "
               + (Gost28249.RequiredIcnKa(bus.IkBreaking(uV)) is { } icf
                   ? $"отключающая способность выбранной защиты ≥ {icf:F2} кА (ближайшая на шкале)"
                   : $"отключающая способность выбранной защиты ≥ {bus.IkBreaking(uV):F2} кА")

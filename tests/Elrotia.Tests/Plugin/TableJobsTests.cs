@@ -112,7 +112,11 @@ public class TableJobsTests
     [Fact]
     public void KzTable_RowPerGroupOfThePanel()
     {
-        var rows = OneGroupedTable(Twice("EL_KZTABLE")).Split('\n');
+        var run = Twice("EL_KZTABLE");
+        var rows = OneGroupedTable(run).Split('\n');
+        // The footnote's GOST 28249 values at ЩР2's bus under their labels: peak current √2·1.227 kA·1.00,
+        // thermal impulse 1.227²·(0.05 + Ta) and Ta in ms.
+        Assert.Contains("Iп = √2·Iк(3)·Куд — 1.74 кА, тепловой импульс Bк = (Iп/2)²·(0,05 + Ta) — 0.0757 кА²·с при Kуд 1.00 и Ta = 0.29 ms;", run.Saved);
         Assert.Contains("ЩР2", rows[0]);
         Assert.StartsWith("1 | №1 C6 | ВВГнг 3×2,5 |", rows[2]);
         Assert.StartsWith("2 | №2 C16 | ВВГнг 5×1,5 |", rows[3]);
@@ -172,6 +176,8 @@ public class TableJobsTests
         Assert.Equal(["25А", "10А", "25А", "20А"], Regex.Matches(run.Saved, @"\tAttributeReference\t\w+\tTag=13\t[^\n]*?\tTextString=([^\t]*)").Select(m => m.Groups[1].Value));
         foreach (var mark in new[] { "1s_537ВВГнгs_46s_3822s_567", "2s_537ВВГнгs_46s_3822s_527", "3s_537ВВГнгs_46s_3822s_547", "4s_537ВВГнгs_46s_3822s_537", "s_382435,0s_1845" })
             Assert.Contains("\tContents=" + mark + "\t", run.Saved);
+        // ЩР2's incoming cable, from the group of ЩР1 that feeds it.
+        Assert.Matches(@"\tTag=12\t[^\n]*?\tTextString=ВВГнг 5x4 — 40,0 м, ЩР1, ВВГ гр\.3\t", Twice("EL_SCHEME").Saved);
     }
 
     /// <summary>The sheet of ЩР1 in the console: scheme, load table, cable need and journal, each its own group, all replaced by the second run.</summary>

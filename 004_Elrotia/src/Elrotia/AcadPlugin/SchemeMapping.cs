@@ -170,7 +170,7 @@ public static class SchemeMapping
         int mark = line.LastIndexOf(", ", StringComparison.Ordinal);
         if (line.StartsWith("Щ:", StringComparison.Ordinal))
             return "ВВГ " + line;
-        return mark >= 0 ? line[..mark] + "ВВГ " + line[(mark + 1)..] : line;
+        return mark >= 0 ? line[..(mark + 2)] + "ВВГ " + line[(mark + 2)..] : line;
     }
 
     /// <summary>Марка и длина вводного кабеля: от родительского щита, иначе по последнему участку
