@@ -42,9 +42,9 @@ public class PlanUnitsCommands
                    };
         ms.AppendEntity(bref);
         tr.AddNewlyCreatedDBObject(bref, true);
-        tr.Commit();
         doc.Editor.WriteMessage(
             $"\nИнсерт блока: {path}; units блока={br.Units}; множитель={bf}; resolved={br.IsResolved}.");
+        tr.Commit();
     }
 
     /// <summary>Диагностика: какие единицы видит файл и какие единицы вероятны.</summary>
