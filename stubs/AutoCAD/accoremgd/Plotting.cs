@@ -20,14 +20,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal double Denominator { get; }
     }
 
-    /// Devices offer the ISO A sizes (both orientations) and their common multiples, named "W.00mm x H.00mm" as the PDF driver names them.
+    /// Devices offer the ISO A sizes (both orientations) and their common multiples, named "W.00mm x H.00mm" as the PDF driver names them;
+    /// the DWF6 ePlot device names them canonically, "ISO_full_bleed_(W.00_x_H.00_MM)".
     public sealed class PlotSettingsValidator
     {
         public static PlotSettingsValidator Current { get; } = new();
         private static readonly (double W, double H)[] Sizes = { (841, 1189), (594, 841), (420, 594), (297, 420), (210, 297), (420, 891), (420, 1189), (297, 630), (297, 841), (297, 1051), (594, 1261), (594, 1682), (841, 1783) };
         internal static Point2d? MediaSize(string media)
         {
-            var m = Regex.Match(media ?? "", @"(\d+(?:\.\d+)?)mm\s+x\s+(\d+(?:\.\d+)?)mm");
+            var m = Regex.Match(media ?? "", @"(\d+(?:\.\d+)?)(?:mm\s+x\s+|_x_)(\d+(?:\.\d+)?)");
             return m.Success ? new Point2d(double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)) : null;
         }
         public void SetPlotConfigurationName(PlotSettings ps, string device, string media) { ps.PlotConfigurationName = device; if (media != null) ps.CanonicalMediaName = media; }
@@ -35,7 +36,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public System.Collections.Specialized.StringCollection GetCanonicalMediaNameList(PlotSettings ps)
         {
             var list = new System.Collections.Specialized.StringCollection();
-            foreach (var (w, h) in Sizes) { list.Add(string.Format(CultureInfo.InvariantCulture, "{0:0.00}mm x {1:0.00}mm", w, h)); list.Add(string.Format(CultureInfo.InvariantCulture, "{0:0.00}mm x {1:0.00}mm", h, w)); }
+            var format = ps.PlotConfigurationName == "DWF6 ePlot" ? "ISO_full_bleed_({0:0.00}_x_{1:0.00}_MM)" : "{0:0.00}mm x {1:0.00}mm";
+            foreach (var (w, h) in Sizes) { list.Add(string.Format(CultureInfo.InvariantCulture, format, w, h)); list.Add(string.Format(CultureInfo.InvariantCulture, format, h, w)); }
             return list;
         }
         public void SetCanonicalMediaName(PlotSettings ps, string media) => ps.CanonicalMediaName = media;

@@ -40,7 +40,7 @@ public class DiagJobsTests
     public void Diag_LinesFloorsSheets()
     {
         var run = PluginRun.Run(new[] { "EL_UNDO_A", "EL_UNDO_B", "EL_PLANCOPY_TEST", "T1", "EL_DIAG_TABLES", "EL_DIAG_ROOMS", "EL_OBVOVIO_AFTER", "EL_SHEETS_SCENARIO" },
-            new Dictionary<string, string> { ["EL_SHEET_INSERT"] = "50000,0" }, Drawing);
+            new Dictionary<string, string> { ["EL_SHEET_INSERT"] = "50000,0", ["EL_SHEET_PLACE"] = "0,0,40000,28000|План" }, Drawing);
         Assert.Contains("21\tLine\t13\tStartPoint=100,0,0\tEndPoint=1100,0,0", run.Saved);
         Assert.Contains("22\tLine\t13\tStartPoint=100,500,0\tEndPoint=1100,500,0", run.Saved);
         var plan = Seg(run.Output, "EL_PLANCOPY_TEST");
@@ -51,6 +51,9 @@ public class DiagJobsTests
             Assert.DoesNotContain("; error", Seg(run.Output, cmd));
         Assert.Contains("Name=EL-SCENARIO-TITLE", run.Saved);
         Assert.Contains("Position=50000,0,0\tBlockTableRecord=", run.Saved);
+        // The sheet placed from the model gets the plotter's A2 media, named canonically.
+        Assert.Contains("формат A2", Seg(run.Output, "EL_SHEETS_SCENARIO"));
+        Assert.Contains("\tCanonicalMediaName=ISO_full_bleed_(594.00_x_420.00_MM)\t", run.Saved);
     }
 
     [Fact]

@@ -207,7 +207,7 @@ public static PlaceResult OnLayout(
             string? media = null;
             foreach (string m in pv.GetCanonicalMediaNameList(layout).Cast<string>())
             {
-                var rx = Regex.Match(m, @"(\d+(?:[.,]\d+)?)\s*[xх*]\s*(\d+(?:[.,]\d+)?)", RegexOptions.IgnoreCase);
+                var rx = Regex.Match(m, @"(\d+(?:[.,]\d+)?)[\s_]*[xх*][\s_]*(\d+(?:[.,]\d+)?)", RegexOptions.IgnoreCase);
                 if (!rx.Success)
                     continue;
                 double mw = double.Parse(rx.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
