@@ -116,8 +116,8 @@ public static class Ask
 
     /// <summary>#2-61: вопрос курсором — окно открывается у курсора
     /// вместо центра
-    /// главного окна (большой экран — глаз уходит далеко).</summary>
-    public static int ChoiceAtCursor(string title, string message, params string[] options)
+    /// главного окна (большой экран — глаз уходит далеко). null — окно закрыто без выбора.</summary>
+    public static int? ChoiceAtCursor(string title, string message, params string[] options)
     {
         int result = 0;
         var sp = new StackPanel();
@@ -155,8 +155,7 @@ public static class Ask
             }
             catch { /* не Windows/нет доступа — показываем как есть */ }
         };
-        ShowModal!(w);
-        return result;
+        return ShowModal!(w) == true ? result : null;
     }
 
     // --- внутренние модели в выборе группы панели --------------------
