@@ -53,9 +53,9 @@ public static class TxTaskParser
         // Хвост «груз G» — данные источника, задание ведёт только позицию и силовое описание
         r = Regex.Replace(r, @"[Н,]р\.?\s*з\.?\s*груз\s*G\s*=\s*\d+(?:[.,]\d+)?\s*кг", "");
 
-        // Removes "Р=" when it follows a 3 or 4 after whitespace, so Phase cannot read "3 Р=…" as
-        // a phase marker; the number after it stays.
-        r = Regex.Replace(r, @"(?<=[34])\s+[PР]\s*=", " ");
+        // Puts "; " between a 3 or 4 and a following "Р=", so Phase cannot read "3 Р=…" as a phase
+        // marker; the power marker and its number stay.
+        r = Regex.Replace(r, @"(?<=[34])\s+(?=[PР]\s*=)", "; ");
         return r.Trim();
     }
 
