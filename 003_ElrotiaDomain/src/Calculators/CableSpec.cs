@@ -106,10 +106,10 @@ public static class CableSpec
     }
 
     /// <summary>
-    /// Anchored, case-sensitive and culture-invariant; Describe reads its named groups prot, ng and
-    /// z.
+    /// Anchored, case-sensitive and culture-invariant; Describe reads its named groups prot, ng, z,
+    /// sep, lsz and shield.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex
-        Mark = new(@"^(?<prot>П|пВ|ПУ|пВ|ВВ|П)(?:В)?(?:Г?нг(?<ng>-LS|- ?HF)?)?(?:-(?<z>Пэ|г|в))?(?:нд|Пу|пу|Пэ|г)?$",
+        Mark = new(@"^(?<prot>П|пВ|ПУ|пВ|ВВ|П)(?:В)?(?:Г?(?<sep>нг)(?<ng>(?<lsz>-LS)|- ?HF)?)?(?:-(?<z>Пэ|г|в))?(?<shield>нд|Пу|пу|Пэ|г)?$",
             RegexOptions.CultureInvariant);
 }

@@ -125,7 +125,7 @@ public static class GostCable
             "пэпъ" => CableInsulation.HalogenFree,
             _ => CableInsulation.Pvc,
         };
-        var armorGroup = rx.Groups[3].Value;
+        var armorGroup = rx.Groups[4].Value;
         var armor = armorGroup.Length == 0 ? CableArmor.None
             : armorGroup[0] == 'Б' ? CableArmor.Tapes : CableArmor.Wires;
         return new CableDesign(

@@ -80,4 +80,19 @@ public sealed class CableTests
         Assert.Null(CableSelector.SelectSection(top + 1, true, false, "ВВГнг"));
         Assert.NotNull(CableSelector.SelectSection(top + 1, true, false, "ВВГнг", parallel: 2));
     }
+
+    /// <summary>
+    /// Marks read as written: the hose letter of a GOST 31996 mark is no armour, so a single-core cable
+    /// with a polyethylene sheath has its dimensions (TrayPlanner); the spec line (EL_SPEC) names the
+    /// flame and smoke class of an «нг-LS» mark.
+    /// </summary>
+    [Fact]
+    public void Cable_marks_decode_to_their_design_and_spec_wording()
+    {
+        var hose = Elrotia.Domain.Reference.GostCable.Design("КГппвпъгНг")!;
+        Assert.Equal(Elrotia.Domain.Reference.CableArmor.None, hose.Armor);
+        Assert.True(hose.PolyethyleneHose);
+        Assert.NotNull(Elrotia.Domain.Reference.CableDimensions.ByGost("КГппвпъгНг", 1, 2.5));
+        Assert.Contains("не распространяющего горение с низким дымо- и газовыделением", CableSpec.Name("ВВГнг-LS", "3х2,5"));
+    }
 }
