@@ -143,8 +143,8 @@ public static class SpLoadFormExporter
         // These number formats run through the total row too, so the sums show the same precision
         // as the rows.
         var num = ws.Range(first, 3, tot, 3).Style.NumberFormat; num.Format = "0.0";  // Pінст
-        ws.Range(first, 4, tot, 6).Style.NumberFormat.Format = "0.0";                // Ks, cosφ, Pn
-        ws.Range(first, 7, tot, 9).Style.NumberFormat.Format = "0.0";                // Pp, Qp, Sp
+        ws.Range(first, 4, tot, 5).Style.NumberFormat.Format = "0.00";               // Ks, cosφ
+        ws.Range(first, 6, tot, 9).Style.NumberFormat.Format = "0.0";                // Pn, Pp, Qp, Sp
         ws.Range(first, 10, tot, 10).Style.NumberFormat.Format = "0.000";            // Ip (А)
         void Band(int row)
         {

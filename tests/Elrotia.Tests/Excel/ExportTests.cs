@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClosedXML.Excel;
 using DocumentFormat.OpenXml.Packaging;
 using W = DocumentFormat.OpenXml.Wordprocessing;
@@ -82,6 +83,7 @@ public class ExportTests
     public void SpLoadFormKeepsLiveFormulas()
     {
         var p = ExcelModels.Calculated();
+        p.Receivers[0].PowerFactor = 0.85;   // shown as given, not rounded to 0.9
         var panel = p.Panels[0];
         var form = SpLoadFormBuilder.Build(panel.Name, p.Receivers, panel.PowerL1, panel.PowerL2, panel.PowerL3,
             panel.PhaseImbalanceLimitPercent, panel.ThreePhaseSharePerPhaseKw, false);
@@ -103,6 +105,8 @@ public class ExportTests
             Assert.Equal(form.Rows[i].Pp, ws.Cell(7 + i, 7).GetDouble(), 6);
             Assert.Equal(form.Rows[i].Qp, ws.Cell(7 + i, 8).GetDouble(), 6);
             Assert.Equal(form.Rows[i].Ip, ws.Cell(7 + i, 10).GetDouble(), 6);
+            Assert.Equal(form.Rows[i].Ks.ToString("0.00", CultureInfo.InvariantCulture), ws.Cell(7 + i, 4).GetFormattedString(CultureInfo.InvariantCulture));
+            Assert.Equal(form.Rows[i].Cos.ToString("0.00", CultureInfo.InvariantCulture), ws.Cell(7 + i, 5).GetFormattedString(CultureInfo.InvariantCulture));
         }
         Assert.Equal(form.Total.Pinst, ws.Cell(tot, 3).GetDouble(), 6);
         Assert.Equal(form.Total.Ip, ws.Cell(tot, 10).GetDouble(), 6);
